@@ -1,0 +1,179 @@
+using Newtonsoft.Json;
+using Silver.Application;
+using Silver.Configuration;
+using Silver.Core;
+using Silver.Models.EditModel;
+using Silver.Models.EditModel.ApplicationSections;
+using Silver.Models.EditModel.BusinessEnitytList;
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Linq.Expressions;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Xml;
+using System.Xml.Serialization;
+
+namespace Silver.Services.EditorServices;
+
+public class BusinessEntityListEditService : IBusinessEntityListEditService
+{
+    private readonly IConfigurationMaintenance cm;
+    private readonly IBusinessEntityEditService businessEntityES;
+
+    public event Action OnLoadComplete;
+    public event Action<int, int> OnLoadProgress;
+
+    public Errors Errors { get; private set; }
+
+    private Dictionary<string, List<BusinessEntityListEditModel>> BusinessEntityListCache = new Dictionary<string, List<BusinessEntityListEditModel>>();
+
+
+    public BusinessEntityListEditService(IConfigurationMaintenance configurationMaintenance, IBusinessEntityEditService businessEntityES)
+    {
+        this.cm = configurationMaintenance;
+        this.businessEntityES = businessEntityES;
+    }
+
+    public void Add(SilverSolution solution, BusinessEntityListEditModel beel)
+    {
+        List<BusinessEntityListEditModel> _list = GetList(solution);
+        _list.Add(beel);
+    }
+
+    public List<BusinessEntityListEditModel> GetList(string solutionId)
+    {
+        var solution = SilverApplication.Instance.Solutions.FirstOrDefault(x => x.Configuration.ID == solutionId);
+        return GetList(solution);
+
+    }
+
+    private readonly object _cacheLock = new object();
+
+    public List<BusinessEntityListEditModel> GetList(SilverSolution silverSolution)
+    {
+        string solutionId = silverSolution.Configuration.ID;
+        lock (_cacheLock)
+        {
+            if (BusinessEntityListCache.TryGetValue(solutionId, out var cachedList))
+            {
+                return cachedList;
+            }
+        }
+
+        if (BusinessEntityListCache.ContainsKey(silverSolution.Configuration.ID))
+        {
+            return BusinessEntityListCache[silverSolution.Configuration.ID];
+        }
+        XmlNodeList nodeList = GetBusinessEntityListNodes(silverSolution);
+        var list = new ConcurrentBag<BusinessEntityListEditModel>();
+        var serializer = new XmlSerializer(typeof(BusinessEntityListEditModel));
+
+        int loadCount = 0;
+        var businessEntities = businessEntityES.GetList(silverSolution);
+        var tasks = new List<Task>();
+        foreach (XmlNode node in nodeList)
+        {
+            tasks.Add(Task.Run(() =>
+            {
+                try
+                {
+                    using (TextReader reader = new StringReader(node.OuterXml))
+                    {
+                        BusinessEntityListEditModel serializedObject = (BusinessEntityListEditModel)serializer.Deserialize(reader);
+                        var _result = businessEntities.FirstOrDefault(x => x.Name == serializedObject.BusinessEntityName);
+                        serializedObject.BusinessEntity = _result;
+                        if(_result != null && _result.ChangeTracker == null)
+                        {
+                            _result.AttachTracker(new ChangeTracker(), true);
+                        }
+                        serializedObject.AttachTracker(_result?.ChangeTracker ?? new ChangeTracker(), true);
+
+                        list.Add(serializedObject);
+                    }
+                    loadCount++;
+                    OnLoadProgress?.Invoke(nodeList.Count, loadCount);
+                }
+                catch (Exception e)
+                {
+                    Console.WriteLine(e.Message);
+                    throw;
+                }
+            }));
+        }
+        Task.WaitAll(tasks.ToArray());
+        var result = list.OrderBy(x=>x.Name).ToList().DistinctBy(x=>x.Name).ToList();
+        lock (_cacheLock)
+        {
+            if (!BusinessEntityListCache.ContainsKey(solutionId))
+                BusinessEntityListCache.Add(solutionId, result);
+
+            return BusinessEntityListCache[solutionId];
+        }
+    }
+
+
+    public XmlNodeList GetBusinessEntityListNodes(SilverSolution solution)
+    {
+        return solution.ConfigurationManager.ConfigurationFile.DocumentElement.SelectNodes("BusinessEntityLists/BusinessEntityList");
+    }
+
+    public bool Delete(string solutionId, string businessEntityListName)
+    {
+        var solution = SilverApplication.Instance.Solutions.FirstOrDefault(x => x.Configuration.ID == solutionId);
+        return Delete(solution, businessEntityListName);
+    }
+
+    public bool Delete(SilverSolution solution, string businessEntityListName)
+    {
+        bool result = cm.DeleteBusinessEntityList(solution.ConfigurationManager.ConfigurationFile, businessEntityListName);
+        if (cm.Errors.Count > 0)
+        {
+            Errors = cm.Errors;
+        }
+        CleanCache(solution);
+        List<BusinessEntityListEditModel> _list = GetList(solution);
+        return result;
+    }
+
+    public async Task<BusinessEntityListEditModel> GetAsync(SilverSolution solution, string businessEntityListName)
+    {
+        var _task = await Task.Run(() =>
+        {
+            return Get(solution, businessEntityListName);
+        });
+        return _task;
+    }
+
+    public BusinessEntityListEditModel Get(SilverSolution solution, string businessEntityListName)
+    {
+        List<BusinessEntityListEditModel> _list = GetList(solution);
+        return _list.FirstOrDefault(x => x.Name == businessEntityListName);
+    }
+
+    public async Task<List<BusinessEntityListEditModel>> GetByBusinessEntityNameAsync(SilverSolution solution, string businessEntityName)
+    {
+        List<BusinessEntityListEditModel> _task = await Task.Run(() =>
+        {
+            return GetByBusinessEntityName(solution, businessEntityName);
+        });
+        return _task;
+
+    }
+
+    public List<BusinessEntityListEditModel> GetByBusinessEntityName(SilverSolution solution, string businessEntityName)
+    {
+        List<BusinessEntityListEditModel> _list = GetList(solution);
+        return _list.Where(x => x.BusinessEntityName == businessEntityName).ToList();
+    }
+
+    public void CleanCache(SilverSolution solution)
+    {
+        if (BusinessEntityListCache.ContainsKey(solution.Configuration.ID))
+        {
+            BusinessEntityListCache.Remove(solution.Configuration.ID);
+        }
+    }
+}

@@ -1,0 +1,95 @@
+using System.Collections.Generic;
+using Silver.Models.Actions;
+using Silver.Models.Actions.Compact;
+
+namespace Silver.Services.ActionFlow.Converters
+{
+    public sealed class WhileLoopActionFlowNodeConverter
+        : ActionFlowNodeConverter<WhileLoopAction>
+    {
+        public const string BodyBranch = "body";
+        public override ActionCompactNodeType NodeType => ActionCompactNodeType.WhileLoop;
+
+        protected override WhileLoopAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        {
+            var spec = scheduled.WhileLoop ?? throw new ActionFlowCompilationException("whileLoop configuration is required.");
+            var action = new WhileLoopAction { FirstActionLabel = spec.ExitLabel, SecondActionLabel = spec.BodyLabel };
+            foreach (var group in spec.Any) ((IfAction)action).OrConstraint.Add(ActionFlowConditionConversion.CompileAll(group.All, context));
+            return action;
+        }
+
+        protected override void DecompileAction(WhileLoopAction action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context)
+        {
+            var spec = new WhileLoopActionCompactConfiguration { ExitLabel = action.FirstActionLabel, BodyLabel = action.SecondActionLabel };
+            foreach (var group in ((IfAction)action).OrConstraint) spec.Any.Add(ActionFlowConditionConversion.DecompileAll(group, action, context));
+            node.WhileLoop = spec;
+        }
+
+        public override void SetBranch(IAction action, string branchName, IAction target)
+        {
+            if (action is WhileLoopAction typed && branchName == BodyBranch) ((IfAction)typed).SecondAction = target;
+            else base.SetBranch(action, branchName, target);
+        }
+
+        public override IEnumerable<KeyValuePair<string, IAction>> GetBranches(IAction action)
+        {
+            if (action is WhileLoopAction typed && ((IfAction)typed).SecondAction is not null) yield return new(BodyBranch, ((IfAction)typed).SecondAction);
+        }
+    }
+
+    public sealed class LoopActionFlowNodeConverter
+        : ActionFlowNodeConverter<LoopAction>
+    {
+        public const string BodyBranch = "body";
+        public override ActionCompactNodeType NodeType => ActionCompactNodeType.Loop;
+
+        protected override LoopAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        {
+            var spec = scheduled.Loop ?? throw new ActionFlowCompilationException("loop configuration is required.");
+            var target = context.ResolveAlias(spec.TargetAlias);
+            return new LoopAction { LoopTarget = target.ID, LoopType = spec.Type, FirstActionLabel = spec.ExitLabel, SecondActionLabel = spec.BodyLabel };
+        }
+
+        protected override void DecompileAction(LoopAction action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context) =>
+            node.Loop = new LoopActionCompactConfiguration { TargetAlias = context.ResolveAliasById(action, action.LoopTarget), Type = action.LoopType, ExitLabel = action.FirstActionLabel, BodyLabel = action.SecondActionLabel };
+
+        public override void SetBranch(IAction action, string branchName, IAction target)
+        {
+            if (action is LoopAction typed && branchName == BodyBranch) typed.SecondAction = target;
+            else base.SetBranch(action, branchName, target);
+        }
+
+        public override IEnumerable<KeyValuePair<string, IAction>> GetBranches(IAction action)
+        {
+            if (action is LoopAction typed && typed.SecondAction is not null) yield return new(BodyBranch, typed.SecondAction);
+        }
+    }
+
+    public sealed class BreakLoopActionFlowNodeConverter
+        : ActionFlowNodeConverter<BreakLoop>
+    {
+        public override ActionCompactNodeType NodeType => ActionCompactNodeType.BreakLoop;
+        protected override BreakLoop CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        {
+            var spec = scheduled.BreakLoop ?? throw new ActionFlowCompilationException("breakLoop configuration is required.");
+            return new BreakLoop { LoopTarget = context.ResolveActionId(spec.LoopName) };
+        }
+
+        protected override void DecompileAction(BreakLoop action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context) =>
+            node.BreakLoop = new LoopControlActionCompactConfiguration { LoopName = string.IsNullOrWhiteSpace(action.LoopTarget) ? null : context.ResolveActionName(action.LoopTarget) };
+    }
+
+    public sealed class ContinueLoopActionFlowNodeConverter
+        : ActionFlowNodeConverter<ContinueLoop>
+    {
+        public override ActionCompactNodeType NodeType => ActionCompactNodeType.ContinueLoop;
+        protected override ContinueLoop CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        {
+            var spec = scheduled.ContinueLoop ?? throw new ActionFlowCompilationException("continueLoop configuration is required.");
+            return new ContinueLoop { LoopTarget = context.ResolveActionId(spec.LoopName) };
+        }
+
+        protected override void DecompileAction(ContinueLoop action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context) =>
+            node.ContinueLoop = new LoopControlActionCompactConfiguration { LoopName = string.IsNullOrWhiteSpace(action.LoopTarget) ? null : context.ResolveActionName(action.LoopTarget) };
+    }
+}

@@ -1,0 +1,7 @@
+namespace Silver.Services.ActionFlow;
+
+public enum ActionFlowExportMode
+{
+    Editable,
+    SanitizedTraining
+}

@@ -1,0 +1,6 @@
+namespace Silver.Services.ActionFlow;
+
+public interface IActionFlowCompilerErrorLogger
+{
+    void Log(ActionFlowCompilerErrorContext context);
+}

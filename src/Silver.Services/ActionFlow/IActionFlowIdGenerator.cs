@@ -1,0 +1,6 @@
+namespace Silver.Services.ActionFlow;
+
+public interface IActionFlowIdGenerator
+{
+    string NewId();
+}

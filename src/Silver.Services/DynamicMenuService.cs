@@ -1,0 +1,63 @@
+using Silver.Application;
+using Silver.Models.SilverMenus;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Xml;
+using System.Xml.Serialization;
+
+namespace Silver.Services
+{
+    public class DynamicMenuService : IDynamicMenuService
+    {
+        private List<SilverDynamicMenu>? dynamicMenus { get; set; }
+
+        public List<SilverDynamicMenu> GetList(SilverSolution silverSolution, bool forceReload = false)
+        {
+            if (dynamicMenus != null && !forceReload)
+            {
+                return dynamicMenus;
+            }
+
+            else
+            {
+                var nodes = GetNodes(silverSolution);
+                var collection = new ConcurrentBag<SilverDynamicMenu>();
+                Parallel.ForEach(nodes.Cast<XmlNode>(), node =>
+                {
+                    try
+                    {
+                        var serializer = new XmlSerializer(typeof(SilverDynamicMenu));
+                        using TextReader reader = new StringReader(node.OuterXml);
+                        SilverDynamicMenu downloadModel = (SilverDynamicMenu)serializer.Deserialize(reader)!;
+                        downloadModel.IsChanged = false;
+                        collection.Add(downloadModel);
+                    }
+                    catch (Exception ex)
+                    {
+                        throw;
+                    }
+                });
+
+                dynamicMenus = collection.OrderBy(x => x.Name).ToList();
+                return dynamicMenus;
+            }
+
+
+        }
+
+        public XmlNodeList GetNodes(SilverSolution solution)
+        {
+            return solution.BuildingFile.DocumentElement!.SelectNodes("SilverDynamicMenus/SilverDynamicMenu")!;
+        }
+
+        public bool Delete(SilverSolution solution, string menuName)
+        {
+            XmlNode parentNode = solution.BuildingFile.DocumentElement!.SelectSingleNode("SilverDynamicMenus")!;
+            XmlNode? nodeToDelete = parentNode?.SelectNodes("SilverDynamicMenu")?.Cast<XmlNode>().FirstOrDefault(x => x.Attributes?["name"]?.Value == menuName);
+            if (nodeToDelete != null)
+                parentNode!.RemoveChild(nodeToDelete);
+
+            return true;
+        }
+    }
+}
