@@ -35,7 +35,6 @@ using System.IO;
 using System.Text;
 using System.Data;
 using Silver.Models.Dashboard.Grid;
-using Microsoft.Data.SqlClient;
 
 namespace Silver.Services.EditorServices
 {

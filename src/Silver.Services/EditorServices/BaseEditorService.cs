@@ -1,7 +1,6 @@
 using System.Xml.Serialization;
 using System.Xml;
 using Silver.Application;
-using Silver.Blazor.Editor.Models;
 using Silver.Blazor.Editor.Services;
 using Silver.Configuration;
 using Silver.Core;

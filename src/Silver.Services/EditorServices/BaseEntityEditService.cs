@@ -1,17 +1,14 @@
 using System.Xml.Serialization;
 using System.Xml;
 using Silver.Application;
-using Silver.Blazor.Editor.Models;
 using Silver.Blazor.Editor.Services;
 using Silver.Configuration;
 using Silver.Core;
 using Silver.Models;
 using Silver.Models.EditModel;
-using Silver.Models.EditModel.BusinessEntity;
 using Silver.Models.ViewModels;
 using System.Collections.Concurrent;
 using System.Threading;
-using Silver.Blazor.Editor.Pages.TopicMaintenance.Components.BaseEntityComponents;
 using Silver.Security;
 using System.Linq;
 namespace Silver.Services.EditorServices

@@ -2,7 +2,6 @@ using Silver.Application;
 using Silver.Core;
 using Silver.Models.EditModel;
 using System.Xml;
-using static Silver.Core.ApplicationXmlSectionNames;
 
 namespace Silver.Services.EditorServices;
 

@@ -166,7 +166,7 @@ public class BusinessEntityEditService : IBusinessEntityEditService
                     var newProperty = new Property
                     {
                         BaseEntityPropertyName = property.BaseEntityPropertyName,
-                        Label = new Label { LabelText = property.BaseEntityPropertyName },
+                        Label = new Silver.Models.EditModel.BusinessEntity.Label { LabelText = property.BaseEntityPropertyName },
                     };
                     if (property.PrimaryKey)
                     {

@@ -3,7 +3,6 @@ using Silver.Application;
 using Silver.Configuration;
 using Silver.Core;
 using Silver.Models.EditModel;
-using Silver.Models.EditModel.ApplicationSections;
 using Silver.Models.EditModel.BusinessEnitytList;
 using System;
 using System.Collections.Concurrent;

@@ -1,7 +1,6 @@
 using Silver.Application;
 using Silver.Core;
 using Silver.Models.EditModel.Lookup;
-using Silver.Services.BaseServiceManagers;
 using System;
 using System.Collections.Generic;
 using System.Xml;

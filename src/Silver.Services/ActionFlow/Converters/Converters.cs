@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Silver.Models.Actions;
 using Silver.Models.Actions.Compact;
 using Silver.Models.EditModel.CopyAction;
-using Silver.Models.EditModel.CopyMask;
 using Silver.Models.SilverModels;
 
 namespace Silver.Services.ActionFlow.Converters

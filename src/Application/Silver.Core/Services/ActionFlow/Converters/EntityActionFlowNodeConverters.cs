@@ -209,8 +209,8 @@ namespace Silver.Services.ActionFlow.Converters
             var spec = scheduled.UpdateEntityList ?? throw new ActionFlowCompilationException("updateEntityList configuration is required.");
             var action = new UpdateEntityListAction
             {
-                TargetName = string.IsNullOrWhiteSpace(spec.TargetAlias) ? spec.Target : context.ResolveAlias(spec.TargetAlias).ID,
-                TargetID = spec.Target,
+                TargetName = spec.Target,
+                TargetID = string.IsNullOrWhiteSpace(spec.TargetAlias) ? null : context.ResolveAlias(spec.TargetAlias).ID,
                 WhereConstraints = ActionFlowConditionConversion.CompileAll(spec.Where, context),
                 UpdateParameters = new SilverParameters(),
                 Skip = spec.Skip,
@@ -230,12 +230,12 @@ namespace Silver.Services.ActionFlow.Converters
         {
             var spec = new UpdateEntityListActionCompactConfiguration
             {
-                Target = action.TargetID,
+                Target = action.TargetName,
                 Skip = action.Skip,
                 Take = action.Take,
                 SkipParameter = context.DecompileParameter(action.SkipParameter, action),
                 TakeParameter = context.DecompileParameter(action.TakeParameter, action),
-                TargetAlias = context.ResolveAliasById(action, action.TargetName),
+                TargetAlias = context.ResolveAliasById(action, action.TargetID),
                 Where = ActionFlowConditionConversion.DecompileAll(action.WhereConstraints, action, context).All,
                 SuppressNotification = action.SuppressNotification,
                 SuppressError = action.SuppressError,

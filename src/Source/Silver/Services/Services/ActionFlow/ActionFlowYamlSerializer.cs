@@ -23,6 +23,7 @@ public sealed class ActionFlowYamlSerializer : IActionFlowYamlSerializer
                     DefaultValuesHandling = DefaultValuesHandling.OmitNull
                 })
             .ConfigureDefaultValuesHandling(DefaultValuesHandling.OmitNull | DefaultValuesHandling.OmitEmptyCollections | DefaultValuesHandling.OmitDefaults)
+            .WithMaximumRecursion(256) // a flow may nest 64 nodes deep, two levels each through branches
             .Build();
 
         this.deserializer = new DeserializerBuilder()

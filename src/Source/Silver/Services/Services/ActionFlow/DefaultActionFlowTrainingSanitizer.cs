@@ -17,15 +17,20 @@ public sealed class DefaultActionFlowTrainingSanitizer : IActionFlowTrainingSani
         }
 
         var counters = new Dictionary<ActionCompactNodeType, int>();
-        SanitizeNode(specification.Root, counters);
+        SanitizeNode(specification.Root, counters, new Dictionary<string, string>(StringComparer.Ordinal));
     }
 
-    private static void SanitizeNode(ActionCompactNodeSpecification node, IDictionary<ActionCompactNodeType, int> counters)
+    private static void SanitizeNode(ActionCompactNodeSpecification node, IDictionary<ActionCompactNodeType, int> counters, IDictionary<string, string> renamed)
     {
         counters.TryGetValue(node.Type, out int count);
         count++;
         counters[node.Type] = count;
+        renamed[node.Name ?? string.Empty] = $"{node.Type}{count}";
         node.Name = $"{node.Type}{count}";
+        foreach (var loopControl in new[] { node.BreakLoop, node.ContinueLoop })
+        {
+            if (loopControl?.LoopName is not null && renamed.TryGetValue(loopControl.LoopName, out var loopName)) loopControl.LoopName = loopName;
+        }
         node.Description = null;
 
         if (node.User is not null)
@@ -144,12 +149,12 @@ public sealed class DefaultActionFlowTrainingSanitizer : IActionFlowTrainingSani
 
         if (node.Next is not null)
         {
-            SanitizeNode(node.Next, counters);
+            SanitizeNode(node.Next, counters, renamed);
         }
 
         foreach (var targetedNode in node.Branches.Values)
         {
-            SanitizeNode(targetedNode, counters);
+            SanitizeNode(targetedNode, counters, renamed);
         }
     }
 

@@ -1,0 +1,19 @@
+using System.Xml;
+using Silver.Core;
+
+namespace Silver.Configuration;
+
+// The application XML and the settings of its solutions.
+public class SilverApplicationConfiguration
+{
+    // The configuration of the loaded application.
+    public static SilverApplicationConfiguration StaticApplicationConfiguration { get; set; }
+
+    public XmlDocument ApplicationDocument { get; set; }
+
+    public List<SilverSolutionConfiguration> Solutions { get; set; } = new();
+
+    public Errors Errors { get; set; } = new();
+
+    public void SaveConfiguration() => throw new NotImplementedException();
+}

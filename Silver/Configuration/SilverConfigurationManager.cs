@@ -1,0 +1,11 @@
+using System.Xml;
+
+namespace Silver.Configuration;
+
+// Holds a solution's configuration XML in memory; the editor changes it and saves it.
+public class SilverConfigurationManager
+{
+    public XmlDocument ConfigurationFile { get; set; }
+
+    public void SaveConfiguration() => throw new NotImplementedException();
+}

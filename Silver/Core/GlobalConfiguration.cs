@@ -1,0 +1,8 @@
+namespace Silver.Core;
+
+public class GlobalConfiguration
+{
+    public static GlobalConfiguration Instance { get; set; } = new();
+
+    public string PhysicalApplicationPath { get; set; }
+}

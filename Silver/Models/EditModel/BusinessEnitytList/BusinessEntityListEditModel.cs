@@ -1,0 +1,32 @@
+using System.Xml.Serialization;
+using Silver.Models.EditModel.BusinessEntity;
+using StjJsonIgnore = System.Text.Json.Serialization.JsonIgnoreAttribute;
+
+namespace Silver.Models.EditModel.BusinessEnitytList;
+
+// The <BusinessEntityList> element of <BusinessEntityLists> in the solution XML.
+[XmlRoot("BusinessEntityList")]
+public class BusinessEntityListEditModel : BaseEditModel
+{
+    private string editedName;
+
+    [XmlAttribute("name")]
+    public string Name { get; set; }
+
+    // The name being edited in the designer; saving renames the list to it. Until edited it is the name.
+    [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public string EditedName
+    {
+        get => editedName ?? Name;
+        set => editedName = value;
+    }
+
+    [XmlAttribute("version")]
+    public string Version { get; set; }
+
+    [XmlAttribute("businessEntityName")]
+    public string BusinessEntityName { get; set; }
+
+    [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public BusinessEntityEditModel BusinessEntity { get; set; }
+}

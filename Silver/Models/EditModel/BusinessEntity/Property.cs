@@ -1,0 +1,36 @@
+using System.Xml.Serialization;
+using StjJsonIgnore = System.Text.Json.Serialization.JsonIgnoreAttribute;
+
+namespace Silver.Models.EditModel.BusinessEntity;
+
+// A property of a business entity, based on a property of one of its base entities.
+public class Property
+{
+    [XmlAttribute("baseEntityPropertyName")]
+    public string BaseEntityPropertyName { get; set; }
+
+    [XmlAttribute("hideFromUI")]
+    public string HideFromUI { get; set; }
+
+    [XmlAttribute("ordinalPosition")]
+    public int OrdinalPosition { get; set; }
+
+    [XmlAttribute("uiPriority")]
+    public int UiPriority { get; set; }
+
+    public Label Label { get; set; }
+
+    public Input Input { get; set; }
+
+    public Domain Domain { get; set; }
+
+    public Search Search { get; set; }
+
+    public List List { get; set; }
+
+    public Source Source { get; set; }
+
+    // The base entity the property comes from, set when the editor lists a business entity's properties.
+    [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public string GroupName { get; set; }
+}

@@ -1,0 +1,68 @@
+using System.Xml.Serialization;
+
+namespace Silver.Models.EditModel.BusinessEntity;
+
+public class Label
+{
+    [XmlAttribute("labelText")]
+    public string LabelText { get; set; }
+}
+
+public class Input
+{
+    [XmlAttribute("readOnly")]
+    public string ReadOnly { get; set; }
+
+    [XmlAttribute("showOnAddNew")]
+    public bool ShowOnAddNew { get; set; }
+
+    [XmlAttribute("showOnUpdate")]
+    public bool ShowOnUpdate { get; set; }
+}
+
+public class Domain
+{
+    public ESCRepository ESCRepository { get; set; }
+
+    public ESERepository ESERepository { get; set; }
+}
+
+public class ESCRepository
+{
+    [XmlAttribute("termID")]
+    public string TermID { get; set; }
+}
+
+public class ESERepository
+{
+    [XmlAttribute("termID")]
+    public string TermID { get; set; }
+}
+
+public class Search
+{
+    [XmlAttribute("searchField")]
+    public string SearchField { get; set; }
+}
+
+public class List
+{
+    [XmlAttribute("listColumnField")]
+    public string ListColumnField { get; set; }
+}
+
+// Where a property's value comes from on add and update ("Constant:...", "BasementCall:...").
+public class Source
+{
+    [XmlAttribute("identifier")]
+    public string Identifier { get; set; }
+
+    [XmlAttribute("onAddNew")]
+    public bool OnAddNew { get; set; }
+
+    [XmlAttribute("onUpdate")]
+    public bool OnUpdate { get; set; }
+
+    [XmlAttribute("isSignature")]
+    public bool IsSignature { get; set; }
+}

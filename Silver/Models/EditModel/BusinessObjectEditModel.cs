@@ -1,0 +1,34 @@
+using System.Xml.Serialization;
+
+namespace Silver.Models.EditModel;
+
+// The <BusinessObject> element of <BusinessObjects>: the table or entity set behind a base entity.
+[XmlRoot("BusinessObject")]
+public class BusinessObjectEditModel : BaseEditModel
+{
+    [XmlAttribute("name")]
+    public string Name { get; set; }
+
+    [XmlAttribute("version")]
+    public string Version { get; set; }
+
+    [XmlAttribute("domain")]
+    public string _Domain { get; set; }
+
+    public BusinessObjectDomain Domain { get; set; } = new();
+}
+
+public class BusinessObjectDomain
+{
+    public BOOledb OleDB { get; set; }
+
+    public BOOData OData { get; set; }
+}
+
+public class BOOledb
+{
+}
+
+public class BOOData
+{
+}

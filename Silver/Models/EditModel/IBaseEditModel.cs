@@ -1,0 +1,5 @@
+namespace Silver.Models.EditModel;
+
+public interface IBaseEditModel
+{
+}

@@ -1,0 +1,12 @@
+using System.Xml.Serialization;
+
+namespace Silver.Models.EditModel;
+
+public class Input
+{
+    [XmlAttribute("maxLength")]
+    public int MaxLength { get; set; }
+
+    [XmlAttribute("readOnly")]
+    public bool ReadOnly { get; set; }
+}

@@ -1,0 +1,9 @@
+using System.Xml.Serialization;
+
+namespace Silver.Models.EditModel;
+
+public class Label
+{
+    [XmlAttribute("labelText")]
+    public string LabelText { get; set; }
+}

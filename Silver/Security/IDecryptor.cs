@@ -1,0 +1,6 @@
+namespace Silver.Security;
+
+public interface IDecryptor
+{
+    string Decrypt(string cipherText);
+}
