@@ -100,6 +100,21 @@ public class ActionFlowCompilerTests
     }
 
     [Fact]
+    public void AFlowThatFailsValidationIsReturnedInvalidWithItsErrors()
+    {
+        ActionFlowCompilationResult result = compiler.Compile(Wrap("""
+            type: user
+            name: Start
+            user: { target: Customer }
+            next: { type: getEntity, name: LoadNothing, getEntity: { identifier: { value: '1' } } }
+            """));
+
+        Assert.False(result.IsValid);
+        SilverActionResult failure = Assert.Single(result.ValidationResults);
+        Assert.Equal(SilverActionResult.SilverActionsResults.Error, failure.Result);
+    }
+
+    [Fact]
     public void RejectsFlowsPastTheNodeAndDepthLimits()
     {
         static ActionCompactNodeSpecification Tree(int depth) => new()
