@@ -1,3 +1,5 @@
+using System.Data;
+using Silver.BusinessControllers;
 using Silver.Configuration;
 
 namespace Silver.Application;
@@ -13,5 +15,37 @@ public class SilverApplication
 
     public List<SilverSolution> Solutions { get; set; } = new();
 
+    public AccessControllerCache AccessControllerCache { get; set; } = new();
+
+    // The report definitions of the solution templates, encrypted with their template's key.
+    public List<ReportDefinitions> ReportDefinitionsList { get; set; } = new();
+
+    // The solution with this name or id; null when there is none.
+    public SilverSolution GetCurrentSolution(string solutionName)
+    {
+        if (string.IsNullOrEmpty(solutionName))
+        {
+            return null;
+        }
+
+        return Solutions.FirstOrDefault(s =>
+            string.Equals(s.Configuration?.Name, solutionName, StringComparison.OrdinalIgnoreCase) ||
+            string.Equals(s.Configuration?.ID, solutionName, StringComparison.OrdinalIgnoreCase));
+    }
+
+    // The user name as the central store knows it.
+    public string QualifyUserName(string userName) => throw new NotImplementedException();
+
     private static SilverApplication Load() => throw new NotImplementedException();
+
+    // The business controller with this name, working for the user; null when the solution has none.
+    public static SilverBusinessController CreateBusinessController(string name, SilverUserSession userSession,
+        string businessEntityListName = null) => throw new NotImplementedException();
+
+    // The rows of an application-wide lookup, filtered, read for the user.
+    public DataSet GetLookUpData(string lookupName, SilverLookUpFilters filter, SilverUserSession userSession,
+        AccessControllerNewFacade accessControllerFacade) => throw new NotImplementedException();
+
+    public int GetLookUpCount(string lookupName, SilverLookUpFilters filter, SilverUserSession userSession,
+        AccessControllerNewFacade accessControllerFacade) => throw new NotImplementedException();
 }

@@ -1,4 +1,5 @@
 using Silver.Models.Actions;
+using Silver.Models.CustomStyleModels;
 using Silver.Models.Dashboard.Grid;
 using Silver.Models.EditModel;
 using Silver.Models.Template;
@@ -13,4 +14,8 @@ public class SolutionConfigurations : BaseEditModel
     public List<BeCard> BusinessEntityCards { get; set; } = new();
 
     public List<GridLayoutModel> BusinessEntityGridLayouts { get; set; } = new();
+
+    public List<GridLayoutModel> UserDashboardLayouts { get; set; } = new();
+
+    public List<CustomStylingModel> CustomStylings { get; set; } = new();
 }

@@ -11,6 +11,9 @@ public class SilverApplicationConfiguration
 
     public XmlDocument ApplicationDocument { get; set; }
 
+    // The folder of the application (its XML, templates, solutions).
+    public string ApplicationPath { get; set; }
+
     public List<SilverSolutionConfiguration> Solutions { get; set; } = new();
 
     public Errors Errors { get; set; } = new();

@@ -7,5 +7,11 @@ public class SilverConfigurationManager
 {
     public XmlDocument ConfigurationFile { get; set; }
 
+    public SolutionSettings Settings { get; set; } = new();
+
+    public ControllerCache ControllerCache { get; set; }
+
+    public ConfigurationStore ConfigurationStore { get; set; }
+
     public void SaveConfiguration() => throw new NotImplementedException();
 }

@@ -1,4 +1,5 @@
 using Silver.Models.Authorizations;
+using Silver.Models.EditModel.Solution;
 
 namespace Silver.Configuration;
 
@@ -9,9 +10,37 @@ public class SilverSolutionConfiguration
 
     public string SolutionName { get; set; }
 
+    // The solution's name, as users and the central store know it.
+    public string Name { get; set; }
+
+    // The folder of the solution (its Xml folder, Cards.json, Layouts.json).
+    public string ApplicationDirectory { get; set; }
+
+    // Paths of the solution's files, relative to ApplicationDirectory.
+    [System.Xml.Serialization.XmlIgnore, Newtonsoft.Json.JsonIgnore]
+    public DirectoryManagement DirectoryManagement => new(ApplicationDirectory);
+
     public SilverSolutionDomains Domains { get; set; } = new();
 
     public AuthorizationConfiguration Authorizations { get; set; }
+
+    // Named values for $$Env:...$$ and $$Secret:...$$.
+    public SolutionVariables EnvironmentVariables { get; set; } = new();
+
+    public SolutionVariables EnvironmentSecrets { get; set; } = new();
+
+    // Outgoing mail, used when the host's configuration has no SMTP section.
+    public string MailFromAddress { get; set; }
+
+    public string SmtpServerAddress { get; set; }
+
+    public int SmtpServerPort { get; set; }
+
+    public string SmtpServerUsername { get; set; }
+
+    public string SmtpServerPassword { get; set; }
+
+    public bool EnableSSL { get; set; }
 }
 
 public class SilverSolutionDomains
@@ -29,6 +58,11 @@ public class SilverSolutionDomainOleDB
     public string ConnectionString { get; set; }
 
     public string SchemaPrefix { get; set; }
+
+    // The database kind behind the OLE DB provider, e.g. "MSSQLSERVER".
+    public string OleDBType { get; set; }
+
+    public bool Registered { get; set; }
 }
 
 public class SilverSolutionDomainOData

@@ -18,11 +18,13 @@ public class SilverActionResult
     {
     }
 
-    public SilverActionResult(SilverActionsResults result, Errors errors = null, string mainMessage = null, object data = null)
+    // successMessage: the message of a success, kept as MainMessage when no mainMessage is given.
+    public SilverActionResult(SilverActionsResults result, Errors errors = null, string mainMessage = null, object data = null,
+        string successMessage = null)
     {
         Result = result;
         Errors = errors ?? new Errors();
-        MainMessage = mainMessage;
+        MainMessage = mainMessage ?? successMessage;
         ResultObject = data;
     }
 

@@ -1,4 +1,3 @@
-using Microsoft.Data.SqlClient;
 using Newtonsoft.Json.Linq;
 using Silver.Core;
 using Silver.Models.Actions;
@@ -16,7 +15,6 @@ using SharpCompress.Archives.Zip;
 using SharpCompress.Common;
 using System.Data;
 using System.Data.Common;
-using Silver.Models.Types;
 using Silver.Models.ViewModels;
 using System.Text.Json;
 

@@ -8,7 +8,6 @@ using Silver.Models;
 using Silver.Models.Actions;
 using Silver.Models.DataManager;
 using Silver.Models.EditModel.CopyAction;
-using Silver.Models.EditModel.SwitchAction;
 using Silver.Models.SilverModels;
 using Silver.Security;
 
@@ -121,7 +120,7 @@ public partial class ActionHandler
             int skip = ResolvePaginationValue(updateEntityListAction.SkipParameter, updateEntityListAction.Skip, updateEntityListAction, "Skip", allowZero: true);
             int take = ResolvePaginationValue(updateEntityListAction.TakeParameter, updateEntityListAction.Take, updateEntityListAction, "Take", allowZero: false);
 
-            result = await controllerService.GetSbelAsync(updateEntityListAction.TargetName, searchFieldModels, skip: skip, take: take);
+            result = await controllerService.GetSbelAsync(updateEntityListAction.TargetName, searchFieldModels, startRow: skip, take: take);
             await LogDebug(updateEntityListAction, ActionLogPoint.Post);
         }
         catch (OutgoingAuthorizationProblemException)
@@ -177,7 +176,7 @@ public partial class ActionHandler
             int skip = ResolvePaginationValue(deleteEntityListAction.SkipParameter, deleteEntityListAction.Skip, deleteEntityListAction, "Skip", allowZero: true);
             int take = ResolvePaginationValue(deleteEntityListAction.TakeParameter, deleteEntityListAction.Take, deleteEntityListAction, "Take", allowZero: false);
 
-            result = await controllerService.GetSbelAsync(deleteEntityListAction.TargetName, searchFieldModels, skip: skip, take: take);
+            result = await controllerService.GetSbelAsync(deleteEntityListAction.TargetName, searchFieldModels, startRow: skip, take: take);
             await LogDebug(deleteEntityListAction, ActionLogPoint.Post);
         }
         catch (OutgoingAuthorizationProblemException)
@@ -283,7 +282,7 @@ public partial class ActionHandler
                 }
 
                 var result =
-                    await controllerService.GetSbelAsync(getEntityAction.TargetName, searchFieldModels, skip: 0,
+                    await controllerService.GetSbelAsync(getEntityAction.TargetName, searchFieldModels, startRow: 0,
                         take: 1000);
                 sbe = result.FirstOrDefault();
             }

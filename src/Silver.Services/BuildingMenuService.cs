@@ -5,7 +5,6 @@ using Silver.BusinessEntities;
 using Silver.Configuration;
 using Silver.Constants;
 using Silver.Core;
-using Silver.Extentions;
 using Silver.Models;
 using System.Xml;
 

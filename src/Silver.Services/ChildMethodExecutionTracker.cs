@@ -1,5 +1,4 @@
 using Silver.Models.Actions;
-using Silver.Models.Processes;
 
 namespace Silver.Services;
 

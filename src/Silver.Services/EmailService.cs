@@ -1,6 +1,5 @@
 using Silver.BusinessControllers;
 using Silver.BusinessEntities;
-using Silver.BusinessEntities.Entities;
 using Silver.Core;
 using System;
 using System.Net;

@@ -1,6 +1,7 @@
 using System.Security.Claims;
 using System.Security.Principal;
 using Silver.BusinessControllers;
+using Silver.Application;
 using Silver.BusinessEntities;
 using Silver.Core;
 using Silver.Models;

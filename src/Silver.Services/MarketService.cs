@@ -10,7 +10,6 @@ using Silver.Models.ViewModels;
 using System.Net.Sockets;
 using Silver.Models.SilverMarketModels;
 using Silver.Models.Addons;
-using Silver.Security.TwoFactor;
 using Microsoft.Extensions.Caching.Memory;
 using Microsoft.AspNetCore.Components;
 
@@ -78,6 +77,24 @@ namespace Silver.Services
             response.EnsureSuccessStatusCode();
         }
         #endregion Cateogires
+
+        #region Packages
+
+        public async Task<List<MarketPackage>> GetMarketPackagesAsync()
+        {
+            var response = await _httpClient.GetAsync("/api/MarketPackages");
+            response.EnsureSuccessStatusCode();
+            var content = await response.Content.ReadAsStringAsync();
+            return JsonConvert.DeserializeObject<List<MarketPackage>>(content);
+        }
+        public async Task<MarketPackage> GetMarketPackageByIdAsync(string id)
+        {
+            var response = await _httpClient.GetAsync($"/api/MarketPackages/{id}");
+            response.EnsureSuccessStatusCode();
+            var content = await response.Content.ReadAsStringAsync();
+            return JsonConvert.DeserializeObject<MarketPackage>(content);
+        }
+        #endregion Packages
 
         #region Authorization
         public async Task<bool> CheckAuthorizationAsync()

@@ -101,6 +101,9 @@ public class ActionVariableMeta
 
     public string ID { get; set; }
 
+    [JsonIgnore, XmlIgnore, System.Text.Json.Serialization.JsonIgnore]
+    public string Id { get => ID; set => ID = value; }
+
     public string Name { get; set; }
 
     public string Description { get; set; }
@@ -140,6 +143,9 @@ public class ActionVariableMeta
     public bool CanEditName { get; set; }
 
     public SilverParameter DefaultValue { get; set; }
+
+    // For a count variable: the local name of the collection it counts (set when the action finishes).
+    public string CountSourceLocalName { get; set; }
 
     public string ParseMode { get; set; }
 

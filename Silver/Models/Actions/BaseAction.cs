@@ -1,16 +1,19 @@
 using System.Collections;
 using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Silver.Core;
 using Silver.Models.Actions.Graph;
+using Silver.Models.EditModel;
 using Silver.Models.SilverModels;
 
 namespace Silver.Models.Actions;
 
 // The members every action shares: identity, the next action, the variable lists, traversal, validation and layout.
-public abstract class BaseAction : IAction, INodeGraph
+// Not abstract: the value evaluator uses a bare action to hold the variables of a template.
+public class BaseAction : BaseEditModel, IAction, INodeGraph
 {
     private const int ColumnWidth = 300;
     private const int RowHeight = 150;
@@ -26,11 +29,35 @@ public abstract class BaseAction : IAction, INodeGraph
     [JsonIgnore, XmlIgnore]
     public virtual string DisplayName => GetType().Name;
 
+    // Not in XML: XmlSerializer cannot read an interface, and a method caller kept in an XML model has no next action.
+    [XmlIgnore]
     public IAction Action { get; set; }
 
     public bool PreSetupBreakpoint { get; set; }
 
     public bool PostSetupBreakpoint { get; set; }
+
+    public bool PreActionBreakpoint { get; set; }
+
+    public bool PostActionBreakpoint { get; set; }
+
+    [JsonIgnore, XmlIgnore]
+    public List<ActionVariable> LocalVariables { get; set; } = new();
+
+    [JsonIgnore, XmlIgnore]
+    public List<ActionVariable> IncomingVariable { get; set; } = new();
+
+    [JsonIgnore, XmlIgnore]
+    public List<ActionVariable> IncomingCascadedVariables { get; set; } = new();
+
+    [JsonIgnore, XmlIgnore]
+    public List<ActionVariable> IncomingIndexVariables { get; set; } = new();
+
+    [JsonIgnore, XmlIgnore]
+    public List<ActionVariable> OutgoingCascadedVariables { get; set; } = new();
+
+    [JsonIgnore, XmlIgnore]
+    public BreakpointPosition? BreakpointPosition { get; set; }
 
     [JsonIgnore, XmlIgnore]
     public object Parent { get; set; }
@@ -157,6 +184,41 @@ public abstract class BaseAction : IAction, INodeGraph
     public IAction GetActionById(string actionId) =>
         GetAllChildActions().FirstOrDefault(action => action.ActionId == actionId);
 
+    public List<ActionVariable> GetIncomingVariables() =>
+        (IncomingVariable ?? new()).Concat(IncomingCascadedVariables ?? new()).Concat(IncomingIndexVariables ?? new()).ToList();
+
+    public List<ActionVariable> GetAllVariables() => (LocalVariables ?? new()).Concat(GetIncomingVariables()).ToList();
+
+    // The copies of a variable share its id, so the new value reaches every action that already holds it.
+    public void UpdateVariable(string variableId, object value)
+    {
+        foreach (BaseAction action in GetAllChildActions().OfType<BaseAction>())
+        {
+            foreach (ActionVariable variable in action.GetAllVariables().Concat(action.OutgoingCascadedVariables ?? new())
+                         .Where(variable => variable.ID == variableId))
+            {
+                variable.Variable = value;
+            }
+        }
+    }
+
+    public void CleanLocalVariables()
+    {
+        foreach (IAction action in GetAllChildActions())
+        {
+            action.LocalVariables = new();
+            action.OutgoingCascadedVariables = new();
+        }
+    }
+
+    public void PassOnIndexVariables(List<ActionVariable> indexVariables)
+    {
+        foreach (IAction action in GetAllChildActions())
+        {
+            action.IncomingIndexVariables = (indexVariables ?? new()).ToList();
+        }
+    }
+
     public IAction Clone(JsonSerializerSettings settings) =>
         (IAction)JsonConvert.DeserializeObject(JsonConvert.SerializeObject(this, settings), GetType(), settings);
 
@@ -174,6 +236,16 @@ public abstract class BaseAction : IAction, INodeGraph
             }
 
             column++;
+        }
+    }
+
+    // Parent is not persisted: a flow read from JSON links its nodes again.
+    [OnDeserialized]
+    internal void LinkFollowingActions(StreamingContext context)
+    {
+        foreach (INodeGraph child in GetFollowingActions().OfType<INodeGraph>())
+        {
+            child.Parent = this;
         }
     }
 
@@ -333,7 +405,7 @@ public abstract class DoubleExitAction : BaseAction, IDoubleExitAction
 }
 
 // An action that reports success or failure; with CancelOnError a failure stops the flow.
-public abstract class ResultAction : BaseAction, ICancelOnErrorAction
+public abstract class ResultAction : BaseAction, ICancelOnErrorAction, IActionExecutionResult
 {
     public bool CancelOnError { get; set; }
 

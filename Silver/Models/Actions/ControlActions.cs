@@ -1,6 +1,8 @@
 using Silver.Core;
 using Silver.Models.EditModel.CopyAction;
 using Silver.Models.SilverModels;
+using System.Xml.Serialization;
+using Newtonsoft.Json;
 
 namespace Silver.Models.Actions;
 
@@ -10,6 +12,10 @@ public class IfAction : DoubleExitAction
     public List<ConstraintsEditModel> OrConstraint { get; set; } = new();
 
     public IAction ThirdAction { get; set; }
+
+    // The outcome of the conditions in the current run.
+    [JsonIgnore, XmlIgnore]
+    public bool Result { get; set; }
 
     public override List<ActionVariableMeta> GetLocalVariables()
     {
@@ -44,6 +50,30 @@ public class LoopAction : DoubleExitAction
 
     public string LoopType { get; set; }
 
+    // Set by a break or continue action inside the body; the loop resets them.
+    [JsonIgnore, XmlIgnore]
+    public bool Break { get; set; }
+
+    [JsonIgnore, XmlIgnore]
+    public bool Continue { get; set; }
+
+    // The index variables of the current iteration.
+    [JsonIgnore, XmlIgnore]
+    public List<ActionVariable> IndexVariables { get; set; } = new();
+
+    // This loop and the loops that enclose it, innermost first.
+    public void GetLoopsInChain(ref List<LoopAction> loops)
+    {
+        loops ??= new();
+        for (object node = this; node is BaseAction action; node = action.Parent)
+        {
+            if (action is LoopAction loop && !loops.Contains(loop))
+            {
+                loops.Add(loop);
+            }
+        }
+    }
+
     // The body sees the loop's index variables besides those of enclosing loops.
     protected override IEnumerable<ActionVariableMeta> GetIndexVariablesFor(IAction child) =>
         child == SecondAction ? IncomingIndexVariablesMeta.Concat(OutgoingIndexVariablesMeta) : IncomingIndexVariablesMeta;
@@ -69,6 +99,27 @@ public class LoopAction : DoubleExitAction
 public abstract class LoopControlAction : BaseAction
 {
     public string LoopTarget { get; set; }
+
+    // Marks the enclosing loop loopTarget (an action id) to stop (break) or to go on with its next item (continue).
+    public void SetParentLoopToBreak(string loopTarget)
+    {
+        for (object parent = Parent; parent is BaseAction action; parent = action.Parent)
+        {
+            if (action is LoopAction loop && action.ActionId == loopTarget)
+            {
+                if (this is ContinueLoop)
+                {
+                    loop.Continue = true;
+                }
+                else
+                {
+                    loop.Break = true;
+                }
+
+                return;
+            }
+        }
+    }
 
     protected override Errors Validate()
     {
@@ -132,7 +183,7 @@ public class ConfirmAction : AlertAction, IDoubleExitAction
 }
 
 // Calls a method action with arguments and maps its return values to local variables.
-public class MethodCallerAction : ResultAction
+public class MethodCallerAction : ResultAction, ISetupDepandantAction
 {
     public string MethodId { get; set; }
 
@@ -145,6 +196,9 @@ public class MethodCallerAction : ResultAction
     public List<ActionVariableDynamicMeta> RequiredParameters { get; set; } = new();
 
     public List<ActionVariableMeta> ReturnParameters { get; set; } = new();
+
+    // A copy through JSON, as the method evaluator runs it.
+    public new MethodCallerAction Clone(JsonSerializerSettings settings) => (MethodCallerAction)base.Clone(settings);
 
     public override List<ActionVariableMeta> GetLocalVariables()
     {
@@ -179,6 +233,10 @@ public class MethodCallerAction : ResultAction
 public class ReturnAction : BaseAction
 {
     public List<ActionVariableDynamicMeta> ReturnParameters { get; set; } = new();
+
+    // The values handed back by the current run.
+    [JsonIgnore, XmlIgnore]
+    public List<ActionVariable> ReturnResults { get; set; } = new();
 
     protected override Errors Validate()
     {

@@ -7,7 +7,7 @@ using Silver.Models.SilverModels;
 namespace Silver.Models.Actions;
 
 // An action on the business entities of the controller TargetName.
-public abstract class EntityAction : ResultAction
+public abstract class EntityAction : ResultAction, IEntityAction
 {
     public string TargetName { get; set; }
 
@@ -34,7 +34,7 @@ public abstract class EntityAction : ResultAction
     }
 }
 
-public class GetEntityAction : EntityAction, IActionResultFound
+public class GetEntityAction : EntityAction, IActionResultFound, ISetupDepandantAction
 {
     public const string LocalBusinessEntity = nameof(LocalBusinessEntity);
     public const string ResultFound = nameof(ResultFound);
@@ -68,7 +68,7 @@ public class GetEntityAction : EntityAction, IActionResultFound
     }
 }
 
-public class GetEntityListAction : EntityAction, IActionResultFound
+public class GetEntityListAction : EntityAction, IActionResultFound, ISetupDepandantAction
 {
     public const string LocalBusinessEntityList = nameof(LocalBusinessEntityList);
     public const string ResultCount = nameof(ResultCount);
@@ -100,8 +100,11 @@ public class GetEntityListAction : EntityAction, IActionResultFound
     }
 }
 
-public class GetLookupAction : EntityAction, IActionResultFound
+public class GetLookupAction : EntityAction, IActionResultFound, ISetupDepandantAction
 {
+    // Filters on the lookup columns.
+    public ConstraintsEditModel Constraints { get; set; } = new();
+
     public int Skip { get; set; }
 
     public int Take { get; set; }
@@ -126,7 +129,7 @@ public class GetLookupAction : EntityAction, IActionResultFound
     }
 }
 
-public class CreateEntityAction : EntityAction
+public class CreateEntityAction : EntityAction, ISetupDepandantAction
 {
     public const string LocalBusinessEntity = nameof(LocalBusinessEntity);
 
@@ -141,9 +144,13 @@ public class CreateEntityAction : EntityAction
     }
 }
 
-public class UpdateEntityAction : EntityAction
+public class UpdateEntityAction : EntityAction, ISetupDepandantAction
 {
     public SilverParameter TargetIdentifier { get; set; }
+
+    // The id of the action whose entity variable is updated (set when the entity is fetched).
+    [JsonIgnore, XmlIgnore]
+    public string TargetId { get; set; }
 
     public SilverParameters UpdateParameters { get; set; } = new();
 
@@ -166,7 +173,7 @@ public class UpdateEntityAction : EntityAction
     }
 }
 
-public class UpdateEntityListAction : EntityAction
+public class UpdateEntityListAction : EntityAction, ISetupDepandantAction
 {
     public const string LocalBusinessEntityList = nameof(LocalBusinessEntityList);
 
@@ -237,7 +244,7 @@ public class DeleteEntityListAction : EntityAction
 }
 
 // An entity form: the user edits the values and submits (Action) or cancels (SecondAction).
-public abstract class EntityFormAction : FormAction
+public abstract class EntityFormAction : FormAction, IEntityAction
 {
     public const string LocalBusinessEntity = nameof(LocalBusinessEntity);
 

@@ -7,7 +7,7 @@ using Silver.Models.Template;
 namespace Silver.Models.Actions;
 
 // Loads one file (its data, file, name and type) or a set of files.
-public class LoadFileAction : ResultAction, IActionResultFound
+public class LoadFileAction : ResultAction, IActionResultFound, ISetupDepandantAction
 {
     public LoadingFileTypes LoadingFileType { get; set; }
 
@@ -63,7 +63,7 @@ public class SaveFileAction : ResultAction
     public bool CanIncrementIfExist { get; set; }
 }
 
-public class DownloadAction : ResultAction
+public class DownloadAction : ResultAction, ISetupDepandantAction
 {
     public SilverParameter FileName { get; set; }
 
@@ -71,7 +71,7 @@ public class DownloadAction : ResultAction
 }
 
 // Parses the input (JSON, XML, regex, data table or file) into one variable per parse parameter.
-public class DataParserAction : ResultAction, IActionResultFound
+public class DataParserAction : ResultAction, IActionResultFound, ISetupDepandantAction
 {
     public DataParserInputTypes InputType { get; set; }
 
@@ -151,7 +151,7 @@ public class ParserParameter : SilverParameter
 }
 
 // Converts the variable VariableId into an image, PDF, Word document or zip archive.
-public class ConvertorAction : ResultAction
+public class ConvertorAction : ResultAction, ISetupDepandantAction
 {
     public string InputType { get; set; }
 
@@ -188,7 +188,7 @@ public class ConvertorAction : ResultAction
 }
 
 // Renders the template TemplateName with TemplateParameters.
-public class ExportAction : ResultAction
+public class ExportAction : ResultAction, ISetupDepandantAction
 {
     public string FolderName { get; set; }
 
@@ -197,6 +197,16 @@ public class ExportAction : ResultAction
     public string ExportType { get; set; }
 
     public string XsltOutputFormat { get; set; }
+
+    // An XSLT export is one whose ExportType is "Xslt".
+    [JsonIgnore, XmlIgnore]
+    public bool IsXslt
+    {
+        get => string.Equals(ExportType, XsltExportType, StringComparison.OrdinalIgnoreCase);
+        set => ExportType = value ? XsltExportType : IsXslt ? null : ExportType;
+    }
+
+    private const string XsltExportType = "Xslt";
 
     public SilverParameters TemplateParameters { get; set; } = new();
 

@@ -1,4 +1,5 @@
 using Silver.Core;
+using Silver.Models.EditModel;
 using Silver.Models.SilverModels;
 
 namespace Silver.Models.Actions;
@@ -42,6 +43,41 @@ public interface IAction
     IEnumerable<T> GetChildrenOfType<T>();
 
     IAction GetActionById(string actionId);
+
+    // Debugger stops before and after the action runs.
+    bool PreActionBreakpoint { get; set; }
+
+    bool PostActionBreakpoint { get; set; }
+
+    // The values of a run (not persisted): the action's own outputs and the variables handed to it.
+    List<ActionVariable> LocalVariables { get; set; }
+
+    List<ActionVariable> IncomingVariable { get; set; }
+
+    List<ActionVariable> IncomingCascadedVariables { get; set; }
+
+    List<ActionVariable> IncomingIndexVariables { get; set; }
+
+    List<ActionVariable> OutgoingCascadedVariables { get; set; }
+
+    // Where the run is stopped at a breakpoint, while it is.
+    BreakpointPosition? BreakpointPosition { get; set; }
+
+    List<ActionVariable> GetIncomingVariables();
+
+    List<ActionVariable> GetAllVariables();
+
+    // Sets the value of the variable with this id in this action and in every action after it.
+    void UpdateVariable(string variableId, object value);
+
+    // Clears the outputs of this action and the actions after it (before a loop body runs again).
+    void CleanLocalVariables();
+
+    // Hands the index variables of a loop iteration to this action and the actions after it.
+    void PassOnIndexVariables(List<ActionVariable> indexVariables);
+
+    // Shares a change tracker with the other parts of the solution's configurations.
+    void AttachTracker(ChangeTracker tracker, bool forceAttach = false);
 }
 
 // An action with a second exit (false branch, cancel button, loop body).
@@ -53,6 +89,10 @@ public interface IDoubleExitAction
 // The root of a flow: user, event, method or background action.
 public interface IStartingAction
 {
+    string ActionId { get; set; }
+
+    string GroupName { get; set; }
+
     string AiSummary { get; set; }
 
     bool Published { get; set; }
@@ -81,6 +121,9 @@ public interface IInputSettings
 public interface ISetVariableItem
 {
     string SetVariableID { get; set; }
+
+    // The id of the variable the item declares (the action id and SetVariableID); the action sets it.
+    string TargetVariableMetaId { get; set; }
 
     // Id of the variable an update item overwrites.
     string TargetVariable { get; set; }

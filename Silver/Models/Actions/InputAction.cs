@@ -1,5 +1,7 @@
 using Silver.Core;
 using Silver.Models.SilverModels;
+using System.Xml.Serialization;
+using Newtonsoft.Json;
 
 namespace Silver.Models.Actions;
 
@@ -7,6 +9,10 @@ namespace Silver.Models.Actions;
 public class InputAction : FormAction
 {
     public SilverParameter Label { get; set; }
+
+    // The evaluated label while the form is shown.
+    [JsonIgnore, XmlIgnore]
+    public string LabelDisplay { get; set; }
 
     public SilverParameter Title { get; set; }
 

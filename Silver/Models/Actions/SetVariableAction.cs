@@ -1,5 +1,8 @@
 using Silver.Core;
 using Silver.Models.SilverModels;
+using System.Xml.Serialization;
+using Newtonsoft.Json;
+using Silver.Models.EditModel.CopyAction;
 
 namespace Silver.Models.Actions;
 
@@ -12,6 +15,11 @@ public class SetVariableAction : ResultAction
     public override List<ActionVariableMeta> GetLocalVariables()
     {
         List<ActionVariableMeta> variables = base.GetLocalVariables();
+        foreach (ISetVariableItem item in Items)
+        {
+            item.TargetVariableMetaId = ActionId + ":" + item.SetVariableID;
+        }
+
         foreach (ISetVariableItem item in Items.Where(item => !item.IsUpdate))
         {
             ActionVariableMeta variable = Local(item.Input?.Name, item.Input?.Name, GetVariableType(item));
@@ -58,6 +66,9 @@ public abstract class BaseSetVariable : ISetVariableItem
 {
     public string SetVariableID { get; set; }
 
+    [JsonIgnore, XmlIgnore]
+    public string TargetVariableMetaId { get; set; }
+
     public string TargetVariable { get; set; }
 
     public SilverParameter Input { get; set; }
@@ -87,6 +98,9 @@ public class SetBooleanVariableItem : BaseSetVariable
     public BooleanInputType InputType { get; set; }
 
     public bool ConstValue { get; set; }
+
+    // With InputType Or: true when any AND group holds.
+    public List<ConstraintsEditModel> OrConstraint { get; set; } = new();
 }
 
 public class SetTextVariableOperator

@@ -12,6 +12,11 @@ public class UserAction : BaseAction, IStartingAction
 
     public bool Published { get; set; }
 
+    public string GroupName { get; set; }
+
+    // Only one run at a time, and it cannot be cancelled by the user.
+    public bool SingleRun { get; set; }
+
     public string TargetController { get; set; }
 
     public SilverParameter DisplayLabel { get; set; } = new();
@@ -48,6 +53,34 @@ public class UserAction : BaseAction, IStartingAction
         base.PassOnVariables(incoming, incomingCascaded, incomingIndex);
         VisibilityMethod?.PassOnVariables(IncomingVariableMeta.ToList(), IncomingCascadedVariablesMeta.ToList(), IncomingIndexVariablesMeta.ToList());
         EnableMethod?.PassOnVariables(IncomingVariableMeta.ToList(), IncomingCascadedVariablesMeta.ToList(), IncomingIndexVariablesMeta.ToList());
+    }
+
+    // A visibility or enable method must give one Boolean: its only Boolean return value, or the one the caller selects.
+    public static void ValidateBooleanMethodCaller(SilverActionResult result, MethodCallerAction methodCaller, string propertyName,
+        List<ActionVariableMeta> returnVariables)
+    {
+        static bool IsBoolean(ActionVariableTypes? type) => type is ActionVariableTypes.Bool or ActionVariableTypes.Boolean;
+
+        int booleans = (returnVariables ?? new()).Count(variable => IsBoolean(variable.Type));
+        string message = null;
+        if (booleans == 0)
+        {
+            message = $"{propertyName} references a method without a Boolean return value.";
+        }
+        else if (booleans > 1)
+        {
+            List<ActionVariableMeta> selected = methodCaller.ReturnParameters.Where(parameter => parameter.MainValue).ToList();
+            if (selected.Count != 1 || !IsBoolean(selected[0].Type))
+            {
+                message = $"{propertyName} must select exactly one Boolean return value.";
+            }
+        }
+
+        if (message != null)
+        {
+            result.Result = SilverActionResult.SilverActionsResults.Error;
+            result.Errors.Add(new Error(message, methodCaller.ActionId));
+        }
     }
 
     // The entity the action runs on, as the "businessEntity" source.
@@ -118,6 +151,9 @@ public class MethodAction : BaseAction, IStartingAction
     public string GroupName { get; set; }
 
     public bool IsUserInteractive { get; set; }
+
+    // Stepped into from a method caller: the debugger stops before it starts.
+    public bool RunAsSubAction { get; set; }
 
     public bool EnableCache { get; set; }
 

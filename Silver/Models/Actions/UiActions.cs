@@ -1,5 +1,7 @@
 using Silver.Core;
 using Silver.Models.SilverModels;
+using System.Xml.Serialization;
+using Newtonsoft.Json;
 
 namespace Silver.Models.Actions;
 
@@ -72,7 +74,7 @@ public class MailAttachmentMeta
 }
 
 // Calls the URL in Navigation and exposes the response.
-public class WebServiceAction : ResultAction
+public class WebServiceAction : ResultAction, ISetupDepandantAction
 {
     public const string ResponseCode = nameof(ResponseCode);
     public const string ExceptionMessage = nameof(ExceptionMessage);
@@ -96,6 +98,39 @@ public class WebServiceAction : ResultAction
     public SilverParameters HeaderParameters { get; set; } = new();
 
     public SilverParameters Body { get; set; } = new();
+
+    // The runtime's names: Endpoint is Navigation; TimeoutSeconds is TimeoutDelay (0 = default); RetryAttempts counts
+    // every attempt, NumberOfRetryOnFail only the retries.
+    [JsonIgnore, XmlIgnore]
+    public SilverParameter Endpoint { get => Navigation; set => Navigation = value; }
+
+    [JsonIgnore, XmlIgnore]
+    public int? TimeoutSeconds { get => TimeoutDelay > 0 ? TimeoutDelay : null; set => TimeoutDelay = value ?? 0; }
+
+    [JsonIgnore, XmlIgnore]
+    public int? RetryAttempts { get => NumberOfRetryOnFail + 1; set => NumberOfRetryOnFail = Math.Max(0, (value ?? 1) - 1); }
+
+    // The local variable that receives the response.
+    [JsonIgnore, XmlIgnore]
+    public string ResponseVariableName => Response;
+
+    [JsonIgnore, XmlIgnore]
+    public WebServiceStatus Status { get; set; }
+
+    // The variables the response produced; they become local variables of the action.
+    [JsonIgnore, XmlIgnore]
+    public List<ActionVariable> ProcessedVariables
+    {
+        get => processedVariables;
+        set
+        {
+            processedVariables = value ?? new();
+            LocalVariables.RemoveAll(variable => processedVariables.Any(processed => processed.LocalName == variable.LocalName));
+            LocalVariables.AddRange(processedVariables);
+        }
+    }
+
+    private List<ActionVariable> processedVariables = new();
 
     public override List<ActionVariableMeta> GetLocalVariables()
     {

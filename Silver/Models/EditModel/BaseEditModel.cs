@@ -3,7 +3,7 @@ using StjJsonIgnore = System.Text.Json.Serialization.JsonIgnoreAttribute;
 
 namespace Silver.Models.EditModel;
 
-public abstract class BaseEditModel : IBaseEditModel
+public abstract class BaseEditModel : BaseComponentEditModel, IBaseEditModel
 {
     [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
     public ChangeTracker ChangeTracker { get; private set; }

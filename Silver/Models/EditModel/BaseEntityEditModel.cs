@@ -11,6 +11,10 @@ public class BaseEntityEditModel : BaseEditModel
     [XmlAttribute("name")]
     public string Name { get; set; }
 
+    // Identifies the definition among the references of a dependency analysis; names are unique per kind.
+    [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public string Id => "BaseEntity:" + Name;
+
     [XmlAttribute("version")]
     public string Version { get; set; }
 

@@ -1,4 +1,5 @@
 using System.Xml.Serialization;
+using StjJsonIgnore = System.Text.Json.Serialization.JsonIgnoreAttribute;
 
 namespace Silver.Models.EditModel;
 
@@ -8,6 +9,10 @@ public class BusinessObjectEditModel : BaseEditModel
 {
     [XmlAttribute("name")]
     public string Name { get; set; }
+
+    // Identifies the definition among the references of a dependency analysis; names are unique per kind.
+    [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public string Id => "BusinessObject:" + Name;
 
     [XmlAttribute("version")]
     public string Version { get; set; }

@@ -9,4 +9,8 @@ public class Input
 
     [XmlAttribute("readOnly")]
     public bool ReadOnly { get; set; }
+
+    // A lookup whose values the input offers.
+    [XmlAttribute("lookupName")]
+    public string LookupName { get; set; }
 }

@@ -1,4 +1,6 @@
 using System.Collections.ObjectModel;
+using System.Xml.Serialization;
+using Newtonsoft.Json;
 
 namespace Silver.Models.SilverModels;
 
@@ -14,6 +16,7 @@ public enum SilverParameterType
     DynamicVariable,
     IndexVariable,
     IncomingVariables,
+    IncomingData = IncomingVariables,
     Local,
     Parameter,
     ParameterTemplate,
@@ -53,6 +56,10 @@ public class SilverParameter
     public double? DoubleValue { get; set; }
 
     public DateTime? DateTimeValue { get; set; }
+
+    // The evaluated value while an action runs; not persisted.
+    [JsonIgnore, XmlIgnore]
+    public dynamic Result { get; set; }
 }
 
 public class SilverParameters

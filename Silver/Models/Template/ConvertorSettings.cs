@@ -1,5 +1,6 @@
 using Silver.Models.Actions;
 using Silver.Models.SilverModels;
+using Silver.Models.Enums;
 
 namespace Silver.Models.Template;
 
@@ -21,7 +22,7 @@ public class ConvertorImageSettings
 
     public int Quality { get; set; }
 
-    public string ImagePositioning { get; set; }
+    public ImageCompressPositioning ImagePositioning { get; set; }
 }
 
 public class ConvertorZipSettings

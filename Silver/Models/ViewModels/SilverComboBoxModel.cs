@@ -16,4 +16,7 @@ public class SilverComboBoxModel
     public string Text { get; set; }
 
     public object Value { get; set; }
+
+    // Value as text.
+    public string StringValue { get; set; }
 }

@@ -545,10 +545,10 @@ namespace Silver.Services
             return await GetSbelAsync(silverBc, searchFields, sortField, groupBy, startRow, take, businessEntityListName);
         }
 
-        public async Task UpdateSbeAsync(IBusinessEntity businessEntity, bool suppressNotification = false, bool suppressWarningNotification = false)
+        public async Task UpdateSbeAsync(IBusinessEntity businessEntity, bool suppressNotification = false, bool suppressWarningNotification = false, bool saveChanges = true)
         {
             SilverBusinessController controller = GetController(businessEntity);
-            await UpdateSbeAsync(controller, businessEntity, suppressNotification, suppressWarningNotification);
+            await UpdateSbeAsync(controller, businessEntity, suppressNotification, suppressWarningNotification, saveChanges);
         }
         public async Task<SilverActionResult> UpdateSbeWithResultAsync(IBusinessEntity businessEntity, bool suppressNotification = false, bool suppressWarningNotification = false)
         {
@@ -562,10 +562,10 @@ namespace Silver.Services
         {
             return GetController(be.Configuration.Name, listName);
         }
-        public async Task InsertSbeAsync(IBusinessEntity businessEntity, bool suppressNotification = false, bool suppressWarningNotification = false)
+        public async Task InsertSbeAsync(IBusinessEntity businessEntity, bool suppressNotification = false, bool suppressWarningNotification = false, bool saveChanges = true)
         {
             SilverBusinessController controller = GetController(businessEntity);
-            await InsertSbeAsync(controller, businessEntity, suppressNotification, suppressWarningNotification);
+            await InsertSbeAsync(controller, businessEntity, suppressNotification, suppressWarningNotification, saveChanges);
         }
 
         public async Task UpsertSbeAsync(SilverBusinessEntity silverBusinessEntity, bool suppressNotification = false, bool suppressWarningNotification = false)
@@ -580,14 +580,14 @@ namespace Silver.Services
             }
         }
 
-        public async Task UpdateSbeAsync(SilverBusinessController silverBc, IBusinessEntity businessEntity, bool suppressNotification = false, bool suppressWarningNotification = false)
+        public async Task UpdateSbeAsync(SilverBusinessController silverBc, IBusinessEntity businessEntity, bool suppressNotification = false, bool suppressWarningNotification = false, bool saveChanges = true)
         {
 
             await Task.Run(async () =>
             {
                 await methodEvaluator.ValidateBusinessEntitySourceIdentifier(businessEntity, EditModes.Modify);
                 LoadThumbnailProperties(businessEntity);
-                silverBc.Update(businessEntity, updateChildren: false, suppressValidation: false);
+                if (saveChanges) silverBc.Update(businessEntity, updateChildren: false, suppressValidation: false);
                 Errors = silverBc.Errors;
                 if (!suppressNotification && Errors.Count == 0) { _userService.SetNotification(new Notification() { Message = businessEntity.Configuration.Name + " Updated!", TypeOfNotification = INotification.NotificationType.Success }); }
                 if (!suppressWarningNotification)
@@ -597,13 +597,13 @@ namespace Silver.Services
             });
         }
 
-        public async Task InsertSbeAsync(SilverBusinessController silverBc, IBusinessEntity businessEntity, bool suppressNotification = false, bool suppressWarningNotification = false)
+        public async Task InsertSbeAsync(SilverBusinessController silverBc, IBusinessEntity businessEntity, bool suppressNotification = false, bool suppressWarningNotification = false, bool saveChanges = true)
         {
             await Task.Run(async () =>
             {
                 await methodEvaluator.ValidateBusinessEntitySourceIdentifier(businessEntity, EditModes.New);
                 LoadThumbnailProperties(businessEntity);
-                silverBc.Create(businessEntity);
+                if (saveChanges) silverBc.Create(businessEntity);
                 Errors = silverBc.Errors;
                 if (!suppressNotification){_userService.SetNotification(new Notification() { Message = businessEntity.Configuration.Name + " created!", TypeOfNotification = INotification.NotificationType.Success });}
 

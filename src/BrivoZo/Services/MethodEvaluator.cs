@@ -7,8 +7,6 @@ using Silver.Core;
 using Silver.Extensions;
 using Silver.Models;
 using Silver.Models.Actions;
-using Silver.Models.Business;
-using Silver.Models.CoreEvaluators;
 using Silver.Models.EditModel;
 using Silver.Models.SilverModels;
 using Silver.Models.SilverMenus;

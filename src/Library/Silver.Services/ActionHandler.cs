@@ -3,23 +3,18 @@ using System.Data;
 using System.Net.Http.Headers;
 using System.Text.Json;
 using Jace;
-using Jace.Execution;
-using Jace.Operations;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.Caching.Memory;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Silver.BusinessControllers;
 using Silver.BusinessEntities;
-using Silver.BusinessEntities.Void;
 using Silver.Configuration;
 using Silver.Core;
 using Silver.Models;
 using Silver.Models.Actions;
 using Silver.Models.Addons;
-using Silver.Models.Types;
 using Silver.Security;
-using SilverSecurity.Models;
 
 namespace Silver.Services;
 
@@ -29,7 +24,7 @@ public partial class ActionHandler
     /// <summary>
     /// Handles a create entity form action, which opens the form for a new entity.
     /// </summary>
-    private async Task HandleCreateEntityFormAction(CreateEntityFormAction createEntityFormAction)
+    private async Task RunCreateEntityForm(CreateEntityFormAction createEntityFormAction)
     {
         IBusinessEntity localSbe = null;
         SilverActionResult result = null;
@@ -151,7 +146,7 @@ public partial class ActionHandler
         }
     }
 
-    private async Task HandleDeleteEntityAction(DeleteEntityAction deleteEntityAction)
+    private async Task RunDeleteEntityAction(DeleteEntityAction deleteEntityAction)
     {
         SilverActionResult result = null;
         try
@@ -207,84 +202,5 @@ public partial class ActionHandler
         }
 
         await RunAction(deleteEntityAction.Action);
-    }
-
-    private async Task HandleLoopAction(LoopAction loopAction)
-    {
-        try
-        {
-            await LogDebug(loopAction, ActionLogPoint.PostAction);
-
-            //get the business entity list        
-            List<List<ActionVariable>> loopedLocalVariablesValues = new List<List<ActionVariable>>();
-            var sbeList = (SilverBusinessEntityList)GetParameterValue(loopAction.ModelParameter, loopAction);
-
-            //case of data being from stored procedure
-            if (loopAction.ModelParameter.Result == null)
-                    {
-                ActionVariable actionLocalVariable = new ActionVariable(loopAction, loopAction.GetLocalVariables()[0], "Local");
-                actionLocalVariable.Variable = sbeList;
-                loopAction.LocalVariables.Add(actionLocalVariable);
-
-                if (loopAction.PostActionBreakpoint || BreakpointResult == BreakpointResult.StepIn)
-                {
-                    await HitBreakPoint(loopAction, BreakpointPosition.End);
-                }
-            }
-            else
-            {
-                foreach (var sbe in sbeList)
-                {
-
-                    List<ActionVariable> localVariableValues = new List<ActionVariable>();
-
-                    foreach (var localVariable in loopAction.GetLocalVariables())
-                    {
-                        //preserve the local variables for displaying
-                        ActionVariable actionLocalVariable = new ActionVariable(loopAction, localVariable, "Local");
-                        actionLocalVariable.Variable = localVariable.LocalName switch
-                        {
-                            "ActionName" => loopAction.Name,
-                            "ActionDescription" => loopAction.Description,
-                            "TargetName" => loopAction.TargetName,
-                            "LocalItem" => sbe,
-                            "Success" => loopAction.SuccessStatus,
-                            "Error" => loopAction.ErrorMessage,
-                            _ => null,
-                        };
-                        localVariableValues.Add(actionLocalVariable);
-
-                        //update the loop action's local variables with the values
-                        loopAction.LocalVariables.Add(actionLocalVariable);
-
-                    }
-                    loopedLocalVariablesValues.Add(localVariableValues);
-                    if (loopAction.PostActionBreakpoint || BreakpointResult == BreakpointResult.StepIn)
-                    {
-                        BreakpointResult = await HitBreakPoint(loopAction, BreakpointPosition.End);
-                    }
-                }
-
-                //run the sub block's actions for each set of loop variables
-                foreach (var localVariable in loopedLocalVariablesValues)
-                {
-                    loopAction.LocalVariables = localVariable;
-                    foreach (var innerAction in loopAction.SubBlock.Actions)
-                    {
-                        await RunAction(innerAction);
-                    }
-                }
-            }
-
-        }
-        catch (OutgoingAuthorizationProblemException ex)
-        {
-            throw;
-        }
-        catch (Exception ex)
-        {
-            SetActionFailure(loopAction, ex.Message);
-
-        }
     }
 }

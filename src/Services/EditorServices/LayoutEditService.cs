@@ -9,7 +9,6 @@ using Silver.Core;
 using Silver.Models.EditModel.BusinessEntity;
 using Silver.Models.EditModel;
 using System.Xml.Serialization;
-using Silver.Models.EditModel.Layout;
 namespace Silver.Services.EditorServices;
 
 public class LayoutEditService : ILayoutEditService

@@ -4,34 +4,18 @@ using Silver.Application;
 using Silver.BusinessEntities;
 using Silver.Configuration;
 using Silver.Extensions;
-using Silver.Core.Exceptions;
-using Silver.Log;
 using Silver.Models.Actions;
 using Silver.Models.EditModel.CopyAction;
-using Silver.Models.EditModel.MA;
-using Silver.Models.EditModel.WA;
-using Silver.Models.Extensions;
 using Silver.Security;
 using Silver.Models.SilverModels;
 using System.Threading;
 using Silver.BusinessControllers;
 using Silver.Core;
-using Silver.Extensions.Openxml;
-using Silver.Filebase;
 using Silver.Models;
-using Silver.Runtime.Services;
-using Silver.Services.Extensions;
-using Silver.Services.InbuildMethods;
-using Silver.Specs;
-using BaseBusinessController = Silver.BusinessControllers.BaseBusinessController;
-using SilverPdfGenerator = Silver.Models.RichMethods.PdfMethods.SilverPdfGenerator;
 using SilverSolution = Silver.Application.SilverSolution;
 using System.Runtime.ExceptionServices;
 using Microsoft.AspNetCore.Routing.Constraints;
 using Microsoft.IdentityModel.Tokens;
-using Silver.Extensions.Subscribeable;
-using Silver.Models.RichMethods.Generaor;
-using Microsoft.Identity.Client;
 
 namespace Silver.Services;
 
@@ -320,7 +304,7 @@ public partial class ActionHandler
         return returnAction;
     }
 
-    private async Task LogDebug(IAction action, ActionLogPoint logType)
+    private async Task LogDebug(IAction action, ActionLogPoint logType = default, string message = null)
     {
         CancellationTokenSource.Token.ThrowIfCancellationRequested();
         if (CancellationTokenSource.Token.IsCancellationRequested)

@@ -11,7 +11,6 @@ using Silver.Core;
 using Silver.Models;
 using Silver.Models.Actions;
 using Silver.Security;
-using Silver.Services.ActionHandlers;
 
 namespace Silver.Services
 {
@@ -191,7 +190,7 @@ namespace Silver.Services
                 }
         }
 
-        public async Task AsyncExecuteCreateEntityActionBlock(CreateEntityAction createEntityAction)
+        public async Task RunCreateEntityAction(CreateEntityAction createEntityAction)
         {
             await LogDebug(createEntityAction, ActionLogPoint.BeforeEvaluateVariables);
             SilverBusinessEntity sbe = null;

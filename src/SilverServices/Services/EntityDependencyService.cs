@@ -6,7 +6,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Silver.Application;
-using Silver.Common;
 using Silver.Models;
 using Silver.Models.Actions;
 using Silver.Models.Dashboard.Grid;
@@ -374,7 +373,7 @@ namespace Silver.Services
                         break;
                     }
 
-                case CustomStylingModel customStyling:
+                case Silver.Models.CustomStyleModels.CustomStylingModel customStyling:
                     {
                         container.Name = customStyling.Name;
                         container.Type = "Custom Styling";

@@ -390,7 +390,7 @@ namespace Silver.Services
             );
         }
 
-        static void SetActionFailure(IAction action, string error)
+        void SetActionFailure(IAction action, string error)
         {
             if (action is IActionExecutionResult result)
             {
@@ -406,7 +406,7 @@ namespace Silver.Services
             }
         }
 
-        static void FinalizeActionOutputs(IAction action)
+        void FinalizeActionOutputs(IAction action)
         {
             action.LocalVariables ??= new();
 

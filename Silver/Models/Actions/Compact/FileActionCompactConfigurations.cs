@@ -1,3 +1,5 @@
+using Silver.Models.Enums;
+
 namespace Silver.Models.Actions.Compact;
 
 public class LoadFileActionCompactConfiguration
@@ -116,7 +118,7 @@ public class ConvertorImageCompactSettings
 
     public int Quality { get; set; }
 
-    public string Positioning { get; set; }
+    public ImageCompressPositioning Positioning { get; set; }
 }
 
 public class ConvertorZipCompactSettings

@@ -19,7 +19,7 @@ public class GridBusinessEntityItem : GridBaseItem
     public string TemplateId { get; set; }
 }
 
-public class GridEmbeddedItem : GridBaseItem
+public class GridEmbeddedItem : GridSourceBaseItem
 {
     public string Source { get; set; }
 }

@@ -1,3 +1,4 @@
+using Silver.Models.Actions;
 using Silver.Models.EditModel;
 
 namespace Silver.Models.Dashboard.Grid;
@@ -12,4 +13,7 @@ public class GridLayoutModel : BaseEditModel
     public string BusinessEntity { get; set; }
 
     public List<GridBaseItem> LayoutItems { get; set; } = new();
+
+    // Decides whether a user dashboard is shown.
+    public MethodCallerAction VisibleMethodAction { get; set; }
 }

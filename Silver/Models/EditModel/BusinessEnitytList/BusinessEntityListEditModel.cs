@@ -13,6 +13,10 @@ public class BusinessEntityListEditModel : BaseEditModel
     [XmlAttribute("name")]
     public string Name { get; set; }
 
+    // Identifies the definition among the references of a dependency analysis; names are unique per kind.
+    [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public string Id => "BusinessEntityList:" + Name;
+
     // The name being edited in the designer; saving renames the list to it. Until edited it is the name.
     [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
     public string EditedName
@@ -26,6 +30,10 @@ public class BusinessEntityListEditModel : BaseEditModel
 
     [XmlAttribute("businessEntityName")]
     public string BusinessEntityName { get; set; }
+
+    // The id of the card (BeCard) the list shows its entities with.
+    [XmlAttribute("cardTemplate")]
+    public string CardTemplate { get; set; }
 
     [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
     public BusinessEntityEditModel BusinessEntity { get; set; }

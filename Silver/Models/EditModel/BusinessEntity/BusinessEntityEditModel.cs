@@ -32,7 +32,32 @@ public class BusinessEntityEditModel : BaseEditModel
     [XmlElement("BaseEntity")]
     public ObservableCollection<BaseEntity> BaseEntity { get; set; } = new();
 
+    public BusinessEntitySecurity Security { get; set; } = new();
+
     // The base entities named in BaseEntity, linked when the editor loads the business entities.
     [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
     public List<BaseEntityEditModel> BaseEntities { get; set; }
+
+    // The base entity property a property of this business entity is built on, from the linked base entities.
+    public Silver.Models.EditModel.Property GetBaseProperty(string baseEntityPropertyName)
+    {
+        if (BaseEntities == null)
+        {
+            return null;
+        }
+
+        foreach (BaseEntity baseEntity in BaseEntity)
+        {
+            Silver.Models.EditModel.Property property = BaseEntities
+                .Where(x => x.Name == baseEntity.Name)
+                .SelectMany(x => x.Properties.Property)
+                .FirstOrDefault(x => x.BaseEntityPropertyName == baseEntityPropertyName);
+            if (property != null)
+            {
+                return property;
+            }
+        }
+
+        return null;
+    }
 }

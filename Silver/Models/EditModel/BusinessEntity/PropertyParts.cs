@@ -1,4 +1,5 @@
 using System.Xml.Serialization;
+using Silver.Models.Actions;
 
 namespace Silver.Models.EditModel.BusinessEntity;
 
@@ -6,6 +7,8 @@ public class Label
 {
     [XmlAttribute("labelText")]
     public string LabelText { get; set; }
+
+    public MethodCallerAction AlwaysShowHeaderMethod { get; set; }
 }
 
 public class Input
@@ -18,6 +21,8 @@ public class Input
 
     [XmlAttribute("showOnUpdate")]
     public bool ShowOnUpdate { get; set; }
+
+    public MethodCallerAction ReadOnlyMethod { get; set; }
 }
 
 public class Domain
@@ -43,12 +48,16 @@ public class Search
 {
     [XmlAttribute("searchField")]
     public string SearchField { get; set; }
+
+    public MethodCallerAction SearchFieldMethod { get; set; }
 }
 
 public class List
 {
     [XmlAttribute("listColumnField")]
     public string ListColumnField { get; set; }
+
+    public MethodCallerAction ListColumnFieldMethod { get; set; }
 }
 
 // Where a property's value comes from on add and update ("Constant:...", "BasementCall:...").
@@ -65,4 +74,8 @@ public class Source
 
     [XmlAttribute("isSignature")]
     public bool IsSignature { get; set; }
+
+    public MethodCallerAction IdentifierMethod { get; set; }
+
+    public MethodCallerAction DefaultValueMethod { get; set; }
 }

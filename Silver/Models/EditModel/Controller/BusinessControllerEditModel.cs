@@ -1,4 +1,5 @@
 using System.Xml.Serialization;
+using Silver.Models.Actions;
 using Silver.Models.EditModel.SilverBusinessEntity;
 using StjJsonIgnore = System.Text.Json.Serialization.JsonIgnoreAttribute;
 
@@ -10,6 +11,10 @@ public class BusinessControllerEditModel : BaseEditModel
 {
     [XmlAttribute("name")]
     public string Name { get; set; }
+
+    // Identifies the definition among the references of a dependency analysis; names are unique per kind.
+    [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public string Id => "BusinessController:" + Name;
 
     [XmlAttribute("uiName")]
     public string UiName { get; set; }
@@ -26,6 +31,9 @@ public class BusinessControllerEditModel : BaseEditModel
     public List<SubController> SubControllers { get; set; } = new();
 
     public EventTriggers EventTriggers { get; set; } = new();
+
+    // The kanban view of the controller's list, showing its entities as cards.
+    public Kanban Kanban { get; set; }
 
     // The silver business entity named in SilverBusinessEntities, linked when the editor loads it.
     [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
@@ -53,6 +61,12 @@ public class SubController
 {
     [XmlAttribute("id")]
     public string Id { get; set; }
+
+    // The controller whose list the sub-controller shows.
+    [XmlAttribute("businessController")]
+    public string BusinessController { get; set; }
+
+    public MethodCallerAction VisibilityMethodAction { get; set; }
 }
 
 public class EventTriggers

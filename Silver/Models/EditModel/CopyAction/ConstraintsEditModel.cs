@@ -1,5 +1,7 @@
 using System.Collections.ObjectModel;
 using Silver.Models.SilverModels;
+using System.Xml.Serialization;
+using Newtonsoft.Json;
 
 namespace Silver.Models.EditModel.CopyAction;
 
@@ -7,6 +9,10 @@ namespace Silver.Models.EditModel.CopyAction;
 public class ConstraintsEditModel
 {
     public ObservableCollection<ConstraintEditModel> Constraint { get; set; } = new();
+
+    // Whether every condition held when last evaluated; not persisted.
+    [JsonIgnore, XmlIgnore]
+    public bool Result { get; set; }
 }
 
 public class ConstraintEditModel
@@ -26,4 +32,12 @@ public class ConstraintEditModel
     public SilverParameter PropertyParameter { get; set; }
 
     public SilverParameter PropertyValueParameter { get; set; }
+
+    // The evaluated values of PropertyParameter and PropertyValueParameter, set when the condition is checked.
+    public string PropertyValue { get; set; }
+
+    public string ParamValue { get; set; }
+
+    [JsonIgnore, XmlIgnore]
+    public bool Result { get; set; }
 }

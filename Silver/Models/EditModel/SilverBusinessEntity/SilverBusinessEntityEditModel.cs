@@ -21,6 +21,9 @@ public class SilverBusinessEntityEditModel : BaseEditModel
 
     public MainList MainList { get; set; }
 
+    // Further lists of the entity that the controller links to.
+    public LinkedLists LinkedLists { get; set; }
+
     // Back-references linked when the editor loads the silver business entities.
     [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
     public BusinessEntityEditModel BusinessEntity { get; set; }

@@ -14,11 +14,9 @@ namespace Silver.Services
     using Silver.Core;
     using Silver.Models;
     using Silver.Models.Actions;
-    using Silver.Models.AuthenticationModel;
     using Silver.Models.EditModel;
     using Silver.Models.EditModel.CopyAction;
     using Silver.Models.SilverModels;
-    using Silver.Models.Templates;
     using Silver.Security;
 
     /// <summary>

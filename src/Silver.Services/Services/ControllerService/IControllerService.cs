@@ -251,7 +251,7 @@ public interface IControllerService
     /// </summary>
     /// <param name="businessEntity">Business entity model to insert.</param>
     Task InsertSbeAsync(IBusinessEntity businessEntity, bool suppressNotification = false
-        , bool suppressWarningNotification = false);
+        , bool suppressWarningNotification = false, bool saveChanges = true);
 
     /// <summary>
     /// Inserts business entity model with business controller. Be carefull when passing different business entity than
@@ -261,7 +261,7 @@ public interface IControllerService
     /// <param name="silverBc">Business controller to use</param>
     /// <param name="suppressNotification">If set, will not throw a notification to UI</param>
     Task InsertSbeAsync(SilverBusinessController silverBc, IBusinessEntity businessEntity, bool suppressNotification = false
-        , bool suppressWarningNotification = false);
+        , bool suppressWarningNotification = false, bool saveChanges = true);
 
     /// <summary>
     /// Updates business entity model.
@@ -269,7 +269,7 @@ public interface IControllerService
     /// <param name="businessEntity">Business entity model to update.</param>
     /// <returns>Task.</returns>
     Task UpdateSbeAsync(IBusinessEntity businessEntity, bool suppressNotification = false
-        , bool suppressWarningNotification = false);
+        , bool suppressWarningNotification = false, bool saveChanges = true);
 
     /// <summary>
     /// Updates business entity model.
@@ -278,7 +278,7 @@ public interface IControllerService
     /// <param name="silverBc">Business controller to use.</param>
     /// <returns>Task.</returns>
     Task UpdateSbeAsync(SilverBusinessController silverBc, IBusinessEntity businessEntity, bool suppressNotification = false
-        , bool suppressWarningNotification = false);
+        , bool suppressWarningNotification = false, bool saveChanges = true);
 
     /// <summary>
     /// Updates business entity model with returning result.

@@ -8,6 +8,11 @@ public interface IImageCompressor
 {
     byte[] CompressImage(byte[] imageArray, int canvasWidth, int canvasHeight, bool respectRatio = true,
         bool inFailReturnOriginal = false, int quality = 50, ImageCompressPositioning positioning = default);
+
+    // The thumbnail form: keepOriginal returns the bytes unchanged when the image already fits the canvas,
+    // convertToWebp writes WebP instead of JPEG.
+    byte[] CompressImage(byte[] imageArray, int canvasWidth, int canvasHeight, bool keepOriginal, bool convertToWebp,
+        int quality, ImageCompressPositioning positioning, bool respectRatio = true);
     
     /// <summary>
     /// Compresses an image from a stream. Used for large files implementation

@@ -1,7 +1,6 @@
 using Silver.Core;
 using Silver.Models;
 using Silver.Models.Actions;
-using Silver.Models.DataProviders;
 
 namespace Silver.Services;
 

@@ -16,7 +16,7 @@ namespace Silver.Services;
 
 public partial class ActionHandler
 {
-      public async Task HandlerLoopAction(LoopAction loopAction)
+      public async Task RunLoopAction(LoopAction loopAction)
       {
             await LogDebug(loopAction, ActionLogPoint.Queued);
             var collectionSources = new List<List<ActionVariable>>();
@@ -164,7 +164,7 @@ public partial class ActionHandler
             loopAction.IndexVariables = [];
             await RunAction( loopAction.Action );
       }
-      public async Task HandlerUpdateEntityFormAction(UpdateEntityFormAction updateEntityForm)
+      public async Task RunUpdateEntityFormAction(UpdateEntityFormAction updateEntityForm)
       {
             IBusinessEntity?   submittedData    = null;
             SilverActionResult? updateFormResult = null;

@@ -9,7 +9,6 @@ using Silver.BusinessEntities;
 using Silver.Core;
 using Silver.Extensions;
 using Silver.Models.Addons;
-using Silver.Models.BusinessEntities;
 using Silver.Models.ViewModels;
 using Silver.Security;
 using System;
@@ -561,7 +560,7 @@ namespace Silver.Services
         public async Task<List<SilverUserModel>> GetSolutionUsers(string solutionName)
         {
             var controllerService = serviceProvider.GetService<IControllerService>();
-            SilverBusinessEntityList solutionUsersSbel = await controllerService.GetSbelAsync("Person", new List<SearchFieldModel>(), null, null, 0, 1000);
+            SilverBusinessEntityList solutionUsersSbel = await controllerService.GetSbelAsync("Person", new List<Models.SearchFieldModel>(), null, null, 0, 1000);
             List<SilverUserModel> solutionUsers = new List<SilverUserModel>();
             foreach (SilverBusinessEntity sbe in solutionUsersSbel)
             {

@@ -15,7 +15,6 @@ using Silver.BusinessEntities;
 using Silver.Configuration;
 using Silver.Core;
 using Silver.Extensions;
-using Silver.Extensions.Models;
 using Silver.Models;
 using Silver.Models.Actions;
 using Silver.Models.EditModel.CopyAction;

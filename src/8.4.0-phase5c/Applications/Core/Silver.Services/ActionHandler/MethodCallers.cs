@@ -1,13 +1,10 @@
 using Silver.Core;
-using Silver.Data.Sql;
-using Silver.InfrastructureServices;
 using Silver.Models;
 using Silver.Models.Actions;
 using Silver.Models.EditModel;
 using Silver.Models.EditModel.CopyAction;
 using Silver.Models.SilverModels;
 using Silver.Security;
-using Silver.Services.Logging;
 using Microsoft.AspNetCore.Components;
 using System;
 using System.Collections;
@@ -21,7 +18,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using Microsoft.Data.SqlClient;
 
 namespace Silver.Services
 {

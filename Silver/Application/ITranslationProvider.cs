@@ -1,0 +1,6 @@
+namespace Silver.Application;
+
+public interface ITranslationProvider
+{
+    string GetTranslation(string term, bool debugMode, bool showTermId);
+}

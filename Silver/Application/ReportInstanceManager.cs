@@ -1,0 +1,16 @@
+using Silver.Configuration;
+
+namespace Silver.Application;
+
+// Manages the report instances of a solution, from its template's report definitions and its building's reports.
+public class ReportInstanceManager
+{
+    public ReportInstanceManager()
+    {
+    }
+
+    public ReportInstanceManager(ReportDefinitions definitions, ReportsConfiguration reports, ConfigurationEnricher enricher)
+    {
+        throw new NotImplementedException();
+    }
+}

@@ -1,0 +1,6 @@
+namespace Silver.Application;
+
+// The translations of a solution, loaded with it.
+public class TranslationsCache
+{
+}

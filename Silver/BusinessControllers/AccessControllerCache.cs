@@ -1,0 +1,6 @@
+namespace Silver.BusinessControllers;
+
+// The application's cache of access-controller data, shared by every facade; filled by the user store.
+public class AccessControllerCache
+{
+}

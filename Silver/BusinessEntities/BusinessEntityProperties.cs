@@ -1,0 +1,5 @@
+namespace Silver.BusinessEntities;
+
+public class BusinessEntityProperties : List<BusinessEntityProperty>
+{
+}

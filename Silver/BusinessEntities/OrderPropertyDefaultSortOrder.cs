@@ -1,0 +1,7 @@
+namespace Silver.BusinessEntities;
+
+public enum OrderPropertyDefaultSortOrder
+{
+    Ascending,
+    Descending
+}

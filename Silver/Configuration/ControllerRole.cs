@@ -1,0 +1,6 @@
+namespace Silver.Configuration;
+
+public class ControllerRole
+{
+    public string ControllerName { get; set; }
+}

@@ -1,0 +1,6 @@
+namespace Silver.Configuration;
+
+// The reports a solution's building defines.
+public class ReportsConfiguration
+{
+}

@@ -1,0 +1,5 @@
+namespace Silver.Configuration;
+
+public class SilverLookUpFilters : List<SilverLookUpFilter>
+{
+}

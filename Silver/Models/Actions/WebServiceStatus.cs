@@ -1,0 +1,8 @@
+namespace Silver.Models.Actions;
+
+public enum WebServiceStatus
+{
+    Processing,
+    Retrying,
+    Completed
+}

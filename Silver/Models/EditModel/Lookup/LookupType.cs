@@ -1,0 +1,6 @@
+namespace Silver.Models.EditModel.Lookup;
+
+public enum LookupType
+{
+    Base
+}

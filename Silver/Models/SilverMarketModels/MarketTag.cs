@@ -1,0 +1,12 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace Silver.Models.SilverMarketModels;
+
+// A tag the Silver Market assigns to packages, as its JSON API sends it. The services read no field of it; the fields are kept as sent,
+// so that one read from the Market and sent back loses nothing.
+public class MarketTag
+{
+    [JsonExtensionData]
+    public IDictionary<string, JToken> Fields { get; set; } = new Dictionary<string, JToken>();
+}
