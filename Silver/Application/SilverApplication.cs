@@ -1,4 +1,7 @@
 using System.Data;
+using System.Xml;
+using Silver.Configuration.Authorizations;
+using Silver.Core;
 using Silver.BusinessControllers;
 using Silver.Configuration;
 
@@ -36,7 +39,50 @@ public class SilverApplication
     // The user name as the central store knows it.
     public string QualifyUserName(string userName) => throw new NotImplementedException();
 
-    private static SilverApplication Load() => throw new NotImplementedException();
+    // Reads the application XML (Xml/SilverApplication.xml under the application path) and the solutions it lists:
+    // <Solutions><Solution solutionID="..." name="..." file="MySolution.xml" /></Solutions>, each solution's XML beside it.
+    private static SilverApplication Load()
+    {
+        string path = GlobalConfiguration.Instance?.PhysicalApplicationPath;
+        if (string.IsNullOrWhiteSpace(path))
+        {
+            path = AppContext.BaseDirectory;
+        }
+
+        XmlDocument document = new();
+        document.Load(Path.Combine(path, "Xml", "SilverApplication.xml"));
+        SilverApplication application = new()
+        {
+            Configuration = new SilverApplicationConfiguration { ApplicationDocument = document, ApplicationPath = path }
+        };
+
+        foreach (XmlElement node in document.SelectNodes("//Solutions/Solution").OfType<XmlElement>())
+        {
+            string id = node.GetAttribute("solutionID");
+            SilverSolutionConfiguration configuration = new()
+            {
+                ID = id,
+                Name = node.GetAttribute("name"),
+                ApplicationDirectory = path,
+                Authorizations = AuthorizationConfigurationSerializer.Read(node, id)
+            };
+            XmlDocument solutionDocument = new();
+            solutionDocument.Load(Path.Combine(path, "Xml", node.GetAttribute("file")));
+            application.Solutions.Add(new SilverSolution
+            {
+                Configuration = configuration,
+                ConfigurationManager = new SilverConfigurationManager
+                {
+                    ConfigurationFile = solutionDocument,
+                    Settings = new SolutionSettings { SolutionFileName = node.GetAttribute("file") }
+                }
+            });
+            application.Configuration.Solutions.Add(configuration);
+        }
+
+        SilverApplicationConfiguration.StaticApplicationConfiguration = application.Configuration;
+        return application;
+    }
 
     // The business controller with this name, working for the user; null when the solution has none.
     public static SilverBusinessController CreateBusinessController(string name, SilverUserSession userSession,

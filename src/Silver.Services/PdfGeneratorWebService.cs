@@ -16,8 +16,8 @@ namespace Silver.Services
         {
             _client = client;
 
-            var pdfToken = Environment.GetEnvironmentVariable("SilverPdfToken", EnvironmentVariableTarget.User);
-            var pdfUrl = Environment.GetEnvironmentVariable("SilverPdfUrl", EnvironmentVariableTarget.User);
+            var pdfToken = Environment.GetEnvironmentVariable("SilverPdfToken");
+            var pdfUrl = Environment.GetEnvironmentVariable("SilverPdfUrl");
 
             _client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", pdfToken);
             _client.BaseAddress = new Uri(pdfUrl);

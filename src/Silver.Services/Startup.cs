@@ -1,8 +1,16 @@
+using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
+using Newtonsoft.Json;
+using Silver.Blazor.Editor.Services;
+using Silver.Configuration;
+using Silver.Models.EditModel.Solution;
+using Silver.Services.Authentication;
 using Silver.Services.ActionFlow;
 using Silver.Services.ActionFlow.Converters;
 using Silver.Services.Authorizations;
+using Silver.Services.Mcp;
+using Silver.Services.TempFile;
 
 namespace Silver.Services
 {
@@ -21,6 +29,60 @@ namespace Silver.Services
             services.AddSingleton<EditorServices.ILookupEditService, EditorServices.LookupEditService>();
             services.AddSingleton<EditorServices.ISilverBusinessEntityEditService, EditorServices.SilverBusinessEntityEditService>();
             services.AddSingleton<EditorServices.IBasementCallEditService, EditorServices.BasementCallEditService>();
+            services.TryAddSingleton(new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
+            services.TryAddSingleton<IConfigurationMaintenance, ConfigurationMaintenance>();
+            services.TryAddSingleton<IDataTypeService, DataTypeService>();
+            services.AddSingleton<EditorServices.ISearchEditService, EditorServices.SearchEditService>();
+            services.AddSingleton<EditorServices.IConfigurationEditService, EditorServices.ConfigurationEditService>();
+            services.AddSingleton<EditorServices.ICardEditorService, EditorServices.CardEditorService>();
+            services.AddSingleton<EditorServices.ILayoutEditService, EditorServices.LayoutEditService>();
+            services.AddScoped<EditorServices.IActionEditService, EditorServices.ActionEditService>();
+            services.AddScoped<IEntityDependencyService, EntityDependencyService>();
+        }
+
+        // The runtime services, as the app's host registers them; those that use the circuit's NavigationManager are scoped.
+        public static void UseRuntimeServices(this IServiceCollection services)
+        {
+            services.TryAddSingleton(new JsonSerializerSettings { TypeNameHandling = TypeNameHandling.Auto });
+            services.AddOptions<SolutionVariables>().BindConfiguration("SolutionVariables");
+            services.AddOptions<TempFileOptions>().BindConfiguration("TempFiles");
+            services.AddOptions<SilverMcpAuthOptions>().BindConfiguration(SilverMcpAuthOptions.SectionName);
+            services.TryAddSingleton(TimeProvider.System);
+            services.AddOutgoingAuthorizations();
+            services.AddSingleton<IAccessControllerNewFacadeFactory, AccessControllerNewFacadeFactory>();
+            services.AddScoped<IUserService, UserService>();
+            services.AddScoped<ISolutionService, SolutionService>();
+            services.AddScoped<IControllerService, ControllerService>();
+            services.AddScoped<IValueEvaluatorService, ValueEvaluatorService>();
+            services.AddScoped<IMethodEvaluator, MethodEvaluator>();
+            services.AddSingleton<IMathService, MathService>();
+            services.AddScoped<IActionService, ActionService>();
+            services.AddSingleton<IActionQueueService, ActionQueueService>();
+            services.AddSingleton<ActionHandlerRegistry>();
+            services.AddScoped<CircuitContext>();
+            services.TryAddEnumerable(ServiceDescriptor.Scoped<CircuitHandler, AppCircuitHandler>());
+            services.AddScoped<IActionAuthorizationResolver, ActionAuthorizationResolver>();
+            services.AddScoped<IEmailService, EmailService>();
+            services.AddSingleton<ISilverPdfGenerator, SilverPdfGenerator>();
+            services.AddHttpClient<IPdfGeneratorWebService, PdfGeneratorWebService>();
+            services.AddSingleton<IImageCompressor, ImageCompressor>();
+            services.AddScoped<ILanguageService, LanguageService>();
+            services.AddSingleton<ISilverSharedState, SilverSharedAppState>();
+            services.AddScoped<INotificationService, NotificationService>();
+            services.AddScoped<ISearchService, SearchService>();
+            services.AddScoped<IBuildingMenuService, BuildingMenuService>();
+            services.AddSingleton<IDynamicMenuService, DynamicMenuService>();
+            services.AddScoped<ICardService, CardService>();
+            services.AddScoped<ILayoutService, LayoutService>();
+            services.AddSingleton<IResourceService, ResourceService>();
+            services.AddScoped<ISilverCsvManager, SilverCsvManager>();
+            services.AddSingleton<IPackageService, PackageService>();
+            services.AddHttpClient();
+            services.AddSingleton<IProjectTransportHandler, ProjectTransportHandler>();
+            services.AddSingleton<IMarketService, MarketService>();
+            services.AddSingleton<ITempFileService, TempFileService>();
+            services.AddSingleton<SilverMcpGrantService>();
+            services.AddScoped<ISilverMcpMetadataService, SilverMcpMetadataService>();
         }
 
         public static IServiceCollection AddActionFlowCompiler(this IServiceCollection services)

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Silver.Services.Tests;
 
+[Collection(nameof(GlobalConfiguration))]
 public class ActionFlowCompilerTests
 {
     private readonly IActionFlowCompiler compiler;
