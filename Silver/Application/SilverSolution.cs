@@ -1,5 +1,7 @@
 using System.Data;
+using System.Security.Claims;
 using System.Xml;
+using System.Xml.Serialization;
 using Silver.BusinessControllers;
 using Silver.Configuration;
 
@@ -22,11 +24,37 @@ public class SilverSolution
     public ReportInstanceManager ReportInstanceManager { get; set; }
 
     // Reads BuildingConfiguration again from the solution's files.
-    public void ReloadBuildingConfiguration() => throw new NotImplementedException();
+    // (MySolution.Building.xml beside the solution's XML, root <Building>; an empty building when there is none.)
+    public void ReloadBuildingConfiguration()
+    {
+        BuildingFile = new XmlDocument();
+        string path = SolutionFilePath(".Building.xml");
+        if (File.Exists(path))
+        {
+            BuildingFile.Load(path);
+        }
+        else
+        {
+            BuildingFile.LoadXml("<Building />");
+        }
 
-    // Applies the access rights (grant, revoke, UI actions and forms) that the facade's user has in this solution.
-    public void LoadAccessControllerSettings(AccessControllerNewFacade accessControllerFacade) =>
-        throw new NotImplementedException();
+        using XmlNodeReader reader = new(BuildingFile);
+        BuildingConfiguration = (BuildingConfiguration)new XmlSerializer(typeof(BuildingConfiguration)).Deserialize(reader);
+    }
+
+    // A file beside the solution's XML: MySolution.xml gives MySolution<suffix>.
+    public string SolutionFilePath(string suffix) => Path.Combine(Configuration.ApplicationDirectory, "Xml",
+        Path.GetFileNameWithoutExtension(ConfigurationManager.Settings.SolutionFileName) + suffix);
+
+    // Applies the access rights (grant, revoke, UI actions and forms) that the facade's user has in this solution:
+    // the user's roles become role claims, whose value type is the role's group.
+    public void LoadAccessControllerSettings(AccessControllerNewFacade accessControllerFacade)
+    {
+        SilverUserSession session = accessControllerFacade.UserSession;
+        session.UserClaims = accessControllerFacade.GetUserRoles(session.CurrentUser)
+            .Select(role => new Claim(ClaimTypes.Role, role.Data.Property("Code").ValueToString, role.Data.Property("ROLEGROUP").ValueToString))
+            .ToList();
+    }
 
     // The names of the solution's business controllers.
     public IEnumerable<string> GetBussinessControllersNames() =>

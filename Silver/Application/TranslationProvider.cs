@@ -18,5 +18,16 @@ public class TranslationProvider : ITranslationProvider
 
     public ConfigurationStore ConfigurationStore { get; }
 
-    public string GetTranslation(string term, bool debugMode, bool showTermId) => throw new NotImplementedException();
+    // The term itself when it has no text in the language; debugMode marks such terms with brackets, showTermId
+    // adds the term's id to a translation.
+    public string GetTranslation(string term, bool debugMode, bool showTermId)
+    {
+        if (term != null && TranslationsCache?.Terms.TryGetValue(term, out Dictionary<string, string> texts) == true &&
+            texts.TryGetValue(Language ?? "", out string text))
+        {
+            return showTermId ? $"{text} [{term}]" : text;
+        }
+
+        return debugMode ? $"[{term}]" : term;
+    }
 }

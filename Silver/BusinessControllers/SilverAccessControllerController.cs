@@ -17,5 +17,7 @@ public class SilverAccessControllerController
 
     // Null when the solution has no access controller of this type.
     public SilverBusinessEntity SearchEntity(string solutionName, string accessControllerType) =>
-        throw new NotImplementedException();
+        CentralStore.QueryOne(AccessControllerFacade.ApplicationDocument, "AccessControllers", "ACCESSCONTROLLERID",
+            "SELECT * FROM ACCESSCONTROLLERS WHERE UPPER(SOLUTIONNAME) = UPPER(?) AND ACCESSCONTROLLERTYPE = ?",
+            solutionName, accessControllerType);
 }

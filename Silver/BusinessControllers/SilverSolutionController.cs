@@ -16,5 +16,7 @@ public class SilverSolutionController
     public Errors Errors { get; set; } = new();
 
     // Null when no solution has this name.
-    public SilverBusinessEntity SearchEntity(string solutionName) => throw new NotImplementedException();
+    public SilverBusinessEntity SearchEntity(string solutionName) =>
+        CentralStore.QueryOne(AccessControllerFacade.ApplicationDocument, "Solutions", "SOLUTIONID",
+            "SELECT * FROM SOLUTIONS WHERE UPPER(NAME) = UPPER(?)", solutionName);
 }

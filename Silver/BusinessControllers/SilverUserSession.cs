@@ -58,9 +58,21 @@ public class SilverUserSession
 
     public SilverUserSessionProxy GetUserSessionProxy() => new(this);
 
-    public bool IsUserInOneRole(string roleTypeId) => throw new NotImplementedException();
+    // True when one of the user's role claims is this role.
+    public bool IsUserInOneRole(string roleTypeId) =>
+        UserClaims.Any(c => c.Type == ClaimTypes.Role && string.Equals(c.Value, roleTypeId, StringComparison.OrdinalIgnoreCase));
 
-    public void SetCurrentSolutionByUserID(Guid userId) => throw new NotImplementedException();
+    // Makes the central user with this id (one of UserCredentialsDictionary) the current one, in that user's solution.
+    public void SetCurrentSolutionByUserID(Guid userId)
+    {
+        if (UserCredentialsDictionary.TryGetValue(userId, out BusinessEntityProperties credentials))
+        {
+            CurrentUser = userId;
+            CurrentUserCredentials = credentials;
+            CurrentSolution = credentials.Find(p => p.Name == AccessControllerFacadeConstants.COLUMNNAME_USERS_SOLUTIONNAME)?.ValueToString;
+            CurrentUserControllerID = credentials.Find(p => p.Name == AccessControllerFacadeConstants.COLUMNNAME_USERS_USERCONTROLLERID)?.ValueToString;
+        }
+    }
 
     // Kept for the next page to show.
     public void SetNotification(INotification notification) => Notifications.Add(notification);

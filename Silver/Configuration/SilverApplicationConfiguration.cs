@@ -18,5 +18,16 @@ public class SilverApplicationConfiguration
 
     public Errors Errors { get; set; } = new();
 
-    public void SaveConfiguration() => throw new NotImplementedException();
+    // Writes ApplicationDocument back to Xml/SilverApplication.xml; a failure is added to Errors.
+    public void SaveConfiguration()
+    {
+        try
+        {
+            ApplicationDocument.Save(Path.Combine(ApplicationPath, "Xml", "SilverApplication.xml"));
+        }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException or XmlException)
+        {
+            Errors.Add(new Error("The application XML could not be saved: " + e.Message));
+        }
+    }
 }

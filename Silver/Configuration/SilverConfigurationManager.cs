@@ -13,5 +13,8 @@ public class SilverConfigurationManager
 
     public ConfigurationStore ConfigurationStore { get; set; }
 
-    public void SaveConfiguration() => throw new NotImplementedException();
+    // The file ConfigurationFile was read from.
+    public string ConfigurationPath { get; set; }
+
+    public void SaveConfiguration() => ConfigurationFile.Save(ConfigurationPath);
 }

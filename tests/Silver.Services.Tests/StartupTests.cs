@@ -1,8 +1,6 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.Extensions.DependencyInjection;
 using Silver.Core;
+using Silver.Models.ViewModels;
 using Silver.Services;
 using Xunit;
 
@@ -14,30 +12,18 @@ public class StartupTests
     [Fact]
     public void TheHostResolvesEveryRegisteredService()
     {
-        GlobalConfiguration.Instance.PhysicalApplicationPath = Path.Combine(AppContext.BaseDirectory, "Data", "app");
         Environment.SetEnvironmentVariable("SilverPdfUrl", "http://127.0.0.1:9/");
-        WebApplicationBuilder builder = WebApplication.CreateBuilder();
-        builder.Configuration["SilverJwtSecret"] = "a test secret that is long enough for HS256 signing";
-        builder.Services.AddRazorComponents().AddInteractiveServerComponents();
-        builder.Services.UseEditorServices();
-        builder.Services.UseRuntimeServices();
         ServiceCollection registered = new();
-        registered.UseEditorServices();
-        registered.UseRuntimeServices();
-
-        using WebApplication host = builder.Build();
-        using IServiceScope scope = host.Services.CreateScope();
-        // Blazor initializes the circuit's NavigationManager before any component runs.
-        ((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize("http://localhost/", "http://localhost/");
+        using IServiceScope scope = SampleApplication.CreateScope(registered);
 
         List<Type> types = registered.Select(descriptor => descriptor.ServiceType).Where(type => !type.IsGenericTypeDefinition).Distinct().ToList();
-        // The building menu is built for the signed-in user when it is created, so it is resolved only after a log-in.
+        // The building menu is built for the signed-in user when it is created, so it is resolved after a log-in.
         foreach (Type type in types.Where(type => type != typeof(IBuildingMenuService)))
         {
             Assert.All(scope.ServiceProvider.GetServices(type), Assert.NotNull);
         }
 
-        Assert.Contains(typeof(IBuildingMenuService), types);
-        Assert.Contains(typeof(IUserService), types);
+        scope.ServiceProvider.GetRequiredService<IUserService>().Login(new LoginViewModel { UserName = "admin", Password = "admin" }, "http", "127.0.0.1").Wait();
+        Assert.NotNull(scope.ServiceProvider.GetRequiredService<IBuildingMenuService>());
     }
 }

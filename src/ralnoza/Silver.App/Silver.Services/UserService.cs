@@ -178,7 +178,8 @@ namespace Silver.Services
                 {
                     baseUrl = $"{scheme}://{remoteIp}";
                 }
-
+                var user = _ACNF.GetSilverUsersByEmail(email).FirstOrDefault(u => u.Data.Property(AccessControllerFacadeConstants.COLUMNNAME_USERS_SOLUTIONNAME).ValueToString == solutionName);
+                if (user != null) _loggedInUser = _ACNF.GetUserCredentialsByUserID((Guid)user.Data.KeyProperty.Value, Guid.Empty, remoteIp, "", baseUrl);
 
             });
             return _loggedInUser;
@@ -476,6 +477,7 @@ namespace Silver.Services
                     {
                         SetNotification(new Notification { Message = error.Message, TypeOfNotification = INotification.NotificationType.Error });
                     }
+                    if (!success) return new SilverActionResult(SilverActionResult.SilverActionsResults.Failed, userManager.Errors);
                     var positiveResult = "Reset password request sent! please check your email.";
                     SetNotification(new Notification { Message = positiveResult, TypeOfNotification = INotification.NotificationType.Success });
                     return new SilverActionResult(SilverActionResult.SilverActionsResults.Success, successMessage: positiveResult);

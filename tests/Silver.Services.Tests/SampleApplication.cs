@@ -1,0 +1,59 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
+using Silver.Core;
+using Silver.Services;
+
+namespace Silver.Services.Tests;
+
+// The sample application (Data/app) copied once to a temp folder, its databases made from Db/*.sql, its mail sent to
+// a loopback SMTP sink; and a host that registers the services as the app does.
+public static class SampleApplication
+{
+    public static readonly SmtpSink.SmtpSink Mail = new();
+
+    public static readonly string Path = Create();
+
+    private static string Create()
+    {
+        string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "silver-app-" + Guid.NewGuid().ToString("N"));
+        string source = System.IO.Path.Combine(AppContext.BaseDirectory, "Data", "app");
+        foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+        {
+            string target = System.IO.Path.Combine(path, System.IO.Path.GetRelativePath(source, file));
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target));
+            File.Copy(file, target);
+        }
+
+        foreach (string script in Directory.GetFiles(System.IO.Path.Combine(path, "Db"), "*.sql"))
+        {
+            using SqliteConnection connection = new("Data Source=" + System.IO.Path.ChangeExtension(script, ".db"));
+            connection.Open();
+            using SqliteCommand command = new(File.ReadAllText(script), connection);
+            command.ExecuteNonQuery();
+        }
+
+        string applicationXml = System.IO.Path.Combine(path, "Xml", "SilverApplication.xml");
+        File.WriteAllText(applicationXml, File.ReadAllText(applicationXml).Replace("port=\"2525\"", $"port=\"{Mail.Port}\""));
+        GlobalConfiguration.Instance.PhysicalApplicationPath = path;
+        return path;
+    }
+
+    // A scope of a host with both registrations, its circuit's NavigationManager initialised as Blazor does.
+    public static IServiceScope CreateScope(IServiceCollection registered = null)
+    {
+        _ = Path;
+        WebApplicationBuilder builder = WebApplication.CreateBuilder();
+        builder.Configuration["SilverJwtSecret"] = "a test secret that is long enough for HS256 signing";
+        builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+        builder.Services.UseEditorServices();
+        builder.Services.UseRuntimeServices();
+        registered?.UseEditorServices();
+        registered?.UseRuntimeServices();
+        IServiceScope scope = builder.Build().Services.CreateScope();
+        ((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize("http://localhost/", "http://localhost/");
+        return scope;
+    }
+}
