@@ -1,5 +1,12 @@
-// The library's example: register the services as the app's host does, compile a small action flow, print its canonical YAML and hash.
+// The library's example: register the services as the app's host does, compile a small action flow, print its canonical
+// YAML and hash; then load the sample application, log a user in and print the solution's start page and the user's roles.
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Routing;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
+using Silver.Core;
+using Silver.Models.ViewModels;
 using Silver.Services;
 using Silver.Services.ActionFlow;
 
@@ -14,3 +21,28 @@ ActionFlowCompilationResult result = compiler.Compile(yaml);
 Console.WriteLine($"Compiled '{result.Action.Name}': valid = {result.IsValid}");
 Console.Write(result.CanonicalYaml);
 Console.WriteLine($"Semantic hash: {result.SemanticHash}");
+
+// The sample application's central database, made afresh from its SQL script.
+string application = Path.Combine(AppContext.BaseDirectory, "app");
+string database = Path.Combine(application, "Db", "SilverCentral.db");
+File.Delete(database);
+using (SqliteConnection connection = new("Data Source=" + database))
+{
+    connection.Open();
+    new SqliteCommand(File.ReadAllText(Path.ChangeExtension(database, ".sql")), connection).ExecuteNonQuery();
+}
+
+GlobalConfiguration.Instance.PhysicalApplicationPath = application;
+WebApplicationBuilder builder = WebApplication.CreateBuilder();
+builder.Configuration["SilverJwtSecret"] = "the example's secret, long enough for HS256 signing";
+builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+builder.Services.UseRuntimeServices();
+using WebApplication host = builder.Build();
+using IServiceScope scope = host.Services.CreateScope();
+((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize("http://localhost/", "http://localhost/");
+
+IUserService users = scope.ServiceProvider.GetRequiredService<IUserService>();
+await users.Login(new LoginViewModel { UserName = "admin", Password = "admin" }, "http", "127.0.0.1");
+Console.WriteLine($"Logged in to {users.GetLoggedInUser().CurrentSolution} as admin");
+Console.WriteLine($"Start page: {scope.ServiceProvider.GetRequiredService<ISolutionService>().DefaultPage}");
+Console.WriteLine($"Roles: {string.Join(", ", users.GetUserRoles().Select(role => role.Data.Property("Code").ValueToString))}");
