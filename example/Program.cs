@@ -22,14 +22,14 @@ Console.WriteLine($"Compiled '{result.Action.Name}': valid = {result.IsValid}");
 Console.Write(result.CanonicalYaml);
 Console.WriteLine($"Semantic hash: {result.SemanticHash}");
 
-// The sample application's central database, made afresh from its SQL script.
+// The sample application's databases, made afresh from their SQL scripts.
 string application = Path.Combine(AppContext.BaseDirectory, "app");
-string database = Path.Combine(application, "Db", "SilverCentral.db");
-File.Delete(database);
-using (SqliteConnection connection = new("Data Source=" + database))
+foreach (string script in Directory.GetFiles(Path.Combine(application, "Db"), "*.sql"))
 {
+    File.Delete(Path.ChangeExtension(script, ".db"));
+    using SqliteConnection connection = new("Data Source=" + Path.ChangeExtension(script, ".db"));
     connection.Open();
-    new SqliteCommand(File.ReadAllText(Path.ChangeExtension(database, ".sql")), connection).ExecuteNonQuery();
+    new SqliteCommand(File.ReadAllText(script), connection).ExecuteNonQuery();
 }
 
 GlobalConfiguration.Instance.PhysicalApplicationPath = application;

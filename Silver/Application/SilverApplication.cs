@@ -155,7 +155,11 @@ public class SilverApplication
 
     // The business controller with this name, working for the user; null when the solution has none.
     public static SilverBusinessController CreateBusinessController(string name, SilverUserSession userSession,
-        string businessEntityListName = null) => throw new NotImplementedException();
+        string businessEntityListName = null)
+    {
+        SilverSolution solution = Instance.GetCurrentSolution(userSession?.CurrentSolution);
+        return solution == null ? null : BusinessControllerFactory.Create(solution, name, businessEntityListName);
+    }
 
     // The rows of an application-wide lookup, filtered, read for the user.
     public DataSet GetLookUpData(string lookupName, SilverLookUpFilters filter, SilverUserSession userSession,

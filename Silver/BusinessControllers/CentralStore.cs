@@ -1,4 +1,3 @@
-using System.Data.OleDb;
 using System.Xml;
 using Silver.BusinessEntities;
 
@@ -17,32 +16,21 @@ internal static class CentralStore
     public static SilverBusinessEntityList Query(XmlDocument applicationDocument, string entityName, string keyColumn,
         string sql, params object[] parameters)
     {
-        using OleDbConnection connection = Open(applicationDocument);
-        using OleDbCommand command = Command(connection, sql, parameters);
-        using OleDbDataReader reader = command.ExecuteReader();
         SilverBusinessEntityList list = new();
-        while (reader.Read())
+        foreach (Dictionary<string, object> row in BusinessEntityStore.Read(ConnectionString(applicationDocument), sql, parameters))
         {
             BusinessEntity entity = new() { Configuration = new BusinessEntityConfiguration { Name = entityName } };
-            for (int i = 0; i < reader.FieldCount; i++)
+            entity.Properties.AddRange(row.Select(column => new BusinessEntityProperty
             {
-                string column = reader.GetName(i);
-                entity.Properties.Add(new BusinessEntityProperty
+                Name = column.Key,
+                Value = column.Value,
+                PrimaryKey = string.Equals(column.Key, keyColumn, StringComparison.OrdinalIgnoreCase),
+                Mapping = new BusinessEntityPropertyMapping { PropertyName = column.Key },
+                Base = new BaseEntityProperty
                 {
-                    Name = column,
-                    Value = reader.IsDBNull(i) ? null : reader.GetValue(i),
-                    PrimaryKey = string.Equals(column, keyColumn, StringComparison.OrdinalIgnoreCase),
-                    Mapping = new BusinessEntityPropertyMapping { PropertyName = column },
-                    Base = new BaseEntityProperty
-                    {
-                        Mapping = new BaseEntityPropertyMapping
-                        {
-                            BaseEntityName = entityName, BaseEntityPropertyName = column, DataType = reader.GetDataTypeName(i)
-                        }
-                    }
-                });
-            }
-
+                    Mapping = new BaseEntityPropertyMapping { BaseEntityName = entityName, BaseEntityPropertyName = column.Key }
+                }
+            }));
             list.Add(new SilverBusinessEntity { Name = entityName, Data = entity });
         }
 
@@ -54,30 +42,10 @@ internal static class CentralStore
         Query(applicationDocument, entityName, keyColumn, sql, parameters).FirstOrDefault();
 
     // The number of rows changed.
-    public static int Execute(XmlDocument applicationDocument, string sql, params object[] parameters)
-    {
-        using OleDbConnection connection = Open(applicationDocument);
-        using OleDbCommand command = Command(connection, sql, parameters);
-        return command.ExecuteNonQuery();
-    }
+    public static int Execute(XmlDocument applicationDocument, string sql, params object[] parameters) =>
+        BusinessEntityStore.Execute(ConnectionString(applicationDocument), sql, parameters);
 
-    private static OleDbConnection Open(XmlDocument applicationDocument)
-    {
-        string connectionString = applicationDocument?.SelectSingleNode("//CentralDatabase/@connectionString")?.Value ??
-            throw new InvalidOperationException("The application XML names no CentralDatabase.");
-        OleDbConnection connection = new(connectionString);
-        connection.Open();
-        return connection;
-    }
-
-    private static OleDbCommand Command(OleDbConnection connection, string sql, object[] parameters)
-    {
-        OleDbCommand command = new(sql, connection);
-        foreach (object parameter in parameters)
-        {
-            command.Parameters.AddWithValue("?", parameter ?? DBNull.Value);
-        }
-
-        return command;
-    }
+    private static string ConnectionString(XmlDocument applicationDocument) =>
+        applicationDocument?.SelectSingleNode("//CentralDatabase/@connectionString")?.Value ??
+        throw new InvalidOperationException("The application XML names no CentralDatabase.");
 }

@@ -5,7 +5,7 @@ using Silver.Models.EditModel;
 namespace Silver.BusinessControllers;
 
 // A business controller of a solution: its main business entity, its lists and sub-controllers, and the reading
-// and writing of its business data (the data layer is not part of this project yet).
+// and writing of its business data (in its store's table).
 public class SilverBusinessController
 {
     public BusinessControllerConfiguration Configuration { get; set; } = new();
@@ -22,22 +22,81 @@ public class SilverBusinessController
 
     public List<ExtendedMethod> ExtendedMethods { get; set; } = new();
 
-    public void Create(IBusinessEntity businessEntity) => throw new NotImplementedException();
+    // Where the main entity's rows are kept.
+    public BusinessEntityStore Store { get; set; }
 
-    public void Update(IBusinessEntity businessEntity, bool updateChildren, bool suppressValidation) =>
-        throw new NotImplementedException();
+    // Inserts the entity's values; a missing key is made: a new Guid, or one more than the highest number.
+    public void Create(IBusinessEntity businessEntity)
+    {
+        BusinessEntityProperty key = businessEntity.KeyProperty;
+        Run(() =>
+        {
+            if (key.Value == null || key.ValueToString.Length == 0)
+            {
+                string column = Store.Columns[key.Name];
+                key.Value = key.Base.Mapping.DataType is "uniqueidentifier" or "guid"
+                    ? Guid.NewGuid()
+                    : Convert.ToInt64(BusinessEntityStore.Read(Store.ConnectionString, $"SELECT MAX({column}) AS LASTKEY FROM {Store.Table}")[0]["LASTKEY"] ?? 0L) + 1;
+            }
 
-    public void Delete(IBusinessEntity businessEntity) => throw new NotImplementedException();
+            List<BusinessEntityProperty> values = businessEntity.Properties.Where(p => p.Value != null).ToList();
+            BusinessEntityStore.Execute(Store.ConnectionString,
+                $"INSERT INTO {Store.Table} ({string.Join(", ", values.Select(p => Store.Columns[p.Name]))}) " +
+                $"VALUES ({string.Join(", ", values.Select(_ => "?"))})", values.Select(p => p.Value).ToArray());
+            businessEntity.EditMode = EditModes.Modify;
+        });
+    }
+
+    public void Update(IBusinessEntity businessEntity, bool updateChildren, bool suppressValidation)
+    {
+        List<BusinessEntityProperty> values = businessEntity.Properties.Where(p => !p.PrimaryKey).ToList();
+        Run(() => Found(BusinessEntityStore.Execute(Store.ConnectionString,
+            $"UPDATE {Store.Table} SET {string.Join(", ", values.Select(p => Store.Columns[p.Name] + " = ?"))} " +
+            $"WHERE {Store.Columns[businessEntity.KeyProperty.Name]} = ?",
+            values.Select(p => p.Value).Append(businessEntity.KeyProperty.Value).ToArray()), businessEntity));
+    }
+
+    public void Delete(IBusinessEntity businessEntity) =>
+        Run(() => Found(BusinessEntityStore.Execute(Store.ConnectionString,
+            $"DELETE FROM {Store.Table} WHERE {Store.Columns[businessEntity.KeyProperty.Name]} = ?",
+            businessEntity.KeyProperty.Value), businessEntity));
 
     public void ExecuteExtendedMethod(string extendedMethodName, bool suppressValidation, SilverBusinessEntity sbe) =>
         throw new NotImplementedException();
 
-    public IBusinessEntity InstantiateBusinessEntity(BusinessEntityConfiguration configuration, bool isNew) =>
-        throw new NotImplementedException();
+    // An entity of the main business entity, without values.
+    public IBusinessEntity InstantiateBusinessEntity(BusinessEntityConfiguration configuration, bool isNew)
+    {
+        BusinessEntity entity = Store.NewEntity(MainBusinessEntity.Data);
+        entity.EditMode = isNew ? EditModes.New : EditModes.Modify;
+        return entity;
+    }
 
     public SilverBusinessEntity InstantiateSilverBusinessEntity(SilverBusinessEntityConfiguration configuration) =>
-        throw new NotImplementedException();
+        new() { Name = MainBusinessEntity.Name, Configuration = configuration, Store = Store };
 
     public SilverBusinessEntityList InstantiateSilverBusinessEntityList(BusinessEntityListConfiguration configuration) =>
-        throw new NotImplementedException();
+        new() { Configuration = configuration };
+
+    // Errors of the database become the controller's Errors.
+    private void Run(Action action)
+    {
+        Errors.Clear();
+        try
+        {
+            action();
+        }
+        catch (System.Data.Common.DbException e)
+        {
+            Errors.Add(new Error(e.Message));
+        }
+    }
+
+    private void Found(int rows, IBusinessEntity businessEntity)
+    {
+        if (rows == 0)
+        {
+            Errors.Add(new Error($"{businessEntity.Configuration.Name} {businessEntity.KeyProperty.ValueToString} was not found."));
+        }
+    }
 }

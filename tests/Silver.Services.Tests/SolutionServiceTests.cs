@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Silver.Application;
 using Silver.Configuration;
 using Silver.Core;
+using Silver.Models.Addons;
 using Silver.Models.Layouts;
 using Silver.Models.Template;
 using Silver.Security;
@@ -118,8 +119,12 @@ public class SolutionServiceTests
         Assert.Single(layouts.GetSilverLayouts(true).Layouts);
 
         Assert.Contains("fa-solid fa-user", Get<IResourceService>(scope).GetFontAwosomeIcons().Icons);
+        // A notification reaches every circuit through the shared state.
         using IServiceScope other = Get<IServiceScopeFactory>(scope).CreateScope();
-        Assert.Same(Get<ISilverSharedState>(scope), Get<ISilverSharedState>(other));
+        NotificationModel received = null;
+        Get<ISilverSharedState>(other).OnNotify = (_, notification) => received = notification;
+        await Get<INotificationService>(scope).CreateNotification("1", "Order shipped", "Order 7", "/orders/7");
+        Assert.Equal("Order shipped", received.Message);
 
         string userId = Get<IUserService>(scope).GetLoggedInUser().LoggedInUserID.ToString();
         Assert.False(RememberedUserThumbnailStore.TryGet(userId, out _));

@@ -39,6 +39,8 @@ public class UserServiceTests
         SilverUserSession session = Users(scope).GetLoggedInUser();
         Assert.Equal("Demo", session.CurrentSolution);
         Assert.Equal("1", session.CurrentUserControllerID);
+        // The user's row of the solution's user controller joins the credentials.
+        Assert.Equal("Ada", session.CurrentUserCredentials.Find(p => p.Name == "FirstName").Value);
         Assert.Equal(UserType.InternalUser, Users(scope).GetCurretUserType());
         await Users(scope).Logout();
         Assert.Null(Users(scope).GetLoggedInUser());
@@ -169,6 +171,25 @@ public class UserServiceTests
         SilverActionResult missing = await users.GetSilverUser(Guid.NewGuid());
         Assert.Equal(SilverActionsResults.Failed, missing.Result);
         Assert.Equal("User not found!", missing.MainMessage);
+    }
+
+    [Fact]
+    public async Task AUserIsCreatedForAPersonOfTheSolutionAndCanLogIn()
+    {
+        using IServiceScope scope = await LogIn("admin", "admin");
+        IUserService users = Users(scope);
+        Assert.Equal(["1", "2", "3", "4"], (await users.GetSolutionUsers("Demo")).Select(u => u.Entity.KeyProperty.ValueToString));
+        int sent = SampleApplication.Mail.Messages.Count;
+        string userId = await users.CreateSilverUser("4", "E", "piet", "secret", "piet@demo.local", true, "http://localhost", false);
+        Assert.Empty(users.Errors);
+        Assert.Contains("Your account Demo\\piet was created", Body(SampleApplication.Mail.Messages[sent]));
+        SilverBusinessEntity person = await scope.ServiceProvider.GetRequiredService<IControllerService>().GetSbeAsync("Person", "4");
+        Assert.Equal(userId, person.Data.Property("USERID").ValueToString);
+
+        using IServiceScope piet = await LogIn("piet", "secret");
+        Assert.Equal(UserType.ExternalUser, Users(piet).GetCurretUserType());
+        await users.CreateSilverUser("4", "E", "", "secret", "piet@demo.local", false, "http://localhost", false);
+        Assert.Equal("Mandatory: Username", Assert.Single(users.Errors).Message);
     }
 
     [Fact]

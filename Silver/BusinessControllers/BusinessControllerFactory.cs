@@ -1,0 +1,156 @@
+using System.Xml;
+using Silver.Application;
+using Silver.BusinessEntities;
+using Silver.Models.EditModel;
+using Silver.Security;
+
+namespace Silver.BusinessControllers;
+
+// Builds a business controller from its solution's configuration XML: controller → silver business entity →
+// business entity → base entity → business object (table) → OLE DB domain.
+internal static class BusinessControllerFactory
+{
+    public static SilverBusinessController Create(SilverSolution solution, string name, string listName)
+    {
+        XmlElement root = solution.ConfigurationManager.ConfigurationFile.DocumentElement;
+        XmlElement controller = Node(root, "BusinessControllers/BusinessController", name);
+        if (controller == null)
+        {
+            return null;
+        }
+
+        XmlElement sbe = Node(root, "SilverBusinessEntities/SilverBusinessEntity",
+            controller.SelectSingleNode("SilverBusinessEntities/SilverBusinessEntity/@name")?.Value);
+        XmlElement entity = Node(root, "BusinessEntities/BusinessEntity", sbe.GetAttribute("businessEntityName"));
+        XmlElement usedBaseEntity = (XmlElement)entity.SelectSingleNode("BaseEntity");
+        XmlElement baseEntity = Node(root, "BaseEntities/BaseEntity", usedBaseEntity.GetAttribute("name"));
+        string businessObjectName = baseEntity.GetAttribute("businessObjectName");
+        XmlElement oleDb = (XmlElement)baseEntity.SelectSingleNode("Domain/OleDB");
+        string domain = oleDb?.GetAttribute("oleDBIdentifier");
+        string encrypted = solution.Configuration.Domains.OleDB.Find(d => d.Identifier == domain)?.ConnectionString ??
+            throw new InvalidOperationException($"The solution has no OLE DB domain {domain} for {baseEntity.GetAttribute("name")}.");
+
+        BusinessEntityStore store = new()
+        {
+            ConnectionString = new Decryptor(SecurityUtils.GenerateKey(solution.Configuration.ID, 1)).Decrypt(encrypted),
+            Table = string.IsNullOrEmpty(oleDb.GetAttribute("dataTableName")) ? businessObjectName : oleDb.GetAttribute("dataTableName")
+        };
+        BusinessEntity template = new()
+        {
+            Configuration = new BusinessEntityConfiguration
+            {
+                Name = entity.GetAttribute("name"),
+                UiName = entity.GetAttribute("uiName"),
+                Security = new BusinessEntitySecurity
+                {
+                    Create = Attribute(entity, "Security/@create"),
+                    Retrieve = Attribute(entity, "Security/@retrieve"),
+                    Update = Attribute(entity, "Security/@update"),
+                    Delete = Attribute(entity, "Security/@delete")
+                }
+            }
+        };
+        foreach (XmlElement property in usedBaseEntity.SelectNodes("Property").OfType<XmlElement>())
+        {
+            string basePropertyName = property.GetAttribute("baseEntityPropertyName");
+            XmlElement baseProperty = baseEntity.SelectNodes("Properties/Property").OfType<XmlElement>()
+                .First(p => p.GetAttribute("baseEntityPropertyName") == basePropertyName);
+            string column = Attribute(baseProperty, "Domain/OleDB/@dataColumnName");
+            store.Columns[property.GetAttribute("name")] = string.IsNullOrEmpty(column) ? basePropertyName : column;
+            template.Properties.Add(Property(property, baseProperty, baseEntity.GetAttribute("name")));
+        }
+
+        string mainListName = listName ?? Attribute(sbe, "MainList/BusinessEntityList/@name");
+        SilverBusinessController result = new()
+        {
+            Store = store,
+            BusinessEntityListName = listName,
+            Configuration = new BusinessControllerConfiguration
+            {
+                Name = name,
+                MainListConfiguration = new BusinessEntityListConfiguration
+                {
+                    Name = mainListName,
+                    Base = new BusinessEntityListBaseConfiguration
+                    {
+                        NavigationUrl = Attribute(Node(root, "BusinessEntityLists/BusinessEntityList", mainListName), "@navigationUrl")
+                    }
+                }
+            },
+            MainBusinessEntity = new SilverBusinessEntity
+            {
+                Name = sbe.GetAttribute("name"),
+                Configuration = new SilverBusinessEntityConfiguration { Name = sbe.GetAttribute("name"), DisplayText = sbe.GetAttribute("displayText") },
+                Data = template,
+                Store = store
+            }
+        };
+        result.BusinessObjects.Add(new BusinessObjectEditModel { Name = businessObjectName, _Domain = "OleDB" });
+        return result;
+    }
+
+    // A business entity property from its <Property> element and the base entity's <Property> it is built on.
+    private static BusinessEntityProperty Property(XmlElement property, XmlElement baseProperty, string baseEntityName)
+    {
+        XmlElement source = (XmlElement)property.SelectSingleNode("Source");
+        string dataType = property.GetAttribute("dataType");
+        return new BusinessEntityProperty
+        {
+            Name = property.GetAttribute("name"),
+            PrimaryKey = baseProperty.GetAttribute("primaryKey") == "true",
+            Mapping = new BusinessEntityPropertyMapping
+            {
+                PropertyName = property.GetAttribute("name"),
+                DataType = string.IsNullOrEmpty(dataType) ? baseProperty.GetAttribute("dataType") : dataType,
+                HideFromUI = property.GetAttribute("hideFromUI") == "true",
+                Search = new BusinessEntityPropertySearch
+                {
+                    SearchField = Attribute(property, "Search/@searchField") == "true",
+                    BooleanDefaultValue = Enum.TryParse(Attribute(property, "Search/@booleanDefaultValue"), true,
+                        out SearchPropertyBooleanDefaultValue booleanDefault) ? booleanDefault : default,
+                    DefaultSearchValue = Attribute(property, "Search/@defaultSearchValue"),
+                    DefaultSearchOperator = Attribute(property, "Search/@defaultSearchOperator"),
+                    DefaultSearchRangeEndValue = Attribute(property, "Search/@defaultSearchRangeEndValue")
+                },
+                Input = new BusinessEntityPropertyInput
+                {
+                    ReadOnly = Attribute(property, "Input/@readOnly") == "true",
+                    IsCurrency = Attribute(property, "Input/@isCurrency") == "true"
+                },
+                Label = new BusinessEntityPropertyLabel
+                {
+                    LabelText = Attribute(property, "Label/@labelText"),
+                    HeaderText = Attribute(property, "Label/@headerText"),
+                    Icon = Attribute(property, "Label/@icon"),
+                    NavigationUrl = Attribute(property, "Label/@navigationUrl"),
+                    AlwaysShowHeader = Attribute(property, "Label/@alwaysShowHeader") == "true"
+                },
+                Source = source == null ? null : new BusinessEntityPropertySource
+                {
+                    IdentifierType = source.GetAttribute("identifierType"),
+                    DynamicIdentifier = source.GetAttribute("dynamicIdentifier"),
+                    DefaultValueType = source.GetAttribute("defaultValueType"),
+                    DefaultValue = source.GetAttribute("defaultValue"),
+                    DefaultOnLoad = source.GetAttribute("defaultOnLoad") == "true",
+                    OnAddNew = source.GetAttribute("onAddNew") == "true",
+                    OnUpdate = source.GetAttribute("onUpdate") == "true"
+                }
+            },
+            Base = new BaseEntityProperty
+            {
+                Mapping = new BaseEntityPropertyMapping
+                {
+                    BaseEntityName = baseEntityName,
+                    BaseEntityPropertyName = baseProperty.GetAttribute("baseEntityPropertyName"),
+                    DataType = baseProperty.GetAttribute("dataType"),
+                    TreatAsBoolean = baseProperty.GetAttribute("treatAsBoolean") == "true"
+                }
+            }
+        };
+    }
+
+    private static XmlElement Node(XmlElement root, string path, string name) =>
+        root.SelectNodes(path).OfType<XmlElement>().FirstOrDefault(x => x.GetAttribute("name") == name);
+
+    private static string Attribute(XmlNode node, string path) => node?.SelectSingleNode(path)?.Value;
+}
