@@ -162,9 +162,12 @@ public class SilverApplication
     }
 
     // The rows of an application-wide lookup, filtered, read for the user.
+    // (Those of the user's solution.)
     public DataSet GetLookUpData(string lookupName, SilverLookUpFilters filter, SilverUserSession userSession,
-        AccessControllerNewFacade accessControllerFacade) => throw new NotImplementedException();
+        AccessControllerNewFacade accessControllerFacade) =>
+        GetCurrentSolution(userSession?.CurrentSolution)?.GetLookUpData(lookupName, filter, userSession, accessControllerFacade);
 
     public int GetLookUpCount(string lookupName, SilverLookUpFilters filter, SilverUserSession userSession,
-        AccessControllerNewFacade accessControllerFacade) => throw new NotImplementedException();
+        AccessControllerNewFacade accessControllerFacade) =>
+        GetCurrentSolution(userSession?.CurrentSolution)?.GetLookUpCount(lookupName, filter, userSession, accessControllerFacade) ?? 0;
 }

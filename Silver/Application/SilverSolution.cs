@@ -3,7 +3,10 @@ using System.Security.Claims;
 using System.Xml;
 using System.Xml.Serialization;
 using Silver.BusinessControllers;
+using Silver.BusinessEntities;
 using Silver.Configuration;
+using Silver.Core;
+using Silver.Models.EditModel.Lookup;
 
 namespace Silver.Application;
 
@@ -63,12 +66,74 @@ public class SilverSolution
             .Select(x => x.GetAttribute("name"))
             .ToList();
 
-    public LookUpConfiguration GetLookupConfiguration(string lookupName) => throw new NotImplementedException();
+    // <LookUp name type="Base"><Base baseEntityName dataKeyColumnName displayDataColumnName useCalculatedDisplayData
+    // calculatedDisplayData calculatedDisplayDataHeader /></LookUp>; null when there is no such lookup.
+    public LookUpConfiguration GetLookupConfiguration(string lookupName)
+    {
+        XmlElement lookup = LookUpNode(lookupName);
+        XmlElement domain = (XmlElement)lookup?.SelectSingleNode("Base");
+        return lookup == null ? null : new LookUpConfiguration
+        {
+            Name = lookupName,
+            LookupType = LookupType.Base,
+            LookUpDomainBase = new LookUpDomainBase
+            {
+                DataKeyColumnName = domain?.GetAttribute("dataKeyColumnName"),
+                DisplayDataColumnName = domain?.GetAttribute("displayDataColumnName"),
+                UseCalculatedDisplayData = domain?.GetAttribute("useCalculatedDisplayData") == "true",
+                CalculatedDisplayData = domain?.GetAttribute("calculatedDisplayData"),
+                CalculatedDisplayDataHeader = domain?.GetAttribute("calculatedDisplayDataHeader")
+            }
+        };
+    }
 
-    // The rows of a lookup, filtered, read for the user.
+    // The rows of a lookup's base entity (a column for each base property), filtered and ordered by the display
+    // column; null, with the facade's ActionResult failed, when the lookup cannot be read.
     public DataSet GetLookUpData(string lookupName, SilverLookUpFilters filter, SilverUserSession userSession,
-        AccessControllerNewFacade accessControllerFacade) => throw new NotImplementedException();
+        AccessControllerNewFacade accessControllerFacade)
+    {
+        LookUpConfiguration configuration = GetLookupConfiguration(lookupName);
+        try
+        {
+            if (configuration == null)
+            {
+                throw new InvalidOperationException($"The solution has no lookup {lookupName}.");
+            }
+
+            BusinessEntityStore store = BusinessControllerFactory.BaseEntityStore(this, LookUpNode(lookupName).SelectSingleNode("Base/@baseEntityName")?.Value);
+            List<object> parameters = new();
+            string where = string.Join(" AND ", (filter ?? new SilverLookUpFilters()).Select(f => store.Condition(
+                new BusinessEntityProperty { Name = f.PropertyName, Value = f.Value, SearchOperator = f.Operator }, parameters)));
+            DataTable table = new(lookupName);
+            foreach (string column in store.Columns.Keys)
+            {
+                table.Columns.Add(column, typeof(object));
+            }
+
+            foreach (Dictionary<string, object> row in BusinessEntityStore.Read(store.ConnectionString,
+                store.Select(where, store.Columns[configuration.LookUpDomainBase.DisplayDataColumnName ?? store.Columns.Keys.First()]), parameters.ToArray()))
+            {
+                table.Rows.Add(store.Columns.Values.Select(column => row[column] ?? DBNull.Value).ToArray());
+            }
+
+            accessControllerFacade.ActionResult = new SilverActionResult(SilverActionResult.SilverActionsResults.Success);
+            DataSet result = new();
+            result.Tables.Add(table);
+            return result;
+        }
+        catch (Exception e) when (e is InvalidOperationException or NotSupportedException or System.Data.Common.DbException)
+        {
+            accessControllerFacade.ActionResult = new SilverActionResult(SilverActionResult.SilverActionsResults.Failed,
+                new Errors { new Error(e.Message) });
+            return null;
+        }
+    }
 
     public int GetLookUpCount(string lookupName, SilverLookUpFilters filter, SilverUserSession userSession,
-        AccessControllerNewFacade accessControllerFacade) => throw new NotImplementedException();
+        AccessControllerNewFacade accessControllerFacade) =>
+        GetLookUpData(lookupName, filter, userSession, accessControllerFacade)?.Tables[0].Rows.Count ?? 0;
+
+    private XmlElement LookUpNode(string lookupName) =>
+        ConfigurationManager.ConfigurationFile.DocumentElement.SelectNodes("LookUps/LookUp").OfType<XmlElement>()
+            .FirstOrDefault(x => x.GetAttribute("name") == lookupName);
 }

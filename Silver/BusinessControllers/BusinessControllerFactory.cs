@@ -1,7 +1,10 @@
 using System.Xml;
+using System.Xml.Serialization;
 using Silver.Application;
 using Silver.BusinessEntities;
+using Silver.Configuration;
 using Silver.Models.EditModel;
+using Silver.Models.EditModel.CopyAction;
 using Silver.Security;
 
 namespace Silver.BusinessControllers;
@@ -24,17 +27,8 @@ internal static class BusinessControllerFactory
         XmlElement entity = Node(root, "BusinessEntities/BusinessEntity", sbe.GetAttribute("businessEntityName"));
         XmlElement usedBaseEntity = (XmlElement)entity.SelectSingleNode("BaseEntity");
         XmlElement baseEntity = Node(root, "BaseEntities/BaseEntity", usedBaseEntity.GetAttribute("name"));
-        string businessObjectName = baseEntity.GetAttribute("businessObjectName");
-        XmlElement oleDb = (XmlElement)baseEntity.SelectSingleNode("Domain/OleDB");
-        string domain = oleDb?.GetAttribute("oleDBIdentifier");
-        string encrypted = solution.Configuration.Domains.OleDB.Find(d => d.Identifier == domain)?.ConnectionString ??
-            throw new InvalidOperationException($"The solution has no OLE DB domain {domain} for {baseEntity.GetAttribute("name")}.");
-
-        BusinessEntityStore store = new()
-        {
-            ConnectionString = new Decryptor(SecurityUtils.GenerateKey(solution.Configuration.ID, 1)).Decrypt(encrypted),
-            Table = string.IsNullOrEmpty(oleDb.GetAttribute("dataTableName")) ? businessObjectName : oleDb.GetAttribute("dataTableName")
-        };
+        BusinessEntityStore baseStore = BaseEntityStore(solution, usedBaseEntity.GetAttribute("name"));
+        BusinessEntityStore store = new() { ConnectionString = baseStore.ConnectionString, Table = baseStore.Table };
         BusinessEntity template = new()
         {
             Configuration = new BusinessEntityConfiguration
@@ -55,8 +49,7 @@ internal static class BusinessControllerFactory
             string basePropertyName = property.GetAttribute("baseEntityPropertyName");
             XmlElement baseProperty = baseEntity.SelectNodes("Properties/Property").OfType<XmlElement>()
                 .First(p => p.GetAttribute("baseEntityPropertyName") == basePropertyName);
-            string column = Attribute(baseProperty, "Domain/OleDB/@dataColumnName");
-            store.Columns[property.GetAttribute("name")] = string.IsNullOrEmpty(column) ? basePropertyName : column;
+            store.Columns[property.GetAttribute("name")] = baseStore.Columns[basePropertyName];
             template.Properties.Add(Property(property, baseProperty, baseEntity.GetAttribute("name")));
         }
 
@@ -85,8 +78,44 @@ internal static class BusinessControllerFactory
                 Store = store
             }
         };
-        result.BusinessObjects.Add(new BusinessObjectEditModel { Name = businessObjectName, _Domain = "OleDB" });
+        foreach (XmlElement subController in controller.SelectNodes("SubControllers/SubController").OfType<XmlElement>())
+        {
+            XmlNode where = subController.SelectSingleNode("Where");
+            result.Configuration.SubControllers.Add(new BusinessSubController
+            {
+                Id = subController.GetAttribute("id"),
+                BusinessController = subController.GetAttribute("businessController"),
+                BusinessEntityListName = subController.GetAttribute("businessEntityListName"),
+                Where = where == null ? new ConstraintsEditModel() : (ConstraintsEditModel)WhereSerializer.Deserialize(new XmlNodeReader(where))
+            });
+        }
+
+        result.BusinessObjects.Add(new BusinessObjectEditModel { Name = baseEntity.GetAttribute("businessObjectName"), _Domain = "OleDB" });
         return result;
+    }
+
+    // The table and OLE DB domain of a base entity; its Columns are by base entity property name.
+    public static BusinessEntityStore BaseEntityStore(SilverSolution solution, string baseEntityName)
+    {
+        XmlElement baseEntity = Node(solution.ConfigurationManager.ConfigurationFile.DocumentElement, "BaseEntities/BaseEntity", baseEntityName) ??
+            throw new InvalidOperationException($"The solution has no base entity {baseEntityName}.");
+        XmlElement oleDb = (XmlElement)baseEntity.SelectSingleNode("Domain/OleDB");
+        string domain = oleDb?.GetAttribute("oleDBIdentifier");
+        string encrypted = solution.Configuration.Domains.OleDB.Find(d => d.Identifier == domain)?.ConnectionString ??
+            throw new InvalidOperationException($"The solution has no OLE DB domain {domain} for {baseEntityName}.");
+        string table = oleDb.GetAttribute("dataTableName");
+        BusinessEntityStore store = new()
+        {
+            ConnectionString = new Decryptor(SecurityUtils.GenerateKey(solution.Configuration.ID, 1)).Decrypt(encrypted),
+            Table = string.IsNullOrEmpty(table) ? baseEntity.GetAttribute("businessObjectName") : table
+        };
+        foreach (XmlElement property in baseEntity.SelectNodes("Properties/Property").OfType<XmlElement>())
+        {
+            string column = Attribute(property, "Domain/OleDB/@dataColumnName");
+            store.Columns[property.GetAttribute("baseEntityPropertyName")] = string.IsNullOrEmpty(column) ? property.GetAttribute("baseEntityPropertyName") : column;
+        }
+
+        return store;
     }
 
     // A business entity property from its <Property> element and the base entity's <Property> it is built on.
@@ -148,6 +177,8 @@ internal static class BusinessControllerFactory
             }
         };
     }
+
+    private static readonly XmlSerializer WhereSerializer = new(typeof(ConstraintsEditModel), new XmlRootAttribute("Where"));
 
     private static XmlElement Node(XmlElement root, string path, string name) =>
         root.SelectNodes(path).OfType<XmlElement>().FirstOrDefault(x => x.GetAttribute("name") == name);

@@ -84,6 +84,7 @@ namespace Silver.Services
                 case SilverParameterType.BusinessEntityProperty:
                     return GetParameterValue(parameter.Value, be);
 
+                case SilverParameterType.String:
                 case SilverParameterType.ParameterTemplate:
                     BaseAction evaluatorAction = new BaseAction();
                     evaluatorAction.LocalVariables.Add(new ActionVariable(evaluatorAction, "Local:" + be.Configuration.Name, be, ActionVariableTypes.Note));
