@@ -47,6 +47,8 @@ public static class SampleApplication
         _ = Path;
         WebApplicationBuilder builder = WebApplication.CreateBuilder();
         builder.Configuration["SilverJwtSecret"] = "a test secret that is long enough for HS256 signing";
+        builder.Configuration["SolutionVariables:Variables:0:Name"] = "Region";
+        builder.Configuration["SolutionVariables:Variables:0:Value"] = "EU";
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.UseEditorServices();
         builder.Services.UseRuntimeServices();
