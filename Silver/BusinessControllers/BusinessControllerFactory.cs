@@ -172,7 +172,16 @@ internal static class BusinessControllerFactory
                     BaseEntityName = baseEntityName,
                     BaseEntityPropertyName = baseProperty.GetAttribute("baseEntityPropertyName"),
                     DataType = baseProperty.GetAttribute("dataType"),
-                    TreatAsBoolean = baseProperty.GetAttribute("treatAsBoolean") == "true"
+                    TreatAsBoolean = baseProperty.GetAttribute("treatAsBoolean") == "true",
+                    DataStorage = baseProperty.GetAttribute("dataStorage"),
+                    InputControl = new BaseEntityPropertyInputControl
+                    {
+                        ControlType = Attribute(baseProperty, "InputControl/@controlType"),
+                        ReadOnly = Attribute(baseProperty, "InputControl/@readOnly") == "true",
+                        MaxWidth = int.TryParse(Attribute(baseProperty, "InputControl/@maxWidth"), out int width) ? width : 0,
+                        MaxHeight = int.TryParse(Attribute(baseProperty, "InputControl/@maxHeight"), out int height) ? height : 0,
+                        Quality = int.TryParse(Attribute(baseProperty, "InputControl/@quality"), out int quality) ? quality : 0
+                    }
                 }
             }
         };

@@ -68,7 +68,7 @@ namespace Silver.Services
 
         public List<ExpandoObject> ParseCsv(string csv, string delimiter, bool hasHeader)
         {
-            var bytes = System.Text.Encoding.ASCII.GetBytes(csv);
+            var bytes = System.Text.Encoding.UTF8.GetBytes(csv);
             return ParseCsv(bytes, delimiter, hasHeader);
         }
 
@@ -96,10 +96,7 @@ namespace Silver.Services
 
             IEnumerable<IDictionary<string, object>> enumrableList = objectsList;
             List<SearchFieldModel> searchFields = new List<SearchFieldModel>();
-            foreach (var objItem in enumrableList.Where(x => x[keyColumnName].ToString().Trim() != ""))
-            {
-                searchFields.Add(new SearchFieldModel { Operator = "IN", PropertyName = keyColumnName, Value = objItem[keyColumnName].ToString() });
-            }
+            searchFields.Add(new SearchFieldModel { Operator = "IN", PropertyName = keyColumnName, Value = enumrableList.Where(x => x[keyColumnName].ToString().Trim() != "").Select(x => x[keyColumnName].ToString()).ToList() });
 
             var existingSbel = await _controllerService.GetSbelAsync(silverBC, searchFields, null, null, 0, 1000, null);
 

@@ -1,0 +1,154 @@
+using System.Dynamic;
+using System.Text;
+using Microsoft.Extensions.DependencyInjection;
+using Silver.BusinessEntities;
+using Silver.Core;
+using Silver.Models;
+using Silver.Models.Addons;
+using Silver.Models.Enums;
+using SkiaSharp;
+using Xunit;
+
+namespace Silver.Services.Tests;
+
+// Jobs C: computed identifiers, permissions and read-only rules, default search fields, notifications, CSV import and
+// image compression, each through the registered services.
+[Collection(nameof(GlobalConfiguration))]
+public class DataServicesTests
+{
+    private static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
+
+    private static byte[] Png(int width, int height)
+    {
+        using SKBitmap bitmap = new(width, height);
+        bitmap.Erase(SKColors.Red);
+        return bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+    }
+
+    private static SKBitmap Decode(byte[] image) => SKBitmap.Decode(image);
+
+    [Fact]
+    public async Task IdentifiersAreComputedOnInsertAndUpdateAndRulesAreApplied()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IControllerService controllers = Get<IControllerService>(scope);
+        SilverBusinessEntity customer = await controllers.GetNewSbe("Customer");
+        customer.Data.Property("Name").Value = "Stark";
+        customer.Data.Property("Active").Value = 1;
+        await controllers.InsertSbeAsync(customer.Data);
+        Assert.Equal("Amsterdam/Stark", customer.Data.Property("Code").Value);
+        Assert.Equal(18, Convert.ToInt32(customer.Data.Property("Score").Value));
+
+        customer.Data.Property("City").Value = "Delft";
+        await controllers.UpdateSbeAsync(customer.Data);
+        SilverBusinessEntity read = await controllers.GetSbeAsync("Customer", customer.Data.KeyProperty.ValueToString);
+        Assert.Equal("Delft/Stark", read.Data.Property("Code").Value);
+        await controllers.DeleteSbeAsync(read.Data);
+
+        IMethodEvaluator methods = Get<IMethodEvaluator>(scope);
+        SilverBusinessEntity order = await controllers.GetSbeAsync("Order", "f1000000-0000-0000-0000-000000000003");
+        Assert.False(await methods.EvaluateDelete(controllers.GetController("Order"), order.Data));
+        Assert.True(await methods.EvaluateDelete(controllers.GetController("Customer"), read.Data));
+        Assert.True((await controllers.GetSbeAsync("Person", "1")).Data.Property("USERID").ReadOnly);
+    }
+
+    [Fact]
+    public async Task DefaultSearchFieldsComeFromTheConfiguration()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        List<SearchFieldModel> fields = Get<ISearchService>(scope).GetControllerDefaultSearchFields("Customer");
+        Assert.Equal(["City EQ Utrecht", "Active EQ 1"], fields.Select(f => $"{f.PropertyName} {f.Operator} {f.Value}"));
+        Assert.Equal(["Acme"], (await Get<IControllerService>(scope).GetSbelAsync("Customer", fields)).Select(c => c.Data.Property("Name").Value));
+    }
+
+    [Fact]
+    public async Task NotificationsAreCreatedListedUnseenAndMarkedAsSeen()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("jan", "welcome");
+        INotificationService notifications = Get<INotificationService>(scope);
+        Get<ISilverSharedState>(scope).OnNotify = (_, _) => { };
+        await notifications.CreateNotification("2", "Invoice ready", "Invoice 12", "/invoices/12");
+        await notifications.CreateNotification("2", "Order late", "Order 9", "/orders/9");
+        Assert.Equal(2, (await notifications.GetUsersUnseenNotifications()).Count);
+
+        await notifications.MarkAsSeenByLink(new NotificationModel { Link = "/orders/9" });
+        Assert.Equal(["Invoice ready"], (await notifications.GetUsersUnseenNotifications()).Select(n => n.Message));
+        Assert.Equal(2, (await notifications.GetUsersNotifications()).Count);
+    }
+
+    [Fact]
+    public async Task CsvIsParsedFromEachSourceWithOrWithoutHeader()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        ISilverCsvManager csv = Get<ISilverCsvManager>(scope);
+        const string text = "Name;City\nÉclair;Zürich\n;\nMüller;Köln\n";
+        string file = Path.Combine(SampleApplication.Path, "customers.csv");
+        File.WriteAllText(file, text);
+        foreach (List<ExpandoObject> rows in new[]
+        {
+            csv.ParseCsv(text, ";", true), csv.ParseCsv(Encoding.UTF8.GetBytes(text), ";", true),
+            csv.ParseCsv(new MemoryStream(Encoding.UTF8.GetBytes(text)), ";", true), csv.ParseCsvFile(file, ";", true)
+        })
+        {
+            Assert.Equal(["Zürich", "Köln"], rows.Cast<IDictionary<string, object>>().Select(r => r["City"]));
+        }
+
+        List<ExpandoObject> headless = csv.ParseCsv("a,b\nc,d", ",", false);
+        Assert.Equal(["a", "c"], headless.Cast<IDictionary<string, object>>().Select(r => r["Field1"]));
+        Assert.Null(csv.ParseCsvFile(Path.Combine(SampleApplication.Path, "missing.csv"), ";", true));
+    }
+
+    [Fact]
+    public async Task CsvRowsUpdateExistingEntitiesAndAddNewOnesWithGeneratedKeys()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        ISilverCsvManager csv = Get<ISilverCsvManager>(scope);
+        IControllerService controllers = Get<IControllerService>(scope);
+        List<ExpandoObject> rows = csv.ParseCsv("CustomerId;Name;City\n4;Umbrella Corp;Raccoon City\n;Wayne;Gotham\n", ";", true);
+        await csv.ImportData("Customer", rows, true, true, true, null);
+
+        Assert.Equal("Umbrella Corp", (await controllers.GetSbeAsync("Customer", "4")).Data.Property("Name").Value);
+        SilverBusinessEntity wayne = Assert.Single(await controllers.GetSbelAsync("Customer", [new() { PropertyName = "Name", Operator = "EQ", Value = "Wayne" }]));
+        Assert.True(Convert.ToInt32(wayne.Data.KeyProperty.Value) > 4);
+        await controllers.DeleteSbeAsync(wayne.Data);
+        SilverBusinessEntity umbrella = await controllers.GetSbeAsync("Customer", "4");
+        umbrella.Data.Property("Name").Value = "Umbrella";
+        umbrella.Data.Property("City").Value = "Rotterdam";
+        await controllers.UpdateSbeAsync(umbrella.Data);
+    }
+
+    [Fact]
+    public async Task ImagesAreCompressedPositionedConvertedAndMadeIntoThumbnails()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IImageCompressor images = Get<IImageCompressor>(scope);
+        byte[] wide = Png(200, 100);
+        using (SKBitmap fitted = Decode(images.CompressImage(wide, 50, 50)))
+        {
+            Assert.Equal((50, 25), (fitted.Width, fitted.Height));
+        }
+
+        using (SKBitmap stretched = Decode(images.CompressImage(wide, 50, 50, respectRatio: false)))
+        {
+            Assert.Equal((50, 50), (stretched.Width, stretched.Height));
+        }
+
+        using (SKBitmap centred = Decode(images.CompressImage(wide, 50, 50, true, false, 90, ImageCompressPositioning.Center)))
+        {
+            Assert.Equal((50, 50), (centred.Width, centred.Height));
+            // The canvas around the centred image is white (JPEG keeps it nearly so).
+            Assert.True(centred.GetPixel(25, 2).Green > 240);
+            Assert.True(centred.GetPixel(25, 25).Green < 50);
+        }
+
+        byte[] webp = images.CompressImage(new MemoryStream(wide), 20, 10, 80, fileFormat: FileFormat.Webp);
+        Assert.Equal(SKEncodedImageFormat.Png, SKCodec.Create(new MemoryStream(images.ConvertWebPToPng(webp))).EncodedFormat);
+
+        IControllerService controllers = Get<IControllerService>(scope);
+        SilverBusinessEntity person = await controllers.GetSbeAsync("Person", "3");
+        person.Data.Property("Photo").Value = Png(64, 128);
+        await controllers.UpdateSbeAsync(person.Data);
+        using SKBitmap thumbnail = Decode((byte[])(await controllers.GetSbeAsync("Person", "3")).Data.Property("Thumbnail").Value);
+        Assert.Equal((16, 32), (thumbnail.Width, thumbnail.Height));
+    }
+}
