@@ -1,5 +1,6 @@
 // The library's example: register the services as the app's host does, compile a small action flow, print its canonical
-// YAML and hash; then load the sample application, log a user in and print the solution's start page and the user's roles.
+// YAML and hash; then load the sample application, log a user in, print the solution's start page and the user's roles,
+// and read and update a customer.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
@@ -46,3 +47,11 @@ await users.Login(new LoginViewModel { UserName = "admin", Password = "admin" },
 Console.WriteLine($"Logged in to {users.GetLoggedInUser().CurrentSolution} as admin");
 Console.WriteLine($"Start page: {scope.ServiceProvider.GetRequiredService<ISolutionService>().DefaultPage}");
 Console.WriteLine($"Roles: {string.Join(", ", users.GetUserRoles().Select(role => role.Data.Property("Code").ValueToString))}");
+
+// Business data: read a customer, change its city and read it again.
+IControllerService controllers = scope.ServiceProvider.GetRequiredService<IControllerService>();
+var customer = await controllers.GetSbeAsync("Customer", "1");
+Console.WriteLine($"Customer 1: {customer.Data.DisplayText} in {customer.Data.Property("City").Value}");
+customer.Data.Property("City").Value = "Leiden";
+await controllers.UpdateSbeAsync(customer.Data, suppressNotification: true);
+Console.WriteLine($"Customer 1 now in {(await controllers.GetSbeAsync("Customer", "1")).Data.Property("City").Value}");

@@ -90,6 +90,12 @@ internal static class BusinessControllerFactory
             });
         }
 
+        result.ExtendedMethods.AddRange(controller.SelectNodes("ExtendedMethods/ExtendedMethod").OfType<XmlElement>()
+            .Select(m => new ExtendedMethod
+            {
+                Name = m.GetAttribute("name"), Type = m.GetAttribute("type"), Method = m.GetAttribute("method"),
+                SuccessUrl = m.HasAttribute("successUrl") ? m.GetAttribute("successUrl") : null
+            }));
         result.BusinessObjects.Add(new BusinessObjectEditModel { Name = baseEntity.GetAttribute("businessObjectName"), _Domain = "OleDB" });
         return result;
     }

@@ -1,3 +1,4 @@
+using System.Reflection;
 using Silver.BusinessEntities;
 using Silver.Core;
 using Silver.Models.EditModel;
@@ -61,8 +62,28 @@ public class SilverBusinessController
             $"DELETE FROM {Store.Table} WHERE {Store.Columns[businessEntity.KeyProperty.Name]} = ?",
             businessEntity.KeyProperty.Value), businessEntity));
 
-    public void ExecuteExtendedMethod(string extendedMethodName, bool suppressValidation, SilverBusinessEntity sbe) =>
-        throw new NotImplementedException();
+    // Calls the static .NET method of the extended method with the entity; the text it returns is added to the method's
+    // AccumulatedUIMessage, what it throws to Errors.
+    public void ExecuteExtendedMethod(string extendedMethodName, bool suppressValidation, SilverBusinessEntity sbe)
+    {
+        Errors.Clear();
+        ExtendedMethod method = ExtendedMethods.Find(m => m.Name == extendedMethodName);
+        MethodInfo target = method == null ? null : Type.GetType(method.Type)?.GetMethod(method.Method, BindingFlags.Public | BindingFlags.Static);
+        if (target == null)
+        {
+            Errors.Add(new Error($"{Configuration.Name} has no extended method {extendedMethodName}."));
+            return;
+        }
+
+        try
+        {
+            method.AccumulatedUIMessage += target.Invoke(null, [sbe]) as string;
+        }
+        catch (TargetInvocationException e)
+        {
+            Errors.Add(new Error(e.InnerException?.Message ?? e.Message));
+        }
+    }
 
     // An entity of the main business entity, without values.
     public IBusinessEntity InstantiateBusinessEntity(BusinessEntityConfiguration configuration, bool isNew)

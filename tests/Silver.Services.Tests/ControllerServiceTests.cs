@@ -156,7 +156,7 @@ public class ControllerServiceTests
     }
 
     [Fact]
-    public async Task BasementCallsAndTheUsersControllerAreReached()
+    public async Task BasementCallsExtendedMethodsAndTheUsersControllerAreReached()
     {
         (IServiceScope scope, IControllerService controllers) = await Controllers();
         using (scope)
@@ -165,6 +165,12 @@ public class ControllerServiceTests
             Assert.Equal(4L, Convert.ToInt64(controllers.BasementCallExecute("BasementCall:CustomerCount", "OleDB", "Demo")));
             Assert.Null(controllers.BasementCallExecute("Basement:(SELECT 1)", "OleDB", ""));
             Assert.Equal("The basement function (SELECT 1) needs a domain.", Assert.Single(controllers.Errors).Message);
+
+            SilverBusinessEntity umbrella = await controllers.GetSbeAsync("Customer", "4");
+            Assert.Equal("Umbrella is deactivated.", controllers.ExecuteExtendedMethod("Deactivate", umbrella, true).MainMessage);
+            Assert.Equal(0, umbrella.Data.Property("Active").Value);
+            Assert.Equal("Umbrella is not active.", Assert.Single(controllers.ExecuteExtendedMethod("Deactivate", umbrella, true).Errors).Message);
+            Assert.Equal("Customer has no extended method Archive.", Assert.Single(controllers.ExecuteExtendedMethod("Archive", umbrella, true).Errors).Message);
 
             Assert.Equal("Person", controllers.GetUserBusinessController().Configuration.Name);
             Assert.Equal("Ada", (await controllers.GetUserSbeAsync()).Data.Property("FirstName").Value);
