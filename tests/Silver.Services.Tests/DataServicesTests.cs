@@ -1,11 +1,15 @@
 using System.Dynamic;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
+using Silver.Application;
 using Silver.BusinessEntities;
 using Silver.Core;
 using Silver.Models;
+using Silver.Models.Actions;
 using Silver.Models.Addons;
 using Silver.Models.Enums;
+using Silver.Models.SilverModels;
+using Silver.Services.ActionFlow;
 using SkiaSharp;
 using Xunit;
 
@@ -50,6 +54,31 @@ public class DataServicesTests
         Assert.False(await methods.EvaluateDelete(controllers.GetController("Order"), order.Data));
         Assert.True(await methods.EvaluateDelete(controllers.GetController("Customer"), read.Data));
         Assert.True((await controllers.GetSbeAsync("Person", "1")).Data.Property("USERID").ReadOnly);
+    }
+
+    [Fact]
+    public async Task AMethodCallerRunsItsMethodAndGivesATypedResult()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IAction method = Get<IActionFlowCompiler>(scope).Compile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "flows", "double-method.yaml"))).Action;
+        ISolutionService solutions = Get<ISolutionService>(scope);
+        SilverSolution demo = solutions.GetCurrentSolution();
+        SolutionConfigurations configurations = solutions.GetSolutionConfigurations(demo);
+        configurations.Actions.Add(method);
+        solutions.SaveSolutionConfigurations(demo, configurations);
+
+        MethodCallerAction caller = new() { MethodId = method.ActionId, IsActive = true };
+        caller.RequiredParameters.Add(new ActionVariableDynamicMeta
+        {
+            Name = "x", Type = ActionVariableTypes.Number, Parameter = new SilverParameter { Value = "$$Local:Customer.Properties.Score$$ + 1", ParameterType = SilverParameterType.DynamicVariable }
+        });
+        SilverBusinessEntity acme = await Get<IControllerService>(scope).GetSbeAsync("Customer", "1");
+        acme.Data.Property("Score").Value = 20;
+        IMethodEvaluator methods = Get<IMethodEvaluator>(scope);
+        Assert.Equal(42.0, await methods.RunMethodCaller<double>(new BusinessEntityMethodEvaluatorContext(acme.Data), caller, "Score"));
+        // A method that returns no boolean gives none.
+        Assert.False(await methods.RunMethodCaller<bool>(new BusinessEntityMethodEvaluatorContext(acme.Data), caller, "Visible"));
+        Assert.Contains(Get<IUserService>(scope).GetLoggedInUser().Notifications, n => n.Message.StartsWith("method of type Visible does not have a"));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using Newtonsoft.Json;
 using Silver.Models.SilverModels;
@@ -12,11 +13,8 @@ public enum ActionVariableTypes
     Text,
     Number,
     Numbers,
-    Nr,
     Boolean,
-    Bool,
     BoolVariable,
-    Date,
     DateTime,
     Color,
     Select,
@@ -61,11 +59,20 @@ public enum ActionVariableTypes
     LiteralValue,
     CopyParameters,
     Custom,
-    Other,
     Note,
     Guid,
     OledbImage,
-    Action
+    Action,
+
+    // The names the method evaluator uses for the same types.
+    [EnumMember(Value = nameof(Number))]
+    Nr = Number,
+    [EnumMember(Value = nameof(Boolean))]
+    Bool = Boolean,
+    [EnumMember(Value = nameof(DateTime))]
+    Date = DateTime,
+    [EnumMember(Value = nameof(Object))]
+    Other = Object
 }
 
 // How a variable reaches an action: produced by the action itself, from the previous action only (Parameter),

@@ -67,6 +67,7 @@ namespace Silver.Services
                         return Convert.ToBase64String(imageValue);
                     }
                     return prop.Value.ToString();
+                case SilverParameterType.Static:
                 case SilverParameterType.Constant:
                     return parameter.Value;
                 default:
