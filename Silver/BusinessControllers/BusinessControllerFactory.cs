@@ -1,8 +1,10 @@
+using System.Collections.Concurrent;
 using System.Xml;
 using System.Xml.Serialization;
 using Silver.Application;
 using Silver.BusinessEntities;
 using Silver.Configuration;
+using Silver.Models.Actions;
 using Silver.Models.EditModel;
 using Silver.Models.EditModel.CopyAction;
 using Silver.Security;
@@ -40,7 +42,11 @@ internal static class BusinessControllerFactory
                     Create = Attribute(entity, "Security/@create"),
                     Retrieve = Attribute(entity, "Security/@retrieve"),
                     Update = Attribute(entity, "Security/@update"),
-                    Delete = Attribute(entity, "Security/@delete")
+                    Delete = Attribute(entity, "Security/@delete"),
+                    CreateMethod = Method(entity, "Security/CreateMethod"),
+                    RetrieveMethod = Method(entity, "Security/RetrieveMethod"),
+                    UpdateMethod = Method(entity, "Security/UpdateMethod"),
+                    DeleteMethod = Method(entity, "Security/DeleteMethod")
                 }
             }
         };
@@ -138,9 +144,11 @@ internal static class BusinessControllerFactory
                 PropertyName = property.GetAttribute("name"),
                 DataType = string.IsNullOrEmpty(dataType) ? baseProperty.GetAttribute("dataType") : dataType,
                 HideFromUI = property.GetAttribute("hideFromUI") == "true",
+                HideFromUIMethod = Method(property, "HideFromUiMethod"),
                 Search = new BusinessEntityPropertySearch
                 {
                     SearchField = Attribute(property, "Search/@searchField") == "true",
+                    SearchFieldMethod = Method(property, "Search/SearchFieldMethod"),
                     BooleanDefaultValue = Enum.TryParse(Attribute(property, "Search/@booleanDefaultValue"), true,
                         out SearchPropertyBooleanDefaultValue booleanDefault) ? booleanDefault : default,
                     DefaultSearchValue = Attribute(property, "Search/@defaultSearchValue"),
@@ -150,6 +158,7 @@ internal static class BusinessControllerFactory
                 Input = new BusinessEntityPropertyInput
                 {
                     ReadOnly = Attribute(property, "Input/@readOnly") == "true",
+                    ReadOnlyMethod = Method(property, "Input/ReadOnlyMethod"),
                     IsCurrency = Attribute(property, "Input/@isCurrency") == "true"
                 },
                 Label = new BusinessEntityPropertyLabel
@@ -158,7 +167,8 @@ internal static class BusinessControllerFactory
                     HeaderText = Attribute(property, "Label/@headerText"),
                     Icon = Attribute(property, "Label/@icon"),
                     NavigationUrl = Attribute(property, "Label/@navigationUrl"),
-                    AlwaysShowHeader = Attribute(property, "Label/@alwaysShowHeader") == "true"
+                    AlwaysShowHeader = Attribute(property, "Label/@alwaysShowHeader") == "true",
+                    AlwaysShowHeaderMethod = Method(property, "Label/AlwaysShowHeaderMethod")
                 },
                 Source = source == null ? null : new BusinessEntityPropertySource
                 {
@@ -168,7 +178,9 @@ internal static class BusinessControllerFactory
                     DefaultValue = source.GetAttribute("defaultValue"),
                     DefaultOnLoad = source.GetAttribute("defaultOnLoad") == "true",
                     OnAddNew = source.GetAttribute("onAddNew") == "true",
-                    OnUpdate = source.GetAttribute("onUpdate") == "true"
+                    OnUpdate = source.GetAttribute("onUpdate") == "true",
+                    IdentifierMethod = Method(source, "IdentifierMethod"),
+                    DefaultValueMethod = Method(source, "DefaultValueMethod")
                 }
             },
             Base = new BaseEntityProperty
@@ -194,6 +206,17 @@ internal static class BusinessControllerFactory
     }
 
     private static readonly XmlSerializer WhereSerializer = new(typeof(ConstraintsEditModel), new XmlRootAttribute("Where"));
+
+    private static readonly ConcurrentDictionary<string, XmlSerializer> MethodSerializers = new();
+
+    // The method caller of a child element (as the editor writes a MethodCallerAction); null when there is none.
+    private static MethodCallerAction Method(XmlNode node, string path)
+    {
+        XmlNode method = node.SelectSingleNode(path);
+        return method == null ? null : (MethodCallerAction)MethodSerializers
+            .GetOrAdd(method.Name, name => new XmlSerializer(typeof(MethodCallerAction), new XmlRootAttribute(name)))
+            .Deserialize(new XmlNodeReader(method));
+    }
 
     private static XmlElement Node(XmlElement root, string path, string name) =>
         root.SelectNodes(path).OfType<XmlElement>().FirstOrDefault(x => x.GetAttribute("name") == name);

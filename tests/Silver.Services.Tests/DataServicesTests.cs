@@ -1,5 +1,7 @@
 using System.Dynamic;
 using System.Text;
+using System.Xml;
+using System.Xml.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Silver.Application;
 using Silver.BusinessEntities;
@@ -76,6 +78,20 @@ public class DataServicesTests
         acme.Data.Property("Score").Value = 20;
         IMethodEvaluator methods = Get<IMethodEvaluator>(scope);
         Assert.Equal(42.0, await methods.RunMethodCaller<double>(new BusinessEntityMethodEvaluatorContext(acme.Data), caller, "Score"));
+        // The same method gives an order's default amount, as the property's default value method.
+        caller.RequiredParameters[0].Parameter = new SilverParameter { Value = "4.5", ParameterType = SilverParameterType.Constant };
+        XmlDocument callerXml = new();
+        using (XmlWriter writer = callerXml.CreateNavigator().AppendChild())
+        {
+            new XmlSerializer(typeof(MethodCallerAction), new XmlRootAttribute("DefaultValueMethod")).Serialize(writer, caller);
+        }
+
+        XmlNode amount = demo.ConfigurationManager.ConfigurationFile.SelectSingleNode("//BusinessEntity[@name='Order']/BaseEntity/Property[@name='Amount']");
+        XmlNode source = amount.AppendChild(amount.OwnerDocument.CreateElement("Source"));
+        source.AppendChild(amount.OwnerDocument.ImportNode(callerXml.DocumentElement, true));
+        Assert.Equal(9.0, (await Get<IControllerService>(scope).GetNewSbe("Order")).Data.Property("Amount").Value);
+        amount.RemoveChild(source);
+
         // A method that returns no boolean gives none.
         Assert.False(await methods.RunMethodCaller<bool>(new BusinessEntityMethodEvaluatorContext(acme.Data), caller, "Visible"));
         Assert.Contains(Get<IUserService>(scope).GetLoggedInUser().Notifications, n => n.Message.StartsWith("method of type Visible does not have a"));
