@@ -58,39 +58,57 @@ public class DataServicesTests
         Assert.True((await controllers.GetSbeAsync("Person", "1")).Data.Property("USERID").ReadOnly);
     }
 
-    [Fact]
-    public async Task AMethodCallerRunsItsMethodAndGivesATypedResult()
+    // Compiles a method flow of Data/flows into the solution's actions; a caller of it with one input.
+    private static MethodCallerAction SaveMethod(IServiceScope scope, string flow, string input, ActionVariableTypes type, SilverParameter value)
     {
-        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
-        IAction method = Get<IActionFlowCompiler>(scope).Compile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "flows", "double-method.yaml"))).Action;
+        IAction method = Get<IActionFlowCompiler>(scope).Compile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "flows", flow))).Action;
         ISolutionService solutions = Get<ISolutionService>(scope);
         SilverSolution demo = solutions.GetCurrentSolution();
         SolutionConfigurations configurations = solutions.GetSolutionConfigurations(demo);
         configurations.Actions.Add(method);
         solutions.SaveSolutionConfigurations(demo, configurations);
-
         MethodCallerAction caller = new() { MethodId = method.ActionId, IsActive = true };
-        caller.RequiredParameters.Add(new ActionVariableDynamicMeta
+        caller.RequiredParameters.Add(new ActionVariableDynamicMeta { Name = input, Type = type, Parameter = value });
+        return caller;
+    }
+
+    // Puts the caller (or an empty element) into the solution's configuration as the editor writes it: <path>/<element>;
+    // returns what to remove.
+    private static XmlElement Attach(IServiceScope scope, string path, string element, MethodCallerAction caller = null)
+    {
+        XmlDocument callerXml = new();
+        using (XmlWriter writer = callerXml.CreateNavigator().AppendChild())
         {
-            Name = "x", Type = ActionVariableTypes.Number, Parameter = new SilverParameter { Value = "$$Local:Customer.Properties.Score$$ + 1", ParameterType = SilverParameterType.DynamicVariable }
-        });
+            new XmlSerializer(typeof(MethodCallerAction), new XmlRootAttribute(element)).Serialize(writer, caller ?? new MethodCallerAction());
+        }
+
+        XmlNode parent = Get<ISolutionService>(scope).GetCurrentSolution().ConfigurationManager.ConfigurationFile.SelectSingleNode(path);
+        XmlElement node = (XmlElement)parent.AppendChild(parent.OwnerDocument.ImportNode(callerXml.DocumentElement, true));
+        if (caller == null)
+        {
+            node.RemoveAll();
+        }
+
+        return node;
+    }
+
+    [Fact]
+    public async Task AMethodCallerRunsItsMethodAndGivesATypedResult()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        MethodCallerAction caller = SaveMethod(scope, "double-method.yaml", "x", ActionVariableTypes.Number,
+            new SilverParameter { Value = "$$Local:Customer.Properties.Score$$ + 1", ParameterType = SilverParameterType.DynamicVariable });
         SilverBusinessEntity acme = await Get<IControllerService>(scope).GetSbeAsync("Customer", "1");
         acme.Data.Property("Score").Value = 20;
         IMethodEvaluator methods = Get<IMethodEvaluator>(scope);
         Assert.Equal(42.0, await methods.RunMethodCaller<double>(new BusinessEntityMethodEvaluatorContext(acme.Data), caller, "Score"));
+
         // The same method gives an order's default amount, as the property's default value method.
         caller.RequiredParameters[0].Parameter = new SilverParameter { Value = "4.5", ParameterType = SilverParameterType.Constant };
-        XmlDocument callerXml = new();
-        using (XmlWriter writer = callerXml.CreateNavigator().AppendChild())
-        {
-            new XmlSerializer(typeof(MethodCallerAction), new XmlRootAttribute("DefaultValueMethod")).Serialize(writer, caller);
-        }
-
-        XmlNode amount = demo.ConfigurationManager.ConfigurationFile.SelectSingleNode("//BusinessEntity[@name='Order']/BaseEntity/Property[@name='Amount']");
-        XmlNode source = amount.AppendChild(amount.OwnerDocument.CreateElement("Source"));
-        source.AppendChild(amount.OwnerDocument.ImportNode(callerXml.DocumentElement, true));
+        XmlNode source = Attach(scope, "//BusinessEntity[@name='Order']/BaseEntity/Property[@name='Amount']", "Source");
+        Attach(scope, "//BusinessEntity[@name='Order']/BaseEntity/Property[@name='Amount']/Source", "DefaultValueMethod", caller);
         Assert.Equal(9.0, (await Get<IControllerService>(scope).GetNewSbe("Order")).Data.Property("Amount").Value);
-        amount.RemoveChild(source);
+        source.ParentNode.RemoveChild(source);
 
         // A method that returns no boolean gives none.
         Assert.False(await methods.RunMethodCaller<bool>(new BusinessEntityMethodEvaluatorContext(acme.Data), caller, "Visible"));
