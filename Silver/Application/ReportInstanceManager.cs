@@ -12,14 +12,8 @@ public class ReportInstanceManager
     public ReportInstanceManager(ReportDefinitions definitions, ReportsConfiguration reports, ConfigurationEnricher enricher)
     {
         Definitions = definitions;
-        Reports = reports;
-        Enricher = enricher;
     }
 
     // The template's report definitions, decrypted; null for a solution without them.
     public ReportDefinitions Definitions { get; }
-
-    public ReportsConfiguration Reports { get; }
-
-    public ConfigurationEnricher Enricher { get; }
 }
