@@ -579,6 +579,10 @@ public partial class ActionHandler
                     {
                         iav = action.IncomingCascadedVariables.FirstOrDefault(x => x.Name == ipm.Name);
                     }
+                    if (iav == null)
+                    {
+                        iav = action.LocalVariables.FirstOrDefault(x => x.LocalName == ipm.LocalName);
+                    }
                 }
 
                 if (iav != null) av.Variable = iav.Variable;

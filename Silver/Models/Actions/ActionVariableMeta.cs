@@ -43,7 +43,6 @@ public enum ActionVariableTypes
     FormFile,
     FormFileCollection,
     FormPictureFile,
-    Entity,
     BusinessEntity,
     BusinessEntityList,
     BusinessEntityFieldValue,
@@ -72,7 +71,9 @@ public enum ActionVariableTypes
     [EnumMember(Value = nameof(DateTime))]
     Date = DateTime,
     [EnumMember(Value = nameof(Object))]
-    Other = Object
+    Other = Object,
+    [EnumMember(Value = nameof(BusinessEntity))]
+    Entity = BusinessEntity
 }
 
 // How a variable reaches an action: produced by the action itself, from the previous action only (Parameter),

@@ -122,7 +122,7 @@ public interface ISetVariableItem
 {
     string SetVariableID { get; set; }
 
-    // The id of the variable the item declares (the action id and SetVariableID); the action sets it.
+    // The id of the output the item's variable is handed on as (for an update item, the variable it overwrites); the action sets it.
     string TargetVariableMetaId { get; set; }
 
     // Id of the variable an update item overwrites.

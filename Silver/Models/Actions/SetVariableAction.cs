@@ -15,9 +15,12 @@ public class SetVariableAction : ResultAction
     public override List<ActionVariableMeta> GetLocalVariables()
     {
         List<ActionVariableMeta> variables = base.GetLocalVariables();
+        List<ActionVariableMeta> outputs = OutgoingVariablesMeta.Concat(OutgoingCascadedVariablesMeta).ToList();
         foreach (ISetVariableItem item in Items)
         {
-            item.TargetVariableMetaId = ActionId + ":" + item.SetVariableID;
+            item.TargetVariableMetaId = item.IsUpdate
+                ? item.TargetVariable
+                : outputs.FirstOrDefault(output => output.Source == item.SetVariableID)?.ID;
         }
 
         foreach (ISetVariableItem item in Items.Where(item => !item.IsUpdate))
