@@ -50,6 +50,7 @@ public static class SampleApplication
         builder.Configuration["SolutionVariables:Variables:0:Name"] = "Region";
         builder.Configuration["SolutionVariables:Variables:0:Value"] = "EU";
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
+        builder.Services.AddScoped<NavigationManager, RecordingNavigationManager>();
         builder.Services.UseEditorServices();
         builder.Services.UseRuntimeServices();
         registered?.UseEditorServices();
@@ -57,5 +58,19 @@ public static class SampleApplication
         IServiceScope scope = builder.Build().Services.CreateScope();
         ((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize("http://localhost/", "http://localhost/");
         return scope;
+    }
+}
+
+// The circuit's NavigationManager as a page sees it: navigations (and forced reloads) are recorded instead of sent to a browser.
+public class RecordingNavigationManager : NavigationManager, IHostEnvironmentNavigationManager
+{
+    public List<string> Navigations { get; } = new();
+
+    void IHostEnvironmentNavigationManager.Initialize(string baseUri, string uri) => Initialize(baseUri, uri);
+
+    protected override void NavigateToCore(string uri, NavigationOptions options)
+    {
+        Uri = ToAbsoluteUri(uri).ToString();
+        Navigations.Add((options.ForceLoad ? "reload " : "") + ToBaseRelativePath(Uri));
     }
 }

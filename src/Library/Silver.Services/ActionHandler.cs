@@ -136,6 +136,7 @@ public partial class ActionHandler
             BreakpointResult = await HitBreakPoint(createEntityFormAction, BreakpointPosition.End);
         }
 
+        await MapIncomingVariables(createEntityFormAction);
         if (result?.Result == SilverActionResult.SilverActionsResults.Success)
         {
             await RunAction(createEntityFormAction.Action);

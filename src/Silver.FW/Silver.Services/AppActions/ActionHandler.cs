@@ -330,7 +330,8 @@ namespace Silver.Services
             try
             {
                 this.MapUpdateParameters(updateEntityListAction.UpdateParameters, updateEntityListAction);
-                var sbelAv = this.GetAvailableSourceByID(updateEntityListAction, updateEntityListAction.TargetName);
+                var sbelAv = this.GetAvailableSourceByID(updateEntityListAction, updateEntityListAction.TargetID)
+                    ?? updateEntityListAction.LocalVariables.FirstOrDefault(x => x.LocalName == "LocalBusinessEntityList");
                 var sbel = sbelAv?.Variable as SilverBusinessEntityList;
                 if (sbel == null)
                 {

@@ -240,6 +240,7 @@ public partial class ActionHandler
                   updateEntityForm.LocalVariables.Add( actionVariable );
             }
 
+            await MapIncomingVariables( updateEntityForm );
             if ( updateFormResult is { Result: SilverActionsResults.Succeeded } )
             {
                   await RunAction( updateEntityForm.Action );

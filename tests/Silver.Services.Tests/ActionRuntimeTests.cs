@@ -1,0 +1,95 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
+using Silver.BusinessEntities;
+using Silver.Core;
+using Silver.Models;
+using Silver.Models.Actions;
+using Silver.Services.ActionFlow;
+using Xunit;
+
+namespace Silver.Services.Tests;
+
+// Jobs D: flows of the sample solution run through IActionService, with the page's callbacks set as the app sets them.
+[Collection(nameof(GlobalConfiguration))]
+public class ActionRuntimeTests
+{
+    private static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
+
+    internal static IAction Flow(IServiceScope scope, string file) =>
+        Get<IActionFlowCompiler>(scope).Compile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "flows", file))).Action;
+
+    internal static List<string> Toasts(IServiceScope scope) =>
+        Get<IUserService>(scope).GetLoggedInUser().Notifications.Select(n => n.Title + ": " + n.Message).ToList();
+
+    private static async Task Run(IServiceScope scope, IAction flow, string customerId = "1") =>
+        await Get<IActionService>(scope).RunUserAction(Get<ISolutionService>(scope).GetCurrentSolution(), (UserAction)flow,
+            (await Get<IControllerService>(scope).GetSbeAsync("Customer", customerId)).Data, Guid.NewGuid());
+
+    // The editor gives a loop the variables of its current item; the compact form has none.
+    private static void Index(IAction flow, string loop, string name, ActionVariableTypes type, string variable) =>
+        flow.GetChildrenOfType<LoopAction>().Single(action => action.Name == loop).OutgoingIndexVariablesMeta.Add(
+            new ActionVariableMeta { ID = loop + ":" + name, Name = name, LocalName = name, Variable = variable, Type = type });
+
+    [Fact]
+    public async Task AnEntityFlowCreatesUpdatesReadsListsLoopsAndDeletes()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IAction flow = Flow(scope, "entity-flow.yaml");
+        Index(flow, "EachBranch", "branch", ActionVariableTypes.BusinessEntity, "BusinessEntityVariable");
+        Index(flow, "EachRow", "row", ActionVariableTypes.LiteralValue, "Name");
+        await Run(scope, flow);
+
+        // Created in the customer's city, moved, read back; two branches listed and deactivated, their names collected by
+        // the list loop; the table loop continues until its third row and breaks; the list is deleted.
+        Assert.Contains("Moved: Branch in Haarlem", Toasts(scope));
+        Assert.Contains("Summary: Branch;Shop;Acme,Branch,Globex, 3 of 2", Toasts(scope));
+        Assert.Empty(await Get<IControllerService>(scope).GetSbelAsync("Customer", [new SearchFieldModel { PropertyName = "City", Operator = "EQ", Value = "Haarlem" }]));
+    }
+
+    [Fact]
+    public async Task AUserFlowAsksConfirmsEditsInFormsAndNavigates()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IActionService actions = Get<IActionService>(scope);
+        IControllerService controllers = Get<IControllerService>(scope);
+        List<string> seen = new();
+        bool giveCity = true, confirm = true;
+        actions.OnLoading += (on, text, _, _) => seen.Add($"loading {on} {text}".Trim());
+        actions.OnRefreshRequest += () => seen.Add("refresh");
+        actions.OnInputActionRequest += (_, input, answer, _) =>
+        {
+            input.InputParameters[0].InputValue = "Delft";
+            answer.SetResult(giveCity);
+        };
+        actions.OnConfirmActionRequest += (dialog, answer, _) =>
+        {
+            seen.Add(dialog.Title.Result + " " + dialog.Message.Result);
+            answer.SetResult(confirm);
+        };
+        actions.OnSbeFormSubmit += async (_, request, answer, _) =>
+        {
+            SilverBusinessEntity form = (SilverBusinessEntity)request.Parameters["SilverBusinessEntity"];
+            seen.Add(request.ActionName + " in " + form.Data.Property("City").Value);
+            form.Data.Property("Name").Value ??= "Contact";
+            await (request.ActionName == "CreateEntity" ? controllers.InsertSbeAsync(form.Data) : controllers.UpdateSbeAsync(form.Data));
+            answer.SetResult(new SilverActionResult { Result = SilverActionResult.SilverActionsResults.Success, ResultObject = form });
+        };
+
+        await Run(scope, Flow(scope, "ui-flow.yaml"), "2");
+        Assert.Equal(["loading True Working", "Move? Move to Delft?", "UpdateEntity in Delft", "CreateEntity in Delft", "refresh", "loading False"], seen);
+        Assert.Contains("Planned: 01/08/2026 09:00:00 True 3 Contact", Toasts(scope));
+        Assert.Equal("Delft", (await controllers.GetSbeAsync("Customer", "2")).Data.Property("City").Value);
+        Assert.Empty(await controllers.GetSbelAsync("Customer", [new SearchFieldModel { PropertyName = "Name", Operator = "EQ", Value = "Contact" }]));
+        RecordingNavigationManager navigation = (RecordingNavigationManager)Get<NavigationManager>(scope);
+        Assert.Equal(["customers"], navigation.Navigations);
+
+        // Declined: the confirm's cancel branch alerts; a cancelled input reloads the page.
+        seen.Clear();
+        confirm = false;
+        await Run(scope, Flow(scope, "ui-flow.yaml"), "2");
+        Assert.Equal(["loading True Working", "Move? Move to Delft?", "Kept Nothing changed", "loading False"], seen);
+        giveCity = false;
+        await Run(scope, Flow(scope, "ui-flow.yaml"), "2");
+        Assert.Equal(["customers", "reload customers"], navigation.Navigations);
+    }
+}
