@@ -56,7 +56,7 @@ namespace Silver.Services
             availableSources.AddRange(action.IncomingIndexVariables);
 
             // Find the first variable that matches the ID
-            return availableSources.FirstOrDefault(x => x.ID == id);
+            return availableSources.FirstOrDefault(x => x.ID == id || "$$" + x.Name + "$$" == id);
         }
 
         public ActionVariable GetAvailableSourceBySourceActionID(IAction action, string sourceActionID, ActionVariableTypes type)

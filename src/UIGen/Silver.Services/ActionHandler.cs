@@ -56,7 +56,7 @@ namespace Silver.Services
             {
                 switch (rp.Type)
                 {
-                    case ActionVariableTypes.Undefined or
+                    case ActionVariableTypes.Undefined or ActionVariableTypes.String or
                     ActionVariableTypes.Json or
                     ActionVariableTypes.Xml or
                     ActionVariableTypes.Base64:
