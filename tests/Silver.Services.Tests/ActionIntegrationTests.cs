@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Silver.Application;
@@ -61,5 +63,84 @@ public class ActionIntegrationTests
         Assert.Equal(Math.Round(8 * Math.PI, 2) + 100, Convert.ToDouble(results["area"]), 6);
         Assert.Equal("REPORT for Acme", results["label"]);
         Assert.Same(acme.Data, results["customer"]);
+    }
+
+    // A loopback HTTP server answering each request with handle(request, its number for that path) -> (status, body).
+    private static HttpListener Serve(Func<HttpListenerRequest, string, int, (int Status, string Body)> handle, out string address)
+    {
+        TcpListener probe = new(IPAddress.Loopback, 0);
+        probe.Start();
+        address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        HttpListener listener = new();
+        listener.Prefixes.Add(address + "/");
+        listener.Start();
+        Dictionary<string, int> counts = new();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context = await listener.GetContextAsync();
+                string body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+                int count;
+                lock (counts)
+                {
+                    counts[context.Request.Url.AbsolutePath] = count = counts.GetValueOrDefault(context.Request.Url.AbsolutePath) + 1;
+                }
+
+                _ = Task.Run(async () =>
+                {
+                    (int status, string text) = handle(context.Request, body, count);
+                    if (context.Request.Url.AbsolutePath.StartsWith("/slow"))
+                    {
+                        await Task.Delay(3000);
+                    }
+
+                    context.Response.StatusCode = status;
+                    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
+                    context.Response.Close();
+                });
+            }
+        });
+        return listener;
+    }
+
+    [Fact]
+    public async Task AWebServiceIsCalledWithGetAndPostRetriedOnA5xxAndTimedOut()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        List<string> calls = new();
+        using HttpListener server = Serve((request, body, count) =>
+        {
+            lock (calls)
+            {
+                calls.Add($"{request.HttpMethod} {request.Url.PathAndQuery} {request.Headers["X-Client"]} {request.ContentType} {body}".TrimEnd());
+            }
+
+            return request.Url.AbsolutePath switch
+            {
+                "/price" when count == 1 => (503, "busy"),
+                "/price" => (200, "21"),
+                "/orders" => (201, "{\"id\":7,\"order\":" + body + "}"),
+                _ => (200, "")
+            };
+        }, out string address);
+        string methodId = SaveFlow(scope, "integr-web.yaml");
+
+        Dictionary<string, object> results = await RunMethod(scope, methodId, ("base", address, ActionVariableTypes.String), ("item", "bolt", ActionVariableTypes.String));
+        Assert.Equal(42.0, Convert.ToDouble(results["total"]));
+        Assert.Equal("{\"id\":7,\"order\":{\"item\":\"bolt\",\"price\":21}}", results["order"]);
+        Assert.Equal(["GET /price?item=bolt silver", "GET /price?item=bolt silver",
+            "POST /orders  application/json; charset=utf-8 {\"item\":\"bolt\",\"price\":21}"], calls);
+
+        // A server slower than the timeout (1 s): both attempts time out and the flow stops at that action.
+        calls.Clear();
+        IActionService actions = Get<IActionService>(scope);
+        SilverSolution solution = Get<ISolutionService>(scope).GetCurrentSolution();
+        MethodAction method = actions.GetMethodAction(solution, methodId);
+        Assert.Null(await actions.GetNewActionHandler(Guid.NewGuid()).RunMethodAction(solution, method,
+            [new ActionVariable(null, "base", address + "/slow", ActionVariableTypes.String), new ActionVariable(null, "item", "nut", ActionVariableTypes.String)]));
+        Assert.Equal("Web-service request 'GetPrice' exceeded 1 seconds.", ((WebServiceAction)method.Action).ErrorMessage);
+        Assert.Equal(2, calls.Count);
     }
 }
