@@ -20,9 +20,10 @@ public class ActionIntegrationTests
     private static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
 
     // Compiles Data/flows/<flow> and saves it into the solution's actions; returns its id.
-    private static string SaveFlow(IServiceScope scope, string flow)
+    private static string SaveFlow(IServiceScope scope, string flow, string find = "\n", string replace = "\n")
     {
-        IAction action = Get<IActionFlowCompiler>(scope).Compile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "flows", flow))).Action;
+        string yaml = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "flows", flow)).Replace(find, replace);
+        IAction action = Get<IActionFlowCompiler>(scope).Compile(yaml).Action;
         ISolutionService solutions = Get<ISolutionService>(scope);
         SolutionConfigurations configurations = solutions.GetSolutionConfigurations(solutions.GetCurrentSolution());
         configurations.Actions.Add(action);
@@ -63,6 +64,43 @@ public class ActionIntegrationTests
         Assert.Equal(Math.Round(8 * Math.PI, 2) + 100, Convert.ToDouble(results["area"]), 6);
         Assert.Equal("REPORT for Acme", results["label"]);
         Assert.Same(acme.Data, results["customer"]);
+    }
+
+    private static List<string> Toasts(IServiceScope scope) =>
+        Get<IUserService>(scope).GetLoggedInUser().Notifications.Where(n => n.Title == "child").Select(n => n.Message).ToList();
+
+    [Fact]
+    public async Task AMethodCallerWaitsForItsMethodOrLetsItRunDetached()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        string child = SaveFlow(scope, "integr-child.yaml", "enableCache: true", "enableCache: false");
+        string parent = SaveFlow(scope, "integr-caller.yaml", "CHILD", child);
+
+        Dictionary<string, object> results = await RunMethod(scope, parent, ("n", 3, ActionVariableTypes.Number));
+        Assert.Equal(8.0, Convert.ToDouble(results["doubled"]));
+        Assert.Equal(true, results["flag"]);
+        // The detached call has completed when the parent's run ends.
+        Assert.Equal(["n=4 flag=True", "n=100 flag=False"], Toasts(scope));
+    }
+
+    [Fact]
+    public async Task AMethodsResultsAreCachedPerInputWhenItsCacheIsOn()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        foreach (bool cache in new[] { true, false })
+        {
+            string child = SaveFlow(scope, "integr-child.yaml", "enableCache: true", "enableCache: " + cache.ToString().ToLower());
+            List<Dictionary<string, object>> results = new();
+            foreach (double n in new[] { 2.0, 2.0, 5.0 })
+            {
+                results.Add(await RunMethod(scope, child, ("n", n, ActionVariableTypes.Number), ("flag", false, ActionVariableTypes.Boolean),
+                    ("note", null, ActionVariableTypes.String)));
+            }
+
+            Assert.Equal([4.0, 4.0, 10.0], results.Select(r => Convert.ToDouble(r["doubled"])));
+            Assert.Equal(cache ? ["n=2 flag=False", "n=5 flag=False"] : ["n=2 flag=False", "n=2 flag=False", "n=5 flag=False"], Toasts(scope));
+            Get<IUserService>(scope).GetLoggedInUser().Notifications.Clear();
+        }
     }
 
     // A loopback HTTP server answering each request with handle(request, its number for that path) -> (status, body).

@@ -811,7 +811,7 @@ namespace Silver.Services
 
 					else
 					{
-						hashingItems.Append(requireVariable.Variable.GetHashCode().ToString());
+						hashingItems.Append(requireVariable.Variable?.GetHashCode().ToString());
 					}
 				}
 
@@ -876,7 +876,7 @@ namespace Silver.Services
 				hashingItems.Append(method.ActionId);
 
 				foreach (var requireVariable in requiredActionVariables)
-					hashingItems.Append(requireVariable.Variable.GetHashCode().ToString());
+					hashingItems.Append(requireVariable.Variable?.GetHashCode().ToString());
 
 				hashString = hashingItems.ToString();
 

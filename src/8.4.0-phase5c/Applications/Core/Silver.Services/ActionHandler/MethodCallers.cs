@@ -405,7 +405,7 @@ namespace Silver.Services
                     methodCaller,
                     input => input.Type switch
                     {
-                        ActionVariableTypes.String
+                        ActionVariableTypes.String or ActionVariableTypes.Number
                             or ActionVariableTypes.Boolean
                             or ActionVariableTypes.ItemCollectionItem
                             or ActionVariableTypes.DatabaseItem

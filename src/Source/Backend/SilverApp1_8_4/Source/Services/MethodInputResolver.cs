@@ -63,6 +63,11 @@ internal static class MethodInputResolver
             }
 
             resolution = EvaluateNumberExpression(input, resolution, mathService);
+            if (input.Type == ActionVariableTypes.Boolean && resolution.Value is string flag)
+            {
+                resolution = MethodInputResolution.Provided(bool.Parse(flag));
+            }
+
             if (usedDefaultValue)
             {
                 ValidateDefaultValue(input, resolution);
