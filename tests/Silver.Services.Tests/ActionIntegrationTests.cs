@@ -103,7 +103,8 @@ public class ActionIntegrationTests
         }
     }
 
-    // A loopback HTTP server answering each request with handle(request, its number for that path) -> (status, body).
+    // A loopback HTTP server answering with handle(request, its body, its number for that path); paths under /slow answer
+    // after 3 s.
     private static HttpListener Serve(Func<HttpListenerRequest, string, int, (int Status, string Body)> handle, out string address)
     {
         TcpListener probe = new(IPAddress.Loopback, 0);
@@ -160,7 +161,8 @@ public class ActionIntegrationTests
                 "/price" when count == 1 => (503, "busy"),
                 "/price" => (200, "21"),
                 "/orders" => (201, "{\"id\":7,\"order\":" + body + "}"),
-                _ => (200, "")
+                "/slow/price" => (200, "1"),
+                _ => (404, "")
             };
         }, out string address);
         string methodId = SaveFlow(scope, "integr-web.yaml");
@@ -171,14 +173,19 @@ public class ActionIntegrationTests
         Assert.Equal(["GET /price?item=bolt silver", "GET /price?item=bolt silver",
             "POST /orders  application/json; charset=utf-8 {\"item\":\"bolt\",\"price\":21}"], calls);
 
-        // A server slower than the timeout (1 s): both attempts time out and the flow stops at that action.
-        calls.Clear();
+        // A server slower than the timeout (1 s) is tried twice; a 404 is not retried. The flow stops at that action.
         IActionService actions = Get<IActionService>(scope);
         SilverSolution solution = Get<ISolutionService>(scope).GetCurrentSolution();
-        MethodAction method = actions.GetMethodAction(solution, methodId);
-        Assert.Null(await actions.GetNewActionHandler(Guid.NewGuid()).RunMethodAction(solution, method,
-            [new ActionVariable(null, "base", address + "/slow", ActionVariableTypes.String), new ActionVariable(null, "item", "nut", ActionVariableTypes.String)]));
-        Assert.Equal("Web-service request 'GetPrice' exceeded 1 seconds.", ((WebServiceAction)method.Action).ErrorMessage);
-        Assert.Equal(2, calls.Count);
+        async Task<string> Fail(string path)
+        {
+            calls.Clear();
+            MethodAction method = actions.GetMethodAction(solution, methodId);
+            Assert.Null(await actions.GetNewActionHandler(Guid.NewGuid()).RunMethodAction(solution, method,
+                [new ActionVariable(null, "base", address + path, ActionVariableTypes.String), new ActionVariable(null, "item", "nut", ActionVariableTypes.String)]));
+            return $"{calls.Count} {((WebServiceAction)method.Action).ErrorMessage}";
+        }
+
+        Assert.Equal("2 Web-service request 'GetPrice' exceeded 1 seconds.", await Fail("/slow"));
+        Assert.Equal("1 Web service returned HTTP 404 (Not Found).", await Fail("/missing"));
     }
 }
