@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
+using Silver.Application;
 using Silver.BusinessEntities;
 using Silver.Core;
 using Silver.Models;
@@ -91,5 +92,53 @@ public class ActionRuntimeTests
         giveCity = false;
         await Run(scope, Flow(scope, "ui-flow.yaml"), "2");
         Assert.Equal(["customers", "reload customers"], navigation.Navigations);
+    }
+
+    [Fact]
+    public async Task EventAndBackgroundActionsRunFromTheSolutionsConfiguration()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IActionService actions = Get<IActionService>(scope);
+        IControllerService controllers = Get<IControllerService>(scope);
+        SilverSolution demo = Get<ISolutionService>(scope).GetCurrentSolution();
+        await actions.SaveAction(demo, Flow(scope, "event-customer.yaml"));
+        BackgroundAction nightly = (BackgroundAction)Flow(scope, "background-customer.yaml");
+        await actions.SaveAction(demo, nightly);
+
+        await actions.RunBackgroundAction(demo, actions.GetBackgroundActions(demo).Single(action => action.Name == "Nightly"));
+        SilverBusinessEntity created = (await controllers.GetSbelAsync("Customer", [new SearchFieldModel { PropertyName = "Name", Operator = "EQ", Value = "Nightly" }])).Single();
+        await actions.RunEventAction(demo, created, "afterUpdate");
+        await actions.RunEventAction(demo, await controllers.GetSbeAsync("Customer", "1"), "afterUpdate");
+        Assert.Equal(["Moved: Nightly to Zwolle"], Toasts(scope).Where(toast => toast.StartsWith("Moved")));
+        await controllers.DeleteSbeAsync(created.Data);
+    }
+
+    [Fact]
+    public async Task AUserActionRunsOnlyWhereItIsVisibleAndEnabled()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IActionService actions = Get<IActionService>(scope);
+        IControllerService controllers = Get<IControllerService>(scope);
+        SilverSolution demo = Get<ISolutionService>(scope).GetCurrentSolution();
+        UserAction archive = (UserAction)Flow(scope, "guarded-flow.yaml");
+        IBusinessEntity acme = (await controllers.GetSbeAsync("Customer", "1")).Data, globex = (await controllers.GetSbeAsync("Customer", "2")).Data,
+            initech = (await controllers.GetSbeAsync("Customer", "3")).Data;
+        List<bool> visible = [], enabled = [];
+        foreach (IBusinessEntity customer in new[] { acme, globex, initech })
+        {
+            visible.Add(await actions.EvaluateUserActionVisibility(demo, archive, customer));
+            enabled.Add(await actions.EvaluateUserActionEnable(demo, archive, customer));
+        }
+
+        Assert.Equal([true, true, false], visible);
+        Assert.Equal([true, false, false], enabled);
+
+        ActionHandler hidden = actions.GetNewActionHandler(Guid.NewGuid()), shown = actions.GetNewActionHandler(Guid.NewGuid());
+        await hidden.RunUserAction(demo, (UserAction)Flow(scope, "guarded-flow.yaml"), initech);
+        await shown.RunUserAction(demo, (UserAction)Flow(scope, "guarded-flow.yaml"), acme);
+        Assert.True(hidden.TaskCompleted);
+        Assert.Null(hidden.DisplayLabel);
+        Assert.Equal("Archive Acme", shown.DisplayLabel);
+        Assert.Equal(["Archived: Archived"], Toasts(scope).Where(toast => toast.StartsWith("Archived")));
     }
 }

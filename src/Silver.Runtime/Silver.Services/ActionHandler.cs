@@ -244,7 +244,7 @@ public partial class ActionHandler
                 eventAction.LocalVariables.Add(
                     new ActionVariable(
                         eventAction,
-                        "EventActionBusinessEntity", sbe.Data, ActionVariableTypes.Contextual));
+                        "EventActionBusinessEntity", sbe.Data, ActionVariableTypes.BusinessEntity));
 
                 await LogDebug(eventAction, ActionLogPoint.AfterRunParameters);
             }

@@ -533,6 +533,7 @@ namespace Silver.Services
 			}
 
 			var businessEntityVariableName = $"Local:BusinessEntity:{userAction.TargetController}";
+			userAction.LocalVariables.RemoveAll(variable => variable.Name == businessEntityVariableName);
 			if (!userAction.LocalVariables.Any(variable => variable.Name == businessEntityVariableName))
 			{
 				userAction.LocalVariables.Add(new ActionVariable(userAction, businessEntityVariableName, be, ActionVariableTypes.BusinessEntity));
@@ -578,12 +579,13 @@ namespace Silver.Services
 			}
 
 			var businessEntityVariableName = $"Local:BusinessEntity:{userAction.TargetController}";
+			userAction.LocalVariables.RemoveAll(variable => variable.Name == businessEntityVariableName);
 			if (!userAction.LocalVariables.Any(variable => variable.Name == businessEntityVariableName))
 			{
 				userAction.LocalVariables.Add(new ActionVariable(userAction, businessEntityVariableName, be, ActionVariableTypes.BusinessEntity));
 			}
 
-			if (!EvaluateConstraints(solution, deserializedUser.EnableConstraints, be, deserializedUser))
+			if (!EvaluateConstraints(solution, deserializedUser.EnableConstraints, be, userAction))
 				return false;
 
 			if (deserializedUser.EnableMethod is { IsActive: true })
