@@ -4,6 +4,7 @@ using System.Xml;
 using System.Xml.Serialization;
 using Microsoft.Extensions.DependencyInjection;
 using Silver.Application;
+using Silver.BusinessControllers;
 using Silver.BusinessEntities;
 using Silver.Core;
 using Silver.Models;
@@ -113,6 +114,51 @@ public class DataServicesTests
         // A method that returns no boolean gives none.
         Assert.False(await methods.RunMethodCaller<bool>(new BusinessEntityMethodEvaluatorContext(acme.Data), caller, "Visible"));
         Assert.Contains(Get<IUserService>(scope).GetLoggedInUser().Notifications, n => n.Message.StartsWith("method of type Visible does not have a"));
+    }
+
+    [Fact]
+    public async Task BooleanMethodsDecideVisibilityReadOnlySearchHeaderAndPermissions()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        MethodCallerAction caller = SaveMethod(scope, "bool-method.yaml", "x", ActionVariableTypes.Number,
+            new SilverParameter { Value = "$$Local:Order.Properties.Amount$$", ParameterType = SilverParameterType.DynamicVariable });
+        const string order = "//BusinessEntity[@name='Order']", reference = order + "/BaseEntity/Property[@name='Reference']";
+        XmlElement security = (XmlElement)Get<ISolutionService>(scope).GetCurrentSolution().ConfigurationManager.ConfigurationFile.SelectSingleNode(order + "/Security");
+        List<XmlElement> added = [Attach(scope, reference, "Input"), Attach(scope, reference, "Search"), Attach(scope, reference, "Label")];
+        ((XmlElement)added[0].ParentNode).SetAttribute("hideFromUI", "true");
+        added.Add(Attach(scope, reference, "HideFromUiMethod", caller));
+        foreach ((XmlElement node, string flag, string method) in new[] { (added[0], "readOnly", "ReadOnlyMethod"), (added[1], "searchField", "SearchFieldMethod"), (added[2], "alwaysShowHeader", "AlwaysShowHeaderMethod") })
+        {
+            node.SetAttribute(flag, "true");
+            Attach(scope, $"{reference}/{node.Name}", method, caller);
+        }
+
+        foreach (string right in new[] { "create", "retrieve", "update", "delete" })
+        {
+            security.SetAttribute(right, "Method");
+            added.Add(Attach(scope, order + "/Security", char.ToUpper(right[0]) + right[1..] + "Method", caller));
+        }
+
+        IControllerService controllers = Get<IControllerService>(scope);
+        IMethodEvaluator methods = Get<IMethodEvaluator>(scope);
+        SilverBusinessController orders = controllers.GetController("Order");
+        // Order 1 is 120.5, order 2 is 80: the method says whether the amount is over 100.
+        foreach ((string id, bool large) in new[] { ("f1000000-0000-0000-0000-000000000001", true), ("f1000000-0000-0000-0000-000000000002", false) })
+        {
+            IBusinessEntity entity = (await controllers.GetSbeAsync(orders, id)).Data;
+            BusinessEntityProperty property = entity.Property("Reference");
+            Assert.Equal([large, large, large, large], new[] { property.HideFromUI, property.ReadOnly, property.SearchField, property.AlwaysShowHeader });
+            Assert.Equal([large, large, large, large], new[]
+            {
+                await methods.EvaluateCreate(orders, entity), await methods.EvaluateRetrieve(orders, entity),
+                await methods.EvaluateUpdate(orders, entity), await methods.EvaluateDelete(orders, entity)
+            });
+        }
+
+        added.ForEach(node => node.ParentNode.RemoveChild(node));
+        security.RemoveAllAttributes();
+        security.SetAttribute("delete", "false");
+        ((XmlElement)Get<ISolutionService>(scope).GetCurrentSolution().ConfigurationManager.ConfigurationFile.SelectSingleNode(reference)).RemoveAttribute("hideFromUI");
     }
 
     [Fact]
