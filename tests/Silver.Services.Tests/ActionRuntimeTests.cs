@@ -1,4 +1,7 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Server.Circuits;
 using Microsoft.Extensions.DependencyInjection;
 using Silver.Application;
 using Silver.BusinessEntities;
@@ -140,5 +143,94 @@ public class ActionRuntimeTests
         Assert.Null(hidden.DisplayLabel);
         Assert.Equal("Archive Acme", shown.DisplayLabel);
         Assert.Equal(["Archived: Archived"], Toasts(scope).Where(toast => toast.StartsWith("Archived")));
+    }
+
+    [Fact]
+    public async Task ActionsAreSavedCopiedImportedExportedValidatedAndListed()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IActionService actions = Get<IActionService>(scope);
+        SilverSolution demo = Get<ISolutionService>(scope).GetCurrentSolution();
+        UserAction archive = (UserAction)Flow(scope, "guarded-flow.yaml");
+        await actions.SaveAction(demo, archive);
+        IAction copy = await actions.SaveAs(demo, actions.GetUserActions(demo, "Customer").Single(action => action.Name == "Archive"), "Archive copy");
+        Assert.NotEqual(archive.ActionId, copy.ActionId);
+        Assert.False(((UserAction)copy).Published);
+        Assert.Equal(["Archive", "Archive copy"], actions.GetUserActions(demo, "Customer").Select(action => action.Name).Where(name => name.StartsWith("Archive")));
+        Assert.Equal("Archive", actions.CloneAction(archive).Name);
+
+        // A zip of actions is read back; importing an existing action needs overwrite.
+        string zip = Path.Combine(SampleApplication.Path, "actions.zip");
+        File.WriteAllBytes(zip, await actions.ConvertToJsonListData([archive, copy]));
+        List<string> files = actions.ExtractJsonFiles(zip);
+        Assert.Equal([archive.ActionId, copy.ActionId], actions.ConvertJsonFilesToAction(files).Select(action => action.ActionId));
+        string json = files[1];
+        Assert.Equal("Action already exists", (await actions.ImportAction(demo, json)).Errors.Single().Message);
+        Assert.Equal(SilverActionResult.SilverActionsResults.Success, (await actions.ImportAction(demo, json, overwrite: true)).Result);
+
+        // A published action with errors is not saved.
+        archive.TargetController = null;
+        Assert.NotEmpty(actions.ValidateAction(demo, archive));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => actions.SaveAction(demo, archive));
+
+        await actions.SaveAction(demo, Flow(scope, "double-method.yaml"));
+        Assert.Contains("Numbers", actions.GetMethodActionsGroupList(demo));
+        Assert.Contains(actions.GetActionsGroupNames([.. actions.GetUserActions(demo, "Customer"), .. actions.GetMethodActions(demo)]), group => group.Text == "Numbers");
+    }
+
+    // The circuit Blazor would hand the circuit handler: only its id is read.
+    private static Circuit Circuit(string id)
+    {
+        const BindingFlags field = BindingFlags.NonPublic | BindingFlags.Instance;
+        Type hostType = typeof(Circuit).Assembly.GetType("Microsoft.AspNetCore.Components.Server.Circuits.CircuitHost");
+        Type idType = typeof(Circuit).Assembly.GetType("Microsoft.AspNetCore.Components.Server.Circuits.CircuitId");
+        object host = RuntimeHelpers.GetUninitializedObject(hostType);
+        hostType.GetField("<CircuitId>k__BackingField", field).SetValue(host, Activator.CreateInstance(idType, "secret", id));
+        Circuit circuit = (Circuit)RuntimeHelpers.GetUninitializedObject(typeof(Circuit));
+        typeof(Circuit).GetField("_circuitHost", field).SetValue(circuit, host);
+        return circuit;
+    }
+
+    [Fact]
+    public async Task ARunningFlowIsQueuedAndCancelledByTheUserOrByItsCircuitGoingDown()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IActionService actions = Get<IActionService>(scope);
+        IActionQueueService queue = Get<IActionQueueService>(scope);
+        Silver.BusinessControllers.SilverUserSession user = Get<IUserService>(scope).GetLoggedInUser();
+        TaskCompletionSource asked = new();
+        List<string> seen = new();
+        actions.OnInputActionRequest += (_, _, _, _) => asked.TrySetResult();
+        actions.OnConfirmActionRequest += (_, answer, _) => seen.Add("confirm");
+        Get<CircuitContext>(scope).CircuitId = "circuit-1";
+        UserAction visit = (UserAction)Flow(scope, "ui-flow.yaml");
+
+        Task running = Run(scope, visit, "2");
+        await asked.Task;
+        ActionHandler handler = (await queue.GetUsersActiveActions(user, visit.ActionId, "2")).Single();
+        await queue.CancelAction(handler);
+        await running.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.True(handler.TaskCompleted);
+        Assert.Empty(await queue.GetUsersActiveActions(user));
+
+        // A single-run action belongs to its circuit: the circuit going down cancels it.
+        visit.SingleRun = true;
+        asked = new();
+        running = Run(scope, visit, "2");
+        await asked.Task;
+        AppCircuitHandler circuits = scope.ServiceProvider.GetServices<CircuitHandler>().OfType<AppCircuitHandler>().Single();
+        await circuits.OnConnectionDownAsync(Circuit("circuit-1"), CancellationToken.None);
+        await running.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Empty(await queue.GetUsersActiveActions(user));
+        Assert.Empty(seen);
+    }
+
+    [Fact]
+    public async Task AFailedActionWithCancelOnErrorStopsTheFlowWithANotification()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        await Run(scope, Flow(scope, "failing-flow.yaml"));
+        Assert.Contains(Toasts(scope), toast => toast.StartsWith("Action:MoveGhost cancelled due to internal error"));
+        Assert.DoesNotContain(Toasts(scope), toast => toast.StartsWith("Unreached"));
     }
 }

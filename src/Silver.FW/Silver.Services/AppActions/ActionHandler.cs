@@ -278,7 +278,7 @@ namespace Silver.Services
 
                 this.SetSbeProperties(updateEntityAction.UpdateParameters, be);
                 var result = await this.controllerService.UpdateSbeWithResultAsync(be, updateEntityAction.SuppressNotification, updateEntityAction.SuppressError);
-                if (result.Result == SilverActionResult.SilverActionsResults.Error)
+                if (result.Result != SilverActionResult.SilverActionsResults.Success)
                 {
                     this.SetActionFailure(updateEntityAction, string.Join(", ", result.Errors.Select(error => error.Message)));
                 }
@@ -342,7 +342,7 @@ namespace Silver.Services
                 {
                     this.SetSbeProperties(updateEntityListAction.UpdateParameters, sbe.Data);
                     var result = await this.controllerService.UpdateSbeWithResultAsync(sbe.Data, updateEntityListAction.SuppressNotification, updateEntityListAction.SuppressError);
-                    if (result.Result == SilverActionResult.SilverActionsResults.Error)
+                    if (result.Result != SilverActionResult.SilverActionsResults.Success)
                     {
                         this.SetActionFailure(updateEntityListAction, string.Join(", ", result.Errors.Select(error => error.Message)));
                         break;

@@ -449,7 +449,7 @@ namespace Silver.Services
 			var actionResult = new SilverActionResult();
 			try
 			{
-				var newAction = JsonConvert.DeserializeObject<IAction>(actionJson);
+				var newAction = JsonConvert.DeserializeObject<IAction>(actionJson, jsonSettings);
 				var solutionConfiguration = _solutionService.GetSolutionConfigurations(solution);
 
 				var actionInDb = solutionConfiguration.Actions.FirstOrDefault(x => x.ActionId == newAction.ActionId);
