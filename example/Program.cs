@@ -1,6 +1,6 @@
 // The library's example: register the services as the app's host does, compile a small action flow, print its canonical
 // YAML and hash; then load the sample application, log a user in, print the solution's start page and the user's roles,
-// and read and update a customer.
+// read and update a customer, and run a user action flow of the sample solution on it.
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
@@ -23,8 +23,9 @@ Console.WriteLine($"Compiled '{result.Action.Name}': valid = {result.IsValid}");
 Console.Write(result.CanonicalYaml);
 Console.WriteLine($"Semantic hash: {result.SemanticHash}");
 
-// The sample application's databases, made afresh from their SQL scripts.
+// The sample application's databases, made afresh from their SQL scripts; its saved actions removed.
 string application = Path.Combine(AppContext.BaseDirectory, "app");
+File.Delete(Path.Combine(application, "Xml", "Demo.json"));
 foreach (string script in Directory.GetFiles(Path.Combine(application, "Db"), "*.sql"))
 {
     File.Delete(Path.ChangeExtension(script, ".db"));
@@ -55,3 +56,12 @@ Console.WriteLine($"Customer 1: {customer.Data.DisplayText} in {customer.Data.Pr
 customer.Data.Property("City").Value = "Leiden";
 await controllers.UpdateSbeAsync(customer.Data, suppressNotification: true);
 Console.WriteLine($"Customer 1 now in {(await controllers.GetSbeAsync("Customer", "1")).Data.Property("City").Value}");
+
+// An action flow: saved into the solution, found among the customer's user actions and run on the customer as a page runs it.
+IActionService actions = scope.ServiceProvider.GetRequiredService<IActionService>();
+var demo = scope.ServiceProvider.GetRequiredService<ISolutionService>().GetCurrentSolution();
+await actions.SaveAction(demo, compiler.Compile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "relocate.yaml"))).Action);
+var relocate = actions.GetUserActions(demo, "Customer").Single();
+await actions.RunUserAction(demo, relocate, customer.Data, Guid.NewGuid());
+var report = users.GetLoggedInUser().Notifications.Last();
+Console.WriteLine($"Ran '{relocate.Name}': {report.Title}, {report.Message}");
