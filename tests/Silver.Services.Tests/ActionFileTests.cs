@@ -1,0 +1,58 @@
+using System.Data;
+using Microsoft.Extensions.DependencyInjection;
+using Silver.Core;
+using Silver.Models.Actions;
+using Silver.Services.ActionFlow;
+using Xunit;
+
+namespace Silver.Services.Tests;
+
+// Job D, the file actions: load and save files, download, data parsers, converters and exports, each in a flow run
+// through the registered action service.
+[Collection(nameof(GlobalConfiguration))]
+public class ActionFileTests
+{
+    private static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
+
+    private static IAction Compile(IServiceScope scope, string flow) =>
+        Get<IActionFlowCompiler>(scope).Compile(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Data", "flows", flow))).Action;
+
+    private static T Action<T>(IAction flow, string name) where T : IAction => flow.GetChildrenOfType<T>().Single(a => a.Name == name);
+
+    // A parameter that names a variable by id (incomingVariables, idReference) is written in a flow with its alias.
+    private static string Id(IAction flow, string alias) => flow.GetAllChildActions()
+        .SelectMany(a => a.OutgoingVariablesMeta.Concat(a.OutgoingCascadedVariablesMeta)).Single(v => v.Name == alias).ID;
+
+    private static object Local(IAction flow, string action, string name) =>
+        flow.GetAllChildActions().Single(a => a.Name == action).LocalVariables.Last(v => v.LocalName == name).Variable;
+
+    // Runs a method flow as ActionService runs it, on a handler of the service; the flow keeps its variables.
+    private static async Task<ReturnAction> Run(IServiceScope scope, IAction flow, params ActionVariable[] inputs) =>
+        await Get<IActionService>(scope).GetNewActionHandler(Guid.NewGuid())
+            .RunMethodAction(Get<ISolutionService>(scope).GetCurrentSolution(), (MethodAction)flow, inputs.ToList());
+
+    [Fact]
+    public async Task AFileIsLoadedCastAndParsedAsJsonXmlRegexAndDataTable()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IAction flow = Compile(scope, "files-parse.yaml");
+        Action<DataParserAction>(flow, "Cast").InputParameter.Value = Id(flow, "raw");
+        Action<DataParserAction>(flow, "Table").InputParameter.Value = Id(flow, "table");
+        Action<ReturnAction>(flow, "Done").ReturnParameters[1].Parameter.Value = Id(flow, "last");
+        DataTable table = new();
+        table.Columns.Add("City");
+        table.Columns.Add("Amount", typeof(double));
+        table.Rows.Add("Delft", 10.5);
+        table.Rows.Add("Utrecht", 7);
+        table.Rows.Add("Delft", 2);
+
+        ReturnAction done = await Run(scope, flow, new ActionVariable(null, "table", table, ActionVariableTypes.DataTable));
+
+        Assert.Equal("order.json Acme 5 Acme Acme 12.5", done.ReturnResults[0].Variable);
+        Assert.Equal(new List<double> { 12.5, 30 }, Local(flow, "Json", "amounts"));
+        Assert.Equal(true, Local(flow, "Json", "paid"));
+        Assert.Equal(new List<double> { 2, 5 }, Local(flow, "Xml", "sum"));
+        Assert.Equal(new List<double> { 17, 42.5 }, Local(flow, "Regex", "numbers"));
+        Assert.Equal(2.0, ((DataRow)done.ReturnResults[1].Variable)["Amount"]);
+    }
+}
