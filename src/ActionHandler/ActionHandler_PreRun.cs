@@ -618,6 +618,7 @@ namespace Silver.Services
                         break;
                 }
 
+                saveFileAction.LocalVariables.RemoveAll(v => v.LocalName == localVariablesMeta.LocalName);
                 saveFileAction.LocalVariables.Add(action);
             }
 
@@ -626,6 +627,7 @@ namespace Silver.Services
                 BreakpointResult = await HitBreakPoint(saveFileAction, BreakpointPosition.Post);
             }
 
+            await MapIncomingVariables(saveFileAction);
             await RunAction(saveFileAction.Action);
         }
 

@@ -55,4 +55,28 @@ public class ActionFileTests
         Assert.Equal(new List<double> { 17, 42.5 }, Local(flow, "Regex", "numbers"));
         Assert.Equal(2.0, ((DataRow)done.ReturnResults[1].Variable)["Amount"]);
     }
+
+    [Fact]
+    public async Task FilesAreSavedIncrementedOrOverwrittenAndDownloaded()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IAction flow = Compile(scope, "files-save.yaml");
+        Action<DownloadAction>(flow, "GetNote").FileData.Value = Id(flow, "note");
+        string dir = Directory.CreateTempSubdirectory("silver-save-").FullName;
+        List<(string Name, string Text)> downloads = new();
+        IActionService actions = Get<IActionService>(scope);
+        actions.OnDownloadFile += (_, name, data, done, _) =>
+        {
+            downloads.Add((name, System.Text.Encoding.UTF8.GetString(data)));
+            if (downloads.Count == 1) done.SetResult(true); else done.SetException(new IOException("The browser went away."));
+        };
+
+        ReturnAction result = await Run(scope, flow, new ActionVariable(null, "dir", dir, ActionVariableTypes.String));
+
+        Assert.Equal(["note (1).txt", "note.txt"], Directory.GetFiles(dir).Select(Path.GetFileName).Order());
+        Assert.Equal("Bye", File.ReadAllText(Path.Combine(dir, "note.txt")));
+        Assert.Equal("Hello", File.ReadAllText(Path.Combine(dir, "note (1).txt")));
+        Assert.Equal([("note (1).txt", "Bye"), ("text.txt", "From note.txt")], downloads);
+        Assert.Equal("note.txt note (1).txt False False The browser went away.", result.ReturnResults[0].Variable);
+    }
 }

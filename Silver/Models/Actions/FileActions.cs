@@ -61,6 +61,17 @@ public class SaveFileAction : ResultAction
     public bool CanOverwrite { get; set; }
 
     public bool CanIncrementIfExist { get; set; }
+
+    // The file as written: its folder, its name (incremented when it existed) and its data.
+    public override List<ActionVariableMeta> GetLocalVariables()
+    {
+        List<ActionVariableMeta> variables = base.GetLocalVariables();
+        variables.Add(Local("Path", "Path", ActionVariableTypes.String));
+        variables.Add(Local("FileName", "FileName", ActionVariableTypes.String));
+        variables.Add(Local("FileData", "FileData", ActionVariableTypes.Data));
+        variables.Add(Local("File", "File", ActionVariableTypes.File));
+        return variables;
+    }
 }
 
 public class DownloadAction : ResultAction, ISetupDepandantAction

@@ -281,6 +281,7 @@ namespace Silver.Services
                         break;
                 }
             }
+            await MapIncomingVariables(downloadAction);
             await RunAction(downloadAction.Action);
         }
         private async Task RunDelayAction(DelayAction delayAction)
