@@ -331,7 +331,7 @@ namespace Silver.Services
                     incomingData = GetAvailableSourceByID(convertorAction, convertorAction.VariableName);
                 }
 
-                var cps = convertorAction.PdfSettings;
+                var cps = convertorAction.PdfSettings ?? new Silver.Models.Template.ConvertorPdfSettings();
 
                 var pdfgs = new PdfGeneratorSettings
                 {
@@ -340,10 +340,10 @@ namespace Silver.Services
                     HtmlFooter = GetParameterValue(cps.HtmlFooter, convertorAction),
                     HtmlHeader = GetParameterValue(cps.HtmlHeader, convertorAction),
                     IsLandscape = cps.Oriantation == ConvertorOrientation.Landscape,
-                    MarginBottom = (float)cps.MarginBotton.Value,
-                    MarginLeft = (float)cps.MarginLeft.Value,
-                    MarginTop = (float)cps.MarginTop.Value,
-                    MarginRight = (float)cps.MarginRight.Value,
+                    MarginBottom = (float)(cps.MarginBotton?.Value ?? -1),
+                    MarginLeft = (float)(cps.MarginLeft?.Value ?? -1),
+                    MarginTop = (float)(cps.MarginTop?.Value ?? -1),
+                    MarginRight = (float)(cps.MarginRight?.Value ?? -1),
                     OfflineMode = cps.RenderOffline,
                     Password = GetParameterValue(cps.Password, convertorAction)
                 };
@@ -355,7 +355,7 @@ namespace Silver.Services
                         {
                             case "jpg":
                             case "png":
-                            case "bpm":
+                            case "bmp":
                                 resultBytes = imageCompressor.CompressImage(incomingData.Variable as byte[],
                                     (int)convertorAction.ImageSettings.Width.Value,
                                     (int)convertorAction.ImageSettings.Height.Value,
@@ -384,7 +384,7 @@ namespace Silver.Services
                         {
                             case "jpg":
                             case "png":
-                            case "bpm":
+                            case "bmp":
                                 resultBytes = pdfGenerator.ConvertImageToPdf(incomingData.Variable as byte[], pdfgs);
                                 break;
                             case "pdf":

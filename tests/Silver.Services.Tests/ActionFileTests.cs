@@ -3,6 +3,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Silver.Core;
 using Silver.Models.Actions;
 using Silver.Services.ActionFlow;
+using SkiaSharp;
 using Xunit;
 
 namespace Silver.Services.Tests;
@@ -12,6 +13,20 @@ namespace Silver.Services.Tests;
 [Collection(nameof(GlobalConfiguration))]
 public class ActionFileTests
 {
+    private static byte[] Png(int width, int height)
+    {
+        using SKBitmap bitmap = new(width, height);
+        bitmap.Erase(SKColors.Teal);
+        return bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
+    }
+
+    private static byte[] Read(System.IO.Compression.ZipArchiveEntry entry)
+    {
+        using MemoryStream data = new();
+        entry.Open().CopyTo(data);
+        return data.ToArray();
+    }
+
     private static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
 
     private static IAction Compile(IServiceScope scope, string flow) =>
@@ -78,5 +93,29 @@ public class ActionFileTests
         Assert.Equal("Hello", File.ReadAllText(Path.Combine(dir, "note (1).txt")));
         Assert.Equal([("note (1).txt", "Bye"), ("text.txt", "From note.txt")], downloads);
         Assert.Equal("note.txt note (1).txt False False The browser went away.", result.ReturnResults[0].Variable);
+    }
+
+    [Fact]
+    public async Task ImagesPdfsAndArchivesAreConverted()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IAction flow = Compile(scope, "files-convert.yaml");
+        Action<ConvertorAction>(flow, "Pack").ZipSettings.Files.Parameters[2].Value = Id(flow, "small");
+        byte[] png = Png(60, 40);
+        using MemoryStream bmp = new();
+        SixLabors.ImageSharp.ImageExtensions.SaveAsBmp(new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(30, 30), bmp);
+        byte[] pdf = Get<ISilverPdfGenerator>(scope).ConvertImageToPdf(png, new Silver.Models.ViewModels.PdfGeneratorSettings());
+
+        await Run(scope, flow, new ActionVariable(null, "photo", png, ActionVariableTypes.Data), new ActionVariable(null, "sketch", bmp.ToArray(), ActionVariableTypes.Data),
+            new ActionVariable(null, "doc", pdf, ActionVariableTypes.Data), new ActionVariable(null, "page", "<p>Hi</p>", ActionVariableTypes.String));
+
+        using SKCodec small = SKCodec.Create(new MemoryStream((byte[])Local(flow, "Small", "FileData")));
+        Assert.Equal((SKEncodedImageFormat.Jpeg, 20, 10), (small.EncodedFormat, small.Info.Width, small.Info.Height));
+        Assert.Equal(SKEncodedImageFormat.Jpeg, SKCodec.Create(new MemoryStream((byte[])Local(flow, "Shot", "FileData"))).EncodedFormat);
+        Assert.All(new[] { "Paper", "Print" }, name => Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString((byte[])Local(flow, name, "FileData"))));
+        Assert.Equal("pdf", Local(flow, "Shot", "DataType"));
+        using System.IO.Compression.ZipArchive zip = new(new MemoryStream((byte[])Local(flow, "Pack", "FileData")));
+        Assert.Equal(["a.txt Hello", "page.txt Page <p>Hi</p>", "small.jpg " + Convert.ToBase64String((byte[])Local(flow, "Small", "FileData"))],
+            zip.Entries.Select(e => e.Name + " " + (e.Name.EndsWith(".jpg") ? Convert.ToBase64String(Read(e)) : System.Text.Encoding.UTF8.GetString(Read(e)))));
     }
 }

@@ -154,7 +154,8 @@ namespace Silver.Services
 
         public byte[] ConvertPdfToJpg(byte[] pdfBytes)
         {
-            return PdfToImage(pdfBytes);
+            using SKImage image = SKImage.FromEncodedData(PdfToImage(pdfBytes));
+            return image.Encode(SKEncodedImageFormat.Jpeg, 100).ToArray();
         }
         public byte[] PdfToImage(byte[] bytes)
         {
