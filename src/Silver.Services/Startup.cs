@@ -64,6 +64,10 @@ namespace Silver.Services
             services.AddScoped<IActionAuthorizationResolver, ActionAuthorizationResolver>();
             services.AddScoped<IEmailService, EmailService>();
             services.AddSingleton<ISilverPdfGenerator, SilverPdfGenerator>();
+            // Export actions render the .cshtml templates of the application's Xml/Templates with Razor.Templating.Core.
+            services.AddRazorTemplating();
+            services.AddMvcCore().AddRazorRuntimeCompilation(options => options.FileProviders.Add(
+                new Microsoft.Extensions.FileProviders.PhysicalFileProvider(Silver.Core.GlobalConfiguration.Instance.PhysicalApplicationPath)));
             services.AddHttpClient<IPdfGeneratorWebService, PdfGeneratorWebService>();
             services.AddSingleton<IImageCompressor, ImageCompressor>();
             services.AddScoped<ILanguageService, LanguageService>();

@@ -118,4 +118,27 @@ public class ActionFileTests
         Assert.Equal(["a.txt Hello", "page.txt Page <p>Hi</p>", "small.jpg " + Convert.ToBase64String((byte[])Local(flow, "Small", "FileData"))],
             zip.Entries.Select(e => e.Name + " " + (e.Name.EndsWith(".jpg") ? Convert.ToBase64String(Read(e)) : System.Text.Encoding.UTF8.GetString(Read(e)))));
     }
+
+    [Fact]
+    public async Task TemplatesAreExportedAsOfficeRazorTextAndXslt()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        IAction flow = Compile(scope, "files-export.yaml");
+
+        await Run(scope, flow, new ActionVariable(null, "customer", "Acme", ActionVariableTypes.String), new ActionVariable(null, "city", "Delft", ActionVariableTypes.String));
+
+        using (DocumentFormat.OpenXml.Packaging.WordprocessingDocument letter = DocumentFormat.OpenXml.Packaging.WordprocessingDocument.Open(new MemoryStream((byte[])Local(flow, "Letter", "ExportResult")), false))
+        {
+            Assert.Equal("Dear Acme, you owe 12.", letter.MainDocumentPart.Document.Body.InnerText);
+        }
+
+        using (DocumentFormat.OpenXml.Packaging.SpreadsheetDocument sheet = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(new MemoryStream((byte[])Local(flow, "Sheet", "ExportResult")), false))
+        {
+            List<DocumentFormat.OpenXml.Spreadsheet.Cell> cells = sheet.WorkbookPart.WorksheetParts.Single().Worksheet.Descendants<DocumentFormat.OpenXml.Spreadsheet.Cell>().ToList();
+            Assert.Equal(("Customer Acme", "12", DocumentFormat.OpenXml.Spreadsheet.CellValues.Number), (cells[0].InnerText, cells[1].CellValue.Text, cells[1].DataType.Value));
+        }
+
+        Assert.Equal(["<p>Acme of Delft</p>", "{ \"name\": \"Acme\", \"city\": \"Delft\" }", "<order name=\"Acme\" city=\"Delft\"/>", "<p>Acme of Delft</p>", "<order name=\"Acme\" city=\"in Delft\" />"],
+            new[] { "Card", "Data", "Feed", "Page", "Transform" }.Select(name => ((string)Local(flow, name, "ExportResult")).Trim()));
+    }
 }
