@@ -436,7 +436,7 @@ public partial class ActionHandler
             : sourceValue.ParameterType switch
         {
             SilverParameterType.Static or SilverParameterType.Constant or SilverParameterType.Globals => valueEvaluatorService.GetParameterValue(parameter),
-            SilverParameterType.DynamicVariable or SilverParameterType.ActionParameter or SilverParameterType.Variable => valueEvaluatorService.GetParameterValue(parameter, action),
+            SilverParameterType.DynamicVariable or SilverParameterType.ActionParameter => valueEvaluatorService.GetParameterValue(parameter, action),
             SilverParameterType.Expression => valueEvaluatorService.GetParameterValue(parameter, be),
             _ => throw new NotImplementedException("these types are not implemented yet!")
         };

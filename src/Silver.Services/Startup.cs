@@ -67,7 +67,7 @@ namespace Silver.Services
             // Export actions render the .cshtml templates of the application's Xml/Templates with Razor.Templating.Core.
             services.AddRazorTemplating();
             services.AddMvcCore().AddRazorRuntimeCompilation(options => options.FileProviders.Add(
-                new Microsoft.Extensions.FileProviders.PhysicalFileProvider(Silver.Core.GlobalConfiguration.Instance.PhysicalApplicationPath)));
+                new Microsoft.Extensions.FileProviders.PhysicalFileProvider(Silver.Application.SilverApplication.Instance.Configuration.ApplicationPath)));
             services.AddHttpClient<IPdfGeneratorWebService, PdfGeneratorWebService>();
             services.AddSingleton<IImageCompressor, ImageCompressor>();
             services.AddScoped<ILanguageService, LanguageService>();

@@ -66,13 +66,13 @@ public class ActionFileTests
         Assert.Equal("order.json Acme 5 Acme Acme 12.5", done.ReturnResults[0].Variable);
         Assert.Equal(new List<double> { 12.5, 30 }, Local(flow, "Json", "amounts"));
         Assert.Equal(true, Local(flow, "Json", "paid"));
-        Assert.Equal(new List<double> { 2, 5 }, Local(flow, "Xml", "sum"));
+        Assert.Equal(new List<double> { 2, 5 }, Local(flow, "Xml", "values"));
         Assert.Equal(new List<double> { 17, 42.5 }, Local(flow, "Regex", "numbers"));
         Assert.Equal(2.0, ((DataRow)done.ReturnResults[1].Variable)["Amount"]);
     }
 
     [Fact]
-    public async Task FilesAreSavedIncrementedOrOverwrittenAndDownloaded()
+    public async Task FilesAreSavedIncrementedOrOverwrittenThenLoadedAndDownloaded()
     {
         using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
         IAction flow = Compile(scope, "files-save.yaml");
@@ -90,9 +90,10 @@ public class ActionFileTests
 
         Assert.Equal(["note (1).txt", "note.txt"], Directory.GetFiles(dir).Select(Path.GetFileName).Order());
         Assert.Equal("Bye", File.ReadAllText(Path.Combine(dir, "note.txt")));
+        Assert.Equal(["note.txt", "order.json"], ((Dictionary<string, byte[]>)Local(flow, "Listed", "FileCollection")).Keys.Order());
         Assert.Equal("Hello", File.ReadAllText(Path.Combine(dir, "note (1).txt")));
         Assert.Equal([("note (1).txt", "Bye"), ("text.txt", "From note.txt")], downloads);
-        Assert.Equal("note.txt note (1).txt False False The browser went away.", result.ReturnResults[0].Variable);
+        Assert.Equal("note.txt note (1).txt False False The browser went away. 2 2", result.ReturnResults[0].Variable);
     }
 
     [Fact]
@@ -139,6 +140,6 @@ public class ActionFileTests
         }
 
         Assert.Equal(["<p>Acme of Delft</p>", "{ \"name\": \"Acme\", \"city\": \"Delft\" }", "<order name=\"Acme\" city=\"Delft\"/>", "<p>Acme of Delft</p>", "<order name=\"Acme\" city=\"in Delft\" />"],
-            new[] { "Card", "Data", "Feed", "Page", "Transform" }.Select(name => ((string)Local(flow, name, "ExportResult")).Trim()));
+            new[] { "Card", "Data", "Feed", "Page", "Transform" }.Select(name => ((string)Local(flow, name, "ExportResult"))?.Trim() ?? (string)Local(flow, name, "Error")));
     }
 }
