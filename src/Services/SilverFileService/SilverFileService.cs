@@ -92,7 +92,7 @@ public static class SilverFileService
             };
         }
 
-        if (LooksLikeText(data))
+        if (LooksLikeText(data) || IsUtf16LeBom(data) || IsUtf16BeBom(data))
         {
             var textKind = DetectTextType(data);
             if (textKind != FileFormat.Unknown)
@@ -221,7 +221,7 @@ public static class SilverFileService
     public static bool IsPng(byte[] d) => d.Length >= 8 && d[0] == 0x89 && d[1] == 0x50 && d[2] == 0x4E && d[3] == 0x47 && d[4] == 0x0D && d[5] == 0x0A && d[6] == 0x1A && d[7] == 0x0A;
     public static bool IsJpeg(byte[] d) => d.Length >= 3 && d[0] == 0xFF && d[1] == 0xD8 && d[2] == 0xFF;
     public static bool IsGif(byte[] d) => d.Length >= 6 && d[0] == 0x47 && d[1] == 0x49 && d[2] == 0x46 && d[3] == 0x38 && (d[4] == 0x37 || d[4] == 0x39) && d[5] == 0x61;
-    public static bool IsBmp(byte[] d) => d.Length >= 2 && d[0] == 0x42 && d[1] == 0x4D;
+    public static bool IsBmp(byte[] d) => d.Length >= 10 && d[0] == 0x42 && d[1] == 0x4D && d[6] == 0 && d[7] == 0 && d[8] == 0 && d[9] == 0;
     public static bool IsTiff(byte[] d) => d.Length >= 4 && ((d[0] == 0x49 && d[1] == 0x49 && d[2] == 0x2A && d[3] == 0x00) || (d[0] == 0x4D && d[1] == 0x4D && d[2] == 0x00 && d[3] == 0x2A));
     public static bool IsWebP(byte[] d) => d.Length >= 12 && d[0] == 0x52 && d[1] == 0x49 && d[2] == 0x46 && d[3] == 0x46 && d[8] == 0x57 && d[9] == 0x45 && d[10] == 0x42 && d[11] == 0x50;
     public static bool IsIco(byte[] d) => d.Length >= 4 && d[0] == 0x00 && d[1] == 0x00 && d[2] == 0x01 && d[3] == 0x00;
@@ -241,7 +241,7 @@ public static class SilverFileService
     {
         if (d.Length < 3) return false;
         if (d[0] == 0x49 && d[1] == 0x44 && d[2] == 0x33) return true;
-        return d.Length > 2 && d[0] == 0xFF && (d[1] & 0xE0) == 0xE0;
+        return d.Length > 2 && d[0] == 0xFF && (d[1] & 0xE0) == 0xE0 && (d[1] & 0x06) != 0 && !IsUtf16LeBom(d); // layer 00 is AAC's ADTS header; FF FE is a UTF-16 byte-order mark
     }
     public static bool IsWav(byte[] d) => d.Length >= 12 && d[0] == 0x52 && d[1] == 0x49 && d[2] == 0x46 && d[3] == 0x46 && d[8] == 0x57 && d[9] == 0x41 && d[10] == 0x56 && d[11] == 0x45;
     public static bool IsFlac(byte[] d) => d.Length >= 4 && d[0] == 0x66 && d[1] == 0x4C && d[2] == 0x61 && d[3] == 0x43;
@@ -255,7 +255,7 @@ public static class SilverFileService
     public static bool IsAac(byte[] d)
     {
         if (d.Length < 2) return false;
-        return d[0] == 0xFF && (d[1] & 0xF0) == 0xF0;
+        return d[0] == 0xFF && (d[1] & 0xF6) == 0xF0;
     }
 
     public static bool IsMp4Family(byte[] d)
@@ -315,7 +315,7 @@ public static class SilverFileService
 
         if (text.IndexOf("WordDocument", StringComparison.OrdinalIgnoreCase) >= 0)
             return OleOfficeKind.Word;
-        if (text.IndexOf("Workbook", StringComparison.OrdinalIgnoreCase) >= 0 || text.IndexOf("Book", StringComparison.OrdinalIgnoreCase) >= 0)
+        if (text.IndexOf("Workbook", StringComparison.OrdinalIgnoreCase) >= 0 || (text.IndexOf("Book", StringComparison.OrdinalIgnoreCase) >= 0 && text.IndexOf("PowerPoint Document", StringComparison.OrdinalIgnoreCase) < 0))
             return OleOfficeKind.Excel;
         if (text.IndexOf("PowerPoint Document", StringComparison.OrdinalIgnoreCase) >= 0)
             return OleOfficeKind.PowerPoint;
@@ -435,7 +435,7 @@ public static class SilverFileService
             if (b < 32 && !isAllowedCtrl) control++;
         }
 
-        return control < len / 20;
+        return control * 20 < len;
     }
     private static bool IsUtf8Like(byte[] data, out string text)
     {
@@ -444,7 +444,9 @@ public static class SilverFileService
         {
             var enc = new UTF8Encoding(false, true);
             var start = TrimUtf8Bom(data);
-            text = enc.GetString(start, 0, Math.Min(start.Length, 262144));
+            var count = Math.Min(start.Length, 262144);
+            while (count > 0 && count < start.Length && (start[count] & 0xC0) == 0x80) count--; // the cut does not split a character
+            text = enc.GetString(start, 0, count);
 
             if (text.IndexOf('\0') >= 0) return false;
 
@@ -491,7 +493,7 @@ public static class SilverFileService
         return data;
     }
 
-    private static bool IsMZ(byte[] d) => d.Length >= 2 && d[0] == 0x4D && d[1] == 0x5A;
+    private static bool IsMZ(byte[] d) => d.Length >= 2 && d[0] == 0x4D && d[1] == 0x5A && !LooksLikeText(d);
 
     public static bool IsImage(byte[] data)
     {
