@@ -49,6 +49,12 @@ public static class SampleApplication
         builder.Configuration["SilverJwtSecret"] = "a test secret that is long enough for HS256 signing";
         builder.Configuration["SolutionVariables:Variables:0:Name"] = "Region";
         builder.Configuration["SolutionVariables:Variables:0:Value"] = "EU";
+        builder.Configuration["TempFiles:RootPath"] = System.IO.Path.Combine(Path, "TempFiles");
+        builder.Configuration["SilverMcpAuthentication:Issuer"] = "https://silver.test";
+        builder.Configuration["SilverMcpAuthentication:Clients:0:ClientId"] = "inspector";
+        builder.Configuration["SilverMcpAuthentication:Clients:0:RedirectUris:0"] = "http://127.0.0.1:7777/callback";
+        builder.Configuration["SilverMcpAuthentication:Clients:1:ClientId"] = "desktop";
+        builder.Configuration["SilverMcpAuthentication:Clients:1:RedirectUris:0"] = "https://desktop.test/callback";
         builder.Services.AddRazorComponents().AddInteractiveServerComponents();
         builder.Services.AddScoped<NavigationManager, RecordingNavigationManager>();
         builder.Services.UseEditorServices();

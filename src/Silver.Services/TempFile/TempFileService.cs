@@ -111,6 +111,7 @@ namespace Silver.Services.TempFile
         public TempFileHandle? TryGet(string id)
         {
             if (!IsValidId(id)) return null;
+            id = id.ToLowerInvariant(); // ids are written in lowercase hex
 
             var metaPath = Path.Combine(_opt.RootPath, id + ".json");
             if (!File.Exists(metaPath)) return null;
