@@ -50,7 +50,7 @@ namespace Silver.Services.EditorServices
         private readonly ILookupEditService lookupEditService;
         private readonly JsonSerializerSettings jsonSettings;
         private readonly IServiceProvider serviceProvider;
-        public  Silver.Core.Errors Errors { get; set; }
+        public  Silver.Core.Errors Errors { get; set; } = new();
         public EditorService(IBaseEntityEditService baseEntityEditService,IBusinessEntityEditService businessEntityEditService, ISilverControllerEditService silverControlerEditService, IBasementCallEditService basementCallEditService, IBusinessEntityListEditService businessEntityListEditService, ISilverBusinessEntityEditService silverBusinessEntityEditService, ILookupEditService lookupEditService, JsonSerializerSettings jsonSettings,IServiceProvider serviceProvider)
         {
             this.baseEntityEditService = baseEntityEditService;
@@ -430,6 +430,7 @@ namespace Silver.Services.EditorServices
             bProperty.Domain = new BusinessEntity.Domain();
             bProperty.Label.LabelText = baseProperty.Label.LabelText;
             bProperty.BaseEntityPropertyName = baseProperty.BaseEntityPropertyName;
+            bProperty.Name = baseProperty.BaseEntityPropertyName;
             switch (baseEntity._Domain)
             {
                 case "ESCRepository":
@@ -840,7 +841,7 @@ namespace Silver.Services.EditorServices
                 foreach (var s in belistToClone)
                 {
                     BusinessEntityListEditModel bel = s.Clone<BusinessEntityListEditModel>(jsonSettings, replaceMap);
-                    bel.EditedName = cbei.BusinessEntityName + "_" + s.Name;
+                    bel.Name = cbei.BusinessEntityName + "_" + s.Name;
                     bel.BusinessEntityName = cbei.BusinessEntityName;
                     bels.Add(bel);
                     ApplyChange(solution, bel);

@@ -43,7 +43,7 @@ namespace Silver.Services.EditorServices
 		public XmlNode GetControllerNode(SilverSolution silverSolution, string controllerName)
 		{
 			var n = silverSolution.ConfigurationManager.ConfigurationFile.DocumentElement
-				.SelectSingleNode($"//BusinessControllers/BusinessController[name={XPathLiteral(controllerName)}]");
+				.SelectSingleNode($"//BusinessControllers/BusinessController[@name={XPathLiteral(controllerName)}]");
 
 			return n;
 		}

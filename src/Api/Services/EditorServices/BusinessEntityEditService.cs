@@ -166,6 +166,7 @@ public class BusinessEntityEditService : IBusinessEntityEditService
                     var newProperty = new Property
                     {
                         BaseEntityPropertyName = property.BaseEntityPropertyName,
+                        Name = property.BaseEntityPropertyName,
                         Label = new Silver.Models.EditModel.BusinessEntity.Label { LabelText = property.BaseEntityPropertyName },
                     };
                     if (property.PrimaryKey)
@@ -190,7 +191,7 @@ public class BusinessEntityEditService : IBusinessEntityEditService
         }
         var _result = cm.CopyBusinessEntity(solution.ConfigurationManager.ConfigurationFile, bse.Name, $"{bse.Name}_{counter}");
         OnBaseEntityAffected?.Invoke(solution);
-        _list = null;
+        CleanCache(solution);
         return _result;
 
     }

@@ -19,3 +19,9 @@ INSERT INTO Customer VALUES (4, 'Umbrella', 'Rotterdam', 1, NULL, NULL, NULL);
 INSERT INTO Orders VALUES ('f1000000-0000-0000-0000-000000000001', 1, 120.5, 'A-1');
 INSERT INTO Orders VALUES ('f1000000-0000-0000-0000-000000000002', 1, 80, 'A-2');
 INSERT INTO Orders VALUES ('f1000000-0000-0000-0000-000000000003', 2, 42, 'G-1');
+CREATE TABLE Product (ProductId int PRIMARY KEY, Name nvarchar(100), Price float, Discontinued tinyint);
+CREATE TABLE Supplier (SupplierId uniqueidentifier PRIMARY KEY, Name nvarchar(100));
+
+INSERT INTO Product VALUES (1, 'Widget', 2.5, 0);
+INSERT INTO Product VALUES (2, 'Gadget', 10, 1);
+INSERT INTO Supplier VALUES ('a1000000-0000-0000-0000-000000000001', 'Acme Supplies');
