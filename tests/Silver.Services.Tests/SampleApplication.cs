@@ -45,7 +45,7 @@ public static class SampleApplication
     public static IServiceScope CreateScope(IServiceCollection registered = null)
     {
         _ = Path;
-        WebApplicationBuilder builder = WebApplication.CreateBuilder();
+        WebApplicationBuilder builder = WebApplication.CreateBuilder(["--hostBuilder:reloadConfigOnChange=false"]);
         builder.Configuration["SilverJwtSecret"] = "a test secret that is long enough for HS256 signing";
         builder.Configuration["SolutionVariables:Variables:0:Name"] = "Region";
         builder.Configuration["SolutionVariables:Variables:0:Value"] = "EU";
