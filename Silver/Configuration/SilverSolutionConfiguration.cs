@@ -8,7 +8,9 @@ public class SilverSolutionConfiguration
 {
     public string ID { get; set; }
 
-    public string SolutionName { get; set; }
+    // The same as Name (the training-data submission reads this one).
+    [System.Xml.Serialization.XmlIgnore, Newtonsoft.Json.JsonIgnore]
+    public string SolutionName { get => Name; set => Name = value; }
 
     // The solution's name, as users and the central store know it.
     public string Name { get; set; }

@@ -24,12 +24,16 @@ namespace Silver.Services
 
         public IConfiguration Configuration { get; }
 
-        public MarketService()
+        // The Silver Market's address: the host's setting SilverMarketUrl, else the Market's own default.
+        private string MarketUrl => Configuration["SilverMarketUrl"] ?? "https://localhost:44386";
+
+        public MarketService(IConfiguration configuration)
         {
       
+            Configuration = configuration;
             _httpClient = new HttpClient
             {
-                BaseAddress = new Uri("https://localhost:44386")
+                BaseAddress = new Uri(MarketUrl)
             };
 
         }
@@ -115,7 +119,7 @@ namespace Silver.Services
             {
                 var httpClient = new HttpClient
                 {
-                    BaseAddress = new Uri("https://localhost:44386"),
+                    BaseAddress = new Uri(MarketUrl),
                     Timeout = TimeSpan.FromSeconds(2)
                 };
                 var response = await httpClient.GetAsync("/api/User/Connection");

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Newtonsoft.Json;
 using Silver.Blazor.Editor.Services;
 using Silver.Configuration;
+using Silver.License;
 using Silver.Models.EditModel.Solution;
 using Silver.Services.Authentication;
 using Silver.Services.ActionFlow;
@@ -144,6 +145,7 @@ namespace Silver.Services
             services.AddActionFlowCompiler();
             services.AddHttpContextAccessor();
             services.AddHttpClient("SilverAIDataCollection");
+            services.TryAddSingleton<ISilverLicenseHandler, SilverLicenseHandler>();
             services.TryAddScoped<IActionFlowDataCollectionService, ActionFlowDataCollectionService>();
             return services;
         }

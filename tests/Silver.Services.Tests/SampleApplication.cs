@@ -53,8 +53,10 @@ public static class SampleApplication
         builder.Services.AddScoped<NavigationManager, RecordingNavigationManager>();
         builder.Services.UseEditorServices();
         builder.Services.UseRuntimeServices();
+        builder.Services.AddActionFlowDataCollection();
         registered?.UseEditorServices();
         registered?.UseRuntimeServices();
+        registered?.AddActionFlowDataCollection();
         IServiceScope scope = builder.Build().Services.CreateScope();
         ((IHostEnvironmentNavigationManager)scope.ServiceProvider.GetRequiredService<NavigationManager>()).Initialize("http://localhost/", "http://localhost/");
         return scope;
