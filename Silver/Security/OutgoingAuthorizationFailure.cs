@@ -10,6 +10,7 @@ public enum OutgoingAuthorizationFailure
     Configuration,
     RequestRejected,
     RequestForbidden,
-    // The action runtime names the 401 rejection Unauthorized.
-    Unauthorized = RequestRejected
+    // The action runtime's name for a sign-in still needed: a web-service action waits for it (IsAuthorizationRetrySafe)
+    // only while its request has not been sent; a 401 (RequestRejected) is raised without CanSignIn and is only reported.
+    Unauthorized = SignInRequired
 }
