@@ -65,6 +65,7 @@ public class LookupEditService : ILookupEditService
     public bool Delete(SilverSolution solution, string lookupName)
     {
         var res = configurationMaintenance.DeleteLookUp(solution.ConfigurationManager.ConfigurationFile, lookupName);
+        CleanCache(solution);
         return res;
     }
 

@@ -18,7 +18,7 @@ namespace Silver.Services.EditorServices
             var parent = solution.ConfigurationManager.ConfigurationFile.SelectSingleNode("//" + parentNodeName);
             if (parent == null)
             {
-                parent = solution.ConfigurationManager.ConfigurationFile.CreateElement(parentNodeName);
+                parent = solution.ConfigurationManager.ConfigurationFile.CreateElement(parentNodeName.Split('/').Last());
                 solution.ConfigurationManager.ConfigurationFile.DocumentElement.AppendChild(parent);
                 parent = solution.ConfigurationManager.ConfigurationFile.SelectSingleNode("//" + parentNodeName);
             }

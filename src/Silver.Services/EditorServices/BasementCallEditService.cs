@@ -53,6 +53,8 @@ namespace Silver.Services.EditorServices
             }
 
             isLoading = true; 
+            try
+            {
             var nodeList = this.GetNodes(silverSolution);
 
             var bag = new ConcurrentBag<BasementCallEditModel>();
@@ -85,7 +87,11 @@ namespace Silver.Services.EditorServices
 
             basementCalls = bag.OrderBy(x => x.Name).ToList();
             cachedSolutionId = silverSolution.Configuration.ID;
+            }
+            finally
+            {
             isLoading = false;
+            }
             OnLoadComplete?.Invoke();
             return basementCalls;
         }

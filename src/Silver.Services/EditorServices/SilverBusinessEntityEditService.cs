@@ -102,6 +102,7 @@ namespace Silver.Services.EditorServices
 		public SilverActionResult DeleteOrphanSbe(SilverSolution solution, string sbeName)
 		{
 			var result = cm.DeleteSilverBusinessEntity(solution.ConfigurationManager.ConfigurationFile, "", sbeName);
+			CleanCache(solution);
 			if (result)
 			{
 				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, cm.Errors, sbeName + " removed successfully!", null);
@@ -112,6 +113,7 @@ namespace Silver.Services.EditorServices
 		public SilverActionResult Delete(SilverSolution solution, string silverBusinessController, string sbeName)
 		{
 			var result = cm.DeleteSilverBusinessEntity(solution.ConfigurationManager.ConfigurationFile, silverBusinessController, sbeName);
+			CleanCache(solution);
 			if (result)
 			{
 				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, cm.Errors, sbeName + " removed successfully!", null);

@@ -31,6 +31,10 @@ public class BusinessEntityListEditModel : BaseEditModel
     [XmlAttribute("businessEntityName")]
     public string BusinessEntityName { get; set; }
 
+    // Where an entity of the list leads, e.g. "/customer/$$Local:Customer.Properties.CustomerId$$".
+    [XmlAttribute("navigationUrl")]
+    public string NavigationUrl { get; set; }
+
     // The id of the card (BeCard) the list shows its entities with.
     [XmlAttribute("cardTemplate")]
     public string CardTemplate { get; set; }

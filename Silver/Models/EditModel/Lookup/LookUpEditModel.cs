@@ -1,4 +1,5 @@
 using System.Xml.Serialization;
+using Silver.Configuration;
 using StjJsonIgnore = System.Text.Json.Serialization.JsonIgnoreAttribute;
 
 namespace Silver.Models.EditModel.Lookup;
@@ -15,6 +16,9 @@ public class LookUpEditModel : BaseEditModel
     // Identifies the lookup in the designer for the session; given when the editor loads it.
     [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
     public string Id { get; set; }
+
+    // The base entity and columns the lookup reads.
+    public LookUpDomainBase Base { get; set; }
 
     // A copy of the stored definition, with a new Id and no tracker.
     public LookUpEditModel Clone()
