@@ -175,6 +175,7 @@ public class DefinitionEditorTests
         saved = editor.Save();
         Assert.DoesNotContain("Order", Names(saved, "BusinessEntities/BusinessEntity"));
         Assert.DoesNotContain("OrderList", Names(saved, "BusinessEntityLists/BusinessEntityList"));
+        Assert.DoesNotContain("Order", editor.Get<IBusinessEntityEditService>().GetList(editor.Demo).Select(e => e.Name));
         Assert.Null(editor.Runtime.GetController("Order"));
         Assert.Empty(editor.Runtime.GetController("Customer").Configuration.SubControllers);
         Assert.Contains("Acme", (await editor.Runtime.GetSbelAsync("Customer", [])).Select(e => e.Data.Property("Name").ValueToString));

@@ -185,6 +185,7 @@ namespace Silver.Services.EditorServices
 				{
 					ctrls.Remove(ctrl);
 				}
+				OnBusinessEntityAffected?.Invoke(solution);
 				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, cm.Errors, result, null);
 			}
 
