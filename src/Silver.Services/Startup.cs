@@ -34,7 +34,7 @@ namespace Silver.Services
             services.TryAddSingleton<IDataTypeService, DataTypeService>();
             services.AddSingleton<EditorServices.ISearchEditService, EditorServices.SearchEditService>();
             services.AddSingleton<EditorServices.IConfigurationEditService, EditorServices.ConfigurationEditService>();
-            services.AddSingleton<EditorServices.ICardEditorService, EditorServices.CardEditorService>();
+            services.AddScoped<EditorServices.ICardEditorService, EditorServices.CardEditorService>();
             services.AddSingleton<EditorServices.ILayoutEditService, EditorServices.LayoutEditService>();
             services.AddScoped<EditorServices.IActionEditService, EditorServices.ActionEditService>();
             services.AddScoped<IEntityDependencyService, EntityDependencyService>();

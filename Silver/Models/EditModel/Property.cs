@@ -24,9 +24,9 @@ public class Property
     [XmlAttribute("booleanFalseValue")]
     public string BooleanFalseValue { get; set; }
 
-    public Label Label { get; set; }
+    public Label Label { get; set; } = new();
 
-    public Input Input { get; set; }
+    public Input Input { get; set; } = new();
 
     public Domain Domain { get; set; }
 

@@ -67,7 +67,7 @@ public class SearchEditService : ISearchEditService
                 var found = businessEntitiesFound.FirstOrDefault(x => x.Name == controller.SilverBusinessEntities.SilverBusinessEntity.Name);
                 if (found != null || SearchInDept(controller, searchTerm, matchCase, matchWhole))
                 {
-                    controller.SilverBusinessEntity = found;
+                    controller.SilverBusinessEntity ??= found;
                     result.Add(controller);
                 }
             }

@@ -46,7 +46,7 @@ namespace Silver.Blazor.Editor.Services
 
             var dbColumn = solutionCache.ColumnInfos.FirstOrDefault(x =>
                 string.Equals(x.TABLE_NAME, property.BaseEntity.BusinessObjectName, StringComparison.OrdinalIgnoreCase) &&
-                string.Equals(x.COLUMN_NAME, property.BaseEntityPropertyName, StringComparison.OrdinalIgnoreCase));
+                string.Equals(x.COLUMN_NAME, property.Domain.OleDB.DataColumnName ?? property.BaseEntityPropertyName, StringComparison.OrdinalIgnoreCase));
             if (dbColumn == null)
                 return "Data table info is not available";
 
@@ -79,7 +79,7 @@ namespace Silver.Blazor.Editor.Services
 
             var dbColumn = solutionCache.ColumnInfos.FirstOrDefault(x =>
                 string.Equals(x.TABLE_NAME, property.BaseEntity.BusinessObjectName, StringComparison.OrdinalIgnoreCase) &&
-                string.Equals(x.COLUMN_NAME, property.BaseEntityPropertyName, StringComparison.OrdinalIgnoreCase));
+                string.Equals(x.COLUMN_NAME, property.Domain.OleDB.DataColumnName ?? property.BaseEntityPropertyName, StringComparison.OrdinalIgnoreCase));
             if (dbColumn != null)
             {
                 return dbColumn;

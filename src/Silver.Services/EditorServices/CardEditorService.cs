@@ -30,7 +30,7 @@ public class CardEditorService : ICardEditorService
 
     public T Clone<T>(T obj)
     {
-        var serialized = JsonConvert.SerializeObject(obj, settings);
+        var serialized = JsonConvert.SerializeObject(obj, typeof(T), settings);
         T result = JsonConvert.DeserializeObject<T>(serialized, settings);
         if (result is BaseEditModel baseModel)
         {
@@ -85,6 +85,11 @@ public class CardEditorService : ICardEditorService
 
     public void Paste(ICardControl control, ICardContainer parent, CardPasteTypes pasteType)
     {
+        if (ClipboardIsCut) //a cut control leaves its place first, so that a paste in the same container finds its target
+        {
+            ClipboardItemOriginalParent.Controls.Remove(ClipboardItem);
+        }
+
         switch (pasteType)
         {
             case CardPasteTypes.Inside:
@@ -113,7 +118,6 @@ public class CardEditorService : ICardEditorService
 
         if (ClipboardIsCut) //if its cut we delete the stored control
         {
-            ClipboardItemOriginalParent.Controls.Remove(ClipboardItem);
             ClipboardItem = null;
             ClipboardItemOriginalParent = null;
         }

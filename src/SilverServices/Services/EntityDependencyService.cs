@@ -20,6 +20,7 @@ using Silver.Models.EditModel.Solution;
 using Silver.Models.Template;
 using Silver.Services.EditorServices;
 using Silver.Configuration;
+using Silver.Security;
 using Silver.Services.EditorServices.Customization;
 
 namespace Silver.Services
@@ -68,7 +69,7 @@ namespace Silver.Services
         {
             References = new List<string>();
             SilverDependencyEditModel dependencies = GetSubDependencies(solution, baseComponentModel, includeData);
-            DependencySqlGenerator dependencySqlGenerator = new(solution.Configuration.Domains.OleDB.FirstOrDefault()!.ConnectionString);
+            DependencySqlGenerator dependencySqlGenerator = new(new Decryptor(SecurityUtils.GenerateKey(solution.Configuration.ID, 1)).Decrypt(solution.Configuration.Domains.OleDB.FirstOrDefault()!.ConnectionString));
             dependencySqlGenerator.GenerateDependencyScripts(dependencies, includeData);
             DependencyScripts = dependencySqlGenerator.DependencyScripts;
             return dependencies;

@@ -25,17 +25,17 @@ public class Property
     [XmlAttribute("uiPriority")]
     public int UiPriority { get; set; }
 
-    public Label Label { get; set; }
+    public Label Label { get; set; } = new();
 
-    public Input Input { get; set; }
+    public Input Input { get; set; } = new();
 
     public Domain Domain { get; set; }
 
-    public Search Search { get; set; }
+    public Search Search { get; set; } = new();
 
-    public List List { get; set; }
+    public List List { get; set; } = new();
 
-    public Source Source { get; set; }
+    public Source Source { get; set; } = new();
 
     public Validators Validators { get; set; } = new();
 

@@ -1,3 +1,4 @@
+using System.Xml;
 using System.Xml.Serialization;
 using Silver.Models.Authorizations;
 using StjJsonIgnore = System.Text.Json.Serialization.JsonIgnoreAttribute;
@@ -19,6 +20,13 @@ public class SASolutionEditModel : BaseEditModel
     // Read and written apart from the rest of the node by AuthorizationConfigurationSerializer (secrets are encrypted).
     [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
     public AuthorizationConfiguration Authorizations { get; set; }
+
+    // The entries the editor does not change (file, language, variables, mail...), written back as they were read.
+    [XmlAnyAttribute]
+    public XmlAttribute[] OtherAttributes { get; set; }
+
+    [XmlAnyElement]
+    public XmlElement[] OtherElements { get; set; }
 }
 
 public class SolutionDomains
@@ -26,6 +34,10 @@ public class SolutionDomains
     public ODataDomains ODataDomains { get; set; }
 
     public ExactOnlineDomains ExactOnlineDomains { get; set; }
+
+    // The OLE DB domains, kept as they were read.
+    [XmlAnyElement]
+    public XmlElement[] OtherElements { get; set; }
 }
 
 public class ODataDomains
