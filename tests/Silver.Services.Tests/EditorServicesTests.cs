@@ -49,7 +49,9 @@ public class EditorServicesTests
         Assert.Equal(["controller Order"], Names(search.SearchAll(Demo, "OrderList")));
         Assert.Equal(["call CustomerCount", "lookup Customers"], Names(search.SearchCustom(Demo, "customer", includeLookup: true, includeBasement: true)));
         Assert.Equal(["entity Customer"], Names(search.SearchCustom(Demo, "dataType:boolean", includeBusiness: true)));
-        Assert.Empty(search.SearchCustom(Demo, "Customer", matchCase: true, matchWhole: true, includeLookup: true));
+        Assert.Equal(["lookup Customers"], Names(search.SearchCustom(Demo, "Customers", matchCase: true, matchWhole: true, includeLookup: true)));
+        Assert.Empty(search.SearchCustom(Demo, "Customer", matchWhole: true, includeLookup: true));
+        Assert.Empty(search.SearchCustom(Demo, "customers", matchCase: true, includeLookup: true));
 
         Get<ISilverBusinessEntityEditService>(scope).GetList(Demo);
         BusinessControllerEditModel customer = Get<ISilverControllerEditService>(scope).GetController(Demo, "Customer");
@@ -74,6 +76,7 @@ public class EditorServicesTests
         XmlDocument document = SilverApplication.Instance.Configuration.ApplicationDocument;
         XmlNode original = document.SelectSingleNode("//Solutions/Solution[@name='Demo']").Clone();
         AuthorizationConfiguration liveAuthorizations = Demo.Configuration.Authorizations;
+        List<Silver.Configuration.SilverSolutionDomainOData> liveDomains = Demo.Configuration.Domains.OData.ToList();
         string file = Path.Combine(SampleApplication.Path, "Xml", "SilverApplication.xml");
         try
         {
@@ -143,7 +146,7 @@ public class EditorServicesTests
             current.ParentNode.ReplaceChild(original, current);
             SilverApplication.Instance.Configuration.SaveConfiguration();
             Demo.Configuration.Authorizations = liveAuthorizations;
-            Demo.Configuration.Domains.OData.Clear();
+            Demo.Configuration.Domains.OData = liveDomains;
         }
     }
 
