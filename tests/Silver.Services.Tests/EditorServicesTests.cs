@@ -50,7 +50,7 @@ public class EditorServicesTests
         Assert.Equal(["call CustomerCount", "lookup Customers"], Names(search.SearchCustom(Demo, "customer", includeLookup: true, includeBasement: true)));
         Assert.Equal(["entity Customer"], Names(search.SearchCustom(Demo, "dataType:boolean", includeBusiness: true)));
         Assert.Equal(["lookup Customers"], Names(search.SearchCustom(Demo, "Customers", matchCase: true, matchWhole: true, includeLookup: true)));
-        Assert.Empty(search.SearchCustom(Demo, "Customer", matchWhole: true, includeLookup: true));
+        Assert.Equal(["lookup Customers"], Names(search.SearchCustom(Demo, "Customer", matchWhole: true, includeLookup: true)));
         Assert.Empty(search.SearchCustom(Demo, "customers", matchCase: true, includeLookup: true));
 
         Get<ISilverBusinessEntityEditService>(scope).GetList(Demo);

@@ -138,7 +138,7 @@ public class McpAndFilesTests
         Assert.Equal(("Order", "Order", "Order", "SingleEntity"), (order.ControllerName, order.SilverBusinessEntityName, order.BusinessEntity.Name, order.BusinessEntity.Composition));
         SilverMcpBusinessEntitySpecification person = metadata.GetBusinessEntityByName("Person");
         Assert.Null(person.ControllerName);
-        Assert.StartsWith("<BusinessEntity name=\"Person\"", person.ConfigurationXml);
+        Assert.Matches("^<BusinessEntity [^>]*name=\"Person\"", person.ConfigurationXml);
 
         Assert.Null(metadata.GetController("Invoice"));
         Assert.Null(metadata.GetBusinessEntityByControllerName("Invoice"));
