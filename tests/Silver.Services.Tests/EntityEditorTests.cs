@@ -123,6 +123,35 @@ public class EntityEditorTests
         });
     }
 
+    [Fact]
+    public async Task SavedDefinitionsKeepWhatTheEditModelsDoNotName()
+    {
+        await Edit(async (scope, demo) =>
+        {
+            IEditorService editor = Get<IEditorService>(scope);
+            editor.LoadEntities(demo);
+            SilverBusinessEntityEditModel sbe = Get<ISilverBusinessEntityEditService>(scope).GetList(demo).Single(x => x.Name == "Customer");
+            // Customer's controller (with its silver business entity), business entity and base entity, changed and written as the editor writes them.
+            foreach (BaseEditModel model in new BaseEditModel[] { sbe.SilverBusinessController, sbe.BusinessEntity, sbe.BusinessEntity.BaseEntities.Single() })
+            {
+                model.ChangeTracker.IsChanged = true;
+                editor.ApplyChange(demo, model);
+            }
+            editor.SaveSolution(demo);
+            demo.ConfigurationManager.ConfigurationFile.Load(demo.ConfigurationManager.ConfigurationPath);
+            editor.ReloadEntities(demo);
+
+            // Display text, extended method, sub-controller with its Where, search defaults (on a boolean) and the default value still work.
+            IControllerService controllers = Get<IControllerService>(scope);
+            Silver.BusinessEntities.SilverBusinessEntity acme = await controllers.GetSbeAsync("Customer", "1");
+            Assert.Equal("Acme", acme.Data.DisplayText);
+            Assert.Equal(["A-1", "A-2"], (await controllers.GetSubController("Customer", acme.Data, "Orders")).Select(o => o.Data.Property("Reference").ValueToString).Order());
+            Assert.Equal("Acme is deactivated.", controllers.ExecuteExtendedMethod("Deactivate", acme, true).MainMessage);
+            Assert.Equal(["City EQ Utrecht", "Active EQ 1"], Get<ISearchService>(scope).GetControllerDefaultSearchFields("Customer").Select(f => $"{f.PropertyName} {f.Operator} {f.Value}"));
+            Assert.Equal("Amsterdam", (await controllers.GetNewSbe("Customer")).Data.Property("City").Value);
+        });
+    }
+
     // The method IsLarge (is x over 100?) saved into the solution, called with the order's amount.
     private static MethodCallerAction IsLarge(IServiceScope scope, SilverSolution demo)
     {

@@ -1,3 +1,4 @@
+using System.Xml;
 using System.Xml.Serialization;
 using StjJsonIgnore = System.Text.Json.Serialization.JsonIgnoreAttribute;
 
@@ -36,4 +37,11 @@ public class Property
     // The database column behind the property, looked up when the editor loads the base entity.
     [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
     public DbColumnInfo DbColumnInfo { get; set; }
+
+    // What the editor does not change (data storage, input control...), written back as it was read.
+    [XmlAnyAttribute, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public XmlAttribute[] OtherAttributes { get; set; }
+
+    [XmlAnyElement, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public XmlElement[] OtherElements { get; set; }
 }

@@ -1,5 +1,7 @@
+using System.Xml;
 using System.Xml.Serialization;
 using Silver.Models.Actions;
+using StjJsonIgnore = System.Text.Json.Serialization.JsonIgnoreAttribute;
 
 namespace Silver.Models.EditModel.BusinessEntity;
 
@@ -9,6 +11,10 @@ public class Label
     public string LabelText { get; set; }
 
     public MethodCallerAction AlwaysShowHeaderMethod { get; set; }
+
+    // What the editor does not change (header text, icon, navigation URL...), written back as it was read.
+    [XmlAnyAttribute, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public XmlAttribute[] OtherAttributes { get; set; }
 }
 
 public class Input
@@ -23,6 +29,10 @@ public class Input
     public bool ShowOnUpdate { get; set; }
 
     public MethodCallerAction ReadOnlyMethod { get; set; }
+
+    // What the editor does not change (isCurrency...), written back as it was read.
+    [XmlAnyAttribute, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public XmlAttribute[] OtherAttributes { get; set; }
 }
 
 public class Domain
@@ -50,6 +60,10 @@ public class Search
     public string SearchField { get; set; }
 
     public MethodCallerAction SearchFieldMethod { get; set; }
+
+    // What the editor does not change (the default search value and operator...), written back as it was read.
+    [XmlAnyAttribute, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public XmlAttribute[] OtherAttributes { get; set; }
 }
 
 public class List
@@ -78,4 +92,8 @@ public class Source
     public MethodCallerAction IdentifierMethod { get; set; }
 
     public MethodCallerAction DefaultValueMethod { get; set; }
+
+    // What the editor does not change (default value, dynamic identifier...), written back as it was read.
+    [XmlAnyAttribute, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public XmlAttribute[] OtherAttributes { get; set; }
 }

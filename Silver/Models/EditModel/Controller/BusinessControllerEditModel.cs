@@ -1,3 +1,4 @@
+using System.Xml;
 using System.Xml.Serialization;
 using Silver.Models.Actions;
 using Silver.Models.EditModel.SilverBusinessEntity;
@@ -38,6 +39,10 @@ public class BusinessControllerEditModel : BaseEditModel
     // The silver business entity named in SilverBusinessEntities, linked when the editor loads it.
     [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
     public SilverBusinessEntityEditModel SilverBusinessEntity { get; set; }
+
+    // What the editor does not change (extended methods...), written back as it was read.
+    [XmlAnyElement, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public XmlElement[] OtherElements { get; set; }
 }
 
 public class SilverBusinessEntities
@@ -67,6 +72,13 @@ public class SubController
     public string BusinessController { get; set; }
 
     public MethodCallerAction VisibilityMethodAction { get; set; }
+
+    // What the editor does not change (the list shown, the Where constraints), written back as it was read.
+    [XmlAnyAttribute, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public XmlAttribute[] OtherAttributes { get; set; }
+
+    [XmlAnyElement, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public XmlElement[] OtherElements { get; set; }
 }
 
 public class EventTriggers

@@ -1,3 +1,4 @@
+using System.Xml;
 using System.Xml.Serialization;
 using Silver.Models.EditModel.BusinessEnitytList;
 using Silver.Models.EditModel.BusinessEntity;
@@ -33,6 +34,10 @@ public class SilverBusinessEntityEditModel : BaseEditModel
 
     [XmlIgnore, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
     public BusinessControllerEditModel SilverBusinessController { get; set; }
+
+    // What the editor does not change (the display text...), written back as it was read.
+    [XmlAnyAttribute, StjJsonIgnore, Newtonsoft.Json.JsonIgnore]
+    public XmlAttribute[] OtherAttributes { get; set; }
 }
 
 public class MainList
