@@ -64,6 +64,12 @@ public class ActionIntegrationTests
         Assert.Equal(Math.Round(8 * Math.PI, 2) + 100, Convert.ToDouble(results["area"]), 6);
         Assert.Equal("REPORT for Acme", results["label"]);
         Assert.Same(acme.Data, results["customer"]);
+
+        // A refused delivery reaches the next action as a failed send.
+        SampleApplication.Mail.FailNextDelivery = true;
+        results = await RunMethod(scope, methodId, ("path", report, ActionVariableTypes.String), ("to", "boss@demo.local", ActionVariableTypes.String),
+            ("customer", acme.Data, ActionVariableTypes.BusinessEntity));
+        Assert.Equal(false, results["sent"]);
     }
 
     private static List<string> Toasts(IServiceScope scope) =>

@@ -187,6 +187,7 @@ namespace Silver.Services
             {
                 this.BreakpointResult = await HitBreakPoint(sendMailAction, BreakpointPosition.Post);
             }
+            await MapIncomingVariables(sendMailAction);
             await RunAction(sendMailAction.Action);
         }
 
