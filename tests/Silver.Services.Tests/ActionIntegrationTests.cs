@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Silver.Application;
@@ -113,41 +112,24 @@ public class ActionIntegrationTests
     // after 3 s.
     private static HttpListener Serve(Func<HttpListenerRequest, string, int, (int Status, string Body)> handle, out string address)
     {
-        TcpListener probe = new(IPAddress.Loopback, 0);
-        probe.Start();
-        address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        HttpListener listener = new();
-        listener.Prefixes.Add(address + "/");
-        listener.Start();
         Dictionary<string, int> counts = new();
-        _ = Task.Run(async () =>
+        return SampleApplication.Serve(async (context, body) =>
         {
-            while (listener.IsListening)
+            string path = context.Request.Url.AbsolutePath;
+            int count;
+            lock (counts)
             {
-                HttpListenerContext context = await listener.GetContextAsync();
-                string body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-                int count;
-                lock (counts)
-                {
-                    counts[context.Request.Url.AbsolutePath] = count = counts.GetValueOrDefault(context.Request.Url.AbsolutePath) + 1;
-                }
-
-                _ = Task.Run(async () =>
-                {
-                    (int status, string text) = handle(context.Request, body, count);
-                    if (context.Request.Url.AbsolutePath.StartsWith("/slow"))
-                    {
-                        await Task.Delay(3000);
-                    }
-
-                    context.Response.StatusCode = status;
-                    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
-                    context.Response.Close();
-                });
+                counts[path] = count = counts.GetValueOrDefault(path) + 1;
             }
-        });
-        return listener;
+
+            (int Status, string Body) reply = handle(context.Request, body, count);
+            if (path.StartsWith("/slow"))
+            {
+                await Task.Delay(3000);
+            }
+
+            return reply;
+        }, out address);
     }
 
     [Fact]

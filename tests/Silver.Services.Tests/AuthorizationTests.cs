@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -58,37 +57,21 @@ public class AuthorizationTests
     // "METHOD path?query Authorization body".
     private sealed class Server : IDisposable
     {
-        private readonly HttpListener listener = new();
+        private readonly HttpListener listener;
         public readonly List<string> Calls = new();
         public readonly string Address;
 
-        public Server(Func<HttpListenerRequest, Dictionary<string, string>, (int Status, string Body)> handle)
-        {
-            TcpListener probe = new(IPAddress.Loopback, 0);
-            probe.Start();
-            Address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-            probe.Stop();
-            listener.Prefixes.Add(Address + "/");
-            listener.Start();
-            _ = Task.Run(async () =>
+        public Server(Func<HttpListenerRequest, Dictionary<string, string>, (int Status, string Body)> handle) =>
+            listener = SampleApplication.Serve((context, body) =>
             {
-                while (listener.IsListening)
+                HttpListenerRequest request = context.Request;
+                lock (Calls)
                 {
-                    HttpListenerContext context = await listener.GetContextAsync();
-                    HttpListenerRequest request = context.Request;
-                    string body = await new StreamReader(request.InputStream).ReadToEndAsync();
-                    lock (Calls)
-                    {
-                        Calls.Add(string.Join(" ", new[] { request.HttpMethod, request.Url.PathAndQuery, request.Headers["Authorization"], body }.Where(part => !string.IsNullOrEmpty(part))));
-                    }
-
-                    (int status, string text) = handle(request, QueryHelpers.ParseQuery(body).ToDictionary(pair => pair.Key, pair => pair.Value.ToString()));
-                    context.Response.StatusCode = status;
-                    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
-                    context.Response.Close();
+                    Calls.Add(string.Join(" ", new[] { request.HttpMethod, request.Url.PathAndQuery, request.Headers["Authorization"], body }.Where(part => !string.IsNullOrEmpty(part))));
                 }
-            });
-        }
+
+                return Task.FromResult(handle(request, QueryHelpers.ParseQuery(body).ToDictionary(pair => pair.Key, pair => pair.Value.ToString())));
+            }, out Address);
 
         public void Dispose() => listener.Close();
     }

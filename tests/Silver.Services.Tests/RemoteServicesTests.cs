@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Mail;
-using System.Net.Sockets;
 using System.Text;
 using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json.Linq;
@@ -23,31 +22,12 @@ public class RemoteServicesTests
     private static T Get<T>(IServiceScope scope) => scope.ServiceProvider.GetRequiredService<T>();
 
     // A loopback HTTP server recording each request as "METHOD path Authorization" and answering with handle(context, body).
-    private static HttpListener Serve(List<string> calls, Func<HttpListenerContext, string, (int Status, string Body)> handle, out string address)
-    {
-        TcpListener probe = new(IPAddress.Loopback, 0);
-        probe.Start();
-        address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
-        probe.Stop();
-        HttpListener listener = new();
-        listener.Prefixes.Add(address + "/");
-        listener.Start();
-        _ = Task.Run(async () =>
+    private static HttpListener Serve(List<string> calls, Func<HttpListenerContext, string, (int Status, string Body)> handle, out string address) =>
+        SampleApplication.Serve((context, body) =>
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext context;
-                try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
-                string body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
-                lock (calls) calls.Add($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} {context.Request.Headers["Authorization"]}".TrimEnd());
-                (int status, string text) = handle(context, body);
-                context.Response.StatusCode = status;
-                await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
-                context.Response.Close();
-            }
-        });
-        return listener;
-    }
+            lock (calls) calls.Add($"{context.Request.HttpMethod} {context.Request.Url.AbsolutePath} {context.Request.Headers["Authorization"]}".TrimEnd());
+            return Task.FromResult(handle(context, body));
+        }, out address);
 
     // Process environment variables, which the host reads as settings ("__" parts sections), until disposed.
     private sealed class Settings : IDisposable

@@ -1,3 +1,6 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Routing;
@@ -39,6 +42,37 @@ public static class SampleApplication
         File.WriteAllText(applicationXml, File.ReadAllText(applicationXml).Replace("port=\"2525\"", $"port=\"{Mail.Port}\""));
         GlobalConfiguration.Instance.PhysicalApplicationPath = path;
         return path;
+    }
+
+    // A loopback HTTP server on a free port (the stand-in of an outside server): handle(context, its body) answers each
+    // request; the part of handle before its first await runs in the order the requests arrive.
+    public static HttpListener Serve(Func<HttpListenerContext, string, Task<(int Status, string Body)>> handle, out string address)
+    {
+        TcpListener probe = new(IPAddress.Loopback, 0);
+        probe.Start();
+        address = $"http://127.0.0.1:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        HttpListener listener = new();
+        listener.Prefixes.Add(address + "/");
+        listener.Start();
+        _ = Task.Run(async () =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); } catch (Exception) { return; }
+                string body = await new StreamReader(context.Request.InputStream).ReadToEndAsync();
+                Task<(int Status, string Body)> reply = handle(context, body);
+                _ = Task.Run(async () =>
+                {
+                    (int status, string text) = await reply;
+                    context.Response.StatusCode = status;
+                    await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(text));
+                    context.Response.Close();
+                });
+            }
+        });
+        return listener;
     }
 
     // A scope of a host with both registrations, its circuit's NavigationManager initialised as Blazor does.
