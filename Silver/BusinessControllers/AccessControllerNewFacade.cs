@@ -43,7 +43,7 @@ public class AccessControllerNewFacade
         string baseUrl)
     {
         Errors.Clear();
-        SilverBusinessEntity user = CentralStore.QueryOne(ApplicationDocument, "Users", C.COLUMNNAME_USERS_USERID,
+        SilverBusinessEntity user = CentralStore.QueryOne(ApplicationDocument, "SilverUser", C.COLUMNNAME_USERS_USERID,
             CentralStore.UserSelect + "WHERE UPPER(U.USERNAME) = UPPER(?)", userName);
         if (user == null || !string.Equals(user.Data.Property("PASSWORD").ValueToString, passwordHash, StringComparison.OrdinalIgnoreCase))
         {
@@ -132,11 +132,11 @@ public class AccessControllerNewFacade
             "SELECT R.* FROM ROLES R JOIN USERROLES UR ON UR.ROLEID = R.ROLEID WHERE UR.USERID = ? ORDER BY R.Code", userId);
 
     public SilverBusinessEntityList GetSilverUserByUserControllerID(string userControllerId) =>
-        CentralStore.Query(ApplicationDocument, "Users", C.COLUMNNAME_USERS_USERID,
+        CentralStore.Query(ApplicationDocument, "SilverUser", C.COLUMNNAME_USERS_USERID,
             CentralStore.UserSelect + "WHERE UPPER(U.USERCONTROLLERID) = UPPER(?)", userControllerId);
 
     public SilverBusinessEntityList GetSilverUsersByEmail(string email) =>
-        CentralStore.Query(ApplicationDocument, "Users", C.COLUMNNAME_USERS_USERID,
+        CentralStore.Query(ApplicationDocument, "SilverUser", C.COLUMNNAME_USERS_USERID,
             CentralStore.UserSelect + "WHERE UPPER(U.EMAIL) = UPPER(?)", email);
 
     public bool ResetUserPasswordByName(string userName, string solutionName, string remoteIp, out Guid userId,
@@ -171,7 +171,7 @@ public class AccessControllerNewFacade
 
     private SilverBusinessEntity FindUser(string where, object value)
     {
-        SilverBusinessEntity user = CentralStore.QueryOne(ApplicationDocument, "Users", C.COLUMNNAME_USERS_USERID,
+        SilverBusinessEntity user = CentralStore.QueryOne(ApplicationDocument, "SilverUser", C.COLUMNNAME_USERS_USERID,
             CentralStore.UserSelect + "WHERE " + where, value);
         if (user == null)
         {

@@ -50,7 +50,7 @@ public class SilverUserController
     public SilverBusinessEntity RetrieveEntity(Guid userId)
     {
         Errors.Clear();
-        SilverBusinessEntity user = CentralStore.QueryOne(Document, "Users", AccessControllerFacadeConstants.COLUMNNAME_USERS_USERID,
+        SilverBusinessEntity user = CentralStore.QueryOne(Document, "SilverUser", AccessControllerFacadeConstants.COLUMNNAME_USERS_USERID,
             "SELECT * FROM USERS WHERE USERID = ?", userId);
         if (user == null)
         {
@@ -62,7 +62,7 @@ public class SilverUserController
 
     // Null when no user has this name.
     public SilverBusinessEntity SearchByUsername(string userName) =>
-        CentralStore.QueryOne(Document, "Users", AccessControllerFacadeConstants.COLUMNNAME_USERS_USERID,
+        CentralStore.QueryOne(Document, "SilverUser", AccessControllerFacadeConstants.COLUMNNAME_USERS_USERID,
             "SELECT * FROM USERS WHERE UPPER(USERNAME) = UPPER(?)", userName);
 
     // Writes every column of the user's row (as RetrieveEntity read it).

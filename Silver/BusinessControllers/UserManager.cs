@@ -44,7 +44,7 @@ public class UserManager
         string solutionName = SolutionName;
         if (string.IsNullOrEmpty(solutionName))
         {
-            solutionName = CentralStore.QueryOne(ApplicationConfiguration.ApplicationDocument, "Users",
+            solutionName = CentralStore.QueryOne(ApplicationConfiguration.ApplicationDocument, "SilverUser",
                 AccessControllerFacadeConstants.COLUMNNAME_USERS_USERID, "SELECT * FROM USERS WHERE USERID = ?", userId)?
                 .Data.Property(AccessControllerFacadeConstants.COLUMNNAME_USERS_SOLUTIONNAME).ValueToString;
         }

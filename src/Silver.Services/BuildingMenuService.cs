@@ -12,7 +12,7 @@ namespace Silver.Services
 {
     public class BuildingMenuService : IBuildingMenuService
     {
-        public Errors Errors { get; set; }
+        public Errors Errors { get; set; } = new Errors();
         private readonly ISolutionService _solutionService;
         private readonly ILanguageService _languageService;
         private SilverSolution? currentSolution;

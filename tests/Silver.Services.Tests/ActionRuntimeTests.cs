@@ -44,9 +44,10 @@ public class ActionRuntimeTests
         await Run(scope, flow);
 
         // Created in the customer's city, moved, read back; two branches listed and deactivated, their names collected by
-        // the list loop; the table loop continues until its third row and breaks; the list is deleted.
+        // the list loop; the table loop continues until its third row and breaks; the list is deleted; a missing customer
+        // is not deleted.
         Assert.Contains("Moved: Branch in Haarlem", Toasts(scope));
-        Assert.Contains("Summary: Branch;Shop;Acme,Branch,Globex, 3 of 2", Toasts(scope));
+        Assert.Contains("Summary: Branch;Shop;Acme,Branch,Globex, 3 of 2 False Customer  was not found.", Toasts(scope));
         Assert.Empty(await Get<IControllerService>(scope).GetSbelAsync("Customer", [new SearchFieldModel { PropertyName = "City", Operator = "EQ", Value = "Haarlem" }]));
     }
 
@@ -85,7 +86,7 @@ public class ActionRuntimeTests
         Assert.Equal("Delft", (await controllers.GetSbeAsync("Customer", "2")).Data.Property("City").Value);
         Assert.Empty(await controllers.GetSbelAsync("Customer", [new SearchFieldModel { PropertyName = "Name", Operator = "EQ", Value = "Contact" }]));
         RecordingNavigationManager navigation = (RecordingNavigationManager)Get<NavigationManager>(scope);
-        Assert.Equal(["customers"], navigation.Navigations);
+        Assert.Equal(["customers/Globex"], navigation.Navigations);
 
         // Declined: the confirm's cancel branch alerts; a cancelled input reloads the page.
         seen.Clear();
@@ -94,7 +95,7 @@ public class ActionRuntimeTests
         Assert.Equal(["loading True Working", "Move? Move to Delft?", "Kept Nothing changed", "loading False"], seen);
         giveCity = false;
         await Run(scope, Flow(scope, "ui-flow.yaml"), "2");
-        Assert.Equal(["customers", "reload customers"], navigation.Navigations);
+        Assert.Equal(["customers/Globex", "reload customers/Globex"], navigation.Navigations);
     }
 
     [Fact]
@@ -157,7 +158,12 @@ public class ActionRuntimeTests
         Assert.NotEqual(archive.ActionId, copy.ActionId);
         Assert.False(((UserAction)copy).Published);
         Assert.Equal(["Archive", "Archive copy"], actions.GetUserActions(demo, "Customer").Select(action => action.Name).Where(name => name.StartsWith("Archive")));
-        Assert.Equal("Archive", actions.CloneAction(archive).Name);
+        IAction clone = actions.CloneAction(archive);
+        Assert.Equal("Archive", clone.Name);
+        Assert.Empty(clone.GetAllChildActions().Select(action => action.ActionId).Intersect(archive.GetAllChildActions().Select(action => action.ActionId)));
+        clone.Name = "Archive clone";
+        await actions.SaveAction(demo, clone);
+        Assert.Equal(["Archive", "Archive copy", "Archive clone"], actions.GetUserActions(demo, "Customer").Select(action => action.Name).Where(name => name.StartsWith("Archive")));
 
         // A zip of actions is read back; importing an existing action needs overwrite.
         string zip = Path.Combine(SampleApplication.Path, "actions.zip");

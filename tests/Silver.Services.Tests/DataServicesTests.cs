@@ -108,8 +108,14 @@ public class DataServicesTests
         caller.RequiredParameters[0].Parameter = new SilverParameter { Value = "4.5", ParameterType = SilverParameterType.Constant };
         XmlNode source = Attach(scope, "//BusinessEntity[@name='Order']/BaseEntity/Property[@name='Amount']", "Source");
         Attach(scope, "//BusinessEntity[@name='Order']/BaseEntity/Property[@name='Amount']/Source", "DefaultValueMethod", caller);
-        Assert.Equal(9.0, (await Get<IControllerService>(scope).GetNewSbe("Order")).Data.Property("Amount").Value);
+        XmlNode reference = Attach(scope, "//BusinessEntity[@name='Order']/BaseEntity/Property[@name='Reference']", "Source");
+        Attach(scope, "//BusinessEntity[@name='Order']/BaseEntity/Property[@name='Reference']/Source", "DefaultValueMethod", caller);
+        IBusinessEntity newOrder = (await Get<IControllerService>(scope).GetNewSbe("Order")).Data;
+        Assert.Equal(9.0, newOrder.Property("Amount").Value);
+        // A text property's default is the method's Object result.
+        Assert.Equal("4.5 doubled", newOrder.Property("Reference").Value);
         source.ParentNode.RemoveChild(source);
+        reference.ParentNode.RemoveChild(reference);
 
         // A method that returns no boolean gives none.
         Assert.False(await methods.RunMethodCaller<bool>(new BusinessEntityMethodEvaluatorContext(acme.Data), caller, "Visible"));

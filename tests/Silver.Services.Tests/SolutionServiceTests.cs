@@ -81,6 +81,9 @@ public class SolutionServiceTests
         List<Floor> floors = menu.GetFloors();
         Assert.Equal(["root", "Sales"], floors.Where(menu.ValidateFloor).Select(f => f.FloorID));
         Assert.Equal(["Orders"], floors[1].Rooms.Where(menu.ValidateRoom).Select(r => r.RoomID));
+        Room guarded = new() { RoomID = "Guarded", Active = true, InternalAllowed = true, Security = new SecurityConfiguration { Method = "IsManager" } };
+        Assert.Equal(["Orders"], floors[1].Rooms.Append(guarded).Where(menu.ValidateRoom).Select(r => r.RoomID));
+        Assert.Equal("SilverBuildingMenu.EvaluateSecurity: Basementcall expected", Assert.Single(menu.Errors).Message);
         Assert.True(menu.IsRootLink(floors[0]));
         Assert.False(menu.IsRootLink(floors[1]));
         List<ControllerReference> links = menu.GetRootControllers(floors[0]);

@@ -46,9 +46,9 @@ public class ValueEvaluatorServiceTests
             action.LocalVariables.Add(new ActionVariable(action, "Local:Total", 3, ActionVariableTypes.Number));
             action.LocalVariables.Add(new ActionVariable(action, "Local:Customer", acme, ActionVariableTypes.BusinessEntity));
             action.LocalVariables.Add(new ActionVariable(action, "Local:Tags", new List<string> { "a", "b" }, ActionVariableTypes.Other));
-            Assert.Equal("3 Acme 2 Demo Ltd s3cr3t-api-key EU admin@demo.local $$Local:Missing$$",
+            Assert.Equal("3 Acme 2 Demo Ltd s3cr3t-api-key EU admin@demo.local 1 $$Local:Missing$$",
                 values.GetParameterValue("$$Local:Total$$ $$Local:Customer.Properties.Name$$ $$Local:Tags.Count$$ $$Env:CompanyName$$ " +
-                    "$$Secret:ApiKey$$ $$AppEnv:Region$$ $$Security:EMAIL$$ $$Local:Missing$$", action));
+                    "$$Secret:ApiKey$$ $$AppEnv:Region$$ $$Security:EMAIL$$ $$Security:UserControllerID$$ $$Local:Missing$$", action));
 
             Assert.Equal("abc 1234.50", values.GetParameterValue("$$System:Lower[ABC]$$ $$System:FormatNumber[1234.5,0.00]$$", action));
             Assert.True(Guid.TryParse(values.GetParameterValue("$$System:NewGuid$$", action), out _));

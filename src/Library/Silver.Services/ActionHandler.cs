@@ -202,6 +202,7 @@ public partial class ActionHandler
             BreakpointResult = await HitBreakPoint(deleteEntityAction, BreakpointPosition.End);
         }
 
+        await MapIncomingVariables(deleteEntityAction);
         await RunAction(deleteEntityAction.Action);
     }
 }

@@ -57,6 +57,7 @@ namespace Silver.Services
                 switch (rp.Type)
                 {
                     case ActionVariableTypes.Undefined or ActionVariableTypes.String or
+                    ActionVariableTypes.Text or ActionVariableTypes.Object or
                     ActionVariableTypes.Json or
                     ActionVariableTypes.Xml or
                     ActionVariableTypes.Base64:

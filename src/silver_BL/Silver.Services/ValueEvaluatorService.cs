@@ -87,6 +87,7 @@ namespace Silver.Services
 
                 case SilverParameterType.String:
                 case SilverParameterType.ParameterTemplate:
+                case SilverParameterType.Url:
                     BaseAction evaluatorAction = new BaseAction();
                     evaluatorAction.LocalVariables.Add(new ActionVariable(evaluatorAction, "Local:" + be.Configuration.Name, be, ActionVariableTypes.Note));
                     return GetParameterValue(parameter, evaluatorAction);

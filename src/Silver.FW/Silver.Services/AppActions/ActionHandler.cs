@@ -383,6 +383,7 @@ namespace Silver.Services
                 this.BreakpointResult = await this.HitBreakPoint(updateEntityListAction, BreakpointPosition.After);
             }
 
+            await this.MapIncomingVariables(updateEntityListAction);
             await this.RunAction(updateEntityListAction.Action);
         }
 
@@ -453,6 +454,7 @@ namespace Silver.Services
                 this.BreakpointResult = await this.HitBreakPoint(deleteEntityListAction, BreakpointPosition.After);
             }
 
+            await this.MapIncomingVariables(deleteEntityListAction);
             await this.RunAction(deleteEntityListAction.Action);
         }
 

@@ -494,6 +494,11 @@ namespace Silver.Services
 			{
 				Console.WriteLine(("action cloned"));
 
+				var actionJson = JsonConvert.SerializeObject(action, jsonSettings);
+				foreach (var child in action.GetAllChildActions())
+					actionJson = actionJson.Replace(child.ActionId, Guid.NewGuid().ToString());
+				action = (IAction)JsonConvert.DeserializeObject(actionJson, action.GetType(), jsonSettings);
+
 				switch (action)
 				{
 					case UserAction:
@@ -621,6 +626,10 @@ namespace Silver.Services
 					case SilverParameterType.Environment:
 						c.PropertyParameter.Result = valueEvaluatorService.GetParameterValue(c.PropertyParameter,action);
 						break;
+
+					default:
+						c.PropertyParameter.Result = c.PropertyParameter.Value;
+						break;
 				}
 
 				c.PropertyParameter.ParameterType = SilverParameterType.Value;
@@ -636,6 +645,10 @@ namespace Silver.Services
 					case SilverParameterType.Local:
 					case SilverParameterType.Environment:
 						c.PropertyValueParameter.Result = valueEvaluatorService.GetParameterValue(c.PropertyValueParameter,action);
+						break;
+
+					default:
+						c.PropertyValueParameter.Result = c.PropertyValueParameter.Value;
 						break;
 				}
 
