@@ -123,6 +123,8 @@ namespace Silver.Services
 
                                 if (result.Result != SilverActionResult.SilverActionsResults.Success)
                                 {
+                                    setVarAction.SuccessStatus = false;
+                                    setVarAction.ErrorMessage = string.Join(", ", result.Errors.Select(error => error.Message));
                                     continue;
                                 }
 
@@ -244,7 +246,7 @@ namespace Silver.Services
                                     var variableAv = GetAvailableSourceByID(setVarAction, variableItem.TargetVariable);
                                     var sourceAction = GetActionById(variableAv.SourceActionID);
 
-                                    sourceAction.UpdateVariable(variableAv.ID, resultDateTime);
+                                    sourceAction.UpdateVariable(variableAv.ID, resultInt.HasValue ? resultInt : (object)resultDateTime);
                                 }
                                 else
                                 {
@@ -391,7 +393,7 @@ namespace Silver.Services
                                 resultBytes = incomingData.Variable as byte[];
                                 break;
                             case "html":
-                                pdfgs.HtmlString = incomingData.Variable.ToString();
+                                pdfgs.HtmlString = incomingData.Variable is byte[] html ? Encoding.UTF8.GetString(html) : incomingData.Variable.ToString();
                                 var resultms = await this.pdfGenerator.HtmlStringToPdfAsync(pdfgs);
                                 resultBytes = resultms.ToArray();
                                 break;

@@ -64,6 +64,8 @@ namespace Silver.Services
                                         case "DataType":
                                             actionVariable.Variable = fileExtension;
                                             break;
+                                        default:
+                                            continue;
                                     }
                                     loadFileAction.LocalVariables.Add(actionVariable);
 

@@ -271,11 +271,11 @@ namespace Silver.Services
             var sbeSourceName = getEntityAction.Name + ":" + getEntityAction.TargetName;
             if (SourceSbes.ContainsKey(sbeSourceName))
             {
-                SourceSbes[sbeSourceName] = sbe.Data;
+                SourceSbes[sbeSourceName] = sbe?.Data;
             }
             else
             {
-                SourceSbes.Add(sbeSourceName, sbe.Data);
+                SourceSbes.Add(sbeSourceName, sbe?.Data);
             }
         }
         private async Task PreRunAction(UpdateEntityAction updateEntity)
@@ -289,11 +289,11 @@ namespace Silver.Services
             var sbeSourceName = updateEntity.Name + ":" + updateEntity.TargetName;
             if (SourceSbes.ContainsKey(sbeSourceName))
             {
-                SourceSbes[sbeSourceName] = sbe.Data;
+                SourceSbes[sbeSourceName] = sbe?.Data;
             }
             else
             {
-                SourceSbes.Add(sbeSourceName, sbe.Data);
+                SourceSbes.Add(sbeSourceName, sbe?.Data);
             }
         }
         private void MapLocalVariables(IAction action)

@@ -82,7 +82,7 @@ public class ActionRuntimeTests
 
         await Run(scope, Flow(scope, "ui-flow.yaml"), "2");
         Assert.Equal(["loading True Working", "Move? Move to Delft?", "UpdateEntity in Delft", "CreateEntity in Delft", "refresh", "loading False"], seen);
-        Assert.Contains("Planned: 01/08/2026 09:00:00 True 3 Contact", Toasts(scope));
+        Assert.Contains("Planned: 01/08/2026 09:00:00 True 2 Contact 5 False", Toasts(scope));
         Assert.Equal("Delft", (await controllers.GetSbeAsync("Customer", "2")).Data.Property("City").Value);
         Assert.Empty(await controllers.GetSbelAsync("Customer", [new SearchFieldModel { PropertyName = "Name", Operator = "EQ", Value = "Contact" }]));
         RecordingNavigationManager navigation = (RecordingNavigationManager)Get<NavigationManager>(scope);
@@ -128,6 +128,9 @@ public class ActionRuntimeTests
         IBusinessEntity acme = (await controllers.GetSbeAsync("Customer", "1")).Data, globex = (await controllers.GetSbeAsync("Customer", "2")).Data,
             initech = (await controllers.GetSbeAsync("Customer", "3")).Data;
         List<bool> visible = [], enabled = [];
+        // The enable rule may also name the entity's property on its right side.
+        archive.EnableConstraints.Constraint.Add(new() { PropertyParameter = new() { Value = "Utrecht" }, Operator = archive.EnableConstraints.Constraint[0].Operator, DataType = "string",
+            PropertyValueParameter = new() { ParameterType = Silver.Models.SilverModels.SilverParameterType.SbeProperty, Value = "City" } });
         foreach (IBusinessEntity customer in new[] { acme, globex, initech })
         {
             visible.Add(await actions.EvaluateUserActionVisibility(demo, archive, customer));
@@ -217,6 +220,12 @@ public class ActionRuntimeTests
         await queue.CancelAction(handler);
         await running.WaitAsync(TimeSpan.FromSeconds(20));
         Assert.True(handler.TaskCompleted);
+        Assert.Empty(await queue.GetUsersActiveActions(user));
+
+        // A flow that fails outside its actions (a display label of a kind the handler does not evaluate) leaves the queue too.
+        UserAction labelled = (UserAction)Flow(scope, "ui-flow.yaml");
+        labelled.DisplayLabel.ParameterType = Silver.Models.SilverModels.SilverParameterType.Url;
+        await Assert.ThrowsAsync<NotImplementedException>(() => Run(scope, labelled, "2"));
         Assert.Empty(await queue.GetUsersActiveActions(user));
 
         // A single-run action belongs to its circuit: the circuit going down cancels it.

@@ -41,6 +41,9 @@ public class IfAction : DoubleExitAction
 // Runs SecondAction (the body) while the conditions hold, then Action.
 public class WhileLoopAction : IfAction
 {
+    // Set by a break action inside the body; the loop resets it.
+    [JsonIgnore, XmlIgnore]
+    public bool Break { get; set; }
 }
 
 // Runs SecondAction (the body) once for each item of the variable LoopTarget, then Action.
@@ -116,6 +119,13 @@ public abstract class LoopControlAction : BaseAction
                     loop.Break = true;
                 }
 
+                return;
+            }
+
+            if (action is WhileLoopAction whileLoop && action.ActionId == loopTarget)
+            {
+                // A continue needs no flag: the body has returned and the loop tests its conditions again.
+                whileLoop.Break = this is not ContinueLoop;
                 return;
             }
         }

@@ -110,6 +110,15 @@ namespace Silver.Services
                 case UpdateEntityAction updateEntityAction:
                     await RunUpdateAction(updateEntityAction);
                     break;
+                case UpdateEntityListAction updateEntityListAction:
+                    await RunUpdateListAction(updateEntityListAction);
+                    break;
+                case ConfirmAction confirmAction:
+                    await RunConfirmAction(confirmAction);
+                    break;
+                case AlertAction alertAction:
+                    await RunAlertAction(alertAction);
+                    break;
 
                 default:
                     break;
@@ -330,7 +339,7 @@ namespace Silver.Services
 
 
             var sbeSourceName = getEntityAction.Name + ":" + getEntityAction.TargetName;
-            getEntityAction.LocalVariables.Add(new ActionVariable() { Name = sbeSourceName, Variable = sbe.Data, SourceAction = sbeSourceName });
+            getEntityAction.LocalVariables.Add(new ActionVariable() { Name = sbeSourceName, Variable = sbe?.Data, SourceAction = sbeSourceName });
         }
 
 

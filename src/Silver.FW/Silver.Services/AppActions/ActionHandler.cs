@@ -162,7 +162,7 @@ namespace Silver.Services
                             var files = inputValue as Dictionary<string, byte[]>;
                             if (files != null && files.Count > 0)
                             {
-                                action.Variable = files.First();
+                                action.Variable = files;
                             }
                         }
                         else
@@ -369,9 +369,11 @@ namespace Silver.Services
                 {
                     case "Error":
                         action.Variable = updateEntityListAction.ErrorMessage;
+                        updateEntityListAction.LocalVariables.Add(action);
                         continue;
                     case "Success":
                         action.Variable = updateEntityListAction.SuccessStatus;
+                        updateEntityListAction.LocalVariables.Add(action);
                         continue;
                 }
             }
@@ -440,9 +442,11 @@ namespace Silver.Services
                 {
                     case "Error":
                         action.Variable = deleteEntityListAction.ErrorMessage;
+                        deleteEntityListAction.LocalVariables.Add(action);
                         continue;
                     case "Success":
                         action.Variable = deleteEntityListAction.SuccessStatus;
+                        deleteEntityListAction.LocalVariables.Add(action);
                         continue;
                 }
             }

@@ -638,7 +638,7 @@ namespace Silver.Services
 				switch (c.PropertyValueParameter.ParameterType)
 				{
 					case SilverParameterType.SbeProperty:
-						c.PropertyValueParameter.Result = be.Property(c.PropertyValueParameter.Name).ValueToString;
+						c.PropertyValueParameter.Result = be.Property(c.PropertyValueParameter.Value).ValueToString;
 						break;
 
 					case SilverParameterType.Class:
@@ -701,6 +701,11 @@ namespace Silver.Services
 					Console.WriteLine((e.Message));
 					await actionQueueService.ActionEnded(userService.GetLoggedInUser(null), actionHandler);
 					Console.WriteLine(("Task was cancelled."));
+				}
+				catch (Exception)
+				{
+					await actionQueueService.ActionEnded(userService.GetLoggedInUser(null), actionHandler);
+					throw;
 				}
 			}
 			catch (Exception e)

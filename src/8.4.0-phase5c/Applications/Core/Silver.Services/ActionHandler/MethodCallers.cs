@@ -280,7 +280,10 @@ namespace Silver.Services
                     case "Success":
                         actionVariable.Variable = downloadAction.SuccessStatus;
                         break;
+                    default:
+                        continue;
                 }
+                downloadAction.LocalVariables.Add(actionVariable);
             }
             await MapIncomingVariables(downloadAction);
             await RunAction(downloadAction.Action);
@@ -500,7 +503,10 @@ namespace Silver.Services
                     case "Success":
                         actionVariable.Variable = methodCaller.SuccessStatus;
                         break;
+                    default:
+                        continue;
                 }
+                methodCaller.LocalVariables.Add(actionVariable);
             }
             if (returnResults != null)
             {
@@ -535,6 +541,11 @@ namespace Silver.Services
             {
                 whileAction.SecondAction.CleanLocalVariables();
                 await RunAction(whileAction.SecondAction);
+                if (whileAction.Break)
+                {
+                    whileAction.Break = false;
+                    break;
+                }
             }
             if (whileAction.PostActionBreakpoint || this.BreakpointResult == BreakpointResult.Break)
             {
