@@ -156,6 +156,7 @@ public class DefinitionEditorTests
         Assert.True(controllers.Delete(editor.Demo, "Order_Cloned"));
         Assert.DoesNotContain("Order_Cloned", Names(editor.Save(), "BusinessControllers/BusinessController"));
         Assert.Null(editor.Runtime.GetController("Order_Cloned"));
+        Assert.Null(controllers.GetControllerBySBEName(editor.Demo, "Order_Cloned"));
         Assert.Equal(SilverActionsResults.Success, editor.Get<ISilverBusinessEntityEditService>().DeleteOrphanSbe(editor.Demo, "Order_Cloned").Result);
         SilverActionResult clone = controllers.DeleteWithAllRelations(editor.Demo, "Order_Cloned_1");
         Assert.Equal(SilverActionsResults.Success, clone.Result);
@@ -249,5 +250,12 @@ public class DefinitionEditorTests
         Assert.Equal(["CustomerCount", "Now"], calls.GetList(editor.Demo).Select(c => c.Name));
         Assert.Null(calls.GetBasementCall(editor.Demo, "BasementCall:SmallestOrder"));
         Assert.Null(editor.Runtime.BasementCallExecute("BasementCall:SmallestOrder", "OleDB", "Demo"));
+
+        // After another solution's calls were loaded, a call is looked up among the solution's own.
+        XmlDocument other = new();
+        other.LoadXml("<Solution />");
+        Assert.Empty(calls.GetList(new SilverSolution { Configuration = new() { ID = "other" }, ConfigurationManager = new() { ConfigurationFile = other } }));
+        Assert.Equal("Now", calls.GetBasementCallByName(editor.Demo, "Now").Name);
+        Assert.Equal("CustomerCount", calls.GetBasementCall(editor.Demo, "BasementCall:CustomerCount").Name);
     }
 }

@@ -52,6 +52,9 @@ public class EditorServicesTests
         Assert.Equal(["lookup Customers"], Names(search.SearchCustom(Demo, "Customers", matchCase: true, matchWhole: true, includeLookup: true)));
         Assert.Equal(["lookup Customers"], Names(search.SearchCustom(Demo, "Customer", matchWhole: true, includeLookup: true)));
         Assert.Empty(search.SearchCustom(Demo, "customers", matchCase: true, includeLookup: true));
+        // A list of strings or numbers is searched item by item.
+        Assert.True(search.SearchInDept(new { Names = new List<string> { "Acme", "Globex" } }, "globex", false, false));
+        Assert.True(search.SearchInDept(new { Ids = new List<int> { 7, 42 } }, "Ids:42", false, true));
 
         Get<ISilverBusinessEntityEditService>(scope).GetList(Demo);
         BusinessControllerEditModel customer = Get<ISilverControllerEditService>(scope).GetController(Demo, "Customer");
@@ -197,6 +200,7 @@ public class EditorServicesTests
         designer.Paste(card.Controls[0], card, CardPasteTypes.Before);
         Assert.Equal("[c],[c],a,b,[c]", Layout(card));
         Assert.Same(panel, card.Controls[0]);
+        Assert.True(panel.AllowPaste);
         designer.CutItem(b, card);
         designer.Paste(a, card, CardPasteTypes.Replace);
         Assert.Equal("[c],[c],b,[c]", Layout(card));

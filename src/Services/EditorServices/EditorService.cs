@@ -867,6 +867,8 @@ namespace Silver.Services.EditorServices
                     sderialized.BusinessEntity = secondBSE;
                     addedSBEs.Add(sderialized);
                     var bController = silverControlerEditService.GetControllerBySBEName(solution, sbe.Name);
+                    if (bController == null) //a silver business entity without a controller is cloned without one
+                        continue;
                     var clone =
                         bController.Clone<BusinessControllerEditModel>(jsonSettings, replaceMap);
                     clone.Name = sderialized.Name;

@@ -114,8 +114,14 @@ public class SearchEditService : ISearchEditService
 
                 foreach (var item in enumerable)
                 {
+                    // A string or a value in the list is compared to the term, as a property of its own would be
+                    if (item != null && (item is string || !item.GetType().IsClass))
+                    {
+                        if (IsSearchMatch(item.ToString(), term, matchCase, matchWhole) && (columnName == null || property.Name.Trim().ToLower() == columnName.ToLower()))
+                            return true;
+                    }
                     // Check if the item in the list is an instance of a custom class
-                    if (SearchInDept(item, searchTerm, matchCase, matchWhole)) // Recursively check for nested objects
+                    else if (SearchInDept(item, searchTerm, matchCase, matchWhole)) // Recursively check for nested objects
                         return true; // Early exit on match
                 }
             }

@@ -112,7 +112,7 @@ namespace Silver.Services.EditorServices
 
         public BasementCallEditModel GetBasementCallByName(SilverSolution silverSolution, string basementCallName)
         {
-            if (basementCalls == null)
+            if (basementCalls == null || silverSolution.Configuration.ID != cachedSolutionId)
             { 
                 this.GetList(silverSolution);
             }
@@ -122,7 +122,7 @@ namespace Silver.Services.EditorServices
 
         public BasementCallEditModel GetBasementCall(SilverSolution silverSolution, string basementCall)
         {
-            if (basementCalls == null)
+            if (basementCalls == null || silverSolution.Configuration.ID != cachedSolutionId)
             {
                 this.GetList(silverSolution);
             }

@@ -118,6 +118,10 @@ public class CardEditorService : ICardEditorService
 
         if (ClipboardIsCut) //if its cut we delete the stored control
         {
+            if (ClipboardItem is ICardContainer pasted) //the pasted containers take pastes again
+            {
+                SetAllowPasteDeep(pasted, true);
+            }
             ClipboardItem = null;
             ClipboardItemOriginalParent = null;
         }

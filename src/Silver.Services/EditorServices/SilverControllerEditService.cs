@@ -157,7 +157,7 @@ namespace Silver.Services.EditorServices
 		{
 			var node = solution.ConfigurationManager.ConfigurationFile
 				.SelectSingleNode($"//BusinessControllers/BusinessController[SilverBusinessEntities/SilverBusinessEntity/@name = {XPathLiteral(SbeName)}]");
-			var ctrl = GetController(node);
+			var ctrl = node == null ? null : GetController(node);
 			return ctrl;
 		}
 		public SilverActionResult DeleteWithAllRelationsTestRun(SilverSolution solution, string controllerName)
