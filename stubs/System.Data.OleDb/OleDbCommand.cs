@@ -1,4 +1,4 @@
-// Stand-in for System.Data.OleDb.OleDbCommand (Windows only): runs the SQL on SQLite, binding plain `?` placeholders in order.
+// Stand-in for System.Data.OleDb.OleDbCommand (Windows only): runs the SQL on SQLite, binding plain `?` placeholders in order (`[dbo].` names the file's own tables).
 using System.Data.Common;
 using System.Text;
 using Microsoft.Data.Sqlite;
@@ -166,7 +166,8 @@ public sealed class OleDbCommand : DbCommand, ICloneable
         return command;
     }
 
-    // OLE DB parameters are positional: the n-th plain `?` outside literals, quoted names and comments becomes `?n`.
+    // OLE DB parameters are positional: the n-th plain `?` outside literals, quoted names and comments becomes `?n`
+    // (and the schema `[dbo].` becomes `main.`).
     internal static string NumberPlaceholders(string sql)
     {
         var result = new StringBuilder(sql.Length + 16);
@@ -176,6 +177,11 @@ public sealed class OleDbCommand : DbCommand, ICloneable
             var c = sql[i];
             switch (c)
             {
+                // SQL Server's default schema is the file's own: [dbo].[Table] is main.[Table].
+                case '[' when string.Compare(sql, i, "[dbo].", 0, 6, StringComparison.OrdinalIgnoreCase) == 0:
+                    result.Append("main");
+                    i += 4;
+                    break;
                 case '\'':
                 case '"':
                 case '[':

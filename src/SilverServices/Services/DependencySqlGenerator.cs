@@ -168,7 +168,7 @@ ORDER BY ORDINAL_POSITION;", tableName);
 
     private static string ScriptData(OleDbConnection connection, string tableName, string qualifiedName, bool hasIdentity)
     {
-        DataTable rows = Query(connection, "SELECT * FROM " + Quote(tableName) + ";");
+        DataTable rows = Query(connection, "SELECT * FROM " + qualifiedName + ";");
         if (rows.Rows.Count == 0)
         {
             return string.Empty;
