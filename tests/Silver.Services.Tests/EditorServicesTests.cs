@@ -255,6 +255,12 @@ public class EditorServicesTests
         Assert.Equal("Valid type", dataTypes.DataTypeValidation(Column("Active", "boolean", true), Demo));
         Assert.Equal("Invalid Type, property Active type: \"boolean\" doesn't match the initial type: \"int\"", dataTypes.DataTypeValidation(Column("Active", "boolean"), Demo));
         Assert.Equal("Data table info is not available", dataTypes.DataTypeValidation(Column("Region", "string"), Demo));
+
+        // A database that cannot be read is reported as an error, not as a table without the column.
+        SilverSolution unreadable = new() { Configuration = new() { ID = "unreadable" } };
+        unreadable.Configuration.Domains.OleDB.Add(new() { Identifier = "Demo", ConnectionString = new Silver.Security.Encryptor(Silver.Security.SecurityUtils.GenerateKey("unreadable", 1))
+            .Encrypt("Data Source=" + Path.Combine(SampleApplication.Path, "missing", "Demo.db")) });
+        Assert.ThrowsAny<System.Data.Common.DbException>(() => dataTypes.DataTypeValidation(Column("CreatedOn", "datetime"), unreadable));
     }
 
     [Fact]

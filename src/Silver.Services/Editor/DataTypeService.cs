@@ -136,7 +136,8 @@ namespace Silver.Blazor.Editor.Services
                     return;
 
                 var tableColumns = GetOledbDatabaseTableColumns(tableName, connectionString);
-                cache.ColumnInfos.AddRange(tableColumns);
+                // A new list, so that a reader outside the lock never sees one being filled.
+                cache.ColumnInfos = cache.ColumnInfos.Concat(tableColumns).ToList();
             }
         }
 
@@ -182,6 +183,7 @@ WHERE
             catch (Exception ex)
             {
                 Console.WriteLine(ex.Message);
+                throw;
             }
             return dbColumnInfo;
         }
