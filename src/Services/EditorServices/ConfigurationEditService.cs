@@ -36,7 +36,7 @@ namespace Silver.Services.EditorServices
                 if (solutionConfigurations != null && !forceReload)
                     return solutionConfigurations;
 
-                XmlNodeList nodeList = SilverApplication.Instance.Configuration.ApplicationDocument.SelectNodes("//Solutions/Solution");
+                List<XmlNode> nodeList = SilverApplication.Instance.Configuration.ApplicationDocument.SelectNodes("//Solutions/Solution").Cast<XmlNode>().ToList();
 
                 var list = new ConcurrentBag<SASolutionEditModel>();
 

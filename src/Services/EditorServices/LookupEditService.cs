@@ -78,7 +78,7 @@ public class LookupEditService : ILookupEditService
         }
         else
         {
-            var nodeList = GetNodes(silverSolution);
+            var nodeList = GetNodes(silverSolution).Cast<XmlNode>().ToList();
             var silverSolutions = new ConcurrentBag<LookUpEditModel>();
             XmlSerializer serializer = new XmlSerializer(typeof(LookUpEditModel));
             int loadCount = 0;

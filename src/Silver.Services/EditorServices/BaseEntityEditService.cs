@@ -51,7 +51,7 @@ namespace Silver.Services.EditorServices
                 return baseEntitiesCache[silverSolution.Configuration.ID];
             
             Console.WriteLine("GetBaseEntityList");
-            var nodeList = GetBaseEntityNodes(silverSolution);
+            var nodeList = GetBaseEntityNodes(silverSolution).Cast<XmlNode>().ToList();
 
             var bag = new ConcurrentBag<BaseEntityEditModel>();
             var serializer = new XmlSerializer(typeof(BaseEntityEditModel));

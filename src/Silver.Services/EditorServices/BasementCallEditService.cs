@@ -55,7 +55,7 @@ namespace Silver.Services.EditorServices
             isLoading = true; 
             try
             {
-            var nodeList = this.GetNodes(silverSolution);
+            var nodeList = this.GetNodes(silverSolution).Cast<XmlNode>().ToList();
 
             var bag = new ConcurrentBag<BasementCallEditModel>();
             int loadCount = 0;

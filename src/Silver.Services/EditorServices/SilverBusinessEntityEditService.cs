@@ -39,7 +39,7 @@ namespace Silver.Services.EditorServices
 			{
 				return sbesCache[silverSolution.Configuration.ID];
 			}
-			XmlNodeList nodeList = GetBusinessEntityNodes(silverSolution);
+			List<XmlNode> nodeList = GetBusinessEntityNodes(silverSolution).Cast<XmlNode>().ToList();
 			var list = new ConcurrentBag<SilverBusinessEntityEditModel>();
 			var loadCount = 0;
 			var businessEntityList = businessEntityListEs.GetList(silverSolution);

@@ -63,7 +63,7 @@ namespace Silver.Services.EditorServices
 			{
 				return controllersCache[silverSolution.Configuration.ID];
 			}
-			XmlNodeList nodeList = GetControllerNodes(silverSolution);
+			List<XmlNode> nodeList = GetControllerNodes(silverSolution).Cast<XmlNode>().ToList();
 			var list = new ConcurrentBag<BusinessControllerEditModel>();
 			var loadCount = 0;
 			var tasks = new List<Task>();

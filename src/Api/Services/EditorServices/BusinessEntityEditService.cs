@@ -56,7 +56,7 @@ public class BusinessEntityEditService : IBusinessEntityEditService
         {
             return businessEntitiesCache[silverSolution.Configuration.ID];
         }
-        XmlNodeList nodeList = GetBusinessEntityNodes(silverSolution);
+        List<XmlNode> nodeList = GetBusinessEntityNodes(silverSolution).Cast<XmlNode>().ToList();
         var list = new ConcurrentBag<BusinessEntityEditModel>();
         var controllers = silverControlerEditService.GetControllersList(silverSolution);
         int loadCount = 0;

@@ -62,11 +62,14 @@ public class BusinessEntityListEditService : IBusinessEntityListEditService
             }
         }
 
-        if (BusinessEntityListCache.ContainsKey(silverSolution.Configuration.ID))
+        lock (_cacheLock)
         {
-            return BusinessEntityListCache[silverSolution.Configuration.ID];
+            if (BusinessEntityListCache.ContainsKey(silverSolution.Configuration.ID))
+            {
+                return BusinessEntityListCache[silverSolution.Configuration.ID];
+            }
         }
-        XmlNodeList nodeList = GetBusinessEntityListNodes(silverSolution);
+        List<XmlNode> nodeList = GetBusinessEntityListNodes(silverSolution).Cast<XmlNode>().ToList();
         var list = new ConcurrentBag<BusinessEntityListEditModel>();
         var serializer = new XmlSerializer(typeof(BusinessEntityListEditModel));
 
@@ -170,9 +173,12 @@ public class BusinessEntityListEditService : IBusinessEntityListEditService
 
     public void CleanCache(SilverSolution solution)
     {
-        if (BusinessEntityListCache.ContainsKey(solution.Configuration.ID))
+        lock (_cacheLock)
         {
-            BusinessEntityListCache.Remove(solution.Configuration.ID);
+            if (BusinessEntityListCache.ContainsKey(solution.Configuration.ID))
+            {
+                BusinessEntityListCache.Remove(solution.Configuration.ID);
+            }
         }
     }
 }
