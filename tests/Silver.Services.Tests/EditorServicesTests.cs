@@ -52,6 +52,9 @@ public class EditorServicesTests
         Assert.Equal(["lookup Customers"], Names(search.SearchCustom(Demo, "Customers", matchCase: true, matchWhole: true, includeLookup: true)));
         Assert.Equal(["lookup Customers"], Names(search.SearchCustom(Demo, "Customer", matchWhole: true, includeLookup: true)));
         Assert.Empty(search.SearchCustom(Demo, "customers", matchCase: true, includeLookup: true));
+        // A list of strings or numbers is searched item by item.
+        Assert.True(search.SearchInDept(new { Names = new List<string> { "Acme", "Globex" } }, "globex", false, false));
+        Assert.True(search.SearchInDept(new { Ids = new List<int> { 7, 42 } }, "Ids:42", false, true));
 
         Get<ISilverBusinessEntityEditService>(scope).GetList(Demo);
         BusinessControllerEditModel customer = Get<ISilverControllerEditService>(scope).GetController(Demo, "Customer");
@@ -197,6 +200,7 @@ public class EditorServicesTests
         designer.Paste(card.Controls[0], card, CardPasteTypes.Before);
         Assert.Equal("[c],[c],a,b,[c]", Layout(card));
         Assert.Same(panel, card.Controls[0]);
+        Assert.True(panel.AllowPaste);
         designer.CutItem(b, card);
         designer.Paste(a, card, CardPasteTypes.Replace);
         Assert.Equal("[c],[c],b,[c]", Layout(card));
@@ -251,6 +255,12 @@ public class EditorServicesTests
         Assert.Equal("Valid type", dataTypes.DataTypeValidation(Column("Active", "boolean", true), Demo));
         Assert.Equal("Invalid Type, property Active type: \"boolean\" doesn't match the initial type: \"int\"", dataTypes.DataTypeValidation(Column("Active", "boolean"), Demo));
         Assert.Equal("Data table info is not available", dataTypes.DataTypeValidation(Column("Region", "string"), Demo));
+
+        // A database that cannot be read is reported as an error, not as a table without the column.
+        SilverSolution unreadable = new() { Configuration = new() { ID = "unreadable" } };
+        unreadable.Configuration.Domains.OleDB.Add(new() { Identifier = "Demo", ConnectionString = new Silver.Security.Encryptor(Silver.Security.SecurityUtils.GenerateKey("unreadable", 1))
+            .Encrypt("Data Source=" + Path.Combine(SampleApplication.Path, "missing", "Demo.db")) });
+        Assert.ThrowsAny<System.Data.Common.DbException>(() => dataTypes.DataTypeValidation(Column("CreatedOn", "datetime"), unreadable));
     }
 
     [Fact]

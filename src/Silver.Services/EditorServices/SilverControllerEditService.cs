@@ -63,7 +63,7 @@ namespace Silver.Services.EditorServices
 			{
 				return controllersCache[silverSolution.Configuration.ID];
 			}
-			XmlNodeList nodeList = GetControllerNodes(silverSolution);
+			List<XmlNode> nodeList = GetControllerNodes(silverSolution).Cast<XmlNode>().ToList();
 			var list = new ConcurrentBag<BusinessControllerEditModel>();
 			var loadCount = 0;
 			var tasks = new List<Task>();
@@ -157,7 +157,7 @@ namespace Silver.Services.EditorServices
 		{
 			var node = solution.ConfigurationManager.ConfigurationFile
 				.SelectSingleNode($"//BusinessControllers/BusinessController[SilverBusinessEntities/SilverBusinessEntity/@name = {XPathLiteral(SbeName)}]");
-			var ctrl = GetController(node);
+			var ctrl = node == null ? null : GetController(node);
 			return ctrl;
 		}
 		public SilverActionResult DeleteWithAllRelationsTestRun(SilverSolution solution, string controllerName)
