@@ -14,7 +14,7 @@ public interface ISilverCsvManager
     /// <param name="updateRows">Indicates whether existing rows should be updated.</param>
     /// <param name="addrows">Indicates whether new rows should be added.</param>
     /// <param name="generateKeys">Indicates whether new keys should be generated.</param>
-    /// <param name="MappedColumns">The mapped columns for the CSV data.</param>
+    /// <param name="MappedColumns">The mapped columns for the CSV data: a CSV column name → the entity property name it fills.</param>
     Task ImportData(SilverBusinessController silverBC, List<ExpandoObject> objectsList, bool updateRows, bool addrows, bool generateKeys, Dictionary<string, string> MappedColumns);
     
     /// <summary>
@@ -25,7 +25,7 @@ public interface ISilverCsvManager
     /// <param name="updateRows">Indicates whether existing rows should be updated.</param>
     /// <param name="addrows">Indicates whether new rows should be added.</param>
     /// <param name="generateKeys">Indicates whether new keys should be generated.</param>
-    /// <param name="MappedColumns">The mapped columns for the CSV data.</param>
+    /// <param name="MappedColumns">The mapped columns for the CSV data: a CSV column name → the entity property name it fills.</param>
     Task ImportData(string controllerName, List<ExpandoObject> objectsList, bool updateRows, bool addrows, bool generateKeys, Dictionary<string, string> MappedColumns);
 
     /// <summary>

@@ -94,21 +94,29 @@ namespace Silver.Services
         {
             string keyColumnName = silverBC.MainBusinessEntity.Data.KeyProperty.BaseMappingBaseEntityPropertyName;
 
-            IEnumerable<IDictionary<string, object>> enumrableList = objectsList;
+            IEnumerable<IDictionary<string, object>> enumrableList = objectsList.Select(row => MapColumns(row, MappedColumns)).ToList();
             List<SearchFieldModel> searchFields = new List<SearchFieldModel>();
             searchFields.Add(new SearchFieldModel { Operator = "IN", PropertyName = keyColumnName, Value = enumrableList.Where(x => x[keyColumnName].ToString().Trim() != "").Select(x => x[keyColumnName].ToString()).ToList() });
 
-            var existingSbel = await _controllerService.GetSbelAsync(silverBC, searchFields, null, null, 0, 1000, null);
+            var existingSbel = await _controllerService.GetSbelAsync(silverBC, searchFields, null, null, 0, objectsList.Count, null);
 
             if (existingSbel.Count > 0 & updateRows)
             {
                 await UpdateExistingRows(silverBC, keyColumnName, enumrableList, existingSbel);
+                if (silverBC.Errors.Count > 0)
+                {
+                    return;
+                }
 
             }
 
             if (addrows)
             {
                 await AddNewRows(silverBC, keyColumnName, enumrableList, existingSbel, generateKeys);
+                if (silverBC.Errors.Count > 0)
+                {
+                    return;
+                }
 
 
             }
@@ -132,6 +140,10 @@ namespace Silver.Services
                 var newSbe = await _controllerService.GetNewSbe(silverBC);
                 ApplyRowValuesToSbe(newSbe, row);
                 await _controllerService.InsertSbeAsync(silverBC, newSbe.Data, true, false);
+                if (silverBC.Errors.Count > 0)
+                {
+                    break;
+                }
             }
         }
 
@@ -153,6 +165,17 @@ namespace Silver.Services
                     break;
                 }
             }
+        }
+
+        // The row with the value of each CSV column that MappedColumns names under the entity property name it maps to.
+        private static IDictionary<string, object> MapColumns(IDictionary<string, object> row, Dictionary<string, string> mappedColumns)
+        {
+            var mapped = new Dictionary<string, object>(row);
+            foreach (var column in (mappedColumns ?? new Dictionary<string, string>()).Where(column => row.ContainsKey(column.Key)))
+            {
+                mapped[column.Value] = row[column.Key];
+            }
+            return mapped;
         }
 
         private static void ApplyRowValuesToSbe(SilverBusinessEntity sbe, IDictionary<string, object> relatedRow)

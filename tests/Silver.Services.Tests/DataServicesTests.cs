@@ -34,6 +34,9 @@ public class DataServicesTests
 
     private static SKBitmap Decode(byte[] image) => SKBitmap.Decode(image);
 
+    // Runs SQL on the Demo solution's database.
+    private static void Demo(string sql) => BusinessEntityStore.Execute("Data Source=" + Path.Combine(SampleApplication.Path, "Db", "Demo.db"), sql);
+
     [Fact]
     public async Task IdentifiersAreComputedOnInsertAndUpdateAndRulesAreApplied()
     {
@@ -219,8 +222,8 @@ public class DataServicesTests
         using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
         ISilverCsvManager csv = Get<ISilverCsvManager>(scope);
         IControllerService controllers = Get<IControllerService>(scope);
-        List<ExpandoObject> rows = csv.ParseCsv("CustomerId;Name;City\n4;Umbrella Corp;Raccoon City\n;Wayne;Gotham\n", ";", true);
-        await csv.ImportData("Customer", rows, true, true, true, null);
+        List<ExpandoObject> rows = csv.ParseCsv("CustomerId;Naam;City\n4;Umbrella Corp;Raccoon City\n;Wayne;Gotham\n", ";", true);
+        await csv.ImportData("Customer", rows, true, true, true, new() { ["Naam"] = "Name" });
 
         Assert.Equal("Umbrella Corp", (await controllers.GetSbeAsync("Customer", "4")).Data.Property("Name").Value);
         SilverBusinessEntity wayne = Assert.Single(await controllers.GetSbelAsync("Customer", [new() { PropertyName = "Name", Operator = "EQ", Value = "Wayne" }]));
@@ -230,6 +233,38 @@ public class DataServicesTests
         umbrella.Data.Property("Name").Value = "Umbrella";
         umbrella.Data.Property("City").Value = "Rotterdam";
         await controllers.UpdateSbeAsync(umbrella.Data);
+
+        // A refused update or insert stops the import: no row is added after it and no success is shown.
+        List<INotification> notes = Get<IUserService>(scope).GetLoggedInUser().Notifications;
+        notes.Clear();
+        Demo("CREATE TRIGGER Refuse BEFORE UPDATE ON Customer WHEN NEW.Name = 'Bad' BEGIN SELECT RAISE(ABORT, 'Name refused'); END");
+        await csv.ImportData("Customer", csv.ParseCsv("CustomerId;Name\n4;Bad\n;Late\n", ";", true), true, true, true, null);
+        Demo("DROP TRIGGER Refuse");
+        await csv.ImportData("Customer", csv.ParseCsv("CustomerId;Name\n50;Twice\n50;Twice\n51;Late\n", ";", true), true, true, false, null);
+        Demo("DELETE FROM Customer WHERE CustomerId = 50");
+        Assert.Equal([INotification.NotificationType.Failed, INotification.NotificationType.Failed], notes.Select(n => n.TypeOfNotification));
+        Assert.Empty(await controllers.GetSbelAsync("Customer", [new() { PropertyName = "Name", Operator = "EQ", Value = "Late" }]));
+    }
+
+    [Fact]
+    public async Task CsvRowsOfMoreThanAThousandExistingKeysAreAllUpdated()
+    {
+        using IServiceScope scope = await UserServiceTests.LogIn("admin", "admin");
+        ISilverCsvManager csv = Get<ISilverCsvManager>(scope);
+        IControllerService controllers = Get<IControllerService>(scope);
+        Demo("WITH RECURSIVE n(i) AS (SELECT 10001 UNION ALL SELECT i + 1 FROM n WHERE i < 11001) INSERT INTO Customer (CustomerId, Name, City) SELECT i, 'Old', 'Bulk' FROM n");
+        try
+        {
+            string text = "CustomerId;Name\n" + string.Concat(Enumerable.Range(10001, 1001).Select(i => $"{i};New\n"));
+            await csv.ImportData("Customer", csv.ParseCsv(text, ";", true), true, true, false, null);
+            List<SearchFieldModel> bulk = [new() { PropertyName = "City", Operator = "EQ", Value = "Bulk" }];
+            Assert.Equal(["New"], (await controllers.GetSbelAsync("Customer", bulk, take: 2000)).Select(c => c.Data.Property("Name").Value).Distinct());
+            Assert.Equal(1001, await controllers.GetSbelCountAsync(controllers.GetController("Customer"), bulk));
+        }
+        finally
+        {
+            Demo("DELETE FROM Customer WHERE City = 'Bulk'");
+        }
     }
 
     [Fact]
