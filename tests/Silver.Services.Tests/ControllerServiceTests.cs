@@ -66,6 +66,14 @@ public class ControllerServiceTests
             SilverActionResult again = await controllers.DeleteSbeAsync(read.Data);
             Assert.Equal(SilverActionsResults.Failed, again.Result);
             Assert.Equal("Customer 5 was not found.", Assert.Single(again.Errors).Message);
+
+            // A refused insert shows its error only.
+            List<INotification> notes = scope.ServiceProvider.GetRequiredService<IUserService>().GetLoggedInUser().Notifications;
+            notes.Clear();
+            SilverBusinessEntity taken = await controllers.GetNewSbe("Customer");
+            taken.Data.KeyProperty.Value = 1;
+            await controllers.InsertSbeAsync(taken.Data);
+            Assert.Equal([INotification.NotificationType.Failed], notes.Select(n => n.TypeOfNotification));
         }
     }
 

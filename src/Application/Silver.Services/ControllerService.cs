@@ -605,7 +605,7 @@ namespace Silver.Services
                 LoadThumbnailProperties(businessEntity);
                 if (saveChanges) silverBc.Create(businessEntity);
                 Errors = silverBc.Errors;
-                if (!suppressNotification){_userService.SetNotification(new Notification() { Message = businessEntity.Configuration.Name + " created!", TypeOfNotification = INotification.NotificationType.Success });}
+                if (!suppressNotification && Errors.Count == 0){_userService.SetNotification(new Notification() { Message = businessEntity.Configuration.Name + " created!", TypeOfNotification = INotification.NotificationType.Success });}
 
                     if (!suppressWarningNotification)
                     {
