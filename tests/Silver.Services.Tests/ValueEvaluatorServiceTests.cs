@@ -27,6 +27,7 @@ public class ValueEvaluatorServiceTests
         {
             Assert.Equal("text", values.GetParameterValue(new SilverParameter { Value = "text", ParameterType = SilverParameterType.Constant }, acme));
             Assert.Equal("admin@demo.local", values.GetParameterValue(new SilverParameter { Value = "EMAIL", ParameterType = SilverParameterType.Security }, acme));
+            Assert.Null(values.GetParameterValue(new SilverParameter { Value = "NOPE", ParameterType = SilverParameterType.Security }, acme));
             Assert.Equal("Acme", values.GetParameterValue(new SilverParameter { Value = "Name", ParameterType = SilverParameterType.BusinessEntityProperty }, acme));
             Assert.Equal("Acme in Utrecht", values.GetParameterValue(new SilverParameter
             {
@@ -51,6 +52,12 @@ public class ValueEvaluatorServiceTests
                     "$$Secret:ApiKey$$ $$AppEnv:Region$$ $$Security:EMAIL$$ $$Security:UserControllerID$$ $$Local:Missing$$", action));
 
             Assert.Equal("abc 1234.50", values.GetParameterValue("$$System:Lower[ABC]$$ $$System:FormatNumber[1234.5,0.00]$$", action));
+            Assert.Equal("[]", values.GetParameterValue("[$$Security:NOPE$$]", action));
+            using (IServiceScope anonymous = SampleApplication.CreateScope())
+            {
+                // Without a user, roles and security properties are empty.
+                Assert.Equal("[  ]", anonymous.ServiceProvider.GetRequiredService<IValueEvaluatorService>().GetParameterValue("[$$Roles:Sales$$ $$Security:EMAIL$$ $$Security:UserControllerID$$]", action));
+            }
             Assert.True(Guid.TryParse(values.GetParameterValue("$$System:NewGuid$$", action), out _));
             Assert.Equal(DateTime.Now.Year.ToString(), values.GetParameterValue("$$System:DateTimeNow[yyyy]$$", action));
             string encrypted = values.GetParameterValue("$$System:Encrypt[hello,key1]$$", action);
@@ -79,7 +86,7 @@ public class ValueEvaluatorServiceTests
     [InlineData("5", "5", "int", "EQ", true)]
     [InlineData("5", "6", "int", "NE", true)]
     [InlineData("2.5", "2", "float", "GT", true)]
-    [InlineData("2026-01-02", "2026-01-02 18:00", "datetime", "GE", true)]
+    [InlineData("2026-01-02", "2026-01-02 18:00", "datetime", "GE", false)]
     [InlineData("2026-01-01", "2026-01-02", "date", "LT", true)]
     [InlineData("10:00", "09:30", "time", "LE", false)]
     [InlineData("1", "true", "boolean", "EQ", true)]

@@ -61,12 +61,12 @@ namespace Silver.Services
             {
 
                 case SilverParameterType.Security:
-                    var prop = Context.SecurityProperties.FirstOrDefault(x => x.MappingPropertyName == parameter.Value);
-                    if (prop.Value is byte[] imageValue)
+                    var prop = Context?.SecurityProperties.FirstOrDefault(x => x.MappingPropertyName == parameter.Value);
+                    if (prop?.Value is byte[] imageValue)
                     {
                         return Convert.ToBase64String(imageValue);
                     }
-                    return prop.Value.ToString();
+                    return prop?.Value?.ToString();
                 case SilverParameterType.Static:
                 case SilverParameterType.Constant:
                     return parameter.Value;
@@ -223,21 +223,21 @@ namespace Silver.Services
                 {
                     if (variableName == "Security:UserControllerID")
                     {
-                        var pkProp = Context.SecurityProperties.FirstOrDefault(x =>
+                        var pkProp = Context?.SecurityProperties.FirstOrDefault(x =>
                             x.PrimaryKey && x.BaseMappingBaseEntityName != "SilverUser");
                         variable = new ActionVariable()
                         {
                             Name = variableName,
-                            Variable = pkProp.Value.ToString()
+                            Variable = pkProp?.Value?.ToString()
                         };
                     }
                     else
                     {
-                        var prop = Context.SecurityProperties.FirstOrDefault(x => x.MappingPropertyName == variableName.Replace("Security:", ""));
+                        var prop = Context?.SecurityProperties.FirstOrDefault(x => x.MappingPropertyName == variableName.Replace("Security:", ""));
                         variable = new ActionVariable()
                         {
                             Name = variableName,
-                            Variable = prop.Value.ToString()
+                            Variable = prop?.Value?.ToString()
                         };
                     }
                 }
@@ -260,7 +260,7 @@ namespace Silver.Services
                     variable = new ActionVariable()
                     {
                         Name = variableName,
-                        Variable = string.Join("|", roles!),
+                        Variable = string.Join("|", roles ?? new List<string>()),
                         Type = ActionVariableTypes.String
                     };
                 }
@@ -1033,7 +1033,7 @@ namespace Silver.Services
                     case "float":
                         return Convert.ToDouble(value);
                     case "datetime":
-                        return DateTime.Parse(value.ToString()).Date;
+                        return DateTime.Parse(value.ToString());
                     case "date":
                         return DateTime.Parse(value.ToString()).Date;
                     case "time":
