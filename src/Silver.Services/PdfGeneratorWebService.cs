@@ -29,6 +29,7 @@ namespace Silver.Services
             string json = JsonConvert.SerializeObject(pdfRequest);
             var data = new StringContent(json, Encoding.UTF8, "application/json");
             var response = await _client.PostAsync("/pdf/convert", data);
+            response.EnsureSuccessStatusCode();
 
             return await response.Content.ReadAsByteArrayAsync();
         }

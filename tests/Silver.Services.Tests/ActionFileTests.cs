@@ -54,6 +54,8 @@ public class ActionFileTests
         Action<DataParserAction>(flow, "Cast").InputParameter.Value = Id(flow, "raw");
         Action<DataParserAction>(flow, "Table").InputParameter.Value = Id(flow, "table");
         Action<ReturnAction>(flow, "Done").ReturnParameters[1].Parameter.Value = Id(flow, "last");
+        // A condition without an operator compares for equality.
+        Action<DataParserAction>(flow, "Table").ParseParameters[0].OrConstraint[0].Constraint[0].Operator = null;
         DataTable table = new();
         table.Columns.Add("City");
         table.Columns.Add("Amount", typeof(double));
@@ -106,6 +108,8 @@ public class ActionFileTests
         using MemoryStream bmp = new();
         SixLabors.ImageSharp.ImageExtensions.SaveAsBmp(new SixLabors.ImageSharp.Image<SixLabors.ImageSharp.PixelFormats.Rgba32>(30, 30), bmp);
         byte[] pdf = Get<ISilverPdfGenerator>(scope).ConvertImageToPdf(png, new Silver.Models.ViewModels.PdfGeneratorSettings());
+        using MemoryStream webKit = await Get<ISilverPdfGenerator>(scope).HtmlStringToPdfAsync(new() { HtmlString = "<p>Hi</p>", Engine = Silver.Models.ViewModels.PdfGeneratorSettings.RenderingEngine.WebKit, Password = "pw" });
+        Assert.Contains("/Encrypt", System.Text.Encoding.ASCII.GetString(webKit.ToArray()));
 
         await Run(scope, flow, new ActionVariable(null, "photo", png, ActionVariableTypes.Data), new ActionVariable(null, "sketch", bmp.ToArray(), ActionVariableTypes.Data),
             new ActionVariable(null, "doc", pdf, ActionVariableTypes.Data), new ActionVariable(null, "page", "<p>Hi</p>", ActionVariableTypes.String));

@@ -175,7 +175,7 @@ public class RemoteServicesTests
     {
         List<string> calls = new();
         using HttpListener server = Serve(calls, (context, body) =>
-            context.Request.Url.AbsolutePath == "/pdf/convert" ? (200, "%PDF " + JObject.Parse(body)["HtmlString"]) : (404, ""), out string address);
+            context.Request.Url.AbsolutePath != "/pdf/convert" ? (404, "") : body.Contains("Fail") ? (500, "Server failure") : (200, "%PDF " + JObject.Parse(body)["HtmlString"]), out string address);
         using Settings settings = new(("SilverPdfUrl", address), ("SilverPdfToken", "pdf-token"));
         using IServiceScope scope = SampleApplication.CreateScope();
 
@@ -183,6 +183,7 @@ public class RemoteServicesTests
         Assert.Equal("%PDF <p>One</p>", Encoding.UTF8.GetString(await pdf.RequestPdf("<p>One</p>", new HtmlToPdfRequest())));
         Assert.Equal("%PDF <p>Two</p>", Encoding.UTF8.GetString(await pdf.RequestPdf("<p>Two</p>", new HtmlToPdfRequest())));
         Assert.Equal(["POST /pdf/convert Bearer pdf-token", "POST /pdf/convert Bearer pdf-token"], calls);
+        await Assert.ThrowsAsync<HttpRequestException>(() => pdf.RequestPdf("<p>Fail</p>", new HtmlToPdfRequest()));
 
         // Without its address the service can't be made.
         Environment.SetEnvironmentVariable("SilverPdfUrl", null);

@@ -69,7 +69,7 @@ public static class DataTableExtensions
         }
 
         int comparison = Compare(cell, value);
-        return field.Operator.Trim().ToUpperInvariant() switch
+        return (field.Operator ?? "EQ").Trim().ToUpperInvariant() switch
         {
             "EQ" or "=" => comparison == 0,
             "GT" => comparison > 0,

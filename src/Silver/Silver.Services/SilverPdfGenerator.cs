@@ -100,6 +100,7 @@ namespace Silver.Services
                 }
 
                 blinkConverter.ConverterSettings = converterSettings;
+                webKitConverter.ConverterSettings = converterSettings;
 
                 PdfDocument? pdfDoc = null;
                 if (!string.IsNullOrWhiteSpace(pr.Url))
