@@ -248,6 +248,7 @@ public class McpAndFilesTests
         (string hash, bool existed) first = await SilverFileService.SaveStreamAsHashAsync(new MemoryStream(pdf), root, default);
         (string hash, bool existed) again = await SilverFileService.SaveStreamAsHashAsync(new MemoryStream(pdf), root, default);
         await SilverFileService.SaveStreamAsHashAsync(new MemoryStream(png), root, default);
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => SilverFileService.SaveStreamAsHashAsync(new MemoryStream(png), root, new CancellationToken(true)));
         Assert.Equal((TempFileService.ComputeSha256Hex(pdf), false, true), (first.hash, first.existed, again.existed));
         Assert.Equal(pdf, File.ReadAllBytes(Path.Combine(root, first.hash)));
         Assert.Equal([first.hash, TempFileService.ComputeSha256Hex(png)], Directory.GetFiles(root).Select(Path.GetFileName).Order());

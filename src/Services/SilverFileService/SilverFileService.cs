@@ -539,16 +539,25 @@ public static class SilverFileService
     {
         var tmp = Path.Combine(root, $"_upload_{Guid.NewGuid():N}.tmp");
         using var sha = SHA256.Create();
-        await using (var fs = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true))
+        string hashHex;
+        try
         {
-            var buffer = new byte[1 << 19];
-            int read;
-            while ((read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length), ct)) > 0)
+            await using (var fs = new FileStream(tmp, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20, useAsync: true))
             {
-                await fs.WriteAsync(buffer.AsMemory(0, read), ct);
+                var buffer = new byte[1 << 19];
+                int read;
+                while ((read = await input.ReadAsync(buffer.AsMemory(0, buffer.Length), ct)) > 0)
+                {
+                    await fs.WriteAsync(buffer.AsMemory(0, read), ct);
+                }
             }
+            hashHex = await ComputeSha256HexOfFileAsync(tmp, ct);
         }
-        var hashHex = await ComputeSha256HexOfFileAsync(tmp, ct);
+        catch
+        {
+            try { System.IO.File.Delete(tmp); } catch { }
+            throw;
+        }
         var finalPath = Path.Combine(root, hashHex);
         var existed = false;
         try
