@@ -3,6 +3,7 @@ using Silver.Application;
 using Silver.BusinessEntities;
 using Silver.Configuration;
 using Silver.Core;
+using Silver.Security;
 using C = Silver.BusinessControllers.AccessControllerFacadeConstants;
 
 namespace Silver.BusinessControllers;
@@ -39,13 +40,13 @@ public class AccessControllerNewFacade
     // The result of the last lookup call.
     public SilverActionResult ActionResult { get; set; }
 
-    public SilverUserSession GetUserCredentials(string userName, string passwordHash, string remoteIp, string userAgent,
+    public SilverUserSession GetUserCredentials(string userName, string password, string remoteIp, string userAgent,
         string baseUrl)
     {
         Errors.Clear();
         SilverBusinessEntity user = CentralStore.QueryOne(ApplicationDocument, "SilverUser", C.COLUMNNAME_USERS_USERID,
             CentralStore.UserSelect + "WHERE UPPER(U.USERNAME) = UPPER(?)", userName);
-        if (user == null || !string.Equals(user.Data.Property("PASSWORD").ValueToString, passwordHash, StringComparison.OrdinalIgnoreCase))
+        if (user == null || !SecurityUtils.VerifyPassword(password, user.Data.Property("PASSWORD").ValueToString))
         {
             Errors.Add(new Error("Username or password is wrong!"));
             return null;
@@ -69,13 +70,13 @@ public class AccessControllerNewFacade
         return CreateSession(FindUser("UPPER(U.EMAIL) = UPPER(?)", email));
     }
 
-    public SilverPartnerSession GetPartnerCredentials(string userName, string passwordHash, string remoteIp,
+    public SilverPartnerSession GetPartnerCredentials(string userName, string password, string remoteIp,
         string userAgent)
     {
         Errors.Clear();
         SilverBusinessEntity partner = CentralStore.QueryOne(ApplicationDocument, "Partners", "PARTNERID",
             "SELECT * FROM PARTNERS WHERE UPPER(USERNAME) = UPPER(?)", userName);
-        if (partner == null || !string.Equals(partner.Data.Property("PASSWORD").ValueToString, passwordHash, StringComparison.OrdinalIgnoreCase))
+        if (partner == null || !SecurityUtils.VerifyPassword(password, partner.Data.Property("PASSWORD").ValueToString))
         {
             Errors.Add(new Error("Username or password is wrong!"));
             return null;

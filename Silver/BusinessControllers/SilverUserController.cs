@@ -38,7 +38,7 @@ public class SilverUserController
     public bool CreateEntity(Guid userId, string solutionName, string userName, string password, string email,
         Guid accessControllerID, bool blocked)
     {
-        bool created = CreateEntity(userId, solutionName, userName, SecurityUtils.HashCode(password), email,
+        bool created = CreateEntity(userId, solutionName, userName, SecurityUtils.HashPassword(password), email,
             accessControllerID, "", null, null, null, null, "");
         return created && (!blocked || CentralStore.Execute(Document, "UPDATE USERS SET BLOCKED = 1 WHERE USERID = ?", userId) == 1);
     }

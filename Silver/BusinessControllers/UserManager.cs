@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Mail;
 using Silver.Configuration;
@@ -27,6 +28,9 @@ public class UserManager
 
     public Errors Errors { get; set; } = new();
 
+    // The token of each user's last mailed reset link, by user id.
+    public static ConcurrentDictionary<Guid, Guid> ResetTokens { get; } = new();
+
     public bool SendConfirmationMessage(string subject, string email, string firstName, string lastName,
         string userName, string password) =>
         Send(SolutionName, email, subject,
@@ -37,7 +41,8 @@ public class UserManager
     public bool SendResetPasswordMessage(string email, string resetPasswordEmail, Guid userId, string userLanguage,
         string userName, string remoteIp)
     {
-        string link = $"{BaseUrl?.TrimEnd('/')}/resetpassword/{userId}/{Guid.NewGuid()}";
+        Guid token = ResetTokens[userId] = Guid.NewGuid();
+        string link = $"{BaseUrl?.TrimEnd('/')}/resetpassword/{userId}/{token}";
         string text = string.IsNullOrEmpty(resetPasswordEmail)
             ? "A new password was asked for {username}. Choose it here: {link}"
             : resetPasswordEmail;

@@ -179,12 +179,16 @@ public class UserServiceTests
         using IServiceScope scope = await LogIn("admin", "admin");
         IUserService users = Users(scope);
         Assert.Equal(["1", "2", "3", "4"], (await users.GetSolutionUsers("Demo")).Select(u => u.Entity.KeyProperty.ValueToString));
+        using IServiceScope anonymous = SampleApplication.CreateScope();
+        Assert.Equal(4, (await Users(anonymous).GetSolutionUsers("Demo")).Count);
         int sent = SampleApplication.Mail.Messages.Count;
         string userId = await users.CreateSilverUser("4", "E", "piet", "secret", "piet@demo.local", true, "http://localhost", false);
         Assert.Empty(users.Errors);
         Assert.Contains("Your account Demo\\piet was created", Body(SampleApplication.Mail.Messages[sent]));
         SilverBusinessEntity person = await scope.ServiceProvider.GetRequiredService<IControllerService>().GetSbeAsync("Person", "4");
         Assert.Equal(userId, person.Data.Property("USERID").ValueToString);
+        // The user name is taken: the person is linked to that user.
+        Assert.Equal(userId, await users.CreateSilverUser("4", "E", "piet", "secret", "piet@demo.local", false, "http://localhost", false));
 
         using IServiceScope piet = await LogIn("piet", "secret");
         Assert.Equal(UserType.ExternalUser, Users(piet).GetCurretUserType());
@@ -204,8 +208,12 @@ public class UserServiceTests
         Match link = Regex.Match(Body(mail), @"resetpassword/([0-9a-f-]{36})/([0-9a-f-]{36})");
         Assert.True(users.ValidateResetPasswordLink(link.Groups[1].Value, link.Groups[2].Value, "127.0.0.1", "test"));
         Assert.False(users.ValidateResetPasswordLink(Guid.NewGuid().ToString(), link.Groups[2].Value, "127.0.0.1", "test"));
+        Assert.False(users.ValidateResetPasswordLink(link.Groups[1].Value, Guid.NewGuid().ToString(), "127.0.0.1", "test"));
 
         Assert.Equal(SilverActionsResults.Success, (await users.ResetPassword(link.Groups[1].Value, "changed")).Result);
+        // Stored salted and slow, not as the plain SHA-256 of the password.
+        SilverBusinessEntity eva = (SilverBusinessEntity)(await users.GetSilverUser(Guid.Parse(link.Groups[1].Value))).ResultObject;
+        Assert.NotEqual(SecurityUtils.HashCode("changed"), eva.Data.Property("PASSWORD").ValueToString);
         await users.Login(new LoginViewModel { UserName = "eva", Password = "welcome" }, "http", "127.0.0.1");
         Assert.NotEmpty(users.Errors);
         await users.Login(new LoginViewModel { UserName = "eva", Password = "changed" }, "http", "127.0.0.1");

@@ -118,7 +118,7 @@ namespace Silver.Services
                     baseUrl = $"{scheme}://{remoteIp}";
                 }
 
-                _loggedInUser = _ACNF.GetUserCredentials(SilverApplication.Instance.QualifyUserName(login.UserName), SecurityUtils.HashCode((login.Password)), remoteIp, "", baseUrl);
+                _loggedInUser = _ACNF.GetUserCredentials(SilverApplication.Instance.QualifyUserName(login.UserName), login.Password, remoteIp, "", baseUrl);
 
             });
             return _loggedInUser;
@@ -209,9 +209,12 @@ namespace Silver.Services
         private void LoadLoggedinUserConfigs()
         {
             // recalibrate current users session based on access Controller for renewal of login.
-            SilverUserSession userSession = RecentSilverUserSessions.FirstOrDefault(x => x.LoggedInUserID == _loggedInUser.LoggedInUserID);
-            if (userSession != null) RecentSilverUserSessions.Remove(userSession);
-            RecentSilverUserSessions.Add(_loggedInUser);
+            lock (RecentSilverUserSessions)
+            {
+                SilverUserSession userSession = RecentSilverUserSessions.FirstOrDefault(x => x.LoggedInUserID == _loggedInUser.LoggedInUserID);
+                if (userSession != null) RecentSilverUserSessions.Remove(userSession);
+                RecentSilverUserSessions.Add(_loggedInUser);
+            }
             _ACNF = acnfFactory.GetAccessControllerNewFacade(_loggedInUser);
             // set solution configuration options , grant - revoke - UI action - UIForm access rights
             var silverSolution = SilverApplication.Instance.GetCurrentSolution(_loggedInUser?.CurrentSolution);
@@ -228,6 +231,7 @@ namespace Silver.Services
             }
             catch (Exception e)
             {
+                Errors.Add(new Error(e.Message));
             }
         }
         #endregion
@@ -239,7 +243,7 @@ namespace Silver.Services
             {
                 await Task.Run(async () =>
                 {
-                    _partnerSession = _ACNF.GetPartnerCredentials(SilverApplication.Instance.QualifyUserName(login.UserName), SecurityUtils.HashCode(login.Password), remoteIp, "");
+                    _partnerSession = _ACNF.GetPartnerCredentials(SilverApplication.Instance.QualifyUserName(login.UserName), login.Password, remoteIp, "");
 
                     if (_partnerSession == null)
                     {
@@ -261,9 +265,12 @@ namespace Silver.Services
         }
         private void AddPartnetToRecentSessions()
         {
-            SilverPartnerSession partnerSession = RecentSilverPartnerSessions.FirstOrDefault(x => x.CurrentPartner == _partnerSession.CurrentPartner);
-            if (partnerSession != null) RecentSilverPartnerSessions.Remove(partnerSession);
-            RecentSilverPartnerSessions.Add(_partnerSession);
+            lock (RecentSilverPartnerSessions)
+            {
+                SilverPartnerSession partnerSession = RecentSilverPartnerSessions.FirstOrDefault(x => x.CurrentPartner == _partnerSession.CurrentPartner);
+                if (partnerSession != null) RecentSilverPartnerSessions.Remove(partnerSession);
+                RecentSilverPartnerSessions.Add(_partnerSession);
+            }
         }
         #endregion
         #region UserType & Claims
@@ -372,7 +379,8 @@ namespace Silver.Services
             var userId = webToken.Claims.First(claim => claim.Type == "nameid").Value;
             if (webToken.Claims.Any(x => x.Type == "role" && x.Value == "Partner"))
             {
-                SilverPartnerSession partnerSession = RecentSilverPartnerSessions.FirstOrDefault(x => x.CurrentPartner.ToString() == userId);
+                SilverPartnerSession partnerSession;
+                lock (RecentSilverPartnerSessions) partnerSession = RecentSilverPartnerSessions.FirstOrDefault(x => x.CurrentPartner.ToString() == userId);
                 if (partnerSession != null)
                 {
                     if (_ACNF.Authenticate(partnerSession, true))
@@ -392,7 +400,8 @@ namespace Silver.Services
             }
             else
             {
-                SilverUserSession userSession = RecentSilverUserSessions.FirstOrDefault(x => x.LoggedInUserID.ToString() == userId);
+                SilverUserSession userSession;
+                lock (RecentSilverUserSessions) userSession = RecentSilverUserSessions.FirstOrDefault(x => x.LoggedInUserID.ToString() == userId);
                 if (userSession != null)
                 {
                     if (_ACNF.Authenticate(userSession, true))
@@ -498,7 +507,7 @@ namespace Silver.Services
         public async Task<SilverActionResult> ResetPassword(string userId, string password)
         {
             return await Task.Run(() => {
-                bool updated = _ACNF.UpdateUserPassword(Guid.Parse(userId), SecurityUtils.HashCode(password.Trim()));
+                bool updated = _ACNF.UpdateUserPassword(Guid.Parse(userId), SecurityUtils.HashPassword(password.Trim()));
                 if (updated)
                 {
                     SetNotification(new Notification { Message = "Your Password has been changed successfully.", TypeOfNotification = INotification.NotificationType.Success });
@@ -514,7 +523,7 @@ namespace Silver.Services
             Guid guid = Guid.Parse(guidString);
             string remoteIp = remoteIpAddress;
             string baseUrl = _navManager.BaseUri;
-            var user = _ACNF.GetUserCredentialsByUserID(userId, guid, remoteIp, userAgent, baseUrl);
+            var user = UserManager.ResetTokens.TryGetValue(userId, out Guid token) && token == guid ? _ACNF.GetUserCredentialsByUserID(userId, guid, remoteIp, userAgent, baseUrl) : null;
 
             return user != null;
         }
@@ -562,7 +571,8 @@ namespace Silver.Services
         public async Task<List<SilverUserModel>> GetSolutionUsers(string solutionName)
         {
             var controllerService = serviceProvider.GetService<IControllerService>();
-            SilverBusinessEntityList solutionUsersSbel = await controllerService.GetSbelAsync("Person", new List<Models.SearchFieldModel>(), null, null, 0, 1000);
+            SilverBusinessController userController = SilverApplication.CreateBusinessController("Person", new SilverUserSession { CurrentSolution = solutionName });
+            SilverBusinessEntityList solutionUsersSbel = await controllerService.GetSbelAsync(userController, new List<Models.SearchFieldModel>(), null, null, 0, 0);
             List<SilverUserModel> solutionUsers = new List<SilverUserModel>();
             foreach (SilverBusinessEntity sbe in solutionUsersSbel)
             {
@@ -759,6 +769,10 @@ namespace Silver.Services
                 if (silverUserSbe == null)
                 {
                     userController.CreateEntity(userID, solution.Configuration.Name, userName, password, email, accessControllerID, blocked);
+                }
+                else
+                {
+                    userID = (Guid)silverUserSbe.Data.KeyProperty.Value;
                 }
 
 
