@@ -112,6 +112,7 @@ namespace Silver.Services
 
         public void RemoveCache(SilverSolution solution)
         {
+            using Lock.Scope loading = loadLock.EnterScope();
             if (SolutionsConfigurations.ContainsKey(solution.Configuration.ID))
             {
                 SolutionsConfigurations.Remove(solution.Configuration.ID);
@@ -119,9 +120,12 @@ namespace Silver.Services
         }
 
         private bool isLoading = false;
+        // Held while the configurations are looked up, loaded or removed.
+        private readonly Lock loadLock = new();
 
         public SolutionConfigurations GetSolutionConfigurations(SilverSolution solution)
         {
+            using Lock.Scope loading = loadLock.EnterScope();
             if (SolutionsConfigurations == null)
             {
                 SolutionsConfigurations = new Dictionary<string, SolutionConfigurations>();

@@ -12,7 +12,8 @@ namespace Silver.Services
         public Errors Errors { get; set; }
         private readonly ISolutionService _solutionService;
         readonly JsonSerializerSettings jsonSettings;
-        private bool isLoading;
+        // Held while the cards are looked up or loaded.
+        private readonly Lock loadLock = new();
         private SilverSolution? currentSolution;
         private  SilverCards SilverCards { get; set; }
         private string? cachedSolutionId;
@@ -26,10 +27,7 @@ namespace Silver.Services
 
         public SilverCards GetSilverCards(bool forceReload = false)
         {
-            while (isLoading)
-            {
-                // Spin wait for the task to release the lock
-            }
+            using Lock.Scope loading = loadLock.EnterScope();
 
             Console.WriteLine("GetSilverCards");
 
@@ -41,7 +39,6 @@ namespace Silver.Services
 
             else
             {
-                isLoading = true;
                 SilverCards = new SilverCards();
                 string cardsDirectory = Path.Combine(currentSolution!.Configuration!.ApplicationDirectory, "Cards.json");
 
@@ -62,7 +59,6 @@ namespace Silver.Services
                 }
 
                 cachedSolutionId = currentSolution.Configuration.ID;
-                isLoading = false;
                 return SilverCards;
             }
         }

@@ -9,13 +9,14 @@ namespace Silver.Services
 {
     public class DynamicMenuService : IDynamicMenuService
     {
-        private List<SilverDynamicMenu>? dynamicMenus { get; set; }
+        // The menus read for each solution, by solution id.
+        private ConcurrentDictionary<string, List<SilverDynamicMenu>> dynamicMenus { get; } = new();
 
         public List<SilverDynamicMenu> GetList(SilverSolution silverSolution, bool forceReload = false)
         {
-            if (dynamicMenus != null && !forceReload)
+            if (dynamicMenus.TryGetValue(silverSolution.Configuration.ID, out List<SilverDynamicMenu>? cached) && !forceReload)
             {
-                return dynamicMenus;
+                return cached;
             }
 
             else
@@ -38,8 +39,8 @@ namespace Silver.Services
                     }
                 });
 
-                dynamicMenus = collection.OrderBy(x => x.Name).ToList();
-                return dynamicMenus;
+                dynamicMenus[silverSolution.Configuration.ID] = collection.OrderBy(x => x.Name).ToList();
+                return dynamicMenus[silverSolution.Configuration.ID];
             }
 
 

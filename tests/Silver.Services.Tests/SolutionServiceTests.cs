@@ -103,6 +103,8 @@ public class SolutionServiceTests
         IDynamicMenuService menus = Get<IDynamicMenuService>(scope);
         Assert.Equal(["Reports", "Tools"], menus.GetList(demo, true).Select(m => m.Name));
         Assert.Equal("Export", menus.GetList(demo)[1].Items.Single().Name);
+        SilverSolution other = new() { Configuration = new SilverSolutionConfiguration { ID = "other" }, BuildingFile = new() { InnerXml = "<Building />" } };
+        Assert.Empty(menus.GetList(other));
         menus.Delete(demo, "Reports");
         Assert.Equal(["Tools"], menus.GetList(demo, true).Select(m => m.Name));
         demo.ReloadBuildingConfiguration();
@@ -116,6 +118,13 @@ public class SolutionServiceTests
         Assert.Empty(cards.GetSilverCards().BusinessEntityCards);
         await cards.SaveSilverCards(new SilverCards { BusinessEntityCards = [new BeCard { Id = "c1", Name = "Card" }] });
         Assert.Equal("Card", Assert.Single(cards.GetSilverCards(true).BusinessEntityCards).Name);
+        // A damaged cards file fails each read, and the next read does not wait forever.
+        string cardsFile = Path.Combine(Get<ISolutionService>(scope).GetCurrentSolution().Configuration.ApplicationDirectory, "Cards.json");
+        string saved = File.ReadAllText(cardsFile);
+        File.WriteAllText(cardsFile, "{");
+        Assert.ThrowsAny<Newtonsoft.Json.JsonException>(() => cards.GetSilverCards(true));
+        Assert.True(Task.Run(() => Assert.ThrowsAny<Newtonsoft.Json.JsonException>(() => cards.GetSilverCards(true))).Wait(5000));
+        File.WriteAllText(cardsFile, saved);
         ILayoutService layouts = Get<ILayoutService>(scope);
         Assert.Empty(layouts.GetSilverLayouts().Layouts);
         await layouts.SaveSilverLayouts(new SilverLayouts { Layouts = [new SilverLayout()] });
