@@ -111,7 +111,7 @@ public class SilverSolution
             }
 
             foreach (Dictionary<string, object> row in BusinessEntityStore.Read(store.ConnectionString,
-                store.Select(where, store.Columns[configuration.LookUpDomainBase.DisplayDataColumnName ?? store.Columns.Keys.First()]), parameters.ToArray()))
+                store.Select(where, store.Columns[string.IsNullOrEmpty(configuration.LookUpDomainBase.DisplayDataColumnName) ? store.Columns.Keys.First() : configuration.LookUpDomainBase.DisplayDataColumnName]), parameters.ToArray()))
             {
                 table.Rows.Add(store.Columns.Values.Select(column => row[column] ?? DBNull.Value).ToArray());
             }

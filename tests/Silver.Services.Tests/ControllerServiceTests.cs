@@ -1,4 +1,5 @@
 using System.Data;
+using System.Xml;
 using Microsoft.Extensions.DependencyInjection;
 using Silver.BusinessControllers;
 using Silver.BusinessEntities;
@@ -149,6 +150,11 @@ public class ControllerServiceTests
             Assert.Equal(2, await controllers.GetLookupCount(demo, "Customers", utrecht));
             Assert.Equal(["1", "3"], (await controllers.GetLookupComboBox(demo, "Customers", utrecht)).Select(c => c.StringValue));
             Assert.Equal(1, (await controllers.GetLookup("Customers", null, "Demo", skip: 1, take: 1)).Rows.Count);
+            // Without a display column the rows are ordered by the first column.
+            XmlElement lookupBase = (XmlElement)demo.ConfigurationManager.ConfigurationFile.SelectSingleNode("//LookUp[@name='Customers']/Base");
+            lookupBase.RemoveAttribute("displayDataColumnName");
+            Assert.Equal(2, (await controllers.GetLookup(demo, "Customers", utrecht))?.Rows.Count);
+            lookupBase.SetAttribute("displayDataColumnName", "Name");
 
             Assert.Null(await controllers.GetLookup(demo, "Nope"));
             Assert.Equal("The solution has no lookup Nope.", Assert.Single(controllers.Errors).Message);
