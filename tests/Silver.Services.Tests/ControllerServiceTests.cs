@@ -154,6 +154,9 @@ public class ControllerServiceTests
             XmlElement lookupBase = (XmlElement)demo.ConfigurationManager.ConfigurationFile.SelectSingleNode("//LookUp[@name='Customers']/Base");
             lookupBase.RemoveAttribute("displayDataColumnName");
             Assert.Equal(2, (await controllers.GetLookup(demo, "Customers", utrecht))?.Rows.Count);
+            lookupBase.SetAttribute("useCalculatedDisplayData", "false");
+            Assert.Equal(["1", "3"], (await controllers.GetLookupComboBox(demo, "Customers", utrecht)).Select(c => c.Text));
+            lookupBase.SetAttribute("useCalculatedDisplayData", "true");
             lookupBase.SetAttribute("displayDataColumnName", "Name");
 
             Assert.Null(await controllers.GetLookup(demo, "Nope"));

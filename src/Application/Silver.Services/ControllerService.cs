@@ -206,7 +206,7 @@ namespace Silver.Services
                     }
                     else
                     {
-                        item.Text = row[lookupConfig.LookUpDomainBase.DisplayDataColumnName].ToString();
+                        item.Text = row[string.IsNullOrEmpty(lookupConfig.LookUpDomainBase.DisplayDataColumnName) ? table.Columns[0].ColumnName : lookupConfig.LookUpDomainBase.DisplayDataColumnName].ToString();
                     }
                     combobox.Add(item);
                 }
