@@ -12,8 +12,7 @@ namespace Silver.Services
         public Errors Errors { get; set; }
         private readonly ISolutionService _solutionService;
         readonly JsonSerializerSettings jsonSettings;
-        // Held while the cards are looked up or loaded.
-        private readonly Lock loadLock = new();
+        private bool isLoading;
         private SilverSolution? currentSolution;
         private  SilverCards SilverCards { get; set; }
         private string? cachedSolutionId;
@@ -27,7 +26,10 @@ namespace Silver.Services
 
         public SilverCards GetSilverCards(bool forceReload = false)
         {
-            using Lock.Scope loading = loadLock.EnterScope();
+            while (isLoading)
+            {
+                // Spin wait for the task to release the lock
+            }
 
             Console.WriteLine("GetSilverCards");
 
@@ -39,6 +41,9 @@ namespace Silver.Services
 
             else
             {
+                isLoading = true;
+                try
+                {
                 SilverCards = new SilverCards();
                 string cardsDirectory = Path.Combine(currentSolution!.Configuration!.ApplicationDirectory, "Cards.json");
 
@@ -59,7 +64,14 @@ namespace Silver.Services
                 }
 
                 cachedSolutionId = currentSolution.Configuration.ID;
+                isLoading = false;
                 return SilverCards;
+                }
+                finally
+                {
+                    // A failed read must not leave the next caller waiting.
+                    isLoading = false;
+                }
             }
         }
         public async Task SaveSilverCards(SilverCards cards)
