@@ -109,13 +109,13 @@ public sealed class DefaultActionFlowTrainingSanitizer : IActionFlowTrainingSani
             node.If.FalseLabel = SanitizeUiText(node.If.FalseLabel);
             foreach (var group in node.If.Any)
             {
-                foreach (var branch in group.All)
+                foreach (var condition in group.All)
                 {
-                    branch.Name = string.IsNullOrWhiteSpace(branch.Name) ? null : "<condition>";
-                    SanitizeExpressionParameter(branch.Left);
-                    SanitizeExpressionParameter(branch.Right);
-                    branch.BasementDomain = SanitizeIdentifier(branch.BasementDomain, "<domain>");
-                    branch.BasementDomainIdentifier = SanitizeIdentifier(branch.BasementDomainIdentifier, "<identifier>");
+                    condition.Name = string.IsNullOrWhiteSpace(condition.Name) ? null : "<condition>";
+                    SanitizeExpressionParameter(condition.Left);
+                    SanitizeExpressionParameter(condition.Right);
+                    condition.BasementDomain = SanitizeIdentifier(condition.BasementDomain, "<domain>");
+                    condition.BasementDomainIdentifier = SanitizeIdentifier(condition.BasementDomainIdentifier, "<identifier>");
                 }
             }
         }
@@ -152,9 +152,9 @@ public sealed class DefaultActionFlowTrainingSanitizer : IActionFlowTrainingSani
             SanitizeNode(node.Next, counters, renamed);
         }
 
-        foreach (var targetedNode in node.Branches.Values)
+        foreach (var branch in node.Branches.Values)
         {
-            SanitizeNode(targetedNode, counters, renamed);
+            SanitizeNode(branch, counters, renamed);
         }
     }
 

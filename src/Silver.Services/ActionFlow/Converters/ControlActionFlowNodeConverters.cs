@@ -10,19 +10,19 @@ namespace Silver.Services.ActionFlow.Converters
         public const string BodyBranch = "body";
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.WhileLoop;
 
-        protected override WhileLoopAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override WhileLoopAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.WhileLoop ?? throw new ActionFlowCompilationException("whileLoop configuration is required.");
-            var action = new WhileLoopAction { FirstActionLabel = spec.ExitLabel, SecondActionLabel = spec.BodyLabel };
-            foreach (var group in spec.Any) ((IfAction)action).OrConstraint.Add(ActionFlowConditionConversion.CompileAll(group.All, context));
+            var configuration = specification.WhileLoop ?? throw new ActionFlowCompilationException("whileLoop configuration is required.");
+            var action = new WhileLoopAction { FirstActionLabel = configuration.ExitLabel, SecondActionLabel = configuration.BodyLabel };
+            foreach (var group in configuration.Any) ((IfAction)action).OrConstraint.Add(ActionFlowConditionConversion.CompileAll(group.All, context));
             return action;
         }
 
         protected override void DecompileAction(WhileLoopAction action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context)
         {
-            var spec = new WhileLoopActionCompactConfiguration { ExitLabel = action.FirstActionLabel, BodyLabel = action.SecondActionLabel };
-            foreach (var group in ((IfAction)action).OrConstraint) spec.Any.Add(ActionFlowConditionConversion.DecompileAll(group, action, context));
-            node.WhileLoop = spec;
+            var configuration = new WhileLoopActionCompactConfiguration { ExitLabel = action.FirstActionLabel, BodyLabel = action.SecondActionLabel };
+            foreach (var group in ((IfAction)action).OrConstraint) configuration.Any.Add(ActionFlowConditionConversion.DecompileAll(group, action, context));
+            node.WhileLoop = configuration;
         }
 
         public override void SetBranch(IAction action, string branchName, IAction target)
@@ -43,11 +43,11 @@ namespace Silver.Services.ActionFlow.Converters
         public const string BodyBranch = "body";
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.Loop;
 
-        protected override LoopAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override LoopAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.Loop ?? throw new ActionFlowCompilationException("loop configuration is required.");
-            var target = context.ResolveAlias(spec.TargetAlias);
-            return new LoopAction { LoopTarget = target.ID, LoopType = spec.Type, FirstActionLabel = spec.ExitLabel, SecondActionLabel = spec.BodyLabel };
+            var configuration = specification.Loop ?? throw new ActionFlowCompilationException("loop configuration is required.");
+            var target = context.ResolveAlias(configuration.TargetAlias);
+            return new LoopAction { LoopTarget = target.ID, LoopType = configuration.Type, FirstActionLabel = configuration.ExitLabel, SecondActionLabel = configuration.BodyLabel };
         }
 
         protected override void DecompileAction(LoopAction action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context) =>
@@ -69,10 +69,10 @@ namespace Silver.Services.ActionFlow.Converters
         : ActionFlowNodeConverter<BreakLoop>
     {
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.BreakLoop;
-        protected override BreakLoop CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override BreakLoop CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.BreakLoop ?? throw new ActionFlowCompilationException("breakLoop configuration is required.");
-            return new BreakLoop { LoopTarget = context.ResolveActionId(spec.LoopName) };
+            var configuration = specification.BreakLoop ?? throw new ActionFlowCompilationException("breakLoop configuration is required.");
+            return new BreakLoop { LoopTarget = context.ResolveActionId(configuration.LoopName) };
         }
 
         protected override void DecompileAction(BreakLoop action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context) =>
@@ -83,10 +83,10 @@ namespace Silver.Services.ActionFlow.Converters
         : ActionFlowNodeConverter<ContinueLoop>
     {
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.ContinueLoop;
-        protected override ContinueLoop CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override ContinueLoop CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.ContinueLoop ?? throw new ActionFlowCompilationException("continueLoop configuration is required.");
-            return new ContinueLoop { LoopTarget = context.ResolveActionId(spec.LoopName) };
+            var configuration = specification.ContinueLoop ?? throw new ActionFlowCompilationException("continueLoop configuration is required.");
+            return new ContinueLoop { LoopTarget = context.ResolveActionId(configuration.LoopName) };
         }
 
         protected override void DecompileAction(ContinueLoop action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context) =>

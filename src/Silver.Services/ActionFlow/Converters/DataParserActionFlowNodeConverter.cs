@@ -8,31 +8,31 @@ public sealed class DataParserActionFlowNodeConverter : ActionFlowNodeConverter<
 {
     public override ActionCompactNodeType NodeType => ActionCompactNodeType.DataParser;
 
-    protected override DataParserAction CompileAction(ActionCompactNodeSpecification s, ActionFlowCompilationContext c)
+    protected override DataParserAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
     {
-        DataParserActionCompactConfiguration cfg = s.DataParser ?? throw new ActionFlowCompilationException("dataParser configuration is required.");
-        DataParserAction a = new DataParserAction { InputType = cfg.InputType, InputParameter = c.CompileParameter(cfg.Input), DataTableColumns = cfg.DataTableColumns, PostSetupBreakpoint = cfg.PostSetupBreakpoint, CancelOnError = cfg.CancelOnError };
-        foreach (ParserParameterCompactSpecification p in cfg.Parameters)
+        DataParserActionCompactConfiguration configuration = specification.DataParser ?? throw new ActionFlowCompilationException("dataParser configuration is required.");
+        DataParserAction action = new DataParserAction { InputType = configuration.InputType, InputParameter = context.CompileParameter(configuration.Input), DataTableColumns = configuration.DataTableColumns, PostSetupBreakpoint = configuration.PostSetupBreakpoint, CancelOnError = configuration.CancelOnError };
+        foreach (ParserParameterCompactSpecification parameter in configuration.Parameters)
         {
-            SilverParameter sp = c.CompileParameter(p.Parameter);
-            ParserParameter pp = new ParserParameter { Name = sp.Name, Value = sp.Value, ParameterType = sp.ParameterType, IntValue = sp.IntValue, DoubleValue = sp.DoubleValue, DateTimeValue = sp.DateTimeValue, JsonResultTypes = p.JsonResultType, XmlResultTypes = p.XmlResultType, RegexResultTypes = p.RegexResultType, FileCastType = p.FileCastType, DataTableResultTypes = p.DataTableResultType, DataTableDataRowResults = p.DataRowResult, DataTableOperationResults = p.Operation, CalculationColumn = p.CalculationColumn, IndexOf = p.Index };
-            foreach (ActionCompactConditionGroupSpecification group in p.Any) pp.OrConstraint.Add(ActionFlowConditionConversion.CompileAll(group.All, c));
-            a.ParseParameters.Add(pp);
+            SilverParameter silverParameter = context.CompileParameter(parameter.Parameter);
+            ParserParameter parserParameter = new ParserParameter { Name = silverParameter.Name, Value = silverParameter.Value, ParameterType = silverParameter.ParameterType, IntValue = silverParameter.IntValue, DoubleValue = silverParameter.DoubleValue, DateTimeValue = silverParameter.DateTimeValue, JsonResultTypes = parameter.JsonResultType, XmlResultTypes = parameter.XmlResultType, RegexResultTypes = parameter.RegexResultType, FileCastType = parameter.FileCastType, DataTableResultTypes = parameter.DataTableResultType, DataTableDataRowResults = parameter.DataRowResult, DataTableOperationResults = parameter.Operation, CalculationColumn = parameter.CalculationColumn, IndexOf = parameter.Index };
+            foreach (ActionCompactConditionGroupSpecification group in parameter.Any) parserParameter.OrConstraint.Add(ActionFlowConditionConversion.CompileAll(group.All, context));
+            action.ParseParameters.Add(parserParameter);
         }
-        return a;
+        return action;
     }
 
-    protected override void DecompileAction(DataParserAction a, ActionCompactNodeSpecification s, ActionFlowDecompilationContext c)
+    protected override void DecompileAction(DataParserAction action, ActionCompactNodeSpecification specification, ActionFlowDecompilationContext context)
     {
-        DataParserActionCompactConfiguration cfg = new DataParserActionCompactConfiguration { InputType = a.InputType, Input = c.DecompileParameter(a.InputParameter, a), DataTableColumns = a.DataTableColumns ?? new System.Collections.Generic.List<string>(), PostSetupBreakpoint = a.PostSetupBreakpoint, CancelOnError = a.CancelOnError };
-        foreach (ParserParameter p in a.ParseParameters)
+        DataParserActionCompactConfiguration configuration = new DataParserActionCompactConfiguration { InputType = action.InputType, Input = context.DecompileParameter(action.InputParameter, action), DataTableColumns = action.DataTableColumns ?? new System.Collections.Generic.List<string>(), PostSetupBreakpoint = action.PostSetupBreakpoint, CancelOnError = action.CancelOnError };
+        foreach (ParserParameter parameter in action.ParseParameters)
         {
-            SilverParameter sp = new SilverParameter { Name = ((SilverParameter)p).Name, Value = ((SilverParameter)p).Value, ParameterType = ((SilverParameter)p).ParameterType, IntValue = ((SilverParameter)p).IntValue, DoubleValue = ((SilverParameter)p).DoubleValue, DateTimeValue = ((SilverParameter)p).DateTimeValue };
-            ParserParameterCompactSpecification spec = new ParserParameterCompactSpecification { Parameter = c.DecompileParameter(sp, a), JsonResultType = p.JsonResultTypes, XmlResultType = p.XmlResultTypes, RegexResultType = p.RegexResultTypes, FileCastType = p.FileCastType, DataTableResultType = p.DataTableResultTypes, DataRowResult = p.DataTableDataRowResults, Operation = p.DataTableOperationResults, CalculationColumn = p.CalculationColumn, Index = p.IndexOf };
-            foreach (Models.EditModel.CopyAction.ConstraintsEditModel group in p.OrConstraint) spec.Any.Add(ActionFlowConditionConversion.DecompileAll(group, a, c));
-            cfg.Parameters.Add(spec);
+            SilverParameter silverParameter = new SilverParameter { Name = ((SilverParameter)parameter).Name, Value = ((SilverParameter)parameter).Value, ParameterType = ((SilverParameter)parameter).ParameterType, IntValue = ((SilverParameter)parameter).IntValue, DoubleValue = ((SilverParameter)parameter).DoubleValue, DateTimeValue = ((SilverParameter)parameter).DateTimeValue };
+            ParserParameterCompactSpecification compactParameter = new ParserParameterCompactSpecification { Parameter = context.DecompileParameter(silverParameter, action), JsonResultType = parameter.JsonResultTypes, XmlResultType = parameter.XmlResultTypes, RegexResultType = parameter.RegexResultTypes, FileCastType = parameter.FileCastType, DataTableResultType = parameter.DataTableResultTypes, DataRowResult = parameter.DataTableDataRowResults, Operation = parameter.DataTableOperationResults, CalculationColumn = parameter.CalculationColumn, Index = parameter.IndexOf };
+            foreach (Models.EditModel.CopyAction.ConstraintsEditModel group in parameter.OrConstraint) compactParameter.Any.Add(ActionFlowConditionConversion.DecompileAll(group, action, context));
+            configuration.Parameters.Add(compactParameter);
         }
-        s.DataParser = cfg;
+        specification.DataParser = configuration;
     }
 
     public override string GetSourceKey(IAction action, ActionVariableMeta variable) => variable.LocalName ?? base.GetSourceKey(action, variable);

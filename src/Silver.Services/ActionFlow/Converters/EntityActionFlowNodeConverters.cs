@@ -27,27 +27,27 @@ namespace Silver.Services.ActionFlow.Converters
     {
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.GetEntity;
 
-        protected override GetEntityAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override GetEntityAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.GetEntity ?? throw new ActionFlowCompilationException("getEntity configuration is required.");
+            var configuration = specification.GetEntity ?? throw new ActionFlowCompilationException("getEntity configuration is required.");
             return new GetEntityAction
             {
-                EntityType = spec.EntityType,
-                TargetType = spec.TargetType,
-                TargetName = spec.Target,
-                TargetIdentifier = context.CompileParameter(spec.Identifier),
-                WhereConstraints = ActionFlowConditionConversion.CompileAll(spec.Where, context),
-                IncludedSubControllers = spec.IncludedSubControllers.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal),
-                SuppressNotification = spec.SuppressNotification,
-                SuppressError = spec.SuppressError,
-                PostSetupBreakpoint = spec.PostSetupBreakpoint,
-                CancelOnError = spec.CancelOnError
+                EntityType = configuration.EntityType,
+                TargetType = configuration.TargetType,
+                TargetName = configuration.Target,
+                TargetIdentifier = context.CompileParameter(configuration.Identifier),
+                WhereConstraints = ActionFlowConditionConversion.CompileAll(configuration.Where, context),
+                IncludedSubControllers = configuration.IncludedSubControllers.ToDictionary(p => p.Key, p => p.Value, StringComparer.Ordinal),
+                SuppressNotification = configuration.SuppressNotification,
+                SuppressError = configuration.SuppressError,
+                PostSetupBreakpoint = configuration.PostSetupBreakpoint,
+                CancelOnError = configuration.CancelOnError
             };
         }
 
         protected override void DecompileAction(GetEntityAction action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context)
         {
-            var spec = new GetEntityActionCompactConfiguration
+            var configuration = new GetEntityActionCompactConfiguration
             {
                 EntityType = action.EntityType,
                 TargetType = action.TargetType,
@@ -60,8 +60,8 @@ namespace Silver.Services.ActionFlow.Converters
                 CancelOnError = action.CancelOnError
             };
             foreach (var included in action.IncludedSubControllers)
-                spec.IncludedSubControllers[included.Key] = included.Value;
-            node.GetEntity = spec;
+                configuration.IncludedSubControllers[included.Key] = included.Value;
+            node.GetEntity = configuration;
         }
 
         public override string GetSourceKey(IAction action, ActionVariableMeta variable) =>
@@ -80,22 +80,22 @@ namespace Silver.Services.ActionFlow.Converters
     {
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.GetEntityList;
 
-        protected override GetEntityListAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override GetEntityListAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.GetEntityList ?? throw new ActionFlowCompilationException("getEntityList configuration is required.");
+            var configuration = specification.GetEntityList ?? throw new ActionFlowCompilationException("getEntityList configuration is required.");
             return new GetEntityListAction
             {
-                EntityType = spec.EntityType,
-                TargetName = spec.Target,
-                Skip = spec.Skip,
-                Take = spec.Take,
-                SkipParameter = spec.SkipParameter is null ? null : context.CompileParameter(spec.SkipParameter),
-                TakeParameter = spec.TakeParameter is null ? null : context.CompileParameter(spec.TakeParameter),
-                WhereConstraints = ActionFlowConditionConversion.CompileAll(spec.Where, context),
-                SuppressNotification = spec.SuppressNotification,
-                SuppressError = spec.SuppressError,
-                PostSetupBreakpoint = spec.PostSetupBreakpoint,
-                CancelOnError = spec.CancelOnError
+                EntityType = configuration.EntityType,
+                TargetName = configuration.Target,
+                Skip = configuration.Skip,
+                Take = configuration.Take,
+                SkipParameter = configuration.SkipParameter is null ? null : context.CompileParameter(configuration.SkipParameter),
+                TakeParameter = configuration.TakeParameter is null ? null : context.CompileParameter(configuration.TakeParameter),
+                WhereConstraints = ActionFlowConditionConversion.CompileAll(configuration.Where, context),
+                SuppressNotification = configuration.SuppressNotification,
+                SuppressError = configuration.SuppressError,
+                PostSetupBreakpoint = configuration.PostSetupBreakpoint,
+                CancelOnError = configuration.CancelOnError
             };
         }
 
@@ -131,20 +131,20 @@ namespace Silver.Services.ActionFlow.Converters
     {
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.GetLookup;
 
-        protected override GetLookupAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override GetLookupAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.GetLookup ?? throw new ActionFlowCompilationException("getLookup configuration is required.");
+            var configuration = specification.GetLookup ?? throw new ActionFlowCompilationException("getLookup configuration is required.");
             return new GetLookupAction
             {
-                TargetName = spec.Target,
-                Skip = spec.Skip,
-                Take = spec.Take,
-                SkipParameter = spec.SkipParameter is null ? null : context.CompileParameter(spec.SkipParameter),
-                TakeParameter = spec.TakeParameter is null ? null : context.CompileParameter(spec.TakeParameter),
-                SuppressNotification = spec.SuppressNotification,
-                SuppressError = spec.SuppressError,
-                PostSetupBreakpoint = spec.PostSetupBreakpoint,
-                CancelOnError = spec.CancelOnError
+                TargetName = configuration.Target,
+                Skip = configuration.Skip,
+                Take = configuration.Take,
+                SkipParameter = configuration.SkipParameter is null ? null : context.CompileParameter(configuration.SkipParameter),
+                TakeParameter = configuration.TakeParameter is null ? null : context.CompileParameter(configuration.TakeParameter),
+                SuppressNotification = configuration.SuppressNotification,
+                SuppressError = configuration.SuppressError,
+                PostSetupBreakpoint = configuration.PostSetupBreakpoint,
+                CancelOnError = configuration.CancelOnError
             };
         }
 
@@ -168,31 +168,31 @@ namespace Silver.Services.ActionFlow.Converters
     {
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.CreateEntity;
 
-        protected override CreateEntityAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override CreateEntityAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.CreateEntity ?? throw new ActionFlowCompilationException("createEntity configuration is required.");
+            var configuration = specification.CreateEntity ?? throw new ActionFlowCompilationException("createEntity configuration is required.");
             var action = new CreateEntityAction
             {
-                TargetName = spec.Target,
-                SuppressNotification = spec.SuppressNotification,
-                SuppressError = spec.SuppressError,
-                CancelOnError = spec.CancelOnError
+                TargetName = configuration.Target,
+                SuppressNotification = configuration.SuppressNotification,
+                SuppressError = configuration.SuppressError,
+                CancelOnError = configuration.CancelOnError
             };
-            EntityCompactConversion.AddParameters(action.CreateParameters, spec.Parameters, context);
+            EntityCompactConversion.AddParameters(action.CreateParameters, configuration.Parameters, context);
             return action;
         }
 
         protected override void DecompileAction(CreateEntityAction action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context)
         {
-            var spec = new CreateEntityActionCompactConfiguration
+            var configuration = new CreateEntityActionCompactConfiguration
             {
                 Target = action.TargetName,
                 SuppressNotification = action.SuppressNotification,
                 SuppressError = action.SuppressError,
                 CancelOnError = action.CancelOnError
             };
-            EntityCompactConversion.AddParameters(spec.Parameters, action.CreateParameters, action, context);
-            node.CreateEntity = spec;
+            EntityCompactConversion.AddParameters(configuration.Parameters, action.CreateParameters, action, context);
+            node.CreateEntity = configuration;
         }
 
         public override string GetSourceKey(IAction action, ActionVariableMeta variable) =>
@@ -204,31 +204,31 @@ namespace Silver.Services.ActionFlow.Converters
     {
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.UpdateEntityList;
 
-        protected override UpdateEntityListAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override UpdateEntityListAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.UpdateEntityList ?? throw new ActionFlowCompilationException("updateEntityList configuration is required.");
+            var configuration = specification.UpdateEntityList ?? throw new ActionFlowCompilationException("updateEntityList configuration is required.");
             var action = new UpdateEntityListAction
             {
-                TargetName = spec.Target,
-                TargetID = string.IsNullOrWhiteSpace(spec.TargetAlias) ? null : context.ResolveAlias(spec.TargetAlias).ID,
-                WhereConstraints = ActionFlowConditionConversion.CompileAll(spec.Where, context),
+                TargetName = configuration.Target,
+                TargetID = string.IsNullOrWhiteSpace(configuration.TargetAlias) ? null : context.ResolveAlias(configuration.TargetAlias).ID,
+                WhereConstraints = ActionFlowConditionConversion.CompileAll(configuration.Where, context),
                 UpdateParameters = new SilverParameters(),
-                Skip = spec.Skip,
-                Take = spec.Take,
-                SkipParameter = spec.SkipParameter is null ? null : context.CompileParameter(spec.SkipParameter),
-                TakeParameter = spec.TakeParameter is null ? null : context.CompileParameter(spec.TakeParameter),
-                SuppressNotification = spec.SuppressNotification,
-                SuppressError = spec.SuppressError,
-                PostSetupBreakpoint = spec.PostSetupBreakpoint,
-                CancelOnError = spec.CancelOnError
+                Skip = configuration.Skip,
+                Take = configuration.Take,
+                SkipParameter = configuration.SkipParameter is null ? null : context.CompileParameter(configuration.SkipParameter),
+                TakeParameter = configuration.TakeParameter is null ? null : context.CompileParameter(configuration.TakeParameter),
+                SuppressNotification = configuration.SuppressNotification,
+                SuppressError = configuration.SuppressError,
+                PostSetupBreakpoint = configuration.PostSetupBreakpoint,
+                CancelOnError = configuration.CancelOnError
             };
-            EntityCompactConversion.AddParameters(action.UpdateParameters, spec.Parameters, context);
+            EntityCompactConversion.AddParameters(action.UpdateParameters, configuration.Parameters, context);
             return action;
         }
 
         protected override void DecompileAction(UpdateEntityListAction action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context)
         {
-            var spec = new UpdateEntityListActionCompactConfiguration
+            var configuration = new UpdateEntityListActionCompactConfiguration
             {
                 Target = action.TargetName,
                 Skip = action.Skip,
@@ -242,8 +242,8 @@ namespace Silver.Services.ActionFlow.Converters
                 PostSetupBreakpoint = action.PostSetupBreakpoint,
                 CancelOnError = action.CancelOnError
             };
-            EntityCompactConversion.AddParameters(spec.Parameters, action.UpdateParameters, action, context);
-            node.UpdateEntityList = spec;
+            EntityCompactConversion.AddParameters(configuration.Parameters, action.UpdateParameters, action, context);
+            node.UpdateEntityList = configuration;
         }
 
         public override string GetSourceKey(IAction action, ActionVariableMeta variable) =>
@@ -256,27 +256,27 @@ namespace Silver.Services.ActionFlow.Converters
         public const string CancelBranch = "cancel";
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.UpdateEntityForm;
 
-        protected override UpdateEntityFormAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override UpdateEntityFormAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.UpdateEntityForm ?? throw new ActionFlowCompilationException("updateEntityForm configuration is required.");
+            var configuration = specification.UpdateEntityForm ?? throw new ActionFlowCompilationException("updateEntityForm configuration is required.");
             var action = new UpdateEntityFormAction
             {
-                TargetName = spec.Target,
-                TargetIdentifier = context.CompileParameter(spec.Identifier),
-                UpsertOnConfirm = spec.UpsertOnConfirm,
-                FirstActionLabel = spec.SubmitLabel,
-                SecondActionLabel = spec.CancelLabel,
-                SuppressNotification = spec.SuppressNotification,
-                SuppressError = spec.SuppressError,
-                CancelOnError = spec.CancelOnError
+                TargetName = configuration.Target,
+                TargetIdentifier = context.CompileParameter(configuration.Identifier),
+                UpsertOnConfirm = configuration.UpsertOnConfirm,
+                FirstActionLabel = configuration.SubmitLabel,
+                SecondActionLabel = configuration.CancelLabel,
+                SuppressNotification = configuration.SuppressNotification,
+                SuppressError = configuration.SuppressError,
+                CancelOnError = configuration.CancelOnError
             };
-            EntityCompactConversion.AddParameters(action.UpdateParameters, spec.Parameters, context);
+            EntityCompactConversion.AddParameters(action.UpdateParameters, configuration.Parameters, context);
             return action;
         }
 
         protected override void DecompileAction(UpdateEntityFormAction action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context)
         {
-            var spec = new UpdateEntityFormActionCompactConfiguration
+            var configuration = new UpdateEntityFormActionCompactConfiguration
             {
                 Target = action.TargetName,
                 Identifier = context.DecompileParameter(action.TargetIdentifier, action),
@@ -287,8 +287,8 @@ namespace Silver.Services.ActionFlow.Converters
                 SuppressError = action.SuppressError,
                 CancelOnError = action.CancelOnError
             };
-            EntityCompactConversion.AddParameters(spec.Parameters, action.UpdateParameters, action, context);
-            node.UpdateEntityForm = spec;
+            EntityCompactConversion.AddParameters(configuration.Parameters, action.UpdateParameters, action, context);
+            node.UpdateEntityForm = configuration;
         }
 
         public override string GetSourceKey(IAction action, ActionVariableMeta variable) =>
@@ -312,16 +312,16 @@ namespace Silver.Services.ActionFlow.Converters
     {
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.DeleteEntity;
 
-        protected override DeleteEntityAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override DeleteEntityAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.DeleteEntity ?? throw new ActionFlowCompilationException("deleteEntity configuration is required.");
+            var configuration = specification.DeleteEntity ?? throw new ActionFlowCompilationException("deleteEntity configuration is required.");
             return new DeleteEntityAction
             {
-                TargetName = spec.Target,
-                TargetIdentifier = context.CompileParameter(spec.Identifier),
-                SuppressNotification = spec.SuppressNotification,
-                SuppressError = spec.SuppressError,
-                CancelOnError = spec.CancelOnError
+                TargetName = configuration.Target,
+                TargetIdentifier = context.CompileParameter(configuration.Identifier),
+                SuppressNotification = configuration.SuppressNotification,
+                SuppressError = configuration.SuppressError,
+                CancelOnError = configuration.CancelOnError
             };
         }
 
@@ -344,20 +344,20 @@ namespace Silver.Services.ActionFlow.Converters
     {
         public override ActionCompactNodeType NodeType => ActionCompactNodeType.DeleteEntityList;
 
-        protected override DeleteEntityListAction CompileAction(ActionCompactNodeSpecification scheduled, ActionFlowCompilationContext context)
+        protected override DeleteEntityListAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
         {
-            var spec = scheduled.DeleteEntityList ?? throw new ActionFlowCompilationException("deleteEntityList configuration is required.");
+            var configuration = specification.DeleteEntityList ?? throw new ActionFlowCompilationException("deleteEntityList configuration is required.");
             return new DeleteEntityListAction
             {
-                TargetName = spec.Target,
-                WhereConstraints = ActionFlowConditionConversion.CompileAll(spec.Where, context),
-                Skip = spec.Skip,
-                Take = spec.Take,
-                SkipParameter = spec.SkipParameter is null ? null : context.CompileParameter(spec.SkipParameter),
-                TakeParameter = spec.TakeParameter is null ? null : context.CompileParameter(spec.TakeParameter),
-                SuppressNotification = spec.SuppressNotification,
-                SuppressError = spec.SuppressError,
-                CancelOnError = spec.CancelOnError
+                TargetName = configuration.Target,
+                WhereConstraints = ActionFlowConditionConversion.CompileAll(configuration.Where, context),
+                Skip = configuration.Skip,
+                Take = configuration.Take,
+                SkipParameter = configuration.SkipParameter is null ? null : context.CompileParameter(configuration.SkipParameter),
+                TakeParameter = configuration.TakeParameter is null ? null : context.CompileParameter(configuration.TakeParameter),
+                SuppressNotification = configuration.SuppressNotification,
+                SuppressError = configuration.SuppressError,
+                CancelOnError = configuration.CancelOnError
             };
         }
 

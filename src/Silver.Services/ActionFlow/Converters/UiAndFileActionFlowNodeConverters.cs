@@ -9,41 +9,41 @@ namespace Silver.Services.ActionFlow.Converters;
 public sealed class DelayActionFlowNodeConverter : ActionFlowNodeConverter<DelayAction>
 {
     public override ActionCompactNodeType NodeType => ActionCompactNodeType.Delay;
-    protected override DelayAction CompileAction(ActionCompactNodeSpecification s, ActionFlowCompilationContext c) => new() { Seconds = (s.Delay ?? throw new ActionFlowCompilationException("delay configuration is required.")).Seconds };
-    protected override void DecompileAction(DelayAction a, ActionCompactNodeSpecification s, ActionFlowDecompilationContext c) => s.Delay = new DelayActionCompactConfiguration { Seconds = a.Seconds };
+    protected override DelayAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context) => new() { Seconds = (specification.Delay ?? throw new ActionFlowCompilationException("delay configuration is required.")).Seconds };
+    protected override void DecompileAction(DelayAction action, ActionCompactNodeSpecification specification, ActionFlowDecompilationContext context) => specification.Delay = new DelayActionCompactConfiguration { Seconds = action.Seconds };
 }
 
 public sealed class ReloadActionFlowNodeConverter : ActionFlowNodeConverter<ReloadAction>
 {
     public override ActionCompactNodeType NodeType => ActionCompactNodeType.Reload;
-    protected override ReloadAction CompileAction(ActionCompactNodeSpecification s, ActionFlowCompilationContext c)
+    protected override ReloadAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
     {
-        if (s.Reload == null) throw new ActionFlowCompilationException("reload configuration is required.");
+        if (specification.Reload == null) throw new ActionFlowCompilationException("reload configuration is required.");
         return new ReloadAction();
     }
-    protected override void DecompileAction(ReloadAction a, ActionCompactNodeSpecification s, ActionFlowDecompilationContext c) => s.Reload = new ReloadActionCompactConfiguration();
+    protected override void DecompileAction(ReloadAction action, ActionCompactNodeSpecification specification, ActionFlowDecompilationContext context) => specification.Reload = new ReloadActionCompactConfiguration();
 }
 
 public sealed class LoadingActionFlowNodeConverter : ActionFlowNodeConverter<LoadingAction>
 {
     public override ActionCompactNodeType NodeType => ActionCompactNodeType.Loading;
-    protected override LoadingAction CompileAction(ActionCompactNodeSpecification s, ActionFlowCompilationContext c)
+    protected override LoadingAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
     {
-        var cfg = s.Loading ?? throw new ActionFlowCompilationException("loading configuration is required.");
-        return new LoadingAction { IsLoading = cfg.IsLoading, LoadingText = c.CompileParameter(cfg.Text) };
+        var configuration = specification.Loading ?? throw new ActionFlowCompilationException("loading configuration is required.");
+        return new LoadingAction { IsLoading = configuration.IsLoading, LoadingText = context.CompileParameter(configuration.Text) };
     }
-    protected override void DecompileAction(LoadingAction a, ActionCompactNodeSpecification s, ActionFlowDecompilationContext c) => s.Loading = new LoadingActionCompactConfiguration { IsLoading = a.IsLoading, Text = c.DecompileParameter(a.LoadingText, a) };
+    protected override void DecompileAction(LoadingAction action, ActionCompactNodeSpecification specification, ActionFlowDecompilationContext context) => specification.Loading = new LoadingActionCompactConfiguration { IsLoading = action.IsLoading, Text = context.DecompileParameter(action.LoadingText, action) };
 }
 
 public sealed class ToastActionFlowNodeConverter : ActionFlowNodeConverter<ToastAction>
 {
     public override ActionCompactNodeType NodeType => ActionCompactNodeType.Toast;
-    protected override ToastAction CompileAction(ActionCompactNodeSpecification s, ActionFlowCompilationContext c)
+    protected override ToastAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
     {
-        var cfg = s.Toast ?? throw new ActionFlowCompilationException("toast configuration is required.");
-        return new ToastAction { Title = c.CompileParameter(cfg.Title), Message = c.CompileParameter(cfg.Message), ToastType = cfg.Type, Navigation = cfg.NavigationUrl };
+        var configuration = specification.Toast ?? throw new ActionFlowCompilationException("toast configuration is required.");
+        return new ToastAction { Title = context.CompileParameter(configuration.Title), Message = context.CompileParameter(configuration.Message), ToastType = configuration.Type, Navigation = configuration.NavigationUrl };
     }
-    protected override void DecompileAction(ToastAction a, ActionCompactNodeSpecification s, ActionFlowDecompilationContext c) => s.Toast = new ToastActionCompactConfiguration { Title = c.DecompileParameter(a.Title, a), Message = c.DecompileParameter(a.Message, a), Type = a.ToastType, NavigationUrl = a.Navigation };
+    protected override void DecompileAction(ToastAction action, ActionCompactNodeSpecification specification, ActionFlowDecompilationContext context) => specification.Toast = new ToastActionCompactConfiguration { Title = context.DecompileParameter(action.Title, action), Message = context.DecompileParameter(action.Message, action), Type = action.ToastType, NavigationUrl = action.Navigation };
 }
 
 /// <summary>
@@ -52,72 +52,72 @@ public sealed class ToastActionFlowNodeConverter : ActionFlowNodeConverter<Toast
 public sealed class NavigationActionFlowNodeConverter : ActionFlowNodeConverter<NavigationAction>
 {
     public override ActionCompactNodeType NodeType => ActionCompactNodeType.Navigation;
-    protected override NavigationAction CompileAction(ActionCompactNodeSpecification s, ActionFlowCompilationContext c)
+    protected override NavigationAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
     {
-        var cfg = s.Navigation ?? throw new ActionFlowCompilationException("navigation configuration is required.");
-        return new NavigationAction { Navigation = cfg.NavigationUrl };
+        var configuration = specification.Navigation ?? throw new ActionFlowCompilationException("navigation configuration is required.");
+        return new NavigationAction { Navigation = configuration.NavigationUrl };
     }
-    protected override void DecompileAction(NavigationAction a, ActionCompactNodeSpecification s, ActionFlowDecompilationContext c) => s.Navigation = new NavigationActionCompactConfiguration { NavigationUrl = a.Navigation };
+    protected override void DecompileAction(NavigationAction action, ActionCompactNodeSpecification specification, ActionFlowDecompilationContext context) => specification.Navigation = new NavigationActionCompactConfiguration { NavigationUrl = action.Navigation };
 }
 public sealed class LoadFileActionFlowNodeConverter : ActionFlowNodeConverter<LoadFileAction>
 {
     public override ActionCompactNodeType NodeType => ActionCompactNodeType.LoadFile;
-    protected override LoadFileAction CompileAction(ActionCompactNodeSpecification s, ActionFlowCompilationContext c)
+    protected override LoadFileAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
     {
-        var configuration = s.LoadFile ?? throw new ActionFlowCompilationException("loadFile configuration is required.");
-        var action = new LoadFileAction { LoadingFileType = configuration.Type, Path = c.CompileParameter(configuration.Path), DirectoryFileFilter = configuration.DirectoryFilter, FileType = configuration.FileType, PostSetupBreakpoint = configuration.PostSetupBreakpoint, CancelOnError = configuration.CancelOnError };
-        EntityCompactConversion.AddParameters(action.Files, configuration.Files, c);
+        var configuration = specification.LoadFile ?? throw new ActionFlowCompilationException("loadFile configuration is required.");
+        var action = new LoadFileAction { LoadingFileType = configuration.Type, Path = context.CompileParameter(configuration.Path), DirectoryFileFilter = configuration.DirectoryFilter, FileType = configuration.FileType, PostSetupBreakpoint = configuration.PostSetupBreakpoint, CancelOnError = configuration.CancelOnError };
+        EntityCompactConversion.AddParameters(action.Files, configuration.Files, context);
         return action;
     }
-    protected override void DecompileAction(LoadFileAction a, ActionCompactNodeSpecification s, ActionFlowDecompilationContext c)
+    protected override void DecompileAction(LoadFileAction action, ActionCompactNodeSpecification specification, ActionFlowDecompilationContext context)
     {
-        var configuration = new LoadFileActionCompactConfiguration { Type = a.LoadingFileType, Path = c.DecompileParameter(a.Path, a), DirectoryFilter = a.DirectoryFileFilter, FileType = a.FileType, PostSetupBreakpoint = a.PostSetupBreakpoint, CancelOnError = a.CancelOnError };
-        EntityCompactConversion.AddParameters(configuration.Files, a.Files, a, c); s.LoadFile = configuration;
+        var configuration = new LoadFileActionCompactConfiguration { Type = action.LoadingFileType, Path = context.DecompileParameter(action.Path, action), DirectoryFilter = action.DirectoryFileFilter, FileType = action.FileType, PostSetupBreakpoint = action.PostSetupBreakpoint, CancelOnError = action.CancelOnError };
+        EntityCompactConversion.AddParameters(configuration.Files, action.Files, action, context); specification.LoadFile = configuration;
     }
-    public override string GetSourceKey(IAction a, ActionVariableMeta v) => v.LocalName switch
+    public override string GetSourceKey(IAction action, ActionVariableMeta variable) => variable.LocalName switch
     {
         "Data" => "fileData",
         "File" => "file",
         "FileCollection" => "files",
         "FileName" => "fileName",
         "DataType" => "dataType",
-        _ => base.GetSourceKey(a, v)
+        _ => base.GetSourceKey(action, variable)
     };
 }
 public sealed class SaveFileActionFlowNodeConverter : ActionFlowNodeConverter<SaveFileAction>
 {
     public override ActionCompactNodeType NodeType => ActionCompactNodeType.SaveFile;
-    protected override SaveFileAction CompileAction(ActionCompactNodeSpecification s, ActionFlowCompilationContext c)
+    protected override SaveFileAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
     {
-        var cfg = s.SaveFile ?? throw new ActionFlowCompilationException("saveFile configuration is required.");
-        return new SaveFileAction { Path = c.CompileParameter(cfg.Path), FileName = c.CompileParameter(cfg.FileName), FileData = c.CompileParameter(cfg.FileData), CanOverwrite = cfg.Overwrite, CanIncrementIfExist = cfg.IncrementIfExists, CancelOnError = cfg.CancelOnError };
+        var configuration = specification.SaveFile ?? throw new ActionFlowCompilationException("saveFile configuration is required.");
+        return new SaveFileAction { Path = context.CompileParameter(configuration.Path), FileName = context.CompileParameter(configuration.FileName), FileData = context.CompileParameter(configuration.FileData), CanOverwrite = configuration.Overwrite, CanIncrementIfExist = configuration.IncrementIfExists, CancelOnError = configuration.CancelOnError };
     }
-    protected override void DecompileAction(SaveFileAction a, ActionCompactNodeSpecification s, ActionFlowDecompilationContext c) => s.SaveFile = new SaveFileActionCompactConfiguration { Path = c.DecompileParameter(a.Path, a), FileName = c.DecompileParameter(a.FileName, a), FileData = c.DecompileParameter(a.FileData, a), Overwrite = a.CanOverwrite, IncrementIfExists = a.CanIncrementIfExist, CancelOnError = a.CancelOnError };
+    protected override void DecompileAction(SaveFileAction action, ActionCompactNodeSpecification specification, ActionFlowDecompilationContext context) => specification.SaveFile = new SaveFileActionCompactConfiguration { Path = context.DecompileParameter(action.Path, action), FileName = context.DecompileParameter(action.FileName, action), FileData = context.DecompileParameter(action.FileData, action), Overwrite = action.CanOverwrite, IncrementIfExists = action.CanIncrementIfExist, CancelOnError = action.CancelOnError };
 }
 public sealed class DownloadActionFlowNodeConverter : ActionFlowNodeConverter<DownloadAction>
 {
     public override ActionCompactNodeType NodeType => ActionCompactNodeType.Download;
-    protected override DownloadAction CompileAction(ActionCompactNodeSpecification s, ActionFlowCompilationContext c)
+    protected override DownloadAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
     {
-        var cfg = s.Download ?? throw new ActionFlowCompilationException("download configuration is required.");
-        return new DownloadAction { FileName = c.CompileParameter(cfg.FileName), FileData = c.CompileParameter(cfg.FileData), CancelOnError = cfg.CancelOnError };
+        var configuration = specification.Download ?? throw new ActionFlowCompilationException("download configuration is required.");
+        return new DownloadAction { FileName = context.CompileParameter(configuration.FileName), FileData = context.CompileParameter(configuration.FileData), CancelOnError = configuration.CancelOnError };
     }
-    protected override void DecompileAction(DownloadAction a, ActionCompactNodeSpecification s, ActionFlowDecompilationContext c) => s.Download = new DownloadActionCompactConfiguration { FileName = c.DecompileParameter(a.FileName, a), FileData = c.DecompileParameter(a.FileData, a), CancelOnError = a.CancelOnError };
+    protected override void DecompileAction(DownloadAction action, ActionCompactNodeSpecification specification, ActionFlowDecompilationContext context) => specification.Download = new DownloadActionCompactConfiguration { FileName = context.DecompileParameter(action.FileName, action), FileData = context.DecompileParameter(action.FileData, action), CancelOnError = action.CancelOnError };
 }
 
 public sealed class ExportActionFlowNodeConverter : ActionFlowNodeConverter<ExportAction>
 {
     public override ActionCompactNodeType NodeType => ActionCompactNodeType.Export;
-    protected override ExportAction CompileAction(ActionCompactNodeSpecification s, ActionFlowCompilationContext c)
+    protected override ExportAction CompileAction(ActionCompactNodeSpecification specification, ActionFlowCompilationContext context)
     {
-        var cfg = s.Export ?? throw new ActionFlowCompilationException("export configuration is required.");
-        var action = new ExportAction { FolderName = cfg.FolderName, TemplateName = cfg.TemplateName, TemplateParameters = new SilverParameters(), ExportType = cfg.Type, XsltOutputFormat = cfg.XsltOutputFormat, PostSetupBreakpoint = cfg.PostSetupBreakpoint, CancelOnError = cfg.CancelOnError };
-        EntityCompactConversion.AddParameters(action.TemplateParameters, cfg.Parameters, c); return action;
+        var configuration = specification.Export ?? throw new ActionFlowCompilationException("export configuration is required.");
+        var action = new ExportAction { FolderName = configuration.FolderName, TemplateName = configuration.TemplateName, TemplateParameters = new SilverParameters(), ExportType = configuration.Type, XsltOutputFormat = configuration.XsltOutputFormat, PostSetupBreakpoint = configuration.PostSetupBreakpoint, CancelOnError = configuration.CancelOnError };
+        EntityCompactConversion.AddParameters(action.TemplateParameters, configuration.Parameters, context); return action;
     }
-    protected override void DecompileAction(ExportAction a, ActionCompactNodeSpecification s, ActionFlowDecompilationContext c)
+    protected override void DecompileAction(ExportAction action, ActionCompactNodeSpecification specification, ActionFlowDecompilationContext context)
     {
-        var cfg = new ExportActionCompactConfiguration { FolderName = a.FolderName, TemplateName = a.TemplateName, Type = a.ExportType, XsltOutputFormat = a.XsltOutputFormat, PostSetupBreakpoint = a.PostSetupBreakpoint, CancelOnError = a.CancelOnError };
-        EntityCompactConversion.AddParameters(cfg.Parameters, a.TemplateParameters, a, c); s.Export = cfg;
+        var configuration = new ExportActionCompactConfiguration { FolderName = action.FolderName, TemplateName = action.TemplateName, Type = action.ExportType, XsltOutputFormat = action.XsltOutputFormat, PostSetupBreakpoint = action.PostSetupBreakpoint, CancelOnError = action.CancelOnError };
+        EntityCompactConversion.AddParameters(configuration.Parameters, action.TemplateParameters, action, context); specification.Export = configuration;
     }
-    public override string GetSourceKey(IAction a, ActionVariableMeta v) => v.LocalName == "ExportResult" ? "result" : base.GetSourceKey(a, v);
+    public override string GetSourceKey(IAction action, ActionVariableMeta variable) => variable.LocalName == "ExportResult" ? "result" : base.GetSourceKey(action, variable);
 }

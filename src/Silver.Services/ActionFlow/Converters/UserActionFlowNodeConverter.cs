@@ -180,12 +180,12 @@ public sealed class UserActionFlowNodeConverter : ActionFlowNodeConverter<UserAc
 
     private static string CompileOperator(ActionCompactConditionOperator value) => value switch
     {
-        ActionCompactConditionOperator.Equals => "EQ",
-        ActionCompactConditionOperator.NotEquals => "NE",
+        ActionCompactConditionOperator.EqualTo => "EQ",
+        ActionCompactConditionOperator.NotEqualTo => "NE",
         ActionCompactConditionOperator.GreaterThan => "GT",
-        ActionCompactConditionOperator.GreaterThanOrEqual => "GE",
+        ActionCompactConditionOperator.GreaterThanOrEqualTo => "GE",
         ActionCompactConditionOperator.LessThan => "LT",
-        ActionCompactConditionOperator.LessThanOrEqual => "LE",
+        ActionCompactConditionOperator.LessThanOrEqualTo => "LE",
         ActionCompactConditionOperator.Contains => "Contains",
         ActionCompactConditionOperator.NotContains => "NotContains",
         ActionCompactConditionOperator.StartsWith => "StartsWith",
@@ -197,12 +197,12 @@ public sealed class UserActionFlowNodeConverter : ActionFlowNodeConverter<UserAc
 
     private static ActionCompactConditionOperator DecompileOperator(string value) => value switch
     {
-        "EQ" => ActionCompactConditionOperator.Equals,
-        "NE" => ActionCompactConditionOperator.NotEquals,
+        "EQ" => ActionCompactConditionOperator.EqualTo,
+        "NE" => ActionCompactConditionOperator.NotEqualTo,
         "GT" => ActionCompactConditionOperator.GreaterThan,
-        "GE" => ActionCompactConditionOperator.GreaterThanOrEqual,
+        "GE" => ActionCompactConditionOperator.GreaterThanOrEqualTo,
         "LT" => ActionCompactConditionOperator.LessThan,
-        "LE" => ActionCompactConditionOperator.LessThanOrEqual,
+        "LE" => ActionCompactConditionOperator.LessThanOrEqualTo,
         "Contains" => ActionCompactConditionOperator.Contains,
         "NotContains" => ActionCompactConditionOperator.NotContains,
         "StartsWith" => ActionCompactConditionOperator.StartsWith,
