@@ -14,26 +14,26 @@ namespace Silver.Services.ActionFlow.Converters
         {
             var configuration = specification.WhileLoop ?? throw new ActionFlowCompilationException("whileLoop configuration is required.");
             var action = new WhileLoopAction { FirstActionLabel = configuration.ExitLabel, SecondActionLabel = configuration.BodyLabel };
-            foreach (var group in configuration.Any) ((IfAction)action).OrConstraint.Add(ActionFlowConditionConversion.CompileAll(group.All, context));
+            foreach (var group in configuration.Any) action.OrConstraint.Add(ActionFlowConditionConversion.CompileAll(group.All, context));
             return action;
         }
 
         protected override void DecompileAction(WhileLoopAction action, ActionCompactNodeSpecification node, ActionFlowDecompilationContext context)
         {
             var configuration = new WhileLoopActionCompactConfiguration { ExitLabel = action.FirstActionLabel, BodyLabel = action.SecondActionLabel };
-            foreach (var group in ((IfAction)action).OrConstraint) configuration.Any.Add(ActionFlowConditionConversion.DecompileAll(group, action, context));
+            foreach (var group in action.OrConstraint) configuration.Any.Add(ActionFlowConditionConversion.DecompileAll(group, action, context));
             node.WhileLoop = configuration;
         }
 
         public override void SetBranch(IAction action, string branchName, IAction target)
         {
-            if (action is WhileLoopAction typed && branchName == BodyBranch) ((IfAction)typed).SecondAction = target;
+            if (action is WhileLoopAction typed && branchName == BodyBranch) typed.SecondAction = target;
             else base.SetBranch(action, branchName, target);
         }
 
         public override IEnumerable<KeyValuePair<string, IAction>> GetBranches(IAction action)
         {
-            if (action is WhileLoopAction typed && ((IfAction)typed).SecondAction is not null) yield return new(BodyBranch, ((IfAction)typed).SecondAction);
+            if (action is WhileLoopAction typed && typed.SecondAction is not null) yield return new(BodyBranch, typed.SecondAction);
         }
     }
 
