@@ -96,14 +96,14 @@ namespace Silver.Services
 
         public virtual SilverBusinessController GetController(string controllerName, string listName = null)
         {
-            var SilverBC = SilverApplication.CreateBusinessController(controllerName, userSession: _userService.GetLoggedInUser(), businessEntityListName: listName);
+            var controller = SilverApplication.CreateBusinessController(controllerName, userSession: _userService.GetLoggedInUser(), businessEntityListName: listName);
 
-            if (SilverBC != null)
+            if (controller != null)
             {
-                SilverBC.BusinessEntityListName = listName;
+                controller.BusinessEntityListName = listName;
             }
 
-            return SilverBC;
+            return controller;
         }
 
         public async Task<SilverBusinessController> GetControllerAsync(string controllerName, string listName = null)
@@ -321,11 +321,11 @@ namespace Silver.Services
             }
             else if (basementCallExpression.StartsWith("BasementCall:"))
             {
-                var bc = BasementCallConfiguration.GetBasementCallConfiguration(solution.Configuration.Name, basementCallExpression, solution.ConfigurationManager.ConfigurationFile);
-                if (bc != null)
+                var basementCall = BasementCallConfiguration.GetBasementCallConfiguration(solution.Configuration.Name, basementCallExpression, solution.ConfigurationManager.ConfigurationFile);
+                if (basementCall != null)
                 {
                     var eval = new ValueEvaluator(context);
-                    if (eval.EvaluateBasementCall(bc, domain: domain, identifier: identifier))
+                    if (eval.EvaluateBasementCall(basementCall, domain: domain, identifier: identifier))
                     {
                         if (eval.Errors.Count == 0)
                         {
@@ -385,8 +385,8 @@ namespace Silver.Services
 
         public async Task<SilverActionResult> DeleteSbeAsync(string controllerName, string id, bool suppressNotification = false, bool suppressWarningNotification = false)
         {
-            SilverBusinessController SBC = GetController(controllerName);
-            return await DeleteSbeAsync(SBC, id, suppressNotification, suppressWarningNotification);
+            SilverBusinessController controller = GetController(controllerName);
+            return await DeleteSbeAsync(controller, id, suppressNotification, suppressWarningNotification);
         }
 
         public async Task<SilverActionResult> DeleteSbeAsync(SilverBusinessController controller, string id, bool suppressNotification = false, bool suppressWarningNotification = false)
@@ -644,16 +644,16 @@ namespace Silver.Services
 
         private void LoadThumbnailProperties(IBusinessEntity businessEntity)
         {
-            foreach (BusinessEntityProperty Sbep in businessEntity.Properties.Where(sbep => sbep.Base.Mapping.InputControl.ControlType == "Thumbnail"))
+            foreach (BusinessEntityProperty thumbnailProperty in businessEntity.Properties.Where(sbep => sbep.Base.Mapping.InputControl.ControlType == "Thumbnail"))
             {
-                var file = businessEntity.Properties.FirstOrDefault(x => x.MappingPropertyName == Sbep.Base.Mapping.DataStorage);
+                var file = businessEntity.Properties.FirstOrDefault(x => x.MappingPropertyName == thumbnailProperty.Base.Mapping.DataStorage);
                 if (file != null)
                 {
                     byte[] input = (byte[])file.Value;
                     if (input != null)
                     {
-                        Sbep.Value = imageCompressor.CompressImage(input, Sbep.Base.Mapping.InputControl.MaxWidth, Sbep.Base.Mapping.InputControl.MaxHeight,
-                                                                    keepOriginal: true, convertToWebp: false, Sbep.Base.Mapping.InputControl.Quality,
+                        thumbnailProperty.Value = imageCompressor.CompressImage(input, thumbnailProperty.Base.Mapping.InputControl.MaxWidth, thumbnailProperty.Base.Mapping.InputControl.MaxHeight,
+                                                                    keepOriginal: true, convertToWebp: false, thumbnailProperty.Base.Mapping.InputControl.Quality,
                                                                     ImageCompressPositioning.None);
                     }
                 }
@@ -759,13 +759,13 @@ namespace Silver.Services
             
                         if (op.ToLower() == "in" || op.ToLower() == "not in")
                         {
-                            List<string> eligableValues = propertyValue.Split("|").Where(x => ValueIsOfType(x, propertyType)).ToList();
+                            List<string> eligibleValues = propertyValue.Split("|").Where(x => ValueIsOfType(x, propertyType)).ToList();
                             
-                            if (eligableValues.Count > 0)
+                            if (eligibleValues.Count > 0)
                             {
                                 subSearchFields.Add(new SearchFieldModel() { 
                                     PropertyName = propertyName, 
-                                    Value = eligableValues.ToList(), 
+                                    Value = eligibleValues.ToList(), 
                                     Operator = op 
                                 });
                             }

@@ -150,13 +150,13 @@ namespace Silver.Services
             {
                 if (attachments != null)
                 {
-                    foreach (var att in attachments)
+                    foreach (var attachment in attachments)
                     {
-                        if (att?.Content == null)
+                        if (attachment?.Content == null)
                             throw new InvalidOperationException("An email attachment has no data.");
-                        var contentStream = new MemoryStream(att.Content, writable: false);
-                        newMail.Attachments.Add(new Attachment(contentStream, att.FileName,
-                            string.IsNullOrWhiteSpace(att.ContentType) ? "application/octet-stream" : att.ContentType));
+                        var contentStream = new MemoryStream(attachment.Content, writable: false);
+                        newMail.Attachments.Add(new Attachment(contentStream, attachment.FileName,
+                            string.IsNullOrWhiteSpace(attachment.ContentType) ? "application/octet-stream" : attachment.ContentType));
                     }
                 }
 

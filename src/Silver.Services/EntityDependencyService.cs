@@ -29,7 +29,7 @@ namespace Silver.Services
     {
         private readonly IBaseEntityEditService baseEntityEditService;
         private readonly IBusinessEntityEditService businessEntityEditService;
-        private readonly ISilverControllerEditService silverControlerEditService;
+        private readonly ISilverControllerEditService silverControllerEditService;
         private readonly IBasementCallEditService basementCallEditService;
         private readonly IBusinessEntityListEditService businessEntityListEditService;
         private readonly ISilverBusinessEntityEditService silverBusinessEntityEditService;
@@ -39,7 +39,7 @@ namespace Silver.Services
 
         public EntityDependencyService(IBaseEntityEditService baseEntityEditService,
             IBusinessEntityEditService businessEntityEditService,
-            ISilverControllerEditService silverControlerEditService,
+            ISilverControllerEditService silverControllerEditService,
             IBasementCallEditService basementCallEditService,
             IBusinessEntityListEditService businessEntityListEditService,
             ISilverBusinessEntityEditService silverBusinessEntityEditService,
@@ -50,7 +50,7 @@ namespace Silver.Services
         {
             this.baseEntityEditService = baseEntityEditService;
             this.businessEntityEditService = businessEntityEditService;
-            this.silverControlerEditService = silverControlerEditService;
+            this.silverControllerEditService = silverControllerEditService;
             this.basementCallEditService = basementCallEditService;
             this.businessEntityListEditService = businessEntityListEditService;
             this.silverBusinessEntityEditService = silverBusinessEntityEditService;
@@ -137,7 +137,7 @@ namespace Silver.Services
                         foreach (SubController subController in businessController.SubControllers)
                         {
                             HandleMethodCaller(subController.VisibilityMethodAction, "VisibilityMethodAction");
-                            BusinessControllerEditModel subControllerModel = silverControlerEditService.GetController(solution, subController.BusinessController);
+                            BusinessControllerEditModel subControllerModel = silverControllerEditService.GetController(solution, subController.BusinessController);
                             if (!References.Contains(subControllerModel.Id))
                             {
                                 SilverDependencyEditModel subControllerDependencies = GetSubDependencies(solution, subControllerModel, false, "SubController");
@@ -322,40 +322,40 @@ namespace Silver.Services
                         break;
                     }
 
-                case UserAction usr:
+                case UserAction userAction:
                     {
-                        container.Name = usr.Name;
+                        container.Name = userAction.Name;
                         container.Type = "UserAction";
-                        if (!References.Contains(usr.ActionId))
+                        if (!References.Contains(userAction.ActionId))
                         {
-                            HandleMethodCaller(usr.VisibilityMethod, "VisibilityMethod");
-                            HandleMethodCaller(usr.EnableMethod, "EnableMethod");
-                            HandleMethodAction(usr);
+                            HandleMethodCaller(userAction.VisibilityMethod, "VisibilityMethod");
+                            HandleMethodCaller(userAction.EnableMethod, "EnableMethod");
+                            HandleMethodAction(userAction);
                         }
                         break;
                     }
 
-                case EventAction evt:
+                case EventAction eventAction:
                     {
-                        container.Name = evt.Name;
+                        container.Name = eventAction.Name;
                         container.Type = "Event Action";
-                        HandleMethodAction(evt);
+                        HandleMethodAction(eventAction);
                         break;
                     }
 
-                case BackgroundAction bg:
+                case BackgroundAction backgroundAction:
                     {
-                        container.Name = bg.Name;
+                        container.Name = backgroundAction.Name;
                         container.Type = "Background Action";
-                        HandleMethodAction(bg);
+                        HandleMethodAction(backgroundAction);
                         break;
                     }
 
-                case MethodAction ath:
+                case MethodAction methodAction:
                     {
-                        container.Name = ath.Name;
+                        container.Name = methodAction.Name;
                         container.Type = "MethodAction";
-                        HandleMethodAction(ath);
+                        HandleMethodAction(methodAction);
 
                         break;
                     }
@@ -410,25 +410,25 @@ namespace Silver.Services
                     HandleMethodCaller(method);
                 }
 
-                var exisitngLookups = action.GetChildrenOfType<GetLookupAction>();
-                foreach (var lkp in exisitngLookups)
+                var lookupActions = action.GetChildrenOfType<GetLookupAction>();
+                foreach (var lookupAction in lookupActions)
                 {
-                    HandleLookup(lkp.TargetName);
+                    HandleLookup(lookupAction.TargetName);
                 }
 
-                var exisitngEntity = action.GetChildrenOfType<IEntityAction>();
-                foreach (var ent in exisitngEntity)
+                var entityActions = action.GetChildrenOfType<IEntityAction>();
+                foreach (var entityAction in entityActions)
                 {
-                    if (ent is GetLookupAction)
+                    if (entityAction is GetLookupAction)
                     {
-                        HandleLookup(ent.TargetName);
+                        HandleLookup(entityAction.TargetName);
                     }
                     else
                     {
-                        var controller = silverControlerEditService.GetController(solution, ent.TargetName);
+                        var controller = silverControllerEditService.GetController(solution, entityAction.TargetName);
                         if (!References.Contains(controller.Id))
                         {
-                            var entityDependency = GetSubDependencies(solution, controller, false, ent.TargetName);
+                            var entityDependency = GetSubDependencies(solution, controller, false, entityAction.TargetName);
                             container.Dependencies.Add(entityDependency);
                         }
 
@@ -470,8 +470,8 @@ namespace Silver.Services
                         if (!References.Contains(grid.Id))
                         {
                             References.Add(grid.Id);
-                            SilverDependencyEditModel listCardDependency = GetSubDependencies(solution, grid, false, description);
-                            container.Dependencies.Add(listCardDependency);
+                            SilverDependencyEditModel gridDependency = GetSubDependencies(solution, grid, false, description);
+                            container.Dependencies.Add(gridDependency);
 
                             IEnumerable<GridSourceBaseItem> methodBasedGrid 
                                 = grid.LayoutItems.OfType<GridSourceBaseItem>();

@@ -18,15 +18,15 @@ namespace Silver.Services
             SilverActionResult result = new SilverActionResult();
             try
             {
-                string replace = expression.Replace("$$Cascaded:", "").Replace("$$Parameter:", "").Replace("$$Index:", "").Replace("$$", "");
-                Dictionary<string, double> data = new Dictionary<string, double>();
-                foreach (var var in action.GetAllActionVariableMetas())
+                string strippedExpression = expression.Replace("$$Cascaded:", "").Replace("$$Parameter:", "").Replace("$$Index:", "").Replace("$$", "");
+                Dictionary<string, double> testValues = new Dictionary<string, double>();
+                foreach (var variable in action.GetAllActionVariableMetas())
                 {
-                        data.Add(var.Name, 1);
+                        testValues.Add(variable.Name, 1);
                 }
-                var asd = data.ToDictionary(kv => kv.Key.Replace("$$Cascaded:", "").Replace("$$Parameter:", "").Replace("$$Index:", "").Replace("$$", ""), kv => kv.Value);
+                var strippedTestValues = testValues.ToDictionary(kv => kv.Key.Replace("$$Cascaded:", "").Replace("$$Parameter:", "").Replace("$$Index:", "").Replace("$$", ""), kv => kv.Value);
                 CalculationEngine engine = new CalculationEngine();
-                var res = engine.Calculate(replace, asd);
+                var res = engine.Calculate(strippedExpression, strippedTestValues);
 
                 result.Result = SilverActionResult.SilverActionsResults.OK;
             }

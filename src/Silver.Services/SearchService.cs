@@ -45,22 +45,22 @@ namespace Silver.Services
                 if (property.Mapping.Search.DefaultSearchValue != null && property.Mapping.Search.DefaultSearchValue != "")
                 {
                     string operatorString = property.Mapping.Search.DefaultSearchOperator;
-                    var valueTest = _evaluatorService.Evaluate(property.Mapping.Search.DefaultSearchValue);
-                    if (valueTest != null)
+                    var defaultValue = _evaluatorService.Evaluate(property.Mapping.Search.DefaultSearchValue);
+                    if (defaultValue != null)
                     {
-                        var sfm = new SearchFieldModel()
+                        var searchField = new SearchFieldModel()
                         {
                             Operator = operatorString,
                             PropertyName = property.BaseMappingBaseEntityPropertyName,
-                            Value = valueTest.ToString()
+                            Value = defaultValue.ToString()
                         };
 
                         if (operatorString.ToLower() == "between" || operatorString.ToLower() == "notbetween")
                         {
-                            var temp = _evaluatorService.Evaluate(property.Mapping.Search.DefaultSearchRangeEndValue);
-                            sfm.ValueEnd = temp.ToString();
+                            var rangeEndValue = _evaluatorService.Evaluate(property.Mapping.Search.DefaultSearchRangeEndValue);
+                            searchField.ValueEnd = rangeEndValue.ToString();
                         }
-                        list.Add(sfm);
+                        list.Add(searchField);
                     }
                 }
             }

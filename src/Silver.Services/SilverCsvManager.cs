@@ -43,9 +43,9 @@ namespace Silver.Services
                 var records = csv.GetRecords<dynamic>();
                 foreach (dynamic record in records)
                 {
-                    var castItem = record as ExpandoObject;
+                    var row = record as ExpandoObject;
                     var emptyRow = true;
-                    foreach (var pair in castItem)
+                    foreach (var pair in row)
                     {
                         if (pair.Value.ToString().Trim() != "")
                         {
@@ -56,7 +56,7 @@ namespace Silver.Services
                     }
                     if(!emptyRow)
                     {
-                        items.Add(castItem);
+                        items.Add(row);
                     }
 
                     
@@ -94,15 +94,15 @@ namespace Silver.Services
         {
             string keyColumnName = silverBC.MainBusinessEntity.Data.KeyProperty.BaseMappingBaseEntityPropertyName;
 
-            IEnumerable<IDictionary<string, object>> enumrableList = objectsList.Select(row => MapColumns(row, MappedColumns)).ToList();
+            IEnumerable<IDictionary<string, object>> mappedRows = objectsList.Select(row => MapColumns(row, MappedColumns)).ToList();
             List<SearchFieldModel> searchFields = new List<SearchFieldModel>();
-            searchFields.Add(new SearchFieldModel { Operator = "IN", PropertyName = keyColumnName, Value = enumrableList.Where(x => x[keyColumnName].ToString().Trim() != "").Select(x => x[keyColumnName].ToString()).ToList() });
+            searchFields.Add(new SearchFieldModel { Operator = "IN", PropertyName = keyColumnName, Value = mappedRows.Where(x => x[keyColumnName].ToString().Trim() != "").Select(x => x[keyColumnName].ToString()).ToList() });
 
             var existingSbel = await _controllerService.GetSbelAsync(silverBC, searchFields, null, null, 0, objectsList.Count, null);
 
             if (existingSbel.Count > 0 & updateRows)
             {
-                await UpdateExistingRows(silverBC, keyColumnName, enumrableList, existingSbel);
+                await UpdateExistingRows(silverBC, keyColumnName, mappedRows, existingSbel);
                 if (silverBC.Errors.Count > 0)
                 {
                     return;
@@ -112,7 +112,7 @@ namespace Silver.Services
 
             if (addrows)
             {
-                await AddNewRows(silverBC, keyColumnName, enumrableList, existingSbel, generateKeys);
+                await AddNewRows(silverBC, keyColumnName, mappedRows, existingSbel, generateKeys);
                 if (silverBC.Errors.Count > 0)
                 {
                     return;
@@ -125,9 +125,9 @@ namespace Silver.Services
 
         }
 
-        private async Task AddNewRows(SilverBusinessController silverBC, string keyColumnName, IEnumerable<IDictionary<string, object>> enumrableList, SilverBusinessEntityList existingSbel, bool canGenerateId)
+        private async Task AddNewRows(SilverBusinessController silverBC, string keyColumnName, IEnumerable<IDictionary<string, object>> mappedRows, SilverBusinessEntityList existingSbel, bool canGenerateId)
         {
-            foreach (var row in enumrableList.Where(x => !existingSbel.Any(bep => bep.Data.KeyProperty.ValueToString.ToLower() == x[keyColumnName].ToString().ToLower())))
+            foreach (var row in mappedRows.Where(x => !existingSbel.Any(sbe => sbe.Data.KeyProperty.ValueToString.ToLower() == x[keyColumnName].ToString().ToLower())))
             {
                 if(!canGenerateId)
                 {
@@ -147,12 +147,12 @@ namespace Silver.Services
             }
         }
 
-        private async Task UpdateExistingRows(SilverBusinessController silverBC, string keyColumnName, IEnumerable<IDictionary<string, object>> enumrableList, SilverBusinessEntityList existingSbel)
+        private async Task UpdateExistingRows(SilverBusinessController silverBC, string keyColumnName, IEnumerable<IDictionary<string, object>> mappedRows, SilverBusinessEntityList existingSbel)
         {
             List<Task> updateTaskList = new List<Task>();
             foreach (SilverBusinessEntity sbe in existingSbel)
             {
-                var relatedRow = enumrableList.Where(x => x[keyColumnName].ToString().ToLower() == sbe.Data.KeyProperty.ValueToString.ToLower()).FirstOrDefault();
+                var relatedRow = mappedRows.Where(x => x[keyColumnName].ToString().ToLower() == sbe.Data.KeyProperty.ValueToString.ToLower()).FirstOrDefault();
 
                 if (relatedRow != null)
                 {

@@ -335,42 +335,42 @@ public static class SilverFileService
             bool hasXl = zip.Entries.Any(e => e.FullName.StartsWith("xl/", StringComparison.OrdinalIgnoreCase));
             bool hasPpt = zip.Entries.Any(e => e.FullName.StartsWith("ppt/", StringComparison.OrdinalIgnoreCase));
 
-            var cti = zip.Entries.FirstOrDefault(e => e.FullName.Equals("[Content_Types].xml", StringComparison.OrdinalIgnoreCase));
-            string? ctText = null;
-            if (cti != null)
+            var contentTypesEntry = zip.Entries.FirstOrDefault(e => e.FullName.Equals("[Content_Types].xml", StringComparison.OrdinalIgnoreCase));
+            string? contentTypes = null;
+            if (contentTypesEntry != null)
             {
-                using var s = cti.Open();
+                using var s = contentTypesEntry.Open();
                 using var sr = new StreamReader(s, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
-                ctText = sr.ReadToEnd();
+                contentTypes = sr.ReadToEnd();
             }
 
             if (hasWord)
             {
-                if (ctText != null && ctText.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (contentTypes != null && contentTypes.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0)
                     return OpenXmlKind.WordDocm;
                 return OpenXmlKind.WordDocx;
             }
             if (hasXl)
             {
-                if (ctText != null && ctText.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (contentTypes != null && contentTypes.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0)
                     return OpenXmlKind.ExcelXlsm;
                 return OpenXmlKind.ExcelXlsx;
             }
             if (hasPpt)
             {
-                if (ctText != null && ctText.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0)
+                if (contentTypes != null && contentTypes.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0)
                     return OpenXmlKind.PowerPointPptm;
                 return OpenXmlKind.PowerPointPptx;
             }
 
-            if (ctText != null)
+            if (contentTypes != null)
             {
-                if (ctText.IndexOf("wordprocessingml", StringComparison.OrdinalIgnoreCase) >= 0)
-                    return ctText.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0 ? OpenXmlKind.WordDocm : OpenXmlKind.WordDocx;
-                if (ctText.IndexOf("spreadsheetml", StringComparison.OrdinalIgnoreCase) >= 0)
-                    return ctText.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0 ? OpenXmlKind.ExcelXlsm : OpenXmlKind.ExcelXlsx;
-                if (ctText.IndexOf("presentationml", StringComparison.OrdinalIgnoreCase) >= 0)
-                    return ctText.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0 ? OpenXmlKind.PowerPointPptm : OpenXmlKind.PowerPointPptx;
+                if (contentTypes.IndexOf("wordprocessingml", StringComparison.OrdinalIgnoreCase) >= 0)
+                    return contentTypes.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0 ? OpenXmlKind.WordDocm : OpenXmlKind.WordDocx;
+                if (contentTypes.IndexOf("spreadsheetml", StringComparison.OrdinalIgnoreCase) >= 0)
+                    return contentTypes.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0 ? OpenXmlKind.ExcelXlsm : OpenXmlKind.ExcelXlsx;
+                if (contentTypes.IndexOf("presentationml", StringComparison.OrdinalIgnoreCase) >= 0)
+                    return contentTypes.IndexOf("macroEnabled", StringComparison.OrdinalIgnoreCase) >= 0 ? OpenXmlKind.PowerPointPptm : OpenXmlKind.PowerPointPptx;
             }
 
             return OpenXmlKind.Unknown;

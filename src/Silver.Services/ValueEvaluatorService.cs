@@ -315,31 +315,31 @@ namespace Silver.Services
                     }
                 }
 
-                int founded = 0;
+                int itemCount = 0;
                 if(count)
                 {
                     switch (variable?.Variable)
                     {
                         case Dictionary<string, byte[]> pairs: 
-                            founded = pairs.Count; 
+                            itemCount = pairs.Count; 
                             break;
                         case SilverBusinessEntityList list: 
-                            founded = list.Count; 
+                            itemCount = list.Count; 
                             break;
                         case DataTable table: 
-                            founded = table.Rows.Count; 
+                            itemCount = table.Rows.Count; 
                             break;
                         case Newtonsoft.Json.Linq.JArray jarray: 
-                            founded = jarray.Count; 
+                            itemCount = jarray.Count; 
                             break;
                         case List<string> list: 
-                            founded = list.Count; 
+                            itemCount = list.Count; 
                             break;
                         case string[] array: 
-                            founded = array.Length; 
+                            itemCount = array.Length; 
                             break;
                     }
-                    return founded.ToString();
+                    return itemCount.ToString();
                 }
 
                 if (variable == null)
@@ -947,21 +947,21 @@ namespace Silver.Services
 
             if (parseString.StartsWith(be.Configuration.Name + ".Properties"))
             {
-                var propvalue = parseString.Replace(be.Configuration.Name + ".Properties.", "");
+                var propertyPath = parseString.Replace(be.Configuration.Name + ".Properties.", "");
 
-                if (!propvalue.Contains("."))
+                if (!propertyPath.Contains("."))
                 {
-                    return be.Property(propvalue).Value;
+                    return be.Property(propertyPath).Value;
                 }
                 else
                 {
-                    var props = propvalue.Split('.');
-                    var propname = props[0];
-                    var prop = be.Property(propname);
+                    var pathParts = propertyPath.Split('.');
+                    var propertyName = pathParts[0];
+                    var prop = be.Property(propertyName);
 
                     if (prop != null)
                     {
-                        switch (props[1])
+                        switch (pathParts[1])
                         {
                             case "Name":
                                 return prop.Name;
@@ -990,9 +990,9 @@ namespace Silver.Services
                                 }
                             case "RelativeDateTime":
                                 var relativeValue = prop.Value;
-                                if (relativeValue is DateTime pDateTimeValue)
+                                if (relativeValue is DateTime dateTimeValue)
                                 {
-                                    return pDateTimeValue.ToRelativeTime();
+                                    return dateTimeValue.ToRelativeTime();
 
                                 }
                                 else

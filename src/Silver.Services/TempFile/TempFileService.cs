@@ -155,8 +155,8 @@ namespace Silver.Services.TempFile
         /// Clamps a TTL value to <see cref="TempFileOptions.MaxTtl"/>; non-positive values fall back to
         /// <see cref="TempFileOptions.DefaultTtl"/>.
         /// </summary>
-        private TimeSpan ClampTtl(TimeSpan t) =>
-            t > _opt.MaxTtl ? _opt.MaxTtl : (t <= TimeSpan.Zero ? _opt.DefaultTtl : t);
+        private TimeSpan ClampTtl(TimeSpan ttl) =>
+            ttl > _opt.MaxTtl ? _opt.MaxTtl : (ttl <= TimeSpan.Zero ? _opt.DefaultTtl : ttl);
 
         /// <summary>
         /// Computes the SHA256 hash of the provided bytes, returning lowercase hex.
