@@ -63,8 +63,7 @@ namespace Silver.Services
                 var businessController = user.CurrentUserCredentials.FirstOrDefault(x => x.Name == "BusinessController");
                 if (businessController != null)
                 {
-                    SilverBusinessController userController = GetController(businessController.ValueToString);
-                    return userController;
+                    return GetController(businessController.ValueToString);
                 }
             }
             return null;
@@ -76,8 +75,7 @@ namespace Silver.Services
             if (currentUser != null)
             {
                 SilverBusinessController userController = GetUserBusinessController();
-                SilverBusinessEntity userSbe = await GetSbeAsync(userController, currentUser.CurrentUserControllerID.ToString());
-                return userSbe;
+                return await GetSbeAsync(userController, currentUser.CurrentUserControllerID.ToString());
             }
             return null;
         }
@@ -110,8 +108,7 @@ namespace Silver.Services
         {
             return await Task.Run(() =>
             {
-                SilverBusinessController SilverBC = GetController(controllerName, listName);
-                return SilverBC;
+                return GetController(controllerName, listName);
             });
         }
 
@@ -410,9 +407,7 @@ namespace Silver.Services
 
         public async Task<SilverBusinessEntity> GetSbeAsync(string controllerName, string guid)
         {
-            var result = await GetSbeAsync(GetController(controllerName), guid);
-               
-            return result;
+            return await GetSbeAsync(GetController(controllerName), guid);
         }
 
         public async Task<SilverBusinessEntity> GetNewSbe(SilverBusinessController Sbc , IBusinessEntity be = null)

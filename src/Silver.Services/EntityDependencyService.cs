@@ -90,8 +90,7 @@ namespace Silver.Services
                 sb.AppendLine("");
             }
 
-            string result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
 
@@ -105,8 +104,7 @@ namespace Silver.Services
             }
 
 
-            string result = sb.ToString();
-            return result;
+            return sb.ToString();
         }
 
         public SilverDependencyEditModel GetSubDependencies(SilverSolution solution, BaseComponentEditModel baseEditModel, bool includeData = false, string? description = null)

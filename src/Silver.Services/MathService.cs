@@ -26,7 +26,7 @@ namespace Silver.Services
                 }
                 var strippedTestValues = testValues.ToDictionary(kv => kv.Key.Replace("$$Cascaded:", "").Replace("$$Parameter:", "").Replace("$$Index:", "").Replace("$$", ""), kv => kv.Value);
                 CalculationEngine engine = new CalculationEngine();
-                var res = engine.Calculate(strippedExpression, strippedTestValues);
+                engine.Calculate(strippedExpression, strippedTestValues);
 
                 result.Result = SilverActionResult.SilverActionsResults.OK;
             }

@@ -51,8 +51,7 @@ public static class SilverFileService
 
         if (IsMp4Family(data))
         {
-            var kind = DetectMp4Kind(data);
-            return kind;
+            return DetectMp4Kind(data);
         }
 
         if (IsWebM(data) && !IsMkv(data)) return FileFormat.Webm;

@@ -172,7 +172,6 @@ namespace Silver.Services
         }
         public byte[] PdfRendereToImage(PdfRenderer renderer)
         {
-            byte[] imageBytes;
             using (var bitmap = renderer.ExportAsImage(0))
             {
                 // Convert to image
@@ -184,9 +183,8 @@ namespace Silver.Services
 
                 using (var reader = new BinaryReader(stream))
                 {
-                    imageBytes = reader.ReadBytes((int)stream.Length);
+                    return reader.ReadBytes((int)stream.Length);
                 }
-                return imageBytes;
             }
         }
         public PdfRenderer BytesToPdfRenderer(byte[] bytes)

@@ -144,8 +144,7 @@ namespace Silver.Services
             }
             else
             {
-                string value = parameter.Value;
-                return GetParameterValue(value, action);
+                return GetParameterValue(parameter.Value, action);
             }
         }
 
@@ -746,12 +745,11 @@ namespace Silver.Services
             if (variable != null)
             {
                 IBusinessEntity businessEntity = variable.Variable as IBusinessEntity;
-                ActionVariable returnVariable = new ActionVariable()
+                return new ActionVariable()
                 {
                     Variable = ParseBusinessEntityVariable(businessEntity,
                         businessEntity.Configuration.Name + "." + businessEntityProperty + ".ValueToString")
                 };
-                return returnVariable;
             }
             else
             {
@@ -807,7 +805,7 @@ namespace Silver.Services
 
             GetParameterValue(new SilverParameter() { ParameterType = SilverParameterType.ParameterTemplate, Value = stringValue }, be);
 
-            var result = Regex.Replace(stringValue, @"\$\$(.*?)\$\$", match =>
+            return Regex.Replace(stringValue, @"\$\$(.*?)\$\$", match =>
             {
                 var columnName = match.Value.Replace("$", "");
                 bool lookupValue = columnName.EndsWith(".LookupName");
@@ -833,8 +831,6 @@ namespace Silver.Services
                     return match.Value;
                 }
             });
-
-            return result;
         }
 
 
@@ -884,25 +880,25 @@ namespace Silver.Services
                         return (bool)(convertedValue1 <= convertedValue2);
                     case "Contains":
                         if (convertedValue1 is string str1 && convertedValue2 is string str2)
-                            return (bool)str1.Contains(str2);
+                            return str1.Contains(str2);
                         else
                             throw new InvalidOperationException("Contains is only valid for strings.");
 
                     case "NotContains":
                         if (convertedValue1 is string ostr1 && convertedValue2 is string ostr2)
-                            return (bool)!ostr1.Contains(ostr2);
+                            return !ostr1.Contains(ostr2);
                         else
                             throw new InvalidOperationException("Contains is only valid for strings.");
 
                     case "StartsWith":
                         if (convertedValue1 is string sstr1 && convertedValue2 is string sstr2)
-                            return (bool)sstr1.StartsWith(sstr2);
+                            return sstr1.StartsWith(sstr2);
                         else
                             throw new InvalidOperationException("StartsWith is only valid for strings.");
 
                     case "EndsWith":
                         if (convertedValue1 is string estr1 && convertedValue2 is string estr2)
-                            return (bool)estr1.EndsWith(estr2);
+                            return estr1.EndsWith(estr2);
                         else
                             throw new InvalidOperationException("EndsWith is only valid for strings.");
 
@@ -1042,7 +1038,7 @@ namespace Silver.Services
                         return Guid.Parse(value.ToString());
                     case "oledbimage":
                         if (!(value is byte[])) throw new InvalidCastException("Value must be a byte array for oledbimage.");
-                        return (object)value;
+                        return value;
                     default:
                         return Convert.ToString(value);
                 }
