@@ -144,8 +144,7 @@ namespace Silver.Services
             }
             else
             {
-                string value = parameter.Value;
-                return GetParameterValue(value, action);
+                return GetParameterValue(parameter.Value, action);
             }
         }
 
@@ -315,31 +314,31 @@ namespace Silver.Services
                     }
                 }
 
-                int founded = 0;
+                int itemCount = 0;
                 if(count)
                 {
                     switch (variable?.Variable)
                     {
                         case Dictionary<string, byte[]> pairs: 
-                            founded = pairs.Count; 
+                            itemCount = pairs.Count; 
                             break;
                         case SilverBusinessEntityList list: 
-                            founded = list.Count; 
+                            itemCount = list.Count; 
                             break;
                         case DataTable table: 
-                            founded = table.Rows.Count; 
+                            itemCount = table.Rows.Count; 
                             break;
                         case Newtonsoft.Json.Linq.JArray jarray: 
-                            founded = jarray.Count; 
+                            itemCount = jarray.Count; 
                             break;
                         case List<string> list: 
-                            founded = list.Count; 
+                            itemCount = list.Count; 
                             break;
                         case string[] array: 
-                            founded = array.Length; 
+                            itemCount = array.Length; 
                             break;
                     }
-                    return founded.ToString();
+                    return itemCount.ToString();
                 }
 
                 if (variable == null)
@@ -746,12 +745,11 @@ namespace Silver.Services
             if (variable != null)
             {
                 IBusinessEntity businessEntity = variable.Variable as IBusinessEntity;
-                ActionVariable returnVariable = new ActionVariable()
+                return new ActionVariable()
                 {
                     Variable = ParseBusinessEntityVariable(businessEntity,
                         businessEntity.Configuration.Name + "." + businessEntityProperty + ".ValueToString")
                 };
-                return returnVariable;
             }
             else
             {
@@ -807,7 +805,7 @@ namespace Silver.Services
 
             GetParameterValue(new SilverParameter() { ParameterType = SilverParameterType.ParameterTemplate, Value = stringValue }, be);
 
-            var result = Regex.Replace(stringValue, @"\$\$(.*?)\$\$", match =>
+            return Regex.Replace(stringValue, @"\$\$(.*?)\$\$", match =>
             {
                 var columnName = match.Value.Replace("$", "");
                 bool lookupValue = columnName.EndsWith(".LookupName");
@@ -833,8 +831,6 @@ namespace Silver.Services
                     return match.Value;
                 }
             });
-
-            return result;
         }
 
 
@@ -884,25 +880,25 @@ namespace Silver.Services
                         return (bool)(convertedValue1 <= convertedValue2);
                     case "Contains":
                         if (convertedValue1 is string str1 && convertedValue2 is string str2)
-                            return (bool)str1.Contains(str2);
+                            return str1.Contains(str2);
                         else
                             throw new InvalidOperationException("Contains is only valid for strings.");
 
                     case "NotContains":
                         if (convertedValue1 is string ostr1 && convertedValue2 is string ostr2)
-                            return (bool)!ostr1.Contains(ostr2);
+                            return !ostr1.Contains(ostr2);
                         else
                             throw new InvalidOperationException("Contains is only valid for strings.");
 
                     case "StartsWith":
                         if (convertedValue1 is string sstr1 && convertedValue2 is string sstr2)
-                            return (bool)sstr1.StartsWith(sstr2);
+                            return sstr1.StartsWith(sstr2);
                         else
                             throw new InvalidOperationException("StartsWith is only valid for strings.");
 
                     case "EndsWith":
                         if (convertedValue1 is string estr1 && convertedValue2 is string estr2)
-                            return (bool)estr1.EndsWith(estr2);
+                            return estr1.EndsWith(estr2);
                         else
                             throw new InvalidOperationException("EndsWith is only valid for strings.");
 
@@ -947,21 +943,21 @@ namespace Silver.Services
 
             if (parseString.StartsWith(be.Configuration.Name + ".Properties"))
             {
-                var propvalue = parseString.Replace(be.Configuration.Name + ".Properties.", "");
+                var propertyPath = parseString.Replace(be.Configuration.Name + ".Properties.", "");
 
-                if (!propvalue.Contains("."))
+                if (!propertyPath.Contains("."))
                 {
-                    return be.Property(propvalue).Value;
+                    return be.Property(propertyPath).Value;
                 }
                 else
                 {
-                    var props = propvalue.Split('.');
-                    var propname = props[0];
-                    var prop = be.Property(propname);
+                    var pathParts = propertyPath.Split('.');
+                    var propertyName = pathParts[0];
+                    var prop = be.Property(propertyName);
 
                     if (prop != null)
                     {
-                        switch (props[1])
+                        switch (pathParts[1])
                         {
                             case "Name":
                                 return prop.Name;
@@ -990,9 +986,9 @@ namespace Silver.Services
                                 }
                             case "RelativeDateTime":
                                 var relativeValue = prop.Value;
-                                if (relativeValue is DateTime pDateTimeValue)
+                                if (relativeValue is DateTime dateTimeValue)
                                 {
-                                    return pDateTimeValue.ToRelativeTime();
+                                    return dateTimeValue.ToRelativeTime();
 
                                 }
                                 else
@@ -1042,7 +1038,7 @@ namespace Silver.Services
                         return Guid.Parse(value.ToString());
                     case "oledbimage":
                         if (!(value is byte[])) throw new InvalidCastException("Value must be a byte array for oledbimage.");
-                        return (object)value;
+                        return value;
                     default:
                         return Convert.ToString(value);
                 }
