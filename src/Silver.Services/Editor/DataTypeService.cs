@@ -116,7 +116,7 @@ namespace Silver.Blazor.Editor.Services
             {
                 if (!solutionCache.IsInitialized)
                 {
-                    solutionCache.AvailableDomains = GetOldbDomainList(silverSolution);
+                    solutionCache.AvailableDomains = GetOleDbDomainList(silverSolution);
                     solutionCache.ColumnInfos = new List<DbColumnInfo>();
                     solutionCache.IsInitialized = true;
                 }
@@ -188,7 +188,7 @@ WHERE
             return dbColumnInfo;
         }
 
-        private static List<OleDBEditModel> GetOldbDomainList(SilverSolution silverSolution)
+        private static List<OleDBEditModel> GetOleDbDomainList(SilverSolution silverSolution)
         {
             var availableDomains = new List<OleDBEditModel>();
             if (silverSolution.Configuration!.Domains.OleDB != null)
@@ -229,40 +229,40 @@ WHERE
 
         private static bool TypeCheck(Property property, string columnType)
         {
-            var t = property?.DataType?.ToLowerInvariant();
-            var c = columnType?.ToLowerInvariant();
+            var propertyType = property?.DataType?.ToLowerInvariant();
+            var dbType = columnType?.ToLowerInvariant();
 
-            switch (c)
+            switch (dbType)
             {
                 case "ntext":
-                    return t == "string";
+                    return propertyType == "string";
                 case "varbinary":
-                    return t == "blob" || t == "oledbimage";
+                    return propertyType == "blob" || propertyType == "oledbimage";
                 case "nvarchar" or "varchar":
-                    return t == "string" || t == "datetime" || t == "float" || t == "boolean" || t == "int" || t == "guid" || t == "time" || t == "date";
+                    return propertyType == "string" || propertyType == "datetime" || propertyType == "float" || propertyType == "boolean" || propertyType == "int" || propertyType == "guid" || propertyType == "time" || propertyType == "date";
                 case "uniqueidentifier":
-                    return t == "guid";
+                    return propertyType == "guid";
                 case "int":
-                    if (t == "int") return true;
-                    if (t == "boolean" && property!.TreatAsBoolean) return true;
+                    if (propertyType == "int") return true;
+                    if (propertyType == "boolean" && property!.TreatAsBoolean) return true;
                     return false;
                 case "float":
                 case "decimal":
-                    if (t == "float") return true;
-                    if ((t == "boolean" || t == "bool") && property!.TreatAsBoolean) return true;
+                    if (propertyType == "float") return true;
+                    if ((propertyType == "boolean" || propertyType == "bool") && property!.TreatAsBoolean) return true;
                     return false;
                 case "char":
-                    if (t == "float") return property!.Input != null && property.Input.MaxLength == 0;
-                    if (t == "int") return property!.Input != null && property.Input.MaxLength == 1;
-                    return t == "string";
+                    if (propertyType == "float") return property!.Input != null && property.Input.MaxLength == 0;
+                    if (propertyType == "int") return property!.Input != null && property.Input.MaxLength == 1;
+                    return propertyType == "string";
                 case "date":
-                    return t == "date";
+                    return propertyType == "date";
                 case "time":
-                    return t == "time";
+                    return propertyType == "time";
                 case "datetime":
-                    return t == "datetime" || t == "time";
+                    return propertyType == "datetime" || propertyType == "time";
                 case "tinyint": /// for mssql
-                    return t == "boolean" || t == "bool";
+                    return propertyType == "boolean" || propertyType == "bool";
             }
 
             return false;

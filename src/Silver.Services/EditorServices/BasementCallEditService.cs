@@ -22,11 +22,11 @@ namespace Silver.Services.EditorServices
         private string cachedSolutionId = null;
 
         private bool isLoading = false;
-        private readonly IConfigurationMaintenance cm;
+        private readonly IConfigurationMaintenance configurationMaintenance;
 
         public BasementCallEditService(IConfigurationMaintenance configurationMaintenance) 
         {
-            cm = configurationMaintenance;
+            this.configurationMaintenance = configurationMaintenance;
         }
 
         public event Action<int, int>? OnLoadProgress;
@@ -106,7 +106,7 @@ namespace Silver.Services.EditorServices
 
         public void Delete(SilverSolution solution, BasementCallEditModel bc)
         {
-            cm.DeleteBasementCall(solution.ConfigurationManager.ConfigurationFile, bc.Name);
+            configurationMaintenance.DeleteBasementCall(solution.ConfigurationManager.ConfigurationFile, bc.Name);
             this.basementCalls = this.GetList(solution, true);
         }
 

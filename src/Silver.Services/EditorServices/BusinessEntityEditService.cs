@@ -17,15 +17,15 @@ using Property = Silver.Models.EditModel.BusinessEntity.Property;
 namespace Silver.Services.EditorServices;
 public class BusinessEntityEditService : IBusinessEntityEditService
 {
-    private readonly IConfigurationMaintenance cm;
-    private readonly IBaseEntityEditService baseEES;
-    private readonly ISilverControllerEditService silverControlerEditService;
+    private readonly IConfigurationMaintenance configurationMaintenance;
+    private readonly IBaseEntityEditService baseEntityEditService;
+    private readonly ISilverControllerEditService silverControllerEditService;
 
-    public BusinessEntityEditService(IConfigurationMaintenance configurationMaintenance, IBaseEntityEditService baseEES, ISilverControllerEditService silverControlerEditService)
+    public BusinessEntityEditService(IConfigurationMaintenance configurationMaintenance, IBaseEntityEditService baseEntityEditService, ISilverControllerEditService silverControllerEditService)
     {
-        this.cm = configurationMaintenance;
-        this.baseEES = baseEES;
-        this.silverControlerEditService = silverControlerEditService;
+        this.configurationMaintenance = configurationMaintenance;
+        this.baseEntityEditService = baseEntityEditService;
+        this.silverControllerEditService = silverControllerEditService;
     }
 
     public event System.Action<SilverSolution> OnBaseEntityAffected;
@@ -46,8 +46,8 @@ public class BusinessEntityEditService : IBusinessEntityEditService
     }
     public BusinessEntityEditModel Get(SilverSolution silverSolution, string businessEntityName)
     {
-        List<BusinessEntityEditModel> _list = GetList(silverSolution);
-        BusinessEntityEditModel result = _list.FirstOrDefault(x => x.Name == businessEntityName);
+        List<BusinessEntityEditModel> businessEntities = GetList(silverSolution);
+        BusinessEntityEditModel result = businessEntities.FirstOrDefault(x => x.Name == businessEntityName);
         return result;
     }
     public List<BusinessEntityEditModel> GetList(SilverSolution silverSolution)
@@ -58,26 +58,26 @@ public class BusinessEntityEditService : IBusinessEntityEditService
         }
         List<XmlNode> nodeList = GetBusinessEntityNodes(silverSolution).Cast<XmlNode>().ToList();
         var list = new ConcurrentBag<BusinessEntityEditModel>();
-        var controllers = silverControlerEditService.GetControllersList(silverSolution);
+        var controllers = silverControllerEditService.GetControllersList(silverSolution);
         int loadCount = 0;
         // Get BaseEntities list
-        var baseEntities = baseEES.GetBaseEntityList(silverSolution);
+        var baseEntities = baseEntityEditService.GetBaseEntityList(silverSolution);
         var tasks = new List<Task>();
         foreach (XmlNode node in nodeList)
         {
             tasks.Add(Task.Run(() =>
             {
-                BusinessEntityEditModel serializedObject;
+                BusinessEntityEditModel businessEntity;
                 try
                 {
                     XmlSerializer serializer = new XmlSerializer(typeof(BusinessEntityEditModel));
                     using (TextReader reader = new StringReader(node.OuterXml))
                     {
-                        serializedObject = (BusinessEntityEditModel)serializer.Deserialize(reader);
+                        businessEntity = (BusinessEntityEditModel)serializer.Deserialize(reader);
                         //Deserialized BusinessEntityEditModel does not have any baseEntities defined
-                        serializedObject.BaseEntities = baseEntities.Where(x => serializedObject.BaseEntity.Any(baseEntity => baseEntity.Name == x.Name)).ToList();
-                        serializedObject.AttachTracker(new ChangeTracker(), true);
-                        list.Add(serializedObject);
+                        businessEntity.BaseEntities = baseEntities.Where(x => businessEntity.BaseEntity.Any(baseEntity => baseEntity.Name == x.Name)).ToList();
+                        businessEntity.AttachTracker(new ChangeTracker(), true);
+                        list.Add(businessEntity);
                     }
                     loadCount++;
                     OnLoadProgress?.Invoke(nodeList.Count, loadCount);
@@ -119,10 +119,10 @@ public class BusinessEntityEditService : IBusinessEntityEditService
             controllerName = nameOfBusinessEntity;
         }
         var result = false;
-        result = cm.PromoteBusinessEntityToBusinessController(silverSolution.ConfigurationManager.ConfigurationFile, nameOfBusinessEntity, controllerName);
+        result = configurationMaintenance.PromoteBusinessEntityToBusinessController(silverSolution.ConfigurationManager.ConfigurationFile, nameOfBusinessEntity, controllerName);
         OnBusinessControllerAffected?.Invoke(silverSolution);
         CleanCache(silverSolution);
-        var _list = GetList(silverSolution);
+        var businessEntities = GetList(silverSolution);
         return result;
     }
     public bool Delete(string solutionId, string businessEntityName)
@@ -132,10 +132,10 @@ public class BusinessEntityEditService : IBusinessEntityEditService
     }
     public bool Delete(SilverSolution solution, string businessEntityName)
     {
-        var _result = cm.DeleteBusinessEntity(solution.ConfigurationManager.ConfigurationFile, businessEntityName);
+        var result = configurationMaintenance.DeleteBusinessEntity(solution.ConfigurationManager.ConfigurationFile, businessEntityName);
         OnBaseEntityAffected?.Invoke(solution);
         CleanCache(solution);
-        return _result;
+        return result;
     }
 
     public List<Property> GetBaseEntity(BusinessEntityEditModel bse)
@@ -155,7 +155,7 @@ public class BusinessEntityEditService : IBusinessEntityEditService
     public List<Property> GetAvailableProperties(SilverSolution solution, BaseEntity BusinessEntitybaseEntity)
     {
         var result = new List<Property>();
-        var baseEntity = baseEES.GetBaseEntityList(solution).Where(x => x.Name == BusinessEntitybaseEntity.Name).FirstOrDefault();
+        var baseEntity = baseEntityEditService.GetBaseEntityList(solution).Where(x => x.Name == BusinessEntitybaseEntity.Name).FirstOrDefault();
         if (baseEntity != null)
         {
             foreach (var property in baseEntity.Properties.Property)
@@ -182,17 +182,17 @@ public class BusinessEntityEditService : IBusinessEntityEditService
     public bool Duplicate(SilverSolution solution, BusinessEntityEditModel bse)
     {
         Console.WriteLine("DuplicateBusinessEntity");
-        var _list = GetList(solution);
+        var businessEntities = GetList(solution);
         int counter = 1;
 
-        while (_list.Any(x => x.Name == $"{bse.Name}_{counter}"))
+        while (businessEntities.Any(x => x.Name == $"{bse.Name}_{counter}"))
         {
             counter++;
         }
-        var _result = cm.CopyBusinessEntity(solution.ConfigurationManager.ConfigurationFile, bse.Name, $"{bse.Name}_{counter}");
+        var result = configurationMaintenance.CopyBusinessEntity(solution.ConfigurationManager.ConfigurationFile, bse.Name, $"{bse.Name}_{counter}");
         OnBaseEntityAffected?.Invoke(solution);
         CleanCache(solution);
-        return _result;
+        return result;
 
     }
 
@@ -244,8 +244,8 @@ public class BusinessEntityEditService : IBusinessEntityEditService
     public void InvokeBusinessEntityListAffected(SilverSolution solution)
     {
         CleanCache(solution);
-        List<BusinessEntityEditModel> _list = GetList(solution); 
-        OnBusinessEntityListAffected?.Invoke(solution, _list);
+        List<BusinessEntityEditModel> businessEntities = GetList(solution); 
+        OnBusinessEntityListAffected?.Invoke(solution, businessEntities);
 
     }
 

@@ -19,8 +19,8 @@ namespace Silver.Services.EditorServices;
 
 public class BusinessEntityListEditService : IBusinessEntityListEditService
 {
-    private readonly IConfigurationMaintenance cm;
-    private readonly IBusinessEntityEditService businessEntityES;
+    private readonly IConfigurationMaintenance configurationMaintenance;
+    private readonly IBusinessEntityEditService businessEntityEditService;
 
     public event Action OnLoadComplete;
     public event Action<int, int> OnLoadProgress;
@@ -30,16 +30,16 @@ public class BusinessEntityListEditService : IBusinessEntityListEditService
     private Dictionary<string, List<BusinessEntityListEditModel>> BusinessEntityListCache = new Dictionary<string, List<BusinessEntityListEditModel>>();
 
 
-    public BusinessEntityListEditService(IConfigurationMaintenance configurationMaintenance, IBusinessEntityEditService businessEntityES)
+    public BusinessEntityListEditService(IConfigurationMaintenance configurationMaintenance, IBusinessEntityEditService businessEntityEditService)
     {
-        this.cm = configurationMaintenance;
-        this.businessEntityES = businessEntityES;
+        this.configurationMaintenance = configurationMaintenance;
+        this.businessEntityEditService = businessEntityEditService;
     }
 
     public void Add(SilverSolution solution, BusinessEntityListEditModel beel)
     {
-        List<BusinessEntityListEditModel> _list = GetList(solution);
-        _list.Add(beel);
+        List<BusinessEntityListEditModel> businessEntityLists = GetList(solution);
+        businessEntityLists.Add(beel);
     }
 
     public List<BusinessEntityListEditModel> GetList(string solutionId)
@@ -74,7 +74,7 @@ public class BusinessEntityListEditService : IBusinessEntityListEditService
         var serializer = new XmlSerializer(typeof(BusinessEntityListEditModel));
 
         int loadCount = 0;
-        var businessEntities = businessEntityES.GetList(silverSolution);
+        var businessEntities = businessEntityEditService.GetList(silverSolution);
         var tasks = new List<Task>();
         foreach (XmlNode node in nodeList)
         {
@@ -84,16 +84,16 @@ public class BusinessEntityListEditService : IBusinessEntityListEditService
                 {
                     using (TextReader reader = new StringReader(node.OuterXml))
                     {
-                        BusinessEntityListEditModel serializedObject = (BusinessEntityListEditModel)serializer.Deserialize(reader);
-                        var _result = businessEntities.FirstOrDefault(x => x.Name == serializedObject.BusinessEntityName);
-                        serializedObject.BusinessEntity = _result;
-                        if(_result != null && _result.ChangeTracker == null)
+                        BusinessEntityListEditModel businessEntityList = (BusinessEntityListEditModel)serializer.Deserialize(reader);
+                        var businessEntity = businessEntities.FirstOrDefault(x => x.Name == businessEntityList.BusinessEntityName);
+                        businessEntityList.BusinessEntity = businessEntity;
+                        if(businessEntity != null && businessEntity.ChangeTracker == null)
                         {
-                            _result.AttachTracker(new ChangeTracker(), true);
+                            businessEntity.AttachTracker(new ChangeTracker(), true);
                         }
-                        serializedObject.AttachTracker(_result?.ChangeTracker ?? new ChangeTracker(), true);
+                        businessEntityList.AttachTracker(businessEntity?.ChangeTracker ?? new ChangeTracker(), true);
 
-                        list.Add(serializedObject);
+                        list.Add(businessEntityList);
                     }
                     loadCount++;
                     OnLoadProgress?.Invoke(nodeList.Count, loadCount);
@@ -130,13 +130,13 @@ public class BusinessEntityListEditService : IBusinessEntityListEditService
 
     public bool Delete(SilverSolution solution, string businessEntityListName)
     {
-        bool result = cm.DeleteBusinessEntityList(solution.ConfigurationManager.ConfigurationFile, businessEntityListName);
-        if (cm.Errors.Count > 0)
+        bool result = configurationMaintenance.DeleteBusinessEntityList(solution.ConfigurationManager.ConfigurationFile, businessEntityListName);
+        if (configurationMaintenance.Errors.Count > 0)
         {
-            Errors = cm.Errors;
+            Errors = configurationMaintenance.Errors;
         }
         CleanCache(solution);
-        List<BusinessEntityListEditModel> _list = GetList(solution);
+        List<BusinessEntityListEditModel> businessEntityLists = GetList(solution);
         return result;
     }
 
@@ -151,8 +151,8 @@ public class BusinessEntityListEditService : IBusinessEntityListEditService
 
     public BusinessEntityListEditModel Get(SilverSolution solution, string businessEntityListName)
     {
-        List<BusinessEntityListEditModel> _list = GetList(solution);
-        return _list.FirstOrDefault(x => x.Name == businessEntityListName);
+        List<BusinessEntityListEditModel> businessEntityLists = GetList(solution);
+        return businessEntityLists.FirstOrDefault(x => x.Name == businessEntityListName);
     }
 
     public async Task<List<BusinessEntityListEditModel>> GetByBusinessEntityNameAsync(SilverSolution solution, string businessEntityName)
@@ -167,8 +167,8 @@ public class BusinessEntityListEditService : IBusinessEntityListEditService
 
     public List<BusinessEntityListEditModel> GetByBusinessEntityName(SilverSolution solution, string businessEntityName)
     {
-        List<BusinessEntityListEditModel> _list = GetList(solution);
-        return _list.Where(x => x.BusinessEntityName == businessEntityName).ToList();
+        List<BusinessEntityListEditModel> businessEntityLists = GetList(solution);
+        return businessEntityLists.Where(x => x.BusinessEntityName == businessEntityName).ToList();
     }
 
     public void CleanCache(SilverSolution solution)

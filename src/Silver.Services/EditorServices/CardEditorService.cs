@@ -54,9 +54,9 @@ public class CardEditorService : ICardEditorService
     public void CopyItem(ICardControl card, ICardContainer originalParent)
     {
         //reset the previouse pasteable containers
-        if (ClipboardItem is ICardContainer existingContiner)
+        if (ClipboardItem is ICardContainer existingContainer)
         {
-            SetAllowPasteDeep(existingContiner, true);
+            SetAllowPasteDeep(existingContainer, true);
         }
 
         ClipboardItem = Clone<ICardControl>(card);
@@ -68,9 +68,9 @@ public class CardEditorService : ICardEditorService
     public void CutItem(ICardControl card, ICardContainer originalParent)
     {
         //reset the previouse pasteable containers
-        if (ClipboardItem is ICardContainer existingContiner)
+        if (ClipboardItem is ICardContainer existingContainer)
         {
-            SetAllowPasteDeep(existingContiner, true);
+            SetAllowPasteDeep(existingContainer, true);
         }
 
         ClipboardItem = card;
@@ -166,9 +166,9 @@ public class CardEditorService : ICardEditorService
         {
             foreach (var child in container.Controls)
             {
-                if (child is ICardContainer childs)
+                if (child is ICardContainer childContainer)
                 {
-                    SetAllowDropDeep(childs, value);
+                    SetAllowDropDeep(childContainer, value);
                 }
             }
         }
@@ -181,9 +181,9 @@ public class CardEditorService : ICardEditorService
         {
             foreach (var child in container.Controls)
             {
-                if (child is ICardContainer childs)
+                if (child is ICardContainer childContainer)
                 {
-                    SetAllowPasteDeep(childs, value);
+                    SetAllowPasteDeep(childContainer, value);
                 }
             }
         }

@@ -43,7 +43,7 @@ namespace Silver.Services.EditorServices
         private bool isInitiated = false;
         private readonly IBaseEntityEditService baseEntityEditService;
         private readonly IBusinessEntityEditService businessEntityEditService;
-        private readonly ISilverControllerEditService silverControlerEditService;
+        private readonly ISilverControllerEditService silverControllerEditService;
         private readonly IBasementCallEditService basementCallEditService;
         private readonly IBusinessEntityListEditService businessEntityListEditService;
         private readonly ISilverBusinessEntityEditService silverBusinessEntityEditService;
@@ -51,11 +51,11 @@ namespace Silver.Services.EditorServices
         private readonly JsonSerializerSettings jsonSettings;
         private readonly IServiceProvider serviceProvider;
         public  Silver.Core.Errors Errors { get; set; } = new();
-        public EditorService(IBaseEntityEditService baseEntityEditService,IBusinessEntityEditService businessEntityEditService, ISilverControllerEditService silverControlerEditService, IBasementCallEditService basementCallEditService, IBusinessEntityListEditService businessEntityListEditService, ISilverBusinessEntityEditService silverBusinessEntityEditService, ILookupEditService lookupEditService, JsonSerializerSettings jsonSettings,IServiceProvider serviceProvider)
+        public EditorService(IBaseEntityEditService baseEntityEditService,IBusinessEntityEditService businessEntityEditService, ISilverControllerEditService silverControllerEditService, IBasementCallEditService basementCallEditService, IBusinessEntityListEditService businessEntityListEditService, ISilverBusinessEntityEditService silverBusinessEntityEditService, ILookupEditService lookupEditService, JsonSerializerSettings jsonSettings,IServiceProvider serviceProvider)
         {
             this.baseEntityEditService = baseEntityEditService;
             this.businessEntityEditService = businessEntityEditService;
-            this.silverControlerEditService = silverControlerEditService;
+            this.silverControllerEditService = silverControllerEditService;
             this.basementCallEditService = basementCallEditService;
             this.businessEntityListEditService = businessEntityListEditService;
             this.silverBusinessEntityEditService = silverBusinessEntityEditService;
@@ -71,14 +71,14 @@ namespace Silver.Services.EditorServices
 
             this.businessEntityEditService.OnBusinessControllerAffected+=(solution) =>
             {
-                silverControlerEditService.CleanCache(solution);
+                silverControllerEditService.CleanCache(solution);
             };
 
-            this.silverControlerEditService.OnBusinessEntityAffected += (solution) =>
+            this.silverControllerEditService.OnBusinessEntityAffected += (solution) =>
             {
                 businessEntityEditService.CleanCache(solution);
             };
-            this.silverControlerEditService.OnBaseEntityAffected += (solution) =>
+            this.silverControllerEditService.OnBaseEntityAffected += (solution) =>
             {
                 baseEntityEditService.CleanCache(solution);
             };
@@ -137,8 +137,8 @@ namespace Silver.Services.EditorServices
         {
             switch (baseEditModel)
             {
-                case BaseEntityEditModel m:
-                    ApplyChange(solution, m);
+                case BaseEntityEditModel baseEntity:
+                    ApplyChange(solution, baseEntity);
                     break;
                 case BusinessEntity.BusinessEntityEditModel model:
                     ApplyChange(solution, model);
@@ -152,8 +152,8 @@ namespace Silver.Services.EditorServices
                 case BasementCallEditModel call:
                     ApplyChange(solution, call);
                     break;
-                case BusinessEntityListEditModel entity:
-                    ApplyChange(solution, entity);
+                case BusinessEntityListEditModel businessEntityList:
+                    ApplyChange(solution, businessEntityList);
                     break;
                 case SASolutionEditModel solutionEditModel:
                     ApplyChange(solutionEditModel);
@@ -374,7 +374,7 @@ namespace Silver.Services.EditorServices
 
             var serialisedBSE = MySerializer<BusinessControllerEditModel>.Serialize(BCem);
             ApplyChange(solution, serialisedBSE, BCem.Name, "BusinessControllers", "BusinessController");
-            var bControllers = silverControlerEditService.GetControllersList(solution);
+            var bControllers = silverControllerEditService.GetControllersList(solution);
             if (!(bControllers.Any(x => x.Name == BCem.Name)))
             {
                 bControllers.Add(BCem);
@@ -584,7 +584,7 @@ namespace Silver.Services.EditorServices
 
         public SilverActionResult PromoteBusinessEntityToBusinessController(SilverSolution solution,BusinessEntityEditModel businessEntity,string businessControllerName)
         {
-            var bControllers = silverControlerEditService.GetControllersList(solution);
+            var bControllers = silverControllerEditService.GetControllersList(solution);
             if (bControllers.Any(x => x.Name == businessControllerName))
             {
                 string message = "Business Controller with name: "+businessControllerName+" already exists!";
@@ -607,25 +607,25 @@ namespace Silver.Services.EditorServices
                 var sbes = silverBusinessEntityEditService.GetList(solution);
                 if (!sbes.Any(x => x.Name == businessEntity.Name))
                 {
-                    SilverBusinessEntityEditModel s = new SilverBusinessEntityEditModel();
-                    s.Name = businessEntity.Name;
-                    s.BusinessEntityName = businessEntity.Name;
-                    s.SilverBusinessEntityListName = businessList.Name;
-                    s.MainList = new SilverBusinessEntity.MainList();
-                    s.MainList.BusinessEntityList = new SilverBusinessEntity.BusinessEntityList();
-                    s.MainList.BusinessEntityList.Name = businessList.Name;
-                    s.MainList.BusinessEntityList.BaseListName = businessList.Name;
+                    SilverBusinessEntityEditModel sbe = new SilverBusinessEntityEditModel();
+                    sbe.Name = businessEntity.Name;
+                    sbe.BusinessEntityName = businessEntity.Name;
+                    sbe.SilverBusinessEntityListName = businessList.Name;
+                    sbe.MainList = new SilverBusinessEntity.MainList();
+                    sbe.MainList.BusinessEntityList = new SilverBusinessEntity.BusinessEntityList();
+                    sbe.MainList.BusinessEntityList.Name = businessList.Name;
+                    sbe.MainList.BusinessEntityList.BaseListName = businessList.Name;
                     
-                    s.BusinessEntity = businessEntity;
-                    s.BusinessEntityList = businessList;
-                    sbes.Add(s);
+                    sbe.BusinessEntity = businessEntity;
+                    sbe.BusinessEntityList = businessList;
+                    sbes.Add(sbe);
                     bController.SilverBusinessEntities=new SilverBusinessEntities();
                     bController.SilverBusinessEntities.SilverBusinessEntity = new Models.EditModel.Controller.SilverBusinessEntity();
                     bController.SilverBusinessEntities.SilverBusinessEntity.Name = businessEntity.Name;
                     bController.SilverBusinessEntities.SilverBusinessEntity.Behaviour = "Main";
-                    bController.SilverBusinessEntity = s;
+                    bController.SilverBusinessEntity = sbe;
                     bControllers.Add(bController);
-                    ApplyChange(solution,s);
+                    ApplyChange(solution,sbe);
                     ApplyChange(solution,bController);
                     return new SilverActionResult(SilverActionResult.SilverActionsResults.Success,Errors,
                         "Creation of Business Controller "+bController.Name+" succeded!");
@@ -662,8 +662,8 @@ namespace Silver.Services.EditorServices
             BaseEntityEditModel beem, string conString)
         {
             Console.WriteLine("CreateBusinessController");
-            var decript = new Decryptor(SecurityUtils.GenerateKey(solution.Configuration.ID, 1));
-            var unEncString = decript.Decrypt(conString);
+            var decryptor = new Decryptor(SecurityUtils.GenerateKey(solution.Configuration.ID, 1));
+            var unEncString = decryptor.Decrypt(conString);
             var baseResult = PromoteBaseToBusinessEntity(solution,beem,
                 beem.ControllerName,beem.ControllerListName);
             if (baseResult.Result == SilverActionResult.SilverActionsResults.Success)
@@ -812,7 +812,7 @@ namespace Silver.Services.EditorServices
 
         public void CleanCachedEntities(SilverSolution solution)
         {
-            silverControlerEditService.CleanCache(solution);
+            silverControllerEditService.CleanCache(solution);
             silverBusinessEntityEditService.CleanCache(solution);
             businessEntityListEditService.CleanCache(solution);
             businessEntityEditService.CleanCache(solution);
@@ -838,10 +838,10 @@ namespace Silver.Services.EditorServices
             
             if (belistToClone.Count > 0)
             {
-                foreach (var s in belistToClone)
+                foreach (var sourceList in belistToClone)
                 {
-                    BusinessEntityListEditModel bel = s.Clone<BusinessEntityListEditModel>(jsonSettings, replaceMap);
-                    bel.Name = cbei.BusinessEntityName + "_" + s.Name;
+                    BusinessEntityListEditModel bel = sourceList.Clone<BusinessEntityListEditModel>(jsonSettings, replaceMap);
+                    bel.Name = cbei.BusinessEntityName + "_" + sourceList.Name;
                     bel.BusinessEntityName = cbei.BusinessEntityName;
                     bels.Add(bel);
                     ApplyChange(solution, bel);
@@ -854,25 +854,25 @@ namespace Silver.Services.EditorServices
             if (cbei.IncludeController)
             {
                 var sbes = silverBusinessEntityEditService.GetList(solution);
-                var businessControllers = silverControlerEditService.GetControllersList(solution);
+                var businessControllers = silverControllerEditService.GetControllersList(solution);
                 var sbeToClone = sbes.Where(x => x.BusinessEntityName == be.Name);
                 foreach (var sbe in sbeToClone)
                 {
-                    var sderialized = sbe.Clone<SilverBusinessEntityEditModel>(jsonSettings, replaceMap);
-                    sderialized.Name = cbei.BusinessEntityName;
-                    sderialized.BusinessEntityName = cbei.BusinessEntityName;
-                    sderialized.SilverBusinessEntityListName = cbei.BusinessEntityName + "_" + sderialized.SilverBusinessEntityListName;
-                    sderialized.MainList.BusinessEntityList.Name = sderialized.SilverBusinessEntityListName;
-                    sderialized.MainList.BusinessEntityList.BaseListName = sderialized.SilverBusinessEntityListName;
-                    sderialized.BusinessEntity = secondBSE;
-                    addedSBEs.Add(sderialized);
-                    var bController = silverControlerEditService.GetControllerBySBEName(solution, sbe.Name);
+                    var clonedSbe = sbe.Clone<SilverBusinessEntityEditModel>(jsonSettings, replaceMap);
+                    clonedSbe.Name = cbei.BusinessEntityName;
+                    clonedSbe.BusinessEntityName = cbei.BusinessEntityName;
+                    clonedSbe.SilverBusinessEntityListName = cbei.BusinessEntityName + "_" + clonedSbe.SilverBusinessEntityListName;
+                    clonedSbe.MainList.BusinessEntityList.Name = clonedSbe.SilverBusinessEntityListName;
+                    clonedSbe.MainList.BusinessEntityList.BaseListName = clonedSbe.SilverBusinessEntityListName;
+                    clonedSbe.BusinessEntity = secondBSE;
+                    addedSBEs.Add(clonedSbe);
+                    var bController = silverControllerEditService.GetControllerBySBEName(solution, sbe.Name);
                     if (bController == null) //a silver business entity without a controller is cloned without one
                         continue;
                     var clone =
                         bController.Clone<BusinessControllerEditModel>(jsonSettings, replaceMap);
-                    clone.Name = sderialized.Name;
-                    clone.SilverBusinessEntities.SilverBusinessEntity.Name = sderialized.Name;
+                    clone.Name = clonedSbe.Name;
+                    clone.SilverBusinessEntities.SilverBusinessEntity.Name = clonedSbe.Name;
                     foreach (var subController in clone.SubControllers)
                     {
                         subControllerMap.TryAdd(subController.Id, Guid.NewGuid().ToString());
@@ -883,7 +883,7 @@ namespace Silver.Services.EditorServices
                         eventTrigger.TriggerId = Guid.NewGuid().ToString();
                     }
 
-                    clone.SilverBusinessEntity = sderialized;
+                    clone.SilverBusinessEntity = clonedSbe;
                     addedBusinessControllers.Add(clone);
                 }
 

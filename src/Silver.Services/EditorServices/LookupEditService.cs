@@ -49,9 +49,9 @@ public class LookupEditService : ILookupEditService
         LookUpEditModel newLookup = lookUp.Clone();
         newLookup.Name = $"{lookUp.Name}_{counter}";
         newLookup.AttachTracker(new ChangeTracker(), true);
-        var protoLookups = lookupCache[solution.Configuration.ID];
-        var index = protoLookups.IndexOf(lookUp);
-        protoLookups.Insert(index + 1, newLookup);
+        var cachedLookups = lookupCache[solution.Configuration.ID];
+        var index = cachedLookups.IndexOf(lookUp);
+        cachedLookups.Insert(index + 1, newLookup);
 
         return true;
     }
@@ -79,7 +79,7 @@ public class LookupEditService : ILookupEditService
         else
         {
             var nodeList = GetNodes(silverSolution).Cast<XmlNode>().ToList();
-            var silverSolutions = new ConcurrentBag<LookUpEditModel>();
+            var loadedLookups = new ConcurrentBag<LookUpEditModel>();
             XmlSerializer serializer = new XmlSerializer(typeof(LookUpEditModel));
             int loadCount = 0;
             var tasks = new List<Task>(); // List to hold all tasks
@@ -92,7 +92,7 @@ public class LookupEditService : ILookupEditService
                         var newLookup = (LookUpEditModel)serializer.Deserialize(reader);
                         newLookup.Id = Guid.NewGuid().ToString();
                         newLookup.AttachTracker(new ChangeTracker(), true);
-                        silverSolutions.Add(newLookup);
+                        loadedLookups.Add(newLookup);
                     }
                     var loaded = Interlocked.Increment(ref loadCount);
                     // Update the progress as each task completes
@@ -102,7 +102,7 @@ public class LookupEditService : ILookupEditService
 
             Task.WaitAll(tasks.ToArray());
             
-            lookups = silverSolutions.OrderBy(x => x.Name).ToList();
+            lookups = loadedLookups.OrderBy(x => x.Name).ToList();
             if (lookupCache.ContainsKey(silverSolution.Configuration.ID))
             {
                 lookupCache[silverSolution.Configuration.ID] = lookups;

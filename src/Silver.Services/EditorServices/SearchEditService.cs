@@ -22,18 +22,18 @@ public class SearchEditService : ISearchEditService
 {
     private readonly IBaseEntityEditService baseEntityEditService;
     private readonly IBusinessEntityEditService businessEntityEditService;
-    private readonly ISilverControllerEditService silverControlerEditService;
-    private readonly ILookupEditService lookupEs;
-    private readonly IBasementCallEditService basementCallEs;
+    private readonly ISilverControllerEditService silverControllerEditService;
+    private readonly ILookupEditService lookupEditService;
+    private readonly IBasementCallEditService basementCallEditService;
     private readonly ISilverBusinessEntityEditService silverBusinessEntityEditService;
 
-    public SearchEditService(IBaseEntityEditService baseEntityEditService, IBusinessEntityEditService businessEntityEditService, ISilverControllerEditService silverControlerEditService, ILookupEditService lookupEs, IBasementCallEditService basementCallEs, ISilverBusinessEntityEditService silverBusinessEntityEditService)
+    public SearchEditService(IBaseEntityEditService baseEntityEditService, IBusinessEntityEditService businessEntityEditService, ISilverControllerEditService silverControllerEditService, ILookupEditService lookupEditService, IBasementCallEditService basementCallEditService, ISilverBusinessEntityEditService silverBusinessEntityEditService)
     {
         this.baseEntityEditService = baseEntityEditService;
         this.businessEntityEditService = businessEntityEditService;
-        this.silverControlerEditService = silverControlerEditService;
-        this.lookupEs = lookupEs;
-        this.basementCallEs = basementCallEs;
+        this.silverControllerEditService = silverControllerEditService;
+        this.lookupEditService = lookupEditService;
+        this.basementCallEditService = basementCallEditService;
         this.silverBusinessEntityEditService = silverBusinessEntityEditService;
     }
 
@@ -57,10 +57,10 @@ public class SearchEditService : ISearchEditService
         }
         if(includeController)
         {
-            List<BusinessControllerEditModel> controllers = silverControlerEditService.GetControllersList(solution);
+            List<BusinessControllerEditModel> controllers = silverControllerEditService.GetControllersList(solution);
 
-            var businessEntites = silverBusinessEntityEditService.GetList(solution);
-            var businessEntitiesFound = businessEntites.Where(x => SearchInDept(x, searchTerm, matchCase, matchWhole));
+            var silverBusinessEntities = silverBusinessEntityEditService.GetList(solution);
+            var businessEntitiesFound = silverBusinessEntities.Where(x => SearchInDept(x, searchTerm, matchCase, matchWhole));
             
             foreach (var controller in controllers)
             {
@@ -74,12 +74,12 @@ public class SearchEditService : ISearchEditService
         }
         if(includeLookup)
         {
-            List<LookUpEditModel> lookups = lookupEs.GetLookups(solution);
+            List<LookUpEditModel> lookups = lookupEditService.GetLookups(solution);
             result.AddRange(lookups.Where(x => SearchInDept(x, searchTerm, matchCase, matchWhole)));
         }
         if(includeBasement)
         {
-            List<BasementCallEditModel> basementCalls = basementCallEs.GetList(solution, false);
+            List<BasementCallEditModel> basementCalls = basementCallEditService.GetList(solution, false);
             result.AddRange(basementCalls.Where(x => SearchInDept(x, searchTerm, matchCase, matchWhole)));
         }
 
@@ -127,9 +127,9 @@ public class SearchEditService : ISearchEditService
             }
             else
             {
-                var typePro = property.PropertyType;
+                var propertyType = property.PropertyType;
                 // Check if the property is a class (and not a primitive or string) to recurse
-                if (typePro.IsClass && property.PropertyType != typeof(string))
+                if (propertyType.IsClass && property.PropertyType != typeof(string))
                 {
                     if (SearchInDept(value, searchTerm, matchCase, matchWhole)) // Recursively check for nested objects
                         return true; // Early exit on match

@@ -16,16 +16,16 @@ namespace Silver.Services.EditorServices
 		public event Action? OnLoadComplete;
 		public event Action<int, int>? OnLoadProgress;
 		Dictionary<string, List<SilverBusinessEntityEditModel>> sbesCache = new Dictionary<string, List<SilverBusinessEntityEditModel>>();
-		readonly IConfigurationMaintenance cm;
-		private readonly IBusinessEntityEditService businessEntityEs;
-		private readonly IBusinessEntityListEditService businessEntityListEs;
-		private readonly ISilverControllerEditService silverControlerES;
-		public SilverBusinessEntityEditService(IConfigurationMaintenance cm, IBusinessEntityEditService businessEntityEs, IBusinessEntityListEditService businessEntityListEs, ISilverControllerEditService silverControlerES)
+		readonly IConfigurationMaintenance configurationMaintenance;
+		private readonly IBusinessEntityEditService businessEntityEditService;
+		private readonly IBusinessEntityListEditService businessEntityListEditService;
+		private readonly ISilverControllerEditService silverControllerEditService;
+		public SilverBusinessEntityEditService(IConfigurationMaintenance configurationMaintenance, IBusinessEntityEditService businessEntityEditService, IBusinessEntityListEditService businessEntityListEditService, ISilverControllerEditService silverControllerEditService)
 		{
-			this.cm = cm;
-			this.businessEntityEs = businessEntityEs;
-			this.businessEntityListEs = businessEntityListEs;
-			this.silverControlerES = silverControlerES;
+			this.configurationMaintenance = configurationMaintenance;
+			this.businessEntityEditService = businessEntityEditService;
+			this.businessEntityListEditService = businessEntityListEditService;
+			this.silverControllerEditService = silverControllerEditService;
 
 		}
 		public List<SilverBusinessEntityEditModel> GetList(string solutionId)
@@ -42,9 +42,9 @@ namespace Silver.Services.EditorServices
 			List<XmlNode> nodeList = GetBusinessEntityNodes(silverSolution).Cast<XmlNode>().ToList();
 			var list = new ConcurrentBag<SilverBusinessEntityEditModel>();
 			var loadCount = 0;
-			var businessEntityList = businessEntityListEs.GetList(silverSolution);
-			var businessEntities = businessEntityEs.GetList(silverSolution);
-			var businessControllers = silverControlerES.GetControllersList(silverSolution);
+			var businessEntityList = businessEntityListEditService.GetList(silverSolution);
+			var businessEntities = businessEntityEditService.GetList(silverSolution);
+			var businessControllers = silverControllerEditService.GetControllersList(silverSolution);
 			Parallel.ForEach(nodeList.Cast<XmlNode>(), node =>
 			{
 				try
@@ -52,21 +52,21 @@ namespace Silver.Services.EditorServices
 					XmlSerializer serializer = new XmlSerializer(typeof(SilverBusinessEntityEditModel));
 					using (TextReader reader = new StringReader(node.OuterXml))
 					{
-						SilverBusinessEntityEditModel serializedObject = (SilverBusinessEntityEditModel)serializer.Deserialize(reader);
-						serializedObject.BusinessEntity = businessEntities.FirstOrDefault(x => x.Name == serializedObject.BusinessEntityName);
-						serializedObject.BusinessEntityList = businessEntityList.FirstOrDefault(x => x.Name == serializedObject.SilverBusinessEntityListName);
-						var bc = businessControllers.FirstOrDefault(x => x.SilverBusinessEntities.SilverBusinessEntity.Name == serializedObject.Name);
-						if (bc != null)
+						SilverBusinessEntityEditModel silverBusinessEntity = (SilverBusinessEntityEditModel)serializer.Deserialize(reader);
+						silverBusinessEntity.BusinessEntity = businessEntities.FirstOrDefault(x => x.Name == silverBusinessEntity.BusinessEntityName);
+						silverBusinessEntity.BusinessEntityList = businessEntityList.FirstOrDefault(x => x.Name == silverBusinessEntity.SilverBusinessEntityListName);
+						var controller = businessControllers.FirstOrDefault(x => x.SilverBusinessEntities.SilverBusinessEntity.Name == silverBusinessEntity.Name);
+						if (controller != null)
 						{
-							bc.SilverBusinessEntity = serializedObject;
-							serializedObject.SilverBusinessController = bc;
+							controller.SilverBusinessEntity = silverBusinessEntity;
+							silverBusinessEntity.SilverBusinessController = controller;
 						}
-						if (bc != null && bc.ChangeTracker is null)
+						if (controller != null && controller.ChangeTracker is null)
 						{
-							bc.AttachTracker(new ChangeTracker(), true);
+							controller.AttachTracker(new ChangeTracker(), true);
 						}
-						serializedObject.AttachTracker(bc?.ChangeTracker ?? new ChangeTracker(), true);
-						list.Add(serializedObject);
+						silverBusinessEntity.AttachTracker(controller?.ChangeTracker ?? new ChangeTracker(), true);
+						list.Add(silverBusinessEntity);
 
 					}
 
@@ -101,25 +101,25 @@ namespace Silver.Services.EditorServices
 		}
 		public SilverActionResult DeleteOrphanSbe(SilverSolution solution, string sbeName)
 		{
-			var result = cm.DeleteSilverBusinessEntity(solution.ConfigurationManager.ConfigurationFile, "", sbeName);
+			var result = configurationMaintenance.DeleteSilverBusinessEntity(solution.ConfigurationManager.ConfigurationFile, "", sbeName);
 			CleanCache(solution);
 			if (result)
 			{
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, cm.Errors, sbeName + " removed successfully!", null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, configurationMaintenance.Errors, sbeName + " removed successfully!", null);
 			}
 			else
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, cm.Errors, "Removal of SilverBusinessEntity:" + sbeName + " failed.", null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, configurationMaintenance.Errors, "Removal of SilverBusinessEntity:" + sbeName + " failed.", null);
 		}
 		public SilverActionResult Delete(SilverSolution solution, string silverBusinessController, string sbeName)
 		{
-			var result = cm.DeleteSilverBusinessEntity(solution.ConfigurationManager.ConfigurationFile, silverBusinessController, sbeName);
+			var result = configurationMaintenance.DeleteSilverBusinessEntity(solution.ConfigurationManager.ConfigurationFile, silverBusinessController, sbeName);
 			CleanCache(solution);
 			if (result)
 			{
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, cm.Errors, sbeName + " removed successfully!", null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, configurationMaintenance.Errors, sbeName + " removed successfully!", null);
 			}
 			else
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, cm.Errors, "Removal of SilverBusinessEntity:" + sbeName + " failed.", null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, configurationMaintenance.Errors, "Removal of SilverBusinessEntity:" + sbeName + " failed.", null);
 		}
 		public void CleanCache(SilverSolution solution)
 		{

@@ -20,10 +20,10 @@ namespace Silver.Services.EditorServices
 		public event Action? OnLoadComplete;
 		public Errors Errors { get; }
 		Dictionary<string, List<BusinessControllerEditModel>> controllersCache = new Dictionary<string, List<BusinessControllerEditModel>>();
-		readonly IConfigurationMaintenance cm;
-		public SilverControllerEditService(IConfigurationMaintenance cm)
+		readonly IConfigurationMaintenance configurationMaintenance;
+		public SilverControllerEditService(IConfigurationMaintenance configurationMaintenance)
 		{
-			this.cm = cm;
+			this.configurationMaintenance = configurationMaintenance;
 		}
 		public BusinessControllerEditModel GetController(string solutionId, string controllerName)
 		{
@@ -52,9 +52,9 @@ namespace Silver.Services.EditorServices
 			XmlSerializer serializer = new XmlSerializer(typeof(BusinessControllerEditModel));
 			using (TextReader reader = new StringReader(node.OuterXml))
 			{
-				BusinessControllerEditModel serializedObject = (BusinessControllerEditModel)serializer.Deserialize(reader);
-				serializedObject.AttachTracker(new ChangeTracker(), true);
-				return serializedObject;
+				BusinessControllerEditModel controller = (BusinessControllerEditModel)serializer.Deserialize(reader);
+				controller.AttachTracker(new ChangeTracker(), true);
+				return controller;
 			}
 		}
 		public List<BusinessControllerEditModel> GetControllersList(SilverSolution silverSolution)
@@ -73,8 +73,8 @@ namespace Silver.Services.EditorServices
 				{
 					try
 					{
-						var silverServiceEditModel = GetController(node);
-						list.Add(silverServiceEditModel);
+						var controller = GetController(node);
+						list.Add(controller);
 
 
 						loadCount++;
@@ -119,10 +119,10 @@ namespace Silver.Services.EditorServices
 		}
 		public List<SilverComboBoxModel> GetGroups(SilverSolution solution)
 		{
-			var srv = solution.ConfigurationManager.ConfigurationFile.DocumentElement
+			var groupNodes = solution.ConfigurationManager.ConfigurationFile.DocumentElement
 				.SelectNodes($"//BusinessControllers/BusinessController/@group");
 
-			var res = srv.Cast<XmlNode>()
+			var res = groupNodes.Cast<XmlNode>()
 					.Select(node => node.Value)
 					.Distinct()
 					.Select(x => new SilverComboBoxModel(x, x))
@@ -137,7 +137,7 @@ namespace Silver.Services.EditorServices
 		}
 		public bool Delete(SilverSolution solution, string controllerName)
 		{
-			var result = cm.DeleteBusinessController(solution.ConfigurationManager.ConfigurationFile, controllerName);
+			var result = configurationMaintenance.DeleteBusinessController(solution.ConfigurationManager.ConfigurationFile, controllerName);
 
 			CleanCache(solution);
 
@@ -145,9 +145,9 @@ namespace Silver.Services.EditorServices
 		}
 		public List<string> GetControllersName(SilverSolution solution)
 		{
-			var srv = solution.ConfigurationManager.ConfigurationFile.SelectNodes($"//BusinessControllers/BusinessController/@name");
+			var nameNodes = solution.ConfigurationManager.ConfigurationFile.SelectNodes($"//BusinessControllers/BusinessController/@name");
 
-			var res = srv.Cast<XmlNode>()
+			var res = nameNodes.Cast<XmlNode>()
 						.Select(node => node.Value)
 						.Distinct().ToList();
 
@@ -162,20 +162,20 @@ namespace Silver.Services.EditorServices
 		}
 		public SilverActionResult DeleteWithAllRelationsTestRun(SilverSolution solution, string controllerName)
 		{
-			var result = cm.DeleteBusinessControllerAll(solution.ConfigurationManager.ConfigurationFile, controllerName, true);
-			if (cm.Errors.Count > 0)
+			var result = configurationMaintenance.DeleteBusinessControllerAll(solution.ConfigurationManager.ConfigurationFile, controllerName, true);
+			if (configurationMaintenance.Errors.Count > 0)
 			{
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, cm.Errors, result, null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, configurationMaintenance.Errors, result, null);
 			}
 			else
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, cm.Errors, result, null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, configurationMaintenance.Errors, result, null);
 		}
 		public SilverActionResult DeleteWithAllRelations(SilverSolution solution, string controllerName)
 		{
-			var result = cm.DeleteBusinessControllerAll(solution.ConfigurationManager.ConfigurationFile, controllerName, false);
-			if (cm.Errors.Count > 0)
+			var result = configurationMaintenance.DeleteBusinessControllerAll(solution.ConfigurationManager.ConfigurationFile, controllerName, false);
+			if (configurationMaintenance.Errors.Count > 0)
 			{
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, cm.Errors, result, null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, configurationMaintenance.Errors, result, null);
 			}
 			else
 			{
@@ -186,7 +186,7 @@ namespace Silver.Services.EditorServices
 					ctrls.Remove(ctrl);
 				}
 				OnBusinessEntityAffected?.Invoke(solution);
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, cm.Errors, result, null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, configurationMaintenance.Errors, result, null);
 			}
 
 		}
