@@ -86,7 +86,7 @@ namespace Silver.Blazor.Editor.Services
             }
 
             var connectionStringModel = SqlBuilder.TryParsConnectionString(domain.ConnectionString!);
-            DbColumnInfo dbCol = new DbColumnInfo()
+            return new DbColumnInfo()
             {
                 TABLE_CATALOG = connectionStringModel.DatabaseName,
                 TABLE_NAME = property.BaseEntity.BusinessObjectName,
@@ -95,7 +95,6 @@ namespace Silver.Blazor.Editor.Services
                 IS_NULLABLE = !property.Required,
                 IsNewColumn = true
             };
-            return dbCol;
         }
 
         private SolutionCache GetInitializedCache(SilverSolution silverSolution)

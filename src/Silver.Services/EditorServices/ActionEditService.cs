@@ -55,9 +55,7 @@ public class ActionEditService : IActionEditService
             }
             else
             {
-                var varName = prefix + item.Name;
-
-                AddVariableToList(list, item, varName);
+                AddVariableToList(list, item, prefix + item.Name);
             }
         }
         return list;
@@ -86,9 +84,7 @@ public class ActionEditService : IActionEditService
             }
             else
             {
-                var varName = prefix + item.Name;
-                
-                AddVariableToList(list, item, varName);
+                AddVariableToList(list, item, prefix + item.Name);
             }
         }
 

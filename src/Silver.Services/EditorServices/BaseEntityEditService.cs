@@ -106,8 +106,7 @@ namespace Silver.Services.EditorServices
 
         public bool IsPromotable(BaseEntityEditModel bse, SilverSolution solution)
         {
-            var isPromotable = bse.Properties.Property.Any(x => x.PrimaryKey);
-            return isPromotable;
+            return bse.Properties.Property.Any(x => x.PrimaryKey);
         }
 
         
@@ -212,7 +211,6 @@ namespace Silver.Services.EditorServices
             };
 
             // create db column information for new property.
-            var dataType = SqlBuilder.GetDatabaseDataType(newIdProperty.DataType);
             var currentConnectionString = solution.Configuration.Domains.OleDB.FirstOrDefault(x => x.Identifier == domain.OleDB.OleDBIdentifier);
             var connectionStringModel = SqlBuilder.TryParsConnectionString(currentConnectionString.ConnectionString);
             DbColumnInfo dbColumnInfo = new DbColumnInfo

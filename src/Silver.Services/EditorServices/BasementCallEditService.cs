@@ -116,8 +116,7 @@ namespace Silver.Services.EditorServices
             { 
                 this.GetList(silverSolution);
             }
-            var basementCall = basementCalls.FirstOrDefault(x => x.Name == basementCallName);
-            return basementCall;
+            return basementCalls.FirstOrDefault(x => x.Name == basementCallName);
         }
 
         public BasementCallEditModel GetBasementCall(SilverSolution silverSolution, string basementCall)
@@ -126,8 +125,7 @@ namespace Silver.Services.EditorServices
             {
                 this.GetList(silverSolution);
             }
-            var bc = basementCalls.FirstOrDefault(x => x.BasementCallValue == basementCall);
-            return bc;
+            return basementCalls.FirstOrDefault(x => x.BasementCallValue == basementCall);
         }
     }
 }

@@ -47,8 +47,7 @@ public class BusinessEntityEditService : IBusinessEntityEditService
     public BusinessEntityEditModel Get(SilverSolution silverSolution, string businessEntityName)
     {
         List<BusinessEntityEditModel> businessEntities = GetList(silverSolution);
-        BusinessEntityEditModel result = businessEntities.FirstOrDefault(x => x.Name == businessEntityName);
-        return result;
+        return businessEntities.FirstOrDefault(x => x.Name == businessEntityName);
     }
     public List<BusinessEntityEditModel> GetList(SilverSolution silverSolution)
     {
@@ -118,11 +117,10 @@ public class BusinessEntityEditService : IBusinessEntityEditService
         {
             controllerName = nameOfBusinessEntity;
         }
-        var result = false;
-        result = configurationMaintenance.PromoteBusinessEntityToBusinessController(silverSolution.ConfigurationManager.ConfigurationFile, nameOfBusinessEntity, controllerName);
+        var result = configurationMaintenance.PromoteBusinessEntityToBusinessController(silverSolution.ConfigurationManager.ConfigurationFile, nameOfBusinessEntity, controllerName);
         OnBusinessControllerAffected?.Invoke(silverSolution);
         CleanCache(silverSolution);
-        var businessEntities = GetList(silverSolution);
+        GetList(silverSolution);
         return result;
     }
     public bool Delete(string solutionId, string businessEntityName)

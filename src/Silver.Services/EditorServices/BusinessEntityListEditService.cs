@@ -136,17 +136,16 @@ public class BusinessEntityListEditService : IBusinessEntityListEditService
             Errors = configurationMaintenance.Errors;
         }
         CleanCache(solution);
-        List<BusinessEntityListEditModel> businessEntityLists = GetList(solution);
+        GetList(solution);
         return result;
     }
 
     public async Task<BusinessEntityListEditModel> GetAsync(SilverSolution solution, string businessEntityListName)
     {
-        var _task = await Task.Run(() =>
+        return await Task.Run(() =>
         {
             return Get(solution, businessEntityListName);
         });
-        return _task;
     }
 
     public BusinessEntityListEditModel Get(SilverSolution solution, string businessEntityListName)
@@ -157,11 +156,10 @@ public class BusinessEntityListEditService : IBusinessEntityListEditService
 
     public async Task<List<BusinessEntityListEditModel>> GetByBusinessEntityNameAsync(SilverSolution solution, string businessEntityName)
     {
-        List<BusinessEntityListEditModel> _task = await Task.Run(() =>
+        return await Task.Run(() =>
         {
             return GetByBusinessEntityName(solution, businessEntityName);
         });
-        return _task;
 
     }
 

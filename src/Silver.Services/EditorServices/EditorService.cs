@@ -97,8 +97,7 @@ namespace Silver.Services.EditorServices
                 XmlSerializer xmlSerializer = new XmlSerializer(typeof(SilverApplicationEditModel));
                 using (TextReader reader = new StringReader(xmlDoc.OuterXml))
                 {
-                    SilverApplicationEditModel test = (SilverApplicationEditModel)xmlSerializer.Deserialize(reader);
-                    return test;
+                    return (SilverApplicationEditModel)xmlSerializer.Deserialize(reader);
                 }
             }
             catch (Exception ex)
@@ -165,7 +164,7 @@ namespace Silver.Services.EditorServices
         public void ReloadEntities(SilverSolution solution)
         {
             CleanCachedEntities(solution);
-            var silverBusinessEntiesEditModels = silverBusinessEntityEditService.GetList(solution);
+            silverBusinessEntityEditService.GetList(solution);
         }
 
         private void ApplyChange(XmlDocument xmlDoc, string nodeString, string nodeName,string parentNodeName,string childNodeName)
@@ -663,7 +662,7 @@ namespace Silver.Services.EditorServices
         {
             Console.WriteLine("CreateBusinessController");
             var decryptor = new Decryptor(SecurityUtils.GenerateKey(solution.Configuration.ID, 1));
-            var unEncString = decryptor.Decrypt(conString);
+            decryptor.Decrypt(conString);
             var baseResult = PromoteBaseToBusinessEntity(solution,beem,
                 beem.ControllerName,beem.ControllerListName);
             if (baseResult.Result == SilverActionResult.SilverActionsResults.Success)

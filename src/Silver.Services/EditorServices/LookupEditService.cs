@@ -138,7 +138,6 @@ public class LookupEditService : ILookupEditService
     public LookUpEditModel GetLookup(SilverSolution silverSolution, string lookupName)
     {
         var lookUps = GetLookups(silverSolution);
-        var lookup = lookUps.FirstOrDefault(x => x.Name == lookupName);
-        return lookup;
+        return lookUps.FirstOrDefault(x => x.Name == lookupName);
     }
 }

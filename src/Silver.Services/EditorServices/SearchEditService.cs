@@ -101,7 +101,6 @@ public class SearchEditService : ISearchEditService
         if (obj == null) return false; // Base case: if the object is null, skip it.
 
         Type type = obj.GetType();
-        var typeName = type.FullName;
         PropertyInfo[] properties = type.GetProperties();
         foreach (var property in properties)
         {

@@ -96,8 +96,7 @@ namespace Silver.Services.EditorServices
 		}
 		public XmlNodeList GetBusinessEntityNodes(SilverSolution solution)
 		{
-			var serviceNodes = solution.ConfigurationManager.ConfigurationFile.DocumentElement.SelectNodes("SilverBusinessEntities/SilverBusinessEntity");
-			return serviceNodes;
+			return solution.ConfigurationManager.ConfigurationFile.DocumentElement.SelectNodes("SilverBusinessEntities/SilverBusinessEntity");
 		}
 		public SilverActionResult DeleteOrphanSbe(SilverSolution solution, string sbeName)
 		{

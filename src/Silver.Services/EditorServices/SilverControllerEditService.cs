@@ -37,15 +37,12 @@ namespace Silver.Services.EditorServices
 		}
 		public XmlNodeList GetControllerNodes(SilverSolution silverSolution)
 		{
-			var serviceNodes = silverSolution.ConfigurationManager.ConfigurationFile.DocumentElement.SelectNodes("BusinessControllers/BusinessController");
-			return serviceNodes;
+			return silverSolution.ConfigurationManager.ConfigurationFile.DocumentElement.SelectNodes("BusinessControllers/BusinessController");
 		}
 		public XmlNode GetControllerNode(SilverSolution silverSolution, string controllerName)
 		{
-			var n = silverSolution.ConfigurationManager.ConfigurationFile.DocumentElement
+			return silverSolution.ConfigurationManager.ConfigurationFile.DocumentElement
 				.SelectSingleNode($"//BusinessControllers/BusinessController[@name={XPathLiteral(controllerName)}]");
-
-			return n;
 		}
 		public BusinessControllerEditModel GetController(XmlNode node)
 		{
@@ -122,13 +119,11 @@ namespace Silver.Services.EditorServices
 			var groupNodes = solution.ConfigurationManager.ConfigurationFile.DocumentElement
 				.SelectNodes($"//BusinessControllers/BusinessController/@group");
 
-			var res = groupNodes.Cast<XmlNode>()
+			return groupNodes.Cast<XmlNode>()
 					.Select(node => node.Value)
 					.Distinct()
 					.Select(x => new SilverComboBoxModel(x, x))
 					.ToList();
-
-			return res;
 		}
 		public bool Delete(string solutionId, string controllerName)
 		{
@@ -147,18 +142,15 @@ namespace Silver.Services.EditorServices
 		{
 			var nameNodes = solution.ConfigurationManager.ConfigurationFile.SelectNodes($"//BusinessControllers/BusinessController/@name");
 
-			var res = nameNodes.Cast<XmlNode>()
+			return nameNodes.Cast<XmlNode>()
 						.Select(node => node.Value)
 						.Distinct().ToList();
-
-			return res;
 		}
 		public BusinessControllerEditModel GetControllerBySBEName(SilverSolution solution, string SbeName)
 		{
 			var node = solution.ConfigurationManager.ConfigurationFile
 				.SelectSingleNode($"//BusinessControllers/BusinessController[SilverBusinessEntities/SilverBusinessEntity/@name = {XPathLiteral(SbeName)}]");
-			var ctrl = node == null ? null : GetController(node);
-			return ctrl;
+			return node == null ? null : GetController(node);
 		}
 		public SilverActionResult DeleteWithAllRelationsTestRun(SilverSolution solution, string controllerName)
 		{
