@@ -20,10 +20,10 @@ namespace Silver.Services.EditorServices
 		public event Action? OnLoadComplete;
 		public Errors Errors { get; }
 		Dictionary<string, List<BusinessControllerEditModel>> controllersCache = new Dictionary<string, List<BusinessControllerEditModel>>();
-		readonly IConfigurationMaintenance cm;
-		public SilverControllerEditService(IConfigurationMaintenance cm)
+		readonly IConfigurationMaintenance configurationMaintenance;
+		public SilverControllerEditService(IConfigurationMaintenance configurationMaintenance)
 		{
-			this.cm = cm;
+			this.configurationMaintenance = configurationMaintenance;
 		}
 		public BusinessControllerEditModel GetController(string solutionId, string controllerName)
 		{
@@ -37,24 +37,21 @@ namespace Silver.Services.EditorServices
 		}
 		public XmlNodeList GetControllerNodes(SilverSolution silverSolution)
 		{
-			var serviceNodes = silverSolution.ConfigurationManager.ConfigurationFile.DocumentElement.SelectNodes("BusinessControllers/BusinessController");
-			return serviceNodes;
+			return silverSolution.ConfigurationManager.ConfigurationFile.DocumentElement.SelectNodes("BusinessControllers/BusinessController");
 		}
 		public XmlNode GetControllerNode(SilverSolution silverSolution, string controllerName)
 		{
-			var n = silverSolution.ConfigurationManager.ConfigurationFile.DocumentElement
+			return silverSolution.ConfigurationManager.ConfigurationFile.DocumentElement
 				.SelectSingleNode($"//BusinessControllers/BusinessController[@name={XPathLiteral(controllerName)}]");
-
-			return n;
 		}
 		public BusinessControllerEditModel GetController(XmlNode node)
 		{
 			XmlSerializer serializer = new XmlSerializer(typeof(BusinessControllerEditModel));
 			using (TextReader reader = new StringReader(node.OuterXml))
 			{
-				BusinessControllerEditModel serializedObject = (BusinessControllerEditModel)serializer.Deserialize(reader);
-				serializedObject.AttachTracker(new ChangeTracker(), true);
-				return serializedObject;
+				BusinessControllerEditModel controller = (BusinessControllerEditModel)serializer.Deserialize(reader);
+				controller.AttachTracker(new ChangeTracker(), true);
+				return controller;
 			}
 		}
 		public List<BusinessControllerEditModel> GetControllersList(SilverSolution silverSolution)
@@ -73,8 +70,8 @@ namespace Silver.Services.EditorServices
 				{
 					try
 					{
-						var silverServiceEditModel = GetController(node);
-						list.Add(silverServiceEditModel);
+						var controller = GetController(node);
+						list.Add(controller);
 
 
 						loadCount++;
@@ -119,16 +116,14 @@ namespace Silver.Services.EditorServices
 		}
 		public List<SilverComboBoxModel> GetGroups(SilverSolution solution)
 		{
-			var srv = solution.ConfigurationManager.ConfigurationFile.DocumentElement
+			var groupNodes = solution.ConfigurationManager.ConfigurationFile.DocumentElement
 				.SelectNodes($"//BusinessControllers/BusinessController/@group");
 
-			var res = srv.Cast<XmlNode>()
+			return groupNodes.Cast<XmlNode>()
 					.Select(node => node.Value)
 					.Distinct()
 					.Select(x => new SilverComboBoxModel(x, x))
 					.ToList();
-
-			return res;
 		}
 		public bool Delete(string solutionId, string controllerName)
 		{
@@ -137,7 +132,7 @@ namespace Silver.Services.EditorServices
 		}
 		public bool Delete(SilverSolution solution, string controllerName)
 		{
-			var result = cm.DeleteBusinessController(solution.ConfigurationManager.ConfigurationFile, controllerName);
+			var result = configurationMaintenance.DeleteBusinessController(solution.ConfigurationManager.ConfigurationFile, controllerName);
 
 			CleanCache(solution);
 
@@ -145,37 +140,34 @@ namespace Silver.Services.EditorServices
 		}
 		public List<string> GetControllersName(SilverSolution solution)
 		{
-			var srv = solution.ConfigurationManager.ConfigurationFile.SelectNodes($"//BusinessControllers/BusinessController/@name");
+			var nameNodes = solution.ConfigurationManager.ConfigurationFile.SelectNodes($"//BusinessControllers/BusinessController/@name");
 
-			var res = srv.Cast<XmlNode>()
+			return nameNodes.Cast<XmlNode>()
 						.Select(node => node.Value)
 						.Distinct().ToList();
-
-			return res;
 		}
 		public BusinessControllerEditModel GetControllerBySBEName(SilverSolution solution, string SbeName)
 		{
 			var node = solution.ConfigurationManager.ConfigurationFile
 				.SelectSingleNode($"//BusinessControllers/BusinessController[SilverBusinessEntities/SilverBusinessEntity/@name = {XPathLiteral(SbeName)}]");
-			var ctrl = node == null ? null : GetController(node);
-			return ctrl;
+			return node == null ? null : GetController(node);
 		}
 		public SilverActionResult DeleteWithAllRelationsTestRun(SilverSolution solution, string controllerName)
 		{
-			var result = cm.DeleteBusinessControllerAll(solution.ConfigurationManager.ConfigurationFile, controllerName, true);
-			if (cm.Errors.Count > 0)
+			var result = configurationMaintenance.DeleteBusinessControllerAll(solution.ConfigurationManager.ConfigurationFile, controllerName, true);
+			if (configurationMaintenance.Errors.Count > 0)
 			{
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, cm.Errors, result, null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, configurationMaintenance.Errors, result, null);
 			}
 			else
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, cm.Errors, result, null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, configurationMaintenance.Errors, result, null);
 		}
 		public SilverActionResult DeleteWithAllRelations(SilverSolution solution, string controllerName)
 		{
-			var result = cm.DeleteBusinessControllerAll(solution.ConfigurationManager.ConfigurationFile, controllerName, false);
-			if (cm.Errors.Count > 0)
+			var result = configurationMaintenance.DeleteBusinessControllerAll(solution.ConfigurationManager.ConfigurationFile, controllerName, false);
+			if (configurationMaintenance.Errors.Count > 0)
 			{
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, cm.Errors, result, null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Failure, configurationMaintenance.Errors, result, null);
 			}
 			else
 			{
@@ -186,7 +178,7 @@ namespace Silver.Services.EditorServices
 					ctrls.Remove(ctrl);
 				}
 				OnBusinessEntityAffected?.Invoke(solution);
-				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, cm.Errors, result, null);
+				return new SilverActionResult(SilverActionResult.SilverActionsResults.Sucess, configurationMaintenance.Errors, result, null);
 			}
 
 		}
