@@ -16,9 +16,9 @@ namespace Silver.Services
         private readonly ISolutionService _solutionService;
         private readonly ILanguageService _languageService;
         private SilverSolution? currentSolution;
-        private SilverUserSession USER_SESSION;
+        private SilverUserSession userSession;
 
-        private string AccessControlerType = "";
+        private string accessControllerType = "";
         private ValueEvaluatorContext context;
 
         private List<SilverMenuItem> menuFloors = new List<SilverMenuItem>();
@@ -27,12 +27,12 @@ namespace Silver.Services
 
         public BuildingMenuService(IUserService userService, ISolutionService solutionService, ILanguageService languageService)
         {
-            USER_SESSION = userService.GetLoggedInUser();
+            userSession = userService.GetLoggedInUser();
             _solutionService = solutionService;
             _languageService = languageService;
-            AccessControlerType = USER_SESSION.GetUserAccessControllerType();
+            accessControllerType = userSession.GetUserAccessControllerType();
             currentSolution = _solutionService.GetCurrentSolution();
-            context = new ValueEvaluatorContext(SilverApplication.Instance.Configuration.ApplicationDocument, currentSolution!.Configuration!.Name, USER_SESSION.GetUserSessionProxy());
+            context = new ValueEvaluatorContext(SilverApplication.Instance.Configuration.ApplicationDocument, currentSolution!.Configuration!.Name, userSession.GetUserSessionProxy());
         }
 
         private class SilverMenuItem
@@ -155,7 +155,7 @@ namespace Silver.Services
         /// <returns></returns>
         public List<Floor> GetFloors()
         {
-            return SilverApplication.Instance.GetCurrentSolution(USER_SESSION.CurrentSolution).BuildingConfiguration.Floors;
+            return SilverApplication.Instance.GetCurrentSolution(userSession.CurrentSolution).BuildingConfiguration.Floors;
         }
 
 
@@ -194,13 +194,13 @@ namespace Silver.Services
             var successful = false;
             if(security != null)
             {
-                ValueEvaluator evaluate = new ValueEvaluator(context);
-                if (evaluate.EvaluateBasementCall(security.Method, security.Domain, security.Identifier) || evaluate.EvaluateBasementCall(security.MethodBasementCall, security.Domain, security.Identifier))
+                ValueEvaluator evaluator = new ValueEvaluator(context);
+                if (evaluator.EvaluateBasementCall(security.Method, security.Domain, security.Identifier) || evaluator.EvaluateBasementCall(security.MethodBasementCall, security.Domain, security.Identifier))
                 {
-                    if (evaluate.Errors.Count == 0)
-                        successful = (bool)evaluate.Value!;
+                    if (evaluator.Errors.Count == 0)
+                        successful = (bool)evaluator.Value!;
                     else
-                        Errors.AddRange(evaluate.Errors);
+                        Errors.AddRange(evaluator.Errors);
                 }
                 else
                 {
@@ -218,10 +218,10 @@ namespace Silver.Services
         public bool AccessControllerMatch(bool internalAllowed, bool externalAllowed)
         {
             var successful = false;
-            if (internalAllowed && AccessControlerType.ToLower() == "i")
+            if (internalAllowed && accessControllerType.ToLower() == "i")
                 successful = true;
 
-            if (externalAllowed && AccessControlerType.ToLower() == "e")
+            if (externalAllowed && accessControllerType.ToLower() == "e")
                 successful = true;
 
             return successful;
@@ -279,17 +279,17 @@ namespace Silver.Services
         public List<OmniBoxSearch> GetOmniBoxSearches(string? solutionName = null)
         {
             SilverSolution? solution = solutionName == null ? _solutionService.GetCurrentSolution() : _solutionService.GetSolution(solutionName);
-            List<OmniBoxSearch> search = new List<OmniBoxSearch>();
+            List<OmniBoxSearch> searches = new List<OmniBoxSearch>();
             if (solution != null)
             {
                 XmlDocument doc = solution.BuildingFile;
                 XmlNodeList nodes = doc.DocumentElement.SelectNodes("Reception/OmniBox/Search");
                 foreach (XmlNode searchNode in nodes)
                 {
-                    search.Add(new OmniBoxSearch(searchNode));
+                    searches.Add(new OmniBoxSearch(searchNode));
                 }
             }
-            return search;
+            return searches;
         }
     }
 }

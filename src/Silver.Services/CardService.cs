@@ -45,15 +45,15 @@ namespace Silver.Services
                 try
                 {
                 SilverCards = new SilverCards();
-                string cardsDirectory = Path.Combine(currentSolution!.Configuration!.ApplicationDirectory, "Cards.json");
+                string cardsPath = Path.Combine(currentSolution!.Configuration!.ApplicationDirectory, "Cards.json");
 
                 // If the file doesn't exist create it.
-                if (!File.Exists(cardsDirectory))
+                if (!File.Exists(cardsPath))
                 {
-                    using (FileStream createStream = new FileStream(cardsDirectory, FileMode.Create, FileAccess.Write, FileShare.Read)) { }
+                    using (FileStream createStream = new FileStream(cardsPath, FileMode.Create, FileAccess.Write, FileShare.Read)) { }
                 }
 
-                string cardsContent = File.ReadAllText(cardsDirectory);
+                string cardsContent = File.ReadAllText(cardsPath);
                 if (cardsContent.Length > 0)
                 {
                     SilverCards = JsonConvert.DeserializeObject<SilverCards>(cardsContent, jsonSettings);
@@ -76,9 +76,9 @@ namespace Silver.Services
         }
         public async Task SaveSilverCards(SilverCards cards)
         {
-            string cardsDirectory = Path.Combine(currentSolution!.Configuration!.ApplicationDirectory, "Cards.json");
+            string cardsPath = Path.Combine(currentSolution!.Configuration!.ApplicationDirectory, "Cards.json");
             string json = JsonConvert.SerializeObject(cards, jsonSettings);
-            File.WriteAllText(cardsDirectory, json);
+            File.WriteAllText(cardsPath, json);
         }
     }
 }

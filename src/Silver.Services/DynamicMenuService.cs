@@ -29,9 +29,9 @@ namespace Silver.Services
                     {
                         var serializer = new XmlSerializer(typeof(SilverDynamicMenu));
                         using TextReader reader = new StringReader(node.OuterXml);
-                        SilverDynamicMenu downloadModel = (SilverDynamicMenu)serializer.Deserialize(reader)!;
-                        downloadModel.IsChanged = false;
-                        collection.Add(downloadModel);
+                        SilverDynamicMenu menu = (SilverDynamicMenu)serializer.Deserialize(reader)!;
+                        menu.IsChanged = false;
+                        collection.Add(menu);
                     }
                     catch (Exception ex)
                     {

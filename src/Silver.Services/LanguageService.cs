@@ -100,17 +100,17 @@ namespace Silver.Services
         {
             if(Solution.ReportInstanceManager == null)
             {
-                var sc = ControllerFactory.SilverSolutionController;
-                var res = sc.SearchEntity(Solution.Configuration.Name);
-                if(res != null)
+                var solutionController = ControllerFactory.SilverSolutionController;
+                var solutionEntity = solutionController.SearchEntity(Solution.Configuration.Name);
+                if(solutionEntity != null)
                 {
-                    Guid templateID = (Guid)res.Data.Property(AccessControllerFacadeConstants.COLUMNNAME_SOLUTIONS_TEMPLATEID).Value;
-                    var confReports = SilverApplication.Instance.ReportDefinitionsList.Find(p => p.TemplateID == templateID);
-                    if (confReports != null)
+                    Guid templateID = (Guid)solutionEntity.Data.Property(AccessControllerFacadeConstants.COLUMNNAME_SOLUTIONS_TEMPLATEID).Value;
+                    var reportDefinitions = SilverApplication.Instance.ReportDefinitionsList.Find(p => p.TemplateID == templateID);
+                    if (reportDefinitions != null)
                     {
                         ConfigurationEnricher enricher = new ConfigurationEnricher(Solution.Configuration.Name, Solution.ConfigurationManager.ConfigurationFile);
-                        confReports.Decrypt(new Decryptor(SecurityUtils.GenerateKey(confReports.TemplateID, 1)));
-                        Solution.ReportInstanceManager = new ReportInstanceManager(confReports, Solution.BuildingConfiguration.Reports, enricher);
+                        reportDefinitions.Decrypt(new Decryptor(SecurityUtils.GenerateKey(reportDefinitions.TemplateID, 1)));
+                        Solution.ReportInstanceManager = new ReportInstanceManager(reportDefinitions, Solution.BuildingConfiguration.Reports, enricher);
                     }
                     else
                     {

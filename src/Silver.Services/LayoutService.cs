@@ -53,18 +53,18 @@ namespace Silver.Services
                 SilverLayouts = new SilverLayouts();
 
                 // Construct the file path
-                string layoutsDirectory = Path.Combine(currentSolution.Configuration.ApplicationDirectory, "Layouts.json");
+                string layoutsPath = Path.Combine(currentSolution.Configuration.ApplicationDirectory, "Layouts.json");
 
                 // If the file doesn't exist, create it
-                if (!File.Exists(layoutsDirectory))
+                if (!File.Exists(layoutsPath))
                 {
-                    using (FileStream fileStream = new FileStream(layoutsDirectory, FileMode.Create, FileAccess.Write, FileShare.Read))
+                    using (FileStream fileStream = new FileStream(layoutsPath, FileMode.Create, FileAccess.Write, FileShare.Read))
                     {
                     }
                 }
 
                 // Retrieve the JSON data from the file
-                string jsonData = File.ReadAllText(layoutsDirectory);
+                string jsonData = File.ReadAllText(layoutsPath);
 
                 // If there is JSON data, deserialize it into a SilverLayouts object
                 if (jsonData.Length > 0)
@@ -91,13 +91,13 @@ namespace Silver.Services
         public async Task SaveSilverLayouts(SilverLayouts layouts)
         {
             // Construct the file path
-            string layoutsDirectory = Path.Combine(currentSolution.Configuration.ApplicationDirectory, "Layouts.json");
+            string layoutsPath = Path.Combine(currentSolution.Configuration.ApplicationDirectory, "Layouts.json");
 
             // Serialize the layouts into JSON format
             string jsonString = JsonConvert.SerializeObject(layouts, jsonSettings);
 
             // Save the JSON string into a Layouts.json file
-            File.WriteAllText(layoutsDirectory, jsonString);
+            File.WriteAllText(layoutsPath, jsonString);
         }
 
 	}

@@ -132,11 +132,11 @@ namespace Silver.Services
                 Details = details.Trim().Length > 149 ? details.Trim().Substring(0, 149) : details.Trim(),
             };
 
-            NotificationModel receiver = await CreateNotification(newNotification, isWarning);
+            NotificationModel createdNotification = await CreateNotification(newNotification, isWarning);
 
-            sharedState.OnNotify(this, receiver);
+            sharedState.OnNotify(this, createdNotification);
 
-            return receiver;
+            return createdNotification;
         }
 
     }

@@ -19,7 +19,7 @@ namespace Silver.Services
 
         public async Task<List<SilverPackage>> GetDefaultPackages()
         {
-            List<SilverPackage> Packages = new List<SilverPackage>();
+            List<SilverPackage> packages = new List<SilverPackage>();
 
             try
             {
@@ -27,13 +27,13 @@ namespace Silver.Services
                 if (Directory.Exists(defaultFilesDirectory))
                 {
                     string[] defaultPackages = Directory.GetFiles(defaultFilesDirectory, "*.SilverPackage");
-                    foreach (string dPackage in defaultPackages)
+                    foreach (string packageFile in defaultPackages)
                     {
                         try
                         {
-                            byte[] copressedBytes = await File.ReadAllBytesAsync(dPackage);
-                            SilverPackage package = DeCompressPackage(copressedBytes);
-                            Packages.Add(package);
+                            byte[] compressedBytes = await File.ReadAllBytesAsync(packageFile);
+                            SilverPackage package = DeCompressPackage(compressedBytes);
+                            packages.Add(package);
                         }
                         catch (Exception ex)
                         {
@@ -49,7 +49,7 @@ namespace Silver.Services
                 throw;
             }
 
-            return Packages;
+            return packages;
         }
 
         public byte[] GetCompressedPackage(SilverPackage package)
@@ -104,7 +104,7 @@ namespace Silver.Services
         }
 
         private static Assembly? ResolvePackageAssembly(AssemblyName name) =>
-            PackageAssemblies.FirstOrDefault(a => string.Equals(a.GetName().Name, name.Name, StringComparison.OrdinalIgnoreCase));
+            PackageAssemblies.FirstOrDefault(assembly => string.Equals(assembly.GetName().Name, name.Name, StringComparison.OrdinalIgnoreCase));
 
         private static Type? ResolvePackageType(Assembly? assembly, string name, bool ignoreCase)
         {

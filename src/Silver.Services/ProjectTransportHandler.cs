@@ -36,8 +36,8 @@ namespace Silver.Services
 
                 if (documentResponse.IsSuccessStatusCode)
                 {
-                    var responseStream = await documentResponse.Content.ReadAsStringAsync();
-                    return JsonConvert.DeserializeObject<ApplicationXmlViewModel>(responseStream);
+                    var responseContent = await documentResponse.Content.ReadAsStringAsync();
+                    return JsonConvert.DeserializeObject<ApplicationXmlViewModel>(responseContent);
                 }
                 else
                 {
@@ -71,7 +71,7 @@ namespace Silver.Services
             return apiAuthenticationViewModel;
         }
 
-        public async Task DeployXmls(ApiAuthenticationViewModel apiAuthenticationViewModel, ApplicationXmlViewModel axvm)
+        public async Task DeployXmls(ApiAuthenticationViewModel apiAuthenticationViewModel, ApplicationXmlViewModel applicationXmlViewModel)
         {
             if (apiAuthenticationViewModel.IsValidEndpoint == true)
             {
@@ -83,8 +83,8 @@ namespace Silver.Services
 
                 deployRequest.Headers.Add("Authorization", "Bearer " + apiAuthenticationViewModel.AccessToken);
 
-                var jsonify = JsonConvert.SerializeObject(axvm);
-                deployRequest.Content = new StringContent(jsonify, Encoding.UTF8, "application/json");
+                var json = JsonConvert.SerializeObject(applicationXmlViewModel);
+                deployRequest.Content = new StringContent(json, Encoding.UTF8, "application/json");
 
                 var documentResponse = await client.SendAsync(deployRequest);
 
@@ -99,7 +99,7 @@ namespace Silver.Services
             }
         }
 
-        public async Task SaveProject(string projectName, ApplicationXmlViewModel axvm)
+        public async Task SaveProject(string projectName, ApplicationXmlViewModel applicationXmlViewModel)
         {
             foreach (char c in System.IO.Path.GetInvalidFileNameChars())
                 projectName = projectName.Replace(c.ToString(), "");
@@ -109,7 +109,7 @@ namespace Silver.Services
 
             var xmlDirectory = Path.GetFullPath(Path.Combine(projectDirectory, "xml"));
 
-            foreach (var item in axvm.XmlFiles)
+            foreach (var item in applicationXmlViewModel.XmlFiles)
             {
                 XDocument doc = XDocument.Parse(item.Xml);
                 var solutionFileName = Path.GetFullPath(Path.Combine(xmlDirectory, item.FileName));
@@ -135,9 +135,9 @@ namespace Silver.Services
             }
 
             //Copy all the files & Replaces any files with the same name
-            foreach (string newPath in Directory.GetFiles(sourceDir, "*.*", SearchOption.AllDirectories))
+            foreach (string filePath in Directory.GetFiles(sourceDir, "*.*", SearchOption.AllDirectories))
             {
-                File.Copy(newPath, newPath.Replace(sourceDir, destinationDir), true);
+                File.Copy(filePath, filePath.Replace(sourceDir, destinationDir), true);
             }
         }
 

@@ -10,13 +10,13 @@ namespace Silver.Services
 {
     public class ResourceService : IResourceService
     {
-        FontAwesomeIcons FontAwesoneIcons;
+        FontAwesomeIcons fontAwesomeIcons;
 
         public FontAwesomeIcons GetFontAwosomeIcons()
         {
-            if (FontAwesoneIcons == null)
+            if (fontAwesomeIcons == null)
             {
-                FontAwesoneIcons = new FontAwesomeIcons();
+                fontAwesomeIcons = new FontAwesomeIcons();
 
                 var assembly = Assembly.GetAssembly(typeof(HelpText));
                 var resources = assembly.GetManifestResourceNames();
@@ -28,12 +28,12 @@ namespace Silver.Services
                     using (StreamReader streamReader = new StreamReader(stream))
                     {
                         var content = streamReader.ReadToEnd();
-                        FontAwesoneIcons = JsonConvert.DeserializeObject<FontAwesomeIcons>(content);
+                        fontAwesomeIcons = JsonConvert.DeserializeObject<FontAwesomeIcons>(content);
                     }
                 }
             }
 
-            return FontAwesoneIcons;
+            return fontAwesomeIcons;
         }
 
     }

@@ -159,25 +159,25 @@ namespace Silver.Services
                     solutionConfigurations = JsonConvert.DeserializeObject<SolutionConfigurations>(jsonContent, jsonSettings);
                     ChangeTracker tracker = new();
                     solutionConfigurations.AttachTracker(tracker);
-                    foreach (var a in solutionConfigurations.Actions)
+                    foreach (var action in solutionConfigurations.Actions)
                     {
-                        a.AttachTracker(tracker);
+                        action.AttachTracker(tracker);
                     }
-                    foreach (var g in solutionConfigurations.BusinessEntityGridLayouts)
+                    foreach (var gridLayout in solutionConfigurations.BusinessEntityGridLayouts)
                     {
-                        g.AttachTracker(tracker);
+                        gridLayout.AttachTracker(tracker);
                     }
-                    foreach (var c in solutionConfigurations.BusinessEntityCards)
+                    foreach (var card in solutionConfigurations.BusinessEntityCards)
                     {
-                        c.AttachTracker(tracker);
+                        card.AttachTracker(tracker);
                     }
-                    foreach (var c in solutionConfigurations.CustomStylings)
+                    foreach (var styling in solutionConfigurations.CustomStylings)
                     {
-                        c.AttachTracker(tracker);
+                        styling.AttachTracker(tracker);
                     }
-                    foreach (var d in solutionConfigurations.UserDashboardLayouts)
+                    foreach (var dashboardLayout in solutionConfigurations.UserDashboardLayouts)
                     {
-                        d.AttachTracker(tracker);
+                        dashboardLayout.AttachTracker(tracker);
                     }
                 }
 

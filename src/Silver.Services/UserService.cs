@@ -79,7 +79,7 @@ namespace Silver.Services
         {
             if (_loggedInUser == null && token != null && ValidateCurrentToken(token))
             {
-                ResignUserSession(token);
+                RestoreUserSession(token);
             }
             return _loggedInUser;
         }
@@ -87,7 +87,7 @@ namespace Silver.Services
         {
             if (_partnerSession == null && token != null && ValidateCurrentToken(token))
             {
-                ResignUserSession(token);
+                RestoreUserSession(token);
             }
             return _partnerSession;
         }
@@ -254,7 +254,7 @@ namespace Silver.Services
                         Errors.Add(new Error("A Partner Login is required!"));
                         return;
                     }
-                    AddPartnetToRecentSessions();
+                    AddPartnerToRecentSessions();
 
                 });
             }
@@ -263,7 +263,7 @@ namespace Silver.Services
                 throw;
             }
         }
-        private void AddPartnetToRecentSessions()
+        private void AddPartnerToRecentSessions()
         {
             lock (RecentSilverPartnerSessions)
             {
@@ -277,18 +277,18 @@ namespace Silver.Services
         public UserType GetCurretUserType()
         {
             UserType userType = UserType.AnonymousUser;
-            SilverUserSession retV = GetLoggedInUser();
+            SilverUserSession user = GetLoggedInUser();
 
-            if (retV != null)
+            if (user != null)
             {
-                if (retV.IsAnonymous)
+                if (user.IsAnonymous)
                 {
                     userType = UserType.AnonymousUser;
                 }
                 else
                 {
-                    string userType2 = retV.CurrentUserCredentials.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_ACCESSCONTROLLERTYPE).ValueToString;
-                    switch (userType2)
+                    string accessControllerType = user.CurrentUserCredentials.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_ACCESSCONTROLLERTYPE).ValueToString;
+                    switch (accessControllerType)
                     {
                         case "I":
                             userType = UserType.InternalUser;
@@ -358,7 +358,7 @@ namespace Silver.Services
                     ValidAudience = audience,
                     IssuerSigningKey = key
                 }, out SecurityToken validatedToken);
-                return ResignUserSession(token);
+                return RestoreUserSession(token);
             }
             catch (Exception ex)
             {
@@ -372,7 +372,7 @@ namespace Silver.Services
             var webToken = tokenHandler.ReadToken(token) as JwtSecurityToken;
             return webToken.Claims;
         }
-        private bool ResignUserSession(string token)
+        private bool RestoreUserSession(string token)
         {
             var tokenHandler = new JwtSecurityTokenHandler();
             var webToken = tokenHandler.ReadToken(token) as JwtSecurityToken;

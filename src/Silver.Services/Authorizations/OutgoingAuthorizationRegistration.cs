@@ -13,18 +13,18 @@ public static class OutgoingAuthorizationRegistration
 {
     public static IServiceCollection AddOutgoingAuthorizations(this IServiceCollection services)
     {
-        services.TryAddSingleton<IAuthorizationTokenStore>(a =>
-            new AuthorizationTokenStore(Path.Combine(a.GetRequiredService<IHostEnvironment>().ContentRootPath,
+        services.TryAddSingleton<IAuthorizationTokenStore>(provider =>
+            new AuthorizationTokenStore(Path.Combine(provider.GetRequiredService<IHostEnvironment>().ContentRootPath,
                 "App_Data", "Authorizations")));
         services.TryAddSingleton(provider =>
         {
             var handler = new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false };
-            var gate = new HttpClient(handler)
+            var client = new HttpClient(handler)
             {
                 Timeout = TimeSpan.FromSeconds(30),
                 MaxResponseContentBufferSize = 1024 * 1024
             };
-            return new OutgoingAuthorizationService(gate, provider.GetRequiredService<IAuthorizationTokenStore>());
+            return new OutgoingAuthorizationService(client, provider.GetRequiredService<IAuthorizationTokenStore>());
         });
         services.AddHostedService<ODataProfileAuthorizer>();
         return services;
