@@ -250,14 +250,12 @@ namespace Silver.Services
         }
         public Room GetRootRoom(Floor floor)
         {
-            var rootRoom = floor.Rooms.Where(x => IsRoot(x.RoomID)).FirstOrDefault();
-            return rootRoom; 
+            return floor.Rooms.Where(x => IsRoot(x.RoomID)).FirstOrDefault();
         }
 
         public List<ControllerReference> GetRootControllers(Room room)
         {
-            var controllers = room.ControllerList.Where(x=>x.Controllers.Count > 0).SelectMany(x => x.Controllers).Where(x => ValidateController(x)).ToList();
-            return controllers;
+            return room.ControllerList.Where(x=>x.Controllers.Count > 0).SelectMany(x => x.Controllers).Where(x => ValidateController(x)).ToList();
         }
 
         public List<ControllerReference> GetRootControllers(Floor floor)

@@ -66,8 +66,7 @@ namespace Silver.Services
                 Errors = controllerService.Errors;
             }
 
-            NotificationModel result = new NotificationModel(sbe.Data);
-            return result;
+            return new NotificationModel(sbe.Data);
         }
 
         public async Task<List<NotificationModel>> GetUsersNotifications()

@@ -57,7 +57,7 @@ namespace Silver.Services
             jsonSerializerSettings.ReferenceLoopHandling = ReferenceLoopHandling.Ignore;            
             jsonSerializerSettings.TypeNameHandling = TypeNameHandling.Objects;
             var jsonString = Newtonsoft.Json.JsonConvert.SerializeObject(package, jsonSerializerSettings);            
-            byte[] compressedBytes = Encoding.UTF8.GetBytes(jsonString); ;
+            byte[] compressedBytes = Encoding.UTF8.GetBytes(jsonString);
             using (MemoryStream outputStream = new MemoryStream())
             {
                 using (GZipStream gzipStream = new GZipStream(outputStream, CompressionMode.Compress))

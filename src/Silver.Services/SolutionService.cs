@@ -40,8 +40,7 @@ namespace Silver.Services
         {
             get
             {
-                var config = GetCurrentSolution();
-                return GetDefaultPage(config);
+                return GetDefaultPage(GetCurrentSolution());
             }
         }
 

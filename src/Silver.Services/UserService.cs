@@ -428,8 +428,7 @@ namespace Silver.Services
         public async Task<SilverBusinessEntity> GetUserControllerEntity()
         {
             var controllerService = serviceProvider.GetService<IControllerService>();
-            SilverBusinessEntity userSbe = (await controllerService.GetSbeAsync(_loggedInUser.GetUserControllerName(), _loggedInUser.CurrentUserControllerID.ToString()));
-            return userSbe;
+            return await controllerService.GetSbeAsync(_loggedInUser.GetUserControllerName(), _loggedInUser.CurrentUserControllerID.ToString());
         }
 
 
@@ -521,9 +520,8 @@ namespace Silver.Services
         {
             Guid userId = Guid.Parse(userIdString);
             Guid guid = Guid.Parse(guidString);
-            string remoteIp = remoteIpAddress;
             string baseUrl = _navManager.BaseUri;
-            var user = UserManager.ResetTokens.TryGetValue(userId, out Guid token) && token == guid ? _ACNF.GetUserCredentialsByUserID(userId, guid, remoteIp, userAgent, baseUrl) : null;
+            var user = UserManager.ResetTokens.TryGetValue(userId, out Guid token) && token == guid ? _ACNF.GetUserCredentialsByUserID(userId, guid, remoteIpAddress, userAgent, baseUrl) : null;
 
             return user != null;
         }
@@ -596,7 +594,7 @@ namespace Silver.Services
             {
                 if (_loggedInUser.OriginalUserControllerID != null)
                 {
-                    if (_loggedInUser.OriginalUserControllerID.ToString().Length == 0)
+                    if (_loggedInUser.OriginalUserControllerID.Length == 0)
                     {// first time set original credentials to current
                         _loggedInUser.OriginalUserControllerID = _loggedInUser.CurrentUserCredentials.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_USERCONTROLLERID).ValueToString;
                         _loggedInUser.OriginalUserTypeID = (Guid)_loggedInUser.CurrentUserCredentials.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_USERTYPEID).Value;
@@ -618,9 +616,9 @@ namespace Silver.Services
                     _loggedInUser.OriginalUserTypeID = (Guid)_loggedInUser.CurrentUserCredentials.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_USERTYPEID).Value;
                     _loggedInUser.OriginalUserID = (Guid)_loggedInUser.CurrentUserCredentials.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_USERID).Value;
                 }
-                if (userControllerID.ToString().Length > 0)
+                if (userControllerID.Length > 0)
                 {
-                    SilverBusinessEntityList userList = _ACNF.GetSilverUserByUserControllerID(userControllerID.ToString());
+                    SilverBusinessEntityList userList = _ACNF.GetSilverUserByUserControllerID(userControllerID);
                     if (userList.Count > 0)
                     {
                         if (_loggedInUser.OriginalUserControllerID.Length == 0)
@@ -628,7 +626,7 @@ namespace Silver.Services
                             userList = _ACNF.GetSilverUsersByEmail(userList[0].Data.Properties.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_EMAIL).ValueToString);
                         }
                         _loggedInUser.UserCredentialsDictionary = userList.ToDictionary(u => (Guid)u.Data.Properties.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_USERID).Value, u => u.Data.Properties);
-                        _loggedInUser.CurrentUser = (Guid)userList.Where(u => u.Data.Properties.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_USERCONTROLLERID).ValueToString.ToLower() == userControllerID.ToString().ToLower()).Select(u => u.Data.Properties.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_USERID).Value).FirstOrDefault();
+                        _loggedInUser.CurrentUser = (Guid)userList.Where(u => u.Data.Properties.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_USERCONTROLLERID).ValueToString.ToLower() == userControllerID.ToLower()).Select(u => u.Data.Properties.Find(p => p.Mapping.PropertyName == AccessControllerFacadeConstants.COLUMNNAME_USERS_USERID).Value).FirstOrDefault();
                         _loggedInUser.SetCurrentSolutionByUserID(_loggedInUser.CurrentUser);
                     }
                     else
@@ -765,7 +763,7 @@ namespace Silver.Services
                 }
 
                 SilverUserController userController = ControllerFactory.SilverUserController;
-                SilverBusinessEntity silverUserSbe = (SilverBusinessEntity)userController.SearchByUsername(userName);
+                SilverBusinessEntity silverUserSbe = userController.SearchByUsername(userName);
                 if (silverUserSbe == null)
                 {
                     userController.CreateEntity(userID, solution.Configuration.Name, userName, password, email, accessControllerID, blocked);
@@ -826,10 +824,9 @@ namespace Silver.Services
             SilverBusinessEntity silverUserSbe = userActionResult.ResultObject as SilverBusinessEntity;
 
             silverUserSbe.Data.Property(AccessControllerFacadeConstants.COLUMNNAME_BASICUSER_BLOCKED).Value = 1;
-            SilverActionResult result = await UpdateSilverUser(silverUserSbe);
 
 
-            return result;
+            return await UpdateSilverUser(silverUserSbe);
         }
 
         public async Task<SilverActionResult> UnBlockSilverUser(Guid silverUserId)
@@ -844,10 +841,9 @@ namespace Silver.Services
             SilverBusinessEntity silverUserSbe = userActionResult.ResultObject as SilverBusinessEntity;
 
             silverUserSbe.Data.Property(AccessControllerFacadeConstants.COLUMNNAME_BASICUSER_BLOCKED).Value = 0;
-            SilverActionResult result = await UpdateSilverUser(silverUserSbe);
 
 
-            return result;
+            return await UpdateSilverUser(silverUserSbe);
         }
 
         public async Task<SilverActionResult> GetSilverUser(Guid silverUserId)
