@@ -66,8 +66,7 @@ namespace Silver.Services
                 Errors = controllerService.Errors;
             }
 
-            NotificationModel result = new NotificationModel(sbe.Data);
-            return result;
+            return new NotificationModel(sbe.Data);
         }
 
         public async Task<List<NotificationModel>> GetUsersNotifications()
@@ -132,11 +131,11 @@ namespace Silver.Services
                 Details = details.Trim().Length > 149 ? details.Trim().Substring(0, 149) : details.Trim(),
             };
 
-            NotificationModel receiver = await CreateNotification(newNotification, isWarning);
+            NotificationModel createdNotification = await CreateNotification(newNotification, isWarning);
 
-            sharedState.OnNotify(this, receiver);
+            sharedState.OnNotify(this, createdNotification);
 
-            return receiver;
+            return createdNotification;
         }
 
     }
