@@ -50,17 +50,17 @@ public partial class ActionHandler
             };
 
             //now open the form for the SBE
-            var onSbeFormSubmiSilverActionRequest = new SilverActionRequest("CreateEntity", dialogParameters);
+            var sbeFormRequest = new SilverActionRequest("CreateEntity", dialogParameters);
             var sbeFormTcs = new TaskCompletionSource<SilverActionResult>();
-            OnSbeFormSubmit?.Invoke(onSbeFormSubmiSilverActionRequest, sbeFormTcs, CancellationTokenSource);
+            OnSbeFormSubmit?.Invoke(sbeFormRequest, sbeFormTcs, CancellationTokenSource);
             result = await sbeFormTcs.Task;
             await LogDebug(createEntityFormAction, ActionLogPoint.PreAction);
             localSbe = sbe.Data;
             if (result != null && result.Result == SilverActionResult.SilverActionsResults.Success)
             {
-                if (result.ResultObject is SilverBusinessEntity sbe2)
+                if (result.ResultObject is SilverBusinessEntity submittedSbe)
                 {
-                    localSbe = sbe2.Data;
+                    localSbe = submittedSbe.Data;
 
                 }
                 else

@@ -27,12 +27,12 @@ public partial class ActionHandler
         {
             getLookupAction.LocalVariables = new List<ActionVariable>();
 
-            var slf = new SilverLookUpFilters();
+            var lookupFilters = new SilverLookUpFilters();
             var lookupConfig = solution.GetLookupConfiguration(getLookupAction.TargetName);
 
             foreach (var constraint in getLookupAction.Constraints.Constraint)
             {
-                slf.Add(new SilverLookUpFilter(constraint.PropertyParameter.Value,
+                lookupFilters.Add(new SilverLookUpFilter(constraint.PropertyParameter.Value,
                     GetParameterValue(constraint.PropertyValueParameter, getLookupAction),
                     constraint.Operator));
             }
@@ -40,7 +40,7 @@ public partial class ActionHandler
             int skip = ResolvePaginationValue(getLookupAction.SkipParameter, getLookupAction.Skip, getLookupAction, "Skip", allowZero: true);
             int take = ResolvePaginationValue(getLookupAction.TakeParameter, getLookupAction.Take, getLookupAction, "Take", allowZero: true);
 
-            result = await controllerService.GetLookup(solution, getLookupAction.TargetName, slf, skip, take);
+            result = await controllerService.GetLookup(solution, getLookupAction.TargetName, lookupFilters, skip, take);
 
             var dataTableSourceAction = getLookupAction.Name + ":" + getLookupAction.TargetName;
 
@@ -209,11 +209,11 @@ public partial class ActionHandler
         }
     }
 
-    private async Task UpdateSbe(IBusinessEntity businessEntity, SilverParameters parameters, bool supressNotification, bool supressError)
+    private async Task UpdateSbe(IBusinessEntity businessEntity, SilverParameters parameters, bool suppressNotification, bool suppressError)
     {
         SetSbeProperties(parameters, businessEntity);
 
-        await controllerService.UpdateSbeAsync(businessEntity, supressNotification, supressError);
+        await controllerService.UpdateSbeAsync(businessEntity, suppressNotification, suppressError);
     }
 
     private void MapUpdateParameters(SilverParameters parameters, IAction action)

@@ -132,7 +132,7 @@ public partial class ActionHandler
                         var localVariables = loopAction.IncomingIndexVariables.Concat( currentVariables ).ToList();
                         loopAction.SecondAction.PassOnIndexVariables( localVariables );
                         await LogDebug( loopAction, ActionLogPoint.ActionStart );
-                        MapIncommingVariables( loopAction, loopAction.SecondAction );
+                        MapIncomingVariables( loopAction, loopAction.SecondAction );
                         await LogDebug( loopAction, ActionLogPoint.ActionEnd );
                         await RunAction( loopAction.SecondAction );
                         if ( loopAction.Break )

@@ -405,7 +405,7 @@ namespace Silver.Services
                 IActionService actionService = ServiceProvider.GetRequiredService<IActionService>();
                 MethodAction method = actionService.GetMethodAction(solution, methodCaller.MethodId, true)
                     ?? throw new InvalidOperationException($"Method '{methodCaller.MethodId}' was not found.");
-                List<ActionVariable> requiredAr = MethodInputResolver.Resolve(
+                List<ActionVariable> requiredVariables = MethodInputResolver.Resolve(
                     method,
                     methodCaller,
                     input => input.Type switch
@@ -462,19 +462,19 @@ namespace Silver.Services
                     await stepIntoTC.Task;
                     method.PreActionBreakpoint = true;
 
-                    returnResults = await actionService.RunSubMethodAction(solution, method, requiredAr, actionHandler);
+                    returnResults = await actionService.RunSubMethodAction(solution, method, requiredVariables, actionHandler);
                     TaskCompletionSource<bool> stepOutTC = new TaskCompletionSource<bool>();
                     OnStepOut(stepOutTC, childCancellation);
                     await stepOutTC.Task;
                 }
                 else if (methodCaller.WaitForCompletion)
                 {
-                    returnResults = await RunChildMethodAsync(actionService, method, requiredAr);
+                    returnResults = await RunChildMethodAsync(actionService, method, requiredVariables);
                 }
                 else
                 {
                     CancellationTokenSource.Token.ThrowIfCancellationRequested();
-                    StartChildMethod(actionService, method, requiredAr);
+                    StartChildMethod(actionService, method, requiredVariables);
                 }
             }
             catch (OutgoingAuthorizationProblemException)

@@ -333,21 +333,21 @@ namespace Silver.Services
                     incomingData = GetAvailableSourceByID(convertorAction, convertorAction.VariableName);
                 }
 
-                var cps = convertorAction.PdfSettings ?? new Silver.Models.Template.ConvertorPdfSettings();
+                var pdfSettings = convertorAction.PdfSettings ?? new Silver.Models.Template.ConvertorPdfSettings();
 
-                var pdfgs = new PdfGeneratorSettings
+                var pdfGeneratorSettings = new PdfGeneratorSettings
                 {
-                    EnableHyperLink = cps.EnableHyperLink,
-                    EnableJavaScript = cps.EnableJavascript,
-                    HtmlFooter = GetParameterValue(cps.HtmlFooter, convertorAction),
-                    HtmlHeader = GetParameterValue(cps.HtmlHeader, convertorAction),
-                    IsLandscape = cps.Oriantation == ConvertorOrientation.Landscape,
-                    MarginBottom = (float)(cps.MarginBotton?.Value ?? -1),
-                    MarginLeft = (float)(cps.MarginLeft?.Value ?? -1),
-                    MarginTop = (float)(cps.MarginTop?.Value ?? -1),
-                    MarginRight = (float)(cps.MarginRight?.Value ?? -1),
-                    OfflineMode = cps.RenderOffline,
-                    Password = GetParameterValue(cps.Password, convertorAction)
+                    EnableHyperLink = pdfSettings.EnableHyperLink,
+                    EnableJavaScript = pdfSettings.EnableJavascript,
+                    HtmlFooter = GetParameterValue(pdfSettings.HtmlFooter, convertorAction),
+                    HtmlHeader = GetParameterValue(pdfSettings.HtmlHeader, convertorAction),
+                    IsLandscape = pdfSettings.Oriantation == ConvertorOrientation.Landscape,
+                    MarginBottom = (float)(pdfSettings.MarginBotton?.Value ?? -1),
+                    MarginLeft = (float)(pdfSettings.MarginLeft?.Value ?? -1),
+                    MarginTop = (float)(pdfSettings.MarginTop?.Value ?? -1),
+                    MarginRight = (float)(pdfSettings.MarginRight?.Value ?? -1),
+                    OfflineMode = pdfSettings.RenderOffline,
+                    Password = GetParameterValue(pdfSettings.Password, convertorAction)
                 };
 
                 switch (convertorAction.OutputType)
@@ -371,10 +371,10 @@ namespace Silver.Services
                                 resultBytes = pdfGenerator.ConvertPdfToJpg(incomingData.Variable as byte[]);
                                 break;
                             case "html":
-                                pdfgs.HtmlString = Encoding.UTF8.GetString(incomingData.Variable as byte[]);
+                                pdfGeneratorSettings.HtmlString = Encoding.UTF8.GetString(incomingData.Variable as byte[]);
 
-                                var resultms = await this.pdfGenerator.HtmlStringToPdfAsync(pdfgs);
-                                var pdfBytes = resultms.ToArray();
+                                var pdfStream = await this.pdfGenerator.HtmlStringToPdfAsync(pdfGeneratorSettings);
+                                var pdfBytes = pdfStream.ToArray();
                                 resultBytes = pdfGenerator.ConvertPdfToJpg(pdfBytes);
                                 break;
                         }
@@ -387,15 +387,15 @@ namespace Silver.Services
                             case "jpg":
                             case "png":
                             case "bmp":
-                                resultBytes = pdfGenerator.ConvertImageToPdf(incomingData.Variable as byte[], pdfgs);
+                                resultBytes = pdfGenerator.ConvertImageToPdf(incomingData.Variable as byte[], pdfGeneratorSettings);
                                 break;
                             case "pdf":
                                 resultBytes = incomingData.Variable as byte[];
                                 break;
                             case "html":
-                                pdfgs.HtmlString = incomingData.Variable is byte[] html ? Encoding.UTF8.GetString(html) : incomingData.Variable.ToString();
-                                var resultms = await this.pdfGenerator.HtmlStringToPdfAsync(pdfgs);
-                                resultBytes = resultms.ToArray();
+                                pdfGeneratorSettings.HtmlString = incomingData.Variable is byte[] html ? Encoding.UTF8.GetString(html) : incomingData.Variable.ToString();
+                                var pdfStream = await this.pdfGenerator.HtmlStringToPdfAsync(pdfGeneratorSettings);
+                                resultBytes = pdfStream.ToArray();
                                 break;
                         }
                         break;

@@ -305,7 +305,7 @@ namespace Silver.Services
             if (updateEntityAction.Action != null)
             {
                 await this.LogDebug(updateEntityAction, ActionLogPoint.IncomingVariableMapStart);
-                this.MapIncommingVariables(updateEntityAction, updateEntityAction.Action);
+                this.MapIncomingVariables(updateEntityAction, updateEntityAction.Action);
                 await this.LogDebug(updateEntityAction, ActionLogPoint.IncomingVariableMapEnd);
                 if (updateEntityAction.PostActionBreakpoint ||
                     this.BreakpointResult == BreakpointResult.StepOver)
@@ -502,7 +502,7 @@ namespace Silver.Services
         /// <param name="childAction">
         /// The child action.
         /// </param>
-        private void MapIncommingVariables(IAction parentAction, IAction childAction)
+        private void MapIncomingVariables(IAction parentAction, IAction childAction)
         {
             this.FinalizeActionOutputs(parentAction);
             foreach (var avm in parentAction.OutgoingCascadedVariablesMeta)

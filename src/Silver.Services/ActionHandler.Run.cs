@@ -18,9 +18,9 @@ namespace Silver.Services
             {
                 if (action != null)
                 {
-                    if (action is INodeGraph node && node.Parent is IAction parentAction2)
+                    if (action is INodeGraph node && node.Parent is IAction graphParent)
                     {
-                        parentAction = parentAction2;
+                        parentAction = graphParent;
                         FinalizeActionOutputs(parentAction);
 
                         if (parentAction is ICancelOnErrorAction parentCancelOnError
@@ -115,9 +115,9 @@ namespace Silver.Services
                         await LogDebug(action, ActionLogPoint.PreRun);
                     }
 
-                    if (action is ISetupDepandantAction setupDepandantAction)
+                    if (action is ISetupDepandantAction setupDependentAction)
                     {
-                        if (setupDepandantAction.PostSetupBreakpoint
+                        if (setupDependentAction.PostSetupBreakpoint
                         || BreakpointResult == Models.Actions.BreakpointResult.STEP_IN)
                         {
                             BreakpointResult =

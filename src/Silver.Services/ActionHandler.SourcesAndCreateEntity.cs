@@ -261,7 +261,7 @@ namespace Silver.Services
             if (createEntityAction.Action != null)
             {
                 await LogDebug(createEntityAction, ActionLogPoint.BeforeRunNextAction);
-                MapIncommingVariables(createEntityAction, createEntityAction.Action);
+                MapIncomingVariables(createEntityAction, createEntityAction.Action);
                 await LogDebug(createEntityAction, ActionLogPoint.AfterRunNextAction);
                 await RunAction(createEntityAction.Action);
             }

@@ -33,7 +33,7 @@ public partial class ActionHandler
     private bool enableDebug;
     private readonly ChildMethodExecutionTracker childMethodExecutions;
 
-    private bool suppressNotificaton = false;
+    private bool suppressNotification = false;
     private int debugDelay = 0;
     public bool TaskCompleted = false;
 
@@ -264,7 +264,7 @@ public partial class ActionHandler
         this.StartingAction = bgAction;
         await LogDebug(bgAction, ActionLogPoint.BeforeRun);
 
-        suppressNotificaton = true;
+        suppressNotification = true;
 
         this.solution = solution;
 
@@ -284,7 +284,7 @@ public partial class ActionHandler
         await LogDebug(method, ActionLogPoint.BeforeRun);
         if (BreakpointResult == BreakpointResult.Resume) return null;
 
-        suppressNotificaton = !method.IsUserInteractive;
+        suppressNotification = !method.IsUserInteractive;
         this.solution = solution;
         method.IncomingVariable = requiredActionVariables;
 

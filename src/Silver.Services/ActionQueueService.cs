@@ -86,10 +86,10 @@ namespace Silver.Services
 
 		public async Task<List<ActionHandler>> GetUsersActiveActions(SilverUserSession userSession, string? actionId = null, string entityId = null)
 		{
-			var userActiveActionHanlders = new List<ActionHandler>();
-			if (InQueueActions.TryGetValue(userSession.CurrentUserName.ToString(), out userActiveActionHanlders))
+			var userActiveActionHandlers = new List<ActionHandler>();
+			if (InQueueActions.TryGetValue(userSession.CurrentUserName.ToString(), out userActiveActionHandlers))
 			{
-				var filteredActionHandlers = userActiveActionHanlders.AsQueryable();
+				var filteredActionHandlers = userActiveActionHandlers.AsQueryable();
 				if (actionId != null)
 					filteredActionHandlers = filteredActionHandlers.Where(x => x.UserAction.ActionId == actionId);
 				if (entityId != null)
@@ -97,7 +97,7 @@ namespace Silver.Services
 
 				return filteredActionHandlers.ToList();
 			}
-			return userActiveActionHanlders ?? new List<ActionHandler>();
+			return userActiveActionHandlers ?? new List<ActionHandler>();
 		}
 
 		public async Task CleanCompletedTasks()

@@ -523,8 +523,8 @@ namespace Silver.Services
 		public async Task<bool> EvaluateUserActionVisibility(SilverSolution solution, UserAction userAction,
 			IBusinessEntity be)
 		{
-			var userActionSerilized = JsonConvert.SerializeObject(userAction, jsonSettings);
-			var deserializedUser = JsonConvert.DeserializeObject<UserAction>(userActionSerilized, jsonSettings);
+			var userActionSerialized = JsonConvert.SerializeObject(userAction, jsonSettings);
+			var deserializedUser = JsonConvert.DeserializeObject<UserAction>(userActionSerialized, jsonSettings);
 
 			deserializedUser.LocalVariables = new List<ActionVariable>();
 			foreach (var ipm in deserializedUser.GetLocalVariables())
@@ -569,8 +569,8 @@ namespace Silver.Services
 		{
 			if (!await EvaluateUserActionVisibility(solution, userAction, be)) return false;
 
-			var userActionSerilized = JsonConvert.SerializeObject(userAction, jsonSettings);
-			var deserializedUser = JsonConvert.DeserializeObject<UserAction>(userActionSerilized, jsonSettings);
+			var userActionSerialized = JsonConvert.SerializeObject(userAction, jsonSettings);
+			var deserializedUser = JsonConvert.DeserializeObject<UserAction>(userActionSerialized, jsonSettings);
 
 			deserializedUser.LocalVariables = new List<ActionVariable>();
 			foreach (var ipm in deserializedUser.GetLocalVariables())
@@ -676,8 +676,8 @@ namespace Silver.Services
 		{
 			try
 			{
-				var userActionSerilized = JsonConvert.SerializeObject(userAction, jsonSettings);
-				var startingUserAction = JsonConvert.DeserializeObject<UserAction>(userActionSerilized, jsonSettings);
+				var userActionSerialized = JsonConvert.SerializeObject(userAction, jsonSettings);
+				var startingUserAction = JsonConvert.DeserializeObject<UserAction>(userActionSerialized, jsonSettings);
 
 				var actionHandler = GetNewActionHandler(stateId);
 				actionHandler.StartingAction = userAction;
@@ -727,8 +727,8 @@ namespace Silver.Services
 		{
 			try
 			{
-				var bgSerilized = JsonConvert.SerializeObject(bgAction, jsonSettings);
-				var startingBgAction = JsonConvert.DeserializeObject<BackgroundAction>(bgSerilized, jsonSettings);
+				var bgSerialized = JsonConvert.SerializeObject(bgAction, jsonSettings);
+				var startingBgAction = JsonConvert.DeserializeObject<BackgroundAction>(bgSerialized, jsonSettings);
 				var actionHandler = GetNewActionHandler(Guid.NewGuid());
 
 				await actionHandler.RunBackgroundAction(solution, startingBgAction);
@@ -775,8 +775,8 @@ namespace Silver.Services
 
 			if (serialized)
 			{
-				var methodSerilized = JsonConvert.SerializeObject(method, jsonSettings);
-				method = JsonConvert.DeserializeObject<MethodAction>(methodSerilized, jsonSettings);
+				var methodSerialized = JsonConvert.SerializeObject(method, jsonSettings);
+				method = JsonConvert.DeserializeObject<MethodAction>(methodSerialized, jsonSettings);
 			}
 
 			return method;
@@ -948,8 +948,8 @@ namespace Silver.Services
 			foreach (var eventAction in sbeEventActions)
 			{
 
-				var eventSerilized = JsonConvert.SerializeObject(eventAction, jsonSettings);
-				var startingEventAction = JsonConvert.DeserializeObject<EventAction>(eventSerilized, jsonSettings);
+				var eventSerialized = JsonConvert.SerializeObject(eventAction, jsonSettings);
+				var startingEventAction = JsonConvert.DeserializeObject<EventAction>(eventSerialized, jsonSettings);
 
 				var actionHandler = GetNewActionHandler(Guid.NewGuid());
 				await actionHandler.RunEventAction(solution, startingEventAction, sbe);

@@ -319,7 +319,7 @@ public async Task<T?> RunMethodCaller<T>(MethodCallerAction? method, string call
             actionService.GetMethodAction(solution, methodCaller.MethodId)
             ?? throw new InvalidOperationException($"Method '{methodCaller.MethodId}' was not found.");
 
-        List<ActionVariable> requiredAr = MethodInputResolver.Resolve(
+        List<ActionVariable> requiredVariables = MethodInputResolver.Resolve(
             method,
             methodCaller,
             input =>
@@ -345,7 +345,7 @@ public async Task<T?> RunMethodCaller<T>(MethodCallerAction? method, string call
                 await actionService.RunMethodAction(
                     solution,
                     methodCaller.MethodId,
-                    requiredAr
+                    requiredVariables
                 );
     }
 
@@ -354,8 +354,8 @@ public async Task<T?> RunMethodCaller<T>(MethodCallerAction? method, string call
         if (property.Mapping.Source.IdentifierType == "dynamic")
         {
             Silver.Models.Actions.IAction action = new Silver.Models.Actions.BaseAction();
-            Silver.Models.Actions.ActionVariable newAr = new Silver.Models.Actions.ActionVariable(action, "Local:" + businessEntity.Configuration.Name, businessEntity, Models.Actions.ActionVariableTypes.ThisEntity);
-            action.LocalVariables.Add(newAr);
+            Silver.Models.Actions.ActionVariable entityVariable = new Silver.Models.Actions.ActionVariable(action, "Local:" + businessEntity.Configuration.Name, businessEntity, Models.Actions.ActionVariableTypes.ThisEntity);
+            action.LocalVariables.Add(entityVariable);
             SilverParameter parameter = new SilverParameter() { Value = property.Mapping.Source.DynamicIdentifier, ParameterType = Models.SilverModels.SilverParameterType.Computed };
             string value = valueEvaluatorService.GetParameterValue(parameter, action);
 
@@ -396,10 +396,10 @@ public async Task<T?> RunMethodCaller<T>(MethodCallerAction? method, string call
         if (property.Mapping.Source.DefaultValueType == "dynamic")
         {
             Silver.Models.Actions.IAction action = new Silver.Models.Actions.BaseAction();
-            Silver.Models.Actions.ActionVariable newAr = new Silver.Models.Actions.ActionVariable(action, "Local:" + businessEntity.Configuration.Name, businessEntity,
+            Silver.Models.Actions.ActionVariable entityVariable = new Silver.Models.Actions.ActionVariable(action, "Local:" + businessEntity.Configuration.Name, businessEntity,
                 Silver.Models.Actions.ActionVariableTypes.ThisEntity);
 
-            action.LocalVariables.Add(newAr);
+            action.LocalVariables.Add(entityVariable);
             SilverParameter parameter = new SilverParameter() {
                 Value = property.Mapping.Source.DefaultValue, ParameterType = Silver.Models.SilverModels.SilverParameterType.Computed };
             string value = valueEvaluatorService.GetParameterValue(parameter, action);
