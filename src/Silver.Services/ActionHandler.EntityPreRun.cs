@@ -430,10 +430,9 @@ public partial class ActionHandler
 
     private string GetParameterValue(SilverParameter parameter, IAction action, IBusinessEntity? be = null)
     {
-        var sourceValue = parameter;
-        return sourceValue == null
+        return parameter == null
             ? ""
-            : sourceValue.ParameterType switch
+            : parameter.ParameterType switch
         {
             SilverParameterType.Static or SilverParameterType.Constant or SilverParameterType.Globals => valueEvaluatorService.GetParameterValue(parameter),
             SilverParameterType.DynamicVariable or SilverParameterType.ActionParameter or SilverParameterType.Local => valueEvaluatorService.GetParameterValue(parameter, action),

@@ -210,7 +210,6 @@ namespace Silver.Services
                 var ViewData = new Dictionary<String, object>();
                 foreach (var parameter in exportAction.TemplateParameters?.Parameters ?? new System.Collections.ObjectModel.ObservableCollection<SilverParameter>())
                 {
-                    var name = parameter.Name;
                     object value;
                     switch (parameter.ParameterType)
                     {

@@ -177,9 +177,8 @@ public partial class ActionHandler
 
                   var silverBusinessController =
                         controllerService.GetController( updateEntityForm.TargetName );
-                  var silverBusinessEntityTask = await controllerService.GetSbeAsync(silverBusinessController
+                  var silverBusinessEntity = await controllerService.GetSbeAsync(silverBusinessController
                         , updateEntityForm.TargetIdentifier.Result.ToString());
-                  var silverBusinessEntity = silverBusinessEntityTask;
                   SetSbeProperties( updateEntityForm.UpdateParameters, silverBusinessEntity.Data );
                   var args = new Dictionary<string, object>();
                   args.Add( "SilverBusinessController", silverBusinessController );

@@ -149,8 +149,7 @@ namespace Silver.Services
                         if (action.Type == ActionVariableTypes.FormFile
                             || action.Type == ActionVariableTypes.FormPictureFile)
                         {
-                            var inputValue = inputParam.InputValue;
-                            var files = inputValue as Dictionary<string, byte[]>;
+                            var files = inputParam.InputValue as Dictionary<string, byte[]>;
                             if (files != null && files.Count > 0)
                             {
                                 action.Variable = files.First().Value;
@@ -158,8 +157,7 @@ namespace Silver.Services
                         }
                         else if (action.Type == ActionVariableTypes.FormFileCollection)
                         {
-                            var inputValue = inputParam.InputValue;
-                            var files = inputValue as Dictionary<string, byte[]>;
+                            var files = inputParam.InputValue as Dictionary<string, byte[]>;
                             if (files != null && files.Count > 0)
                             {
                                 action.Variable = files;

@@ -166,16 +166,13 @@ namespace Silver.Services
                         break;
                     case DateInputSettings dateInputSettings:
 
-                        var dynMin = dateInputSettings.UseDynamicMinimumDate;
-                        var dynMax = dateInputSettings.UseDynamicMaximumDate;
-
-                        if (dynMin == true)
+                        if (dateInputSettings.UseDynamicMinimumDate == true)
                         {
                             var expr = GetParameterValue(dateInputSettings.Min, inputAction);
                             if (DateTime.TryParse(expr, out var dt)) dateInputSettings.Min.DateTimeValue = dt;
                         }
 
-                        if (dynMax == true)
+                        if (dateInputSettings.UseDynamicMaximumDate == true)
                         {
                             var expr = GetParameterValue(dateInputSettings.Max, inputAction);
                             if (DateTime.TryParse(expr, out var dt)) dateInputSettings.Max.DateTimeValue = dt;
