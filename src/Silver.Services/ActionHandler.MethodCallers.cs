@@ -251,9 +251,9 @@ namespace Silver.Services
                     string stringValue = GetParameterValue(downloadAction.FileData, downloadAction);
                     fileBytes = Encoding.UTF8.GetBytes(stringValue);
                 }
-                TaskCompletionSource<bool> taskCompilationResult = new TaskCompletionSource<bool>();
-                OnDownloadFile(title, fileBytes, taskCompilationResult,CancellationTokenSource);
-                bool result = await taskCompilationResult.Task;
+                TaskCompletionSource<bool> taskCompletionSource = new TaskCompletionSource<bool>();
+                OnDownloadFile(title, fileBytes, taskCompletionSource,CancellationTokenSource);
+                bool result = await taskCompletionSource.Task;
 
                 if (downloadAction.PostActionBreakpoint || this.BreakpointResult == BreakpointResult.Break)
                 {

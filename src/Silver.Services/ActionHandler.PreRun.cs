@@ -299,20 +299,20 @@ namespace Silver.Services
 
             foreach (var localVariablesMeta in setVarAction.GetLocalVariables())
             {
-                var action = new ActionVariable(setVarAction, localVariablesMeta, "Local");
+                var localVariable = new ActionVariable(setVarAction, localVariablesMeta, "Local");
 
                 switch (localVariablesMeta.LocalName)
                 {
                     case "Error":
-                        action.Variable = setVarAction.ErrorMessage;
+                        localVariable.Variable = setVarAction.ErrorMessage;
                         break;
 
                     case "Success":
-                        action.Variable = setVarAction.SuccessStatus;
+                        localVariable.Variable = setVarAction.SuccessStatus;
                         break;
                 }
 
-                setVarAction.LocalVariables.Add(action);
+                setVarAction.LocalVariables.Add(localVariable);
             }
         }
 
@@ -459,34 +459,34 @@ namespace Silver.Services
 
             foreach (var localVariablesMeta in convertorAction.GetLocalVariables())
             {
-                var action = new ActionVariable(convertorAction, localVariablesMeta, "Local");
+                var localVariable = new ActionVariable(convertorAction, localVariablesMeta, "Local");
 
                 switch (localVariablesMeta.LocalName)
                 {
                     case "ActionName":
-                        action.Variable = convertorAction.Name;
+                        localVariable.Variable = convertorAction.Name;
                         break;
                     case "ActionDescription":
-                        action.Variable = convertorAction.Description;
+                        localVariable.Variable = convertorAction.Description;
                         break;
                     case "FileData":
-                        action.Variable = resultBytes;
+                        localVariable.Variable = resultBytes;
                         break;
                     case "DataType":
-                        action.Variable = incomingData?.FileType?.ToLower();
+                        localVariable.Variable = incomingData?.FileType?.ToLower();
                         break;
                     case "Success":
-                        action.Variable = convertorAction.SuccessStatus;
+                        localVariable.Variable = convertorAction.SuccessStatus;
                         break;
                     case "Error":
-                        action.Variable = convertorAction.ErrorMessage;
+                        localVariable.Variable = convertorAction.ErrorMessage;
                         break;
                     default:
-                        action.Variable = null;
+                        localVariable.Variable = null;
                         break;
                 }
 
-                convertorAction.LocalVariables.Add(action);
+                convertorAction.LocalVariables.Add(localVariable);
             }
         }
 
@@ -587,41 +587,41 @@ namespace Silver.Services
 
             foreach (var localVariablesMeta in saveFileAction.GetLocalVariables())
             {
-                var action = new ActionVariable(saveFileAction, localVariablesMeta, "Local");
+                var localVariable = new ActionVariable(saveFileAction, localVariablesMeta, "Local");
 
                 switch (localVariablesMeta.LocalName)
                 {
                     case "ActionName":
-                        action.Variable = saveFileAction.Name;
+                        localVariable.Variable = saveFileAction.Name;
                         break;
                     case "ActionDescription":
-                        action.Variable = saveFileAction.Description;
+                        localVariable.Variable = saveFileAction.Description;
                         break;
                     case "Success":
-                        action.Variable = saveFileAction.SuccessStatus;
+                        localVariable.Variable = saveFileAction.SuccessStatus;
                         break;
                     case "Error":
-                        action.Variable = saveFileAction.ErrorMessage;
+                        localVariable.Variable = saveFileAction.ErrorMessage;
                         break;
                     case "Path":
-                        action.Variable = path;
+                        localVariable.Variable = path;
                         break;
                     case "FileName":
-                        action.Variable = fileName;
+                        localVariable.Variable = fileName;
                         break;
                     case "FileData":
-                        action.Variable = fileData;
+                        localVariable.Variable = fileData;
                         break;
                     case "File":
-                        action.Variable = new KeyValuePair<string, byte[]>(fileName, fileData);
+                        localVariable.Variable = new KeyValuePair<string, byte[]>(fileName, fileData);
                         break;
                     default:
-                        action.Variable = null;
+                        localVariable.Variable = null;
                         break;
                 }
 
                 saveFileAction.LocalVariables.RemoveAll(v => v.LocalName == localVariablesMeta.LocalName);
-                saveFileAction.LocalVariables.Add(action);
+                saveFileAction.LocalVariables.Add(localVariable);
             }
 
             if (saveFileAction.PostActionBreakpoint || BreakpointResult == BreakpointResult.ContinueToNextBreakpoint)

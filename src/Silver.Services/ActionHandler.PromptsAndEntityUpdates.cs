@@ -107,9 +107,9 @@ namespace Silver.Services
                         $"Parameter {inputParameter.Name} {inputParameter.InputValue}");
                 }
 
-                var taskCompilationResult = new TaskCompletionSource<bool>();
-                this.OnInputRequest?.Invoke(inputAction, taskCompilationResult, this.CancellationTokenSource);
-                result = await taskCompilationResult.Task;
+                var taskCompletionSource = new TaskCompletionSource<bool>();
+                this.OnInputRequest?.Invoke(inputAction, taskCompletionSource, this.CancellationTokenSource);
+                result = await taskCompletionSource.Task;
                 if (!result)
                 {
                     this.SetActionFailure(inputAction, "Input was cancelled.");
@@ -128,49 +128,49 @@ namespace Silver.Services
             // Create local variables for the action
             foreach (var localVariablesMeta in inputAction.GetLocalVariables())
             {
-                var action = this.GetMappedVariable(inputAction, localVariablesMeta, OperationParameterTypes.Local);
+                var localVariable = this.GetMappedVariable(inputAction, localVariablesMeta, OperationParameterTypes.Local);
 
                 switch (localVariablesMeta.LocalName)
                 {
                     case "ActionName":
-                        action.Variable = inputAction.Name;
+                        localVariable.Variable = inputAction.Name;
                         break;
                     case "ActionDescription":
-                        action.Variable = inputAction.Description;
+                        localVariable.Variable = inputAction.Description;
                         break;
                     case "Error":
-                        action.Variable = inputAction.ErrorMessage;
+                        localVariable.Variable = inputAction.ErrorMessage;
                         break;
                     case "Success":
-                        action.Variable = inputAction.SuccessStatus;
+                        localVariable.Variable = inputAction.SuccessStatus;
                         break;
                     default:
                         var inputParam = inputAction.InputParameters.FirstOrDefault(x => x.Name == localVariablesMeta.LocalName);
-                        if (action.Type == ActionVariableTypes.FormFile
-                            || action.Type == ActionVariableTypes.FormPictureFile)
+                        if (localVariable.Type == ActionVariableTypes.FormFile
+                            || localVariable.Type == ActionVariableTypes.FormPictureFile)
                         {
                             var files = inputParam.InputValue as Dictionary<string, byte[]>;
                             if (files != null && files.Count > 0)
                             {
-                                action.Variable = files.First().Value;
+                                localVariable.Variable = files.First().Value;
                             }
                         }
-                        else if (action.Type == ActionVariableTypes.FormFileCollection)
+                        else if (localVariable.Type == ActionVariableTypes.FormFileCollection)
                         {
                             var files = inputParam.InputValue as Dictionary<string, byte[]>;
                             if (files != null && files.Count > 0)
                             {
-                                action.Variable = files;
+                                localVariable.Variable = files;
                             }
                         }
                         else
                         {
-                            action.Variable = inputParam.InputValue;
+                            localVariable.Variable = inputParam.InputValue;
                         }
                         break;
                 }
 
-                inputAction.LocalVariables.Add(action);
+                inputAction.LocalVariables.Add(localVariable);
             }
 
             IAction nextAction;
@@ -207,9 +207,9 @@ namespace Silver.Services
             await Task.Delay(100);
             confirmAction.Message.Result = this.GetParameterValue(confirmAction.Message, confirmAction);
             confirmAction.Title.Result = this.GetParameterValue(confirmAction.Title, confirmAction);
-            var taskCompilationResult = new TaskCompletionSource<bool>();
-            this.OnConfirmRequest.Invoke(confirmAction, taskCompilationResult, this.CancellationTokenSource);
-            var result = await taskCompilationResult.Task;
+            var taskCompletionSource = new TaskCompletionSource<bool>();
+            this.OnConfirmRequest.Invoke(confirmAction, taskCompletionSource, this.CancellationTokenSource);
+            var result = await taskCompletionSource.Task;
             if (!result)
             {
                 this.SetActionFailure(confirmAction, "Confirmation was cancelled.");
@@ -242,9 +242,9 @@ namespace Silver.Services
             await Task.Delay(100);
             alertAction.Message.Result = this.GetParameterValue(alertAction.Message, alertAction);
             alertAction.Title.Result = this.GetParameterValue(alertAction.Title, alertAction);
-            var taskCompilationResult = new TaskCompletionSource<bool>();
-            this.OnConfirmRequest.Invoke(alertAction, taskCompilationResult, this.CancellationTokenSource);
-            var result = await taskCompilationResult.Task;
+            var taskCompletionSource = new TaskCompletionSource<bool>();
+            this.OnConfirmRequest.Invoke(alertAction, taskCompletionSource, this.CancellationTokenSource);
+            var result = await taskCompletionSource.Task;
             if (alertAction.PostActionBreakpoint ||
                 this.BreakpointResult == BreakpointResult.StepOver)
             {
@@ -359,19 +359,19 @@ namespace Silver.Services
             // Create local variables for the action
             foreach (var localVariablesMeta in updateEntityListAction.GetLocalVariables())
             {
-                var action = new ActionVariable(
+                var localVariable = new ActionVariable(
                     updateEntityListAction,
                     localVariablesMeta,
                     OperationParameterTypes.Local);
                 switch (localVariablesMeta.LocalName)
                 {
                     case "Error":
-                        action.Variable = updateEntityListAction.ErrorMessage;
-                        updateEntityListAction.LocalVariables.Add(action);
+                        localVariable.Variable = updateEntityListAction.ErrorMessage;
+                        updateEntityListAction.LocalVariables.Add(localVariable);
                         continue;
                     case "Success":
-                        action.Variable = updateEntityListAction.SuccessStatus;
-                        updateEntityListAction.LocalVariables.Add(action);
+                        localVariable.Variable = updateEntityListAction.SuccessStatus;
+                        updateEntityListAction.LocalVariables.Add(localVariable);
                         continue;
                 }
             }
@@ -432,19 +432,19 @@ namespace Silver.Services
             // Create local variables for the action
             foreach (var localVariablesMeta in deleteEntityListAction.GetLocalVariables())
             {
-                var action = new ActionVariable(
+                var localVariable = new ActionVariable(
                     deleteEntityListAction,
                     localVariablesMeta,
                     OperationParameterTypes.Local);
                 switch (localVariablesMeta.LocalName)
                 {
                     case "Error":
-                        action.Variable = deleteEntityListAction.ErrorMessage;
-                        deleteEntityListAction.LocalVariables.Add(action);
+                        localVariable.Variable = deleteEntityListAction.ErrorMessage;
+                        deleteEntityListAction.LocalVariables.Add(localVariable);
                         continue;
                     case "Success":
-                        action.Variable = deleteEntityListAction.SuccessStatus;
-                        deleteEntityListAction.LocalVariables.Add(action);
+                        localVariable.Variable = deleteEntityListAction.SuccessStatus;
+                        deleteEntityListAction.LocalVariables.Add(localVariable);
                         continue;
                 }
             }
@@ -627,11 +627,11 @@ namespace Silver.Services
 
             foreach (var localVariablesMeta in getEntityListAction.GetLocalVariables())
             {
-                var action = new ActionVariable(
+                var localVariable = new ActionVariable(
                     getEntityListAction,
                     localVariablesMeta,
                     OperationParameterTypes.Local);
-                action.Variable = localVariablesMeta.LocalName switch
+                localVariable.Variable = localVariablesMeta.LocalName switch
                 {
                     "ActionName" => getEntityListAction.Name,
                     "ActionDescription" => getEntityListAction.Description,
@@ -644,7 +644,7 @@ namespace Silver.Services
                     "Error" => getEntityListAction.ErrorMessage,
                     _ => null,
                 };
-                getEntityListAction.LocalVariables.Add(action);
+                getEntityListAction.LocalVariables.Add(localVariable);
             }
         }
     }
