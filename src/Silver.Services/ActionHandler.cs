@@ -1,428 +1,341 @@
-using System.Text.Json;
-using System.Text.RegularExpressions;
-using Razor.Templating.Core;
-using Silver.BusinessEntities;
-using Silver.BusinessControllers;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
 using Silver.Application;
-using Silver.Models.Actions;
-using Silver.Models.SilverModels;
-using Silver.Security;
+using Silver.BusinessEntities;
 using Silver.Configuration;
+using Silver.Extensions;
+using Silver.Models.Actions;
+using Silver.Models.EditModel.CopyAction;
+using Silver.Security;
+using Silver.Models.SilverModels;
+using System.Threading;
+using Silver.BusinessControllers;
 using Silver.Core;
+using Silver.Models;
+using SilverSolution = Silver.Application.SilverSolution;
+using System.Runtime.ExceptionServices;
+using Microsoft.AspNetCore.Routing.Constraints;
+using Microsoft.IdentityModel.Tokens;
 
-namespace Silver.Services
+namespace Silver.Services;
+
+public partial class ActionHandler
 {
-    public partial class ActionHandler
+    public OutgoingAuthorizationProblemException? AuthorizationProblem { get; private set; }
+
+    private readonly IUserService userService;
+    private readonly IControllerService controllerService;
+    private readonly IValueEvaluatorService valueEvaluatorService;
+    private readonly IMathService mathService;
+    private ISilverPdfGenerator pdfGenerator;
+    private IImageCompressor imageCompressor;
+    private ActionHandlerRegistry _registry = null!;
+    private bool enableDebug;
+    private readonly ChildMethodExecutionTracker childMethodExecutions;
+
+    private bool suppressNotification = false;
+    private int debugDelay = 0;
+    public bool TaskCompleted = false;
+
+    private IAction CurrentAction = null!;
+    private BreakpointResult BreakpointResult;
+    private CancellationTokenSource CancellationTokenSource;
+
+    private SilverSolution solution = null!;
+    private ReturnAction returnAction = null!;
+    private CircuitContext _circuitContext = null!;
+    private readonly HashSet<IAction> authorizationRetryAttempted = new();
+
+    public ActionHandler(
+        IServiceProvider serviceProvider,
+        bool enableDebug,
+        int debugDelay,
+        CancellationTokenSource? cts = null)
     {
-        private async Task PreRunLoadFileAction(LoadFileAction loadFileAction)
+        TaskCompleted = false;
+        CancellationTokenSource = cts ?? new CancellationTokenSource();
+        this.childMethodExecutions = new ChildMethodExecutionTracker(
+            CancellationTokenSource.Token,
+            this.LogDetachedChildMethodFailure);
+        this.enableDebug = enableDebug;
+        this.debugDelay = debugDelay;
+        ServiceProvider = serviceProvider;
+        userService = ServiceProvider.GetRequiredService<IUserService>();
+        User = userService.GetLoggedInUser(null);
+        controllerService = ServiceProvider.GetRequiredService<IControllerService>();
+        valueEvaluatorService = ServiceProvider.GetRequiredService<IValueEvaluatorService>();
+        mathService = ServiceProvider.GetRequiredService<IMathService>();
+        pdfGenerator = ServiceProvider.GetRequiredService<ISilverPdfGenerator>();
+        imageCompressor = ServiceProvider.GetRequiredService<IImageCompressor>();
+        _registry = ServiceProvider.GetRequiredService<ActionHandlerRegistry>();
+        _circuitContext = ServiceProvider.GetRequiredService<CircuitContext>();
+    }
+
+    public Action? OnRefreshRequest { get; set; }
+    public Action<AlertAction, TaskCompletionSource<bool>, CancellationTokenSource>? OnConfirmRequest { get; set; }
+    public Action<string, byte[], TaskCompletionSource<bool>, CancellationTokenSource>? OnDownloadFile { get; set; }
+    public Action<IAction, BreakpointPosition, TaskCompletionSource<BreakpointResult>, CancellationTokenSource>? OnBreakpointHit { get; set; }
+    public Action<IAction, ActionHandler, TaskCompletionSource<bool>, CancellationTokenSource>? OnStepIntoInitiated { get; set; }
+    public Action<TaskCompletionSource<bool>, CancellationTokenSource>? OnStepOut { get; set; }
+    public Action? OnActionFinished { get; set; }
+    public IServiceProvider ServiceProvider { get; }
+    public Action<bool, string, CancellationTokenSource>? OnLoading { get; set; }
+    public IStartingAction StartingAction { get; set; }
+    
+    public string DisplayLabel { get; set; }
+    public DateTime? StartedAt { get; set; }
+    public SilverUserSession User
+    {
+        get; set;
+    }
+
+    public UserAction UserAction => (StartingAction as UserAction)!;
+
+    public IBusinessEntity? BusinessEntity { get; set; }
+
+    public Action<InputAction, TaskCompletionSource<bool>, CancellationTokenSource>? OnInputRequest { get; set; }
+
+    public Action<SilverActionRequest, TaskCompletionSource<SilverActionResult>, CancellationTokenSource>? OnSbeFormSubmit { get; set; }
+
+    public async Task RunUserAction(SilverSolution solution,
+        UserAction userAction, IBusinessEntity businessEntity)
+    {
+        BusinessEntity = businessEntity;
+        StartingAction = userAction;
+        CurrentAction = userAction;
+        StartedAt = DateTime.Now;
+
+        await LogDebug(userAction, ActionLogPoint.BeforeRun);
+
+        var sourceName = userAction.Name + ":" + businessEntity.Configuration.Name;
+        this.solution = solution;
+        userAction.LocalVariables.Add(
+            new ActionVariable(userAction, "Local:BusinessEntity:" + userAction.TargetController, businessEntity, ActionVariableTypes.Contextual));
+
+        if (userAction.VisibleConstraints.Constraint.Count > 0 && !EvaluateWhereConstraint(userAction, userAction.VisibleConstraints))
         {
-            await LogDebug(loadFileAction);
+            CompleteUserActionWithoutExecution(userAction, "User action is not visible for the current context.");
+            return;
+        }
+        
+        if (userAction.EnableConstraints.Constraint.Count > 0 && !EvaluateWhereConstraint(userAction, userAction.EnableConstraints))
+        {
+            CompleteUserActionWithoutExecution(userAction, "User action is not enabled for the current context.");
+            return;
+        }
+        
+        await LogDebug(userAction, ActionLogPoint.AfterRunParameters);
+
+        this.DisplayLabel = userAction.DisplayLabel.Result = GetParameterValue(UserAction.DisplayLabel, userAction, null);
+
+
+        if (String.IsNullOrEmpty(DisplayLabel))
+        {
+            if (!String.IsNullOrEmpty(businessEntity.DisplayText))
+            {
+                DisplayLabel = userAction.Name + ":" + businessEntity.DisplayText;
+            }
+        }
+
+
+
+        if (userAction.PreActionBreakpoint || BreakpointResult == BreakpointResult.StepOver || BreakpointResult == BreakpointResult.CreateBreakpoint)
+        {
+            BreakpointResult = await HitBreakPoint(userAction, BreakpointPosition.PreAction);
+
+        }
+
+        foreach (var actionVariableMeta in userAction.GetLocalVariables())
+        {
+            var v = GetMappedVariable(userAction, actionVariableMeta, "Local", null);
+            v.Variable = actionVariableMeta.LocalName switch
+            {
+                "ActionName" => userAction.Name,
+                "ActionDescription" => userAction.Description,
+                "DisplayLabel" => userAction.DisplayLabel.Result,
+                "LocalBusinessEntity" => businessEntity,
+                _ => v.Variable
+            };
+
+            var isAvAvailable = userAction.LocalVariables.Any(x => x.Name == v.Name);
+           
+            if (!isAvAvailable)
+            {
+                userAction.LocalVariables.Add(v);
+
+                await LogDebug(userAction, ActionLogPoint.AfterRunParameters);
+            }
+        }
+
+        if (userAction.SingleRun && !userAction.AllowCancel)
+        {
+            SubToCircuitHandler();
             try
             {
-                var files = new Dictionary<string, byte[]>();
-                switch (loadFileAction.LoadingFileType)
-                {
-                    case LoadingFileTypes.File:
-
-                        var filePath = solution.Configuration.DirectoryManagement.GetAbsolutePath(GetParameterValue(loadFileAction.Path, loadFileAction));
-
-                        if (File.Exists(filePath))
-                        {
-                            try
-                            {
-                                // Read the file into a byte array
-                                byte[] fileBytes = File.ReadAllBytes(filePath);
-                                var fileName = Path.GetFileName(filePath);
-                                var fileExtension = Path.GetExtension(filePath);
-                                Console.WriteLine($"File loaded successfully. Size: {fileBytes.Length} bytes");
-
-                                var localVariablesMeta = loadFileAction.GetLocalVariables();
-                                foreach (var localVariableMeta in localVariablesMeta)
-                                {
-
-                                    var actionVariable = new ActionVariable(loadFileAction, localVariableMeta, "Local");
-                                    switch (localVariableMeta.LocalName)
-                                    {
-                                        case "ActionName":
-                                            actionVariable.Variable = loadFileAction.Name;
-                                            break;
-                                        case "ActionDescription":
-                                            actionVariable.Variable = loadFileAction.Description;
-                                            break;
-                                        case "Path":
-                                            actionVariable.Variable = filePath;
-                                            break;
-                                        case "FileName":
-                                            actionVariable.Variable = fileName;
-                                            break;
-                                        case "Data":
-                                            actionVariable.Variable = fileBytes;
-                                            break;
-                                        case "File":
-                                            actionVariable.Variable = new KeyValuePair<string, byte[]>(fileName, fileBytes);
-                                            break;
-                                        case "DataType":
-                                            actionVariable.Variable = fileExtension;
-                                            break;
-                                        default:
-                                            continue;
-                                    }
-                                    loadFileAction.LocalVariables.Add(actionVariable);
-
-                                }
-                            }
-                            catch (OutgoingAuthorizationProblemException)
-                            {
-                                throw;
-                            }
-                            catch (Exception ex)
-                            {
-                                throw new IOException($"Error reading file '{filePath}': {ex.Message}", ex);
-                            }
-
-                        }
-                        break;
-                    case LoadingFileTypes.FilesInList:
-
-                        files = new Dictionary<string, byte[]>();
-
-                        foreach (var filePathParam in loadFileAction.Files.Parameters)
-                        {
-                            var filePathParamResult = solution.Configuration.DirectoryManagement.GetAbsolutePath(GetParameterValue(filePathParam, loadFileAction));
-
-                            if (File.Exists(filePathParamResult))
-                            {
-                                // Read the file into a byte array
-                                byte[] fileBytes = File.ReadAllBytes(filePathParamResult);
-                                var fileName = Path.GetFileName(filePathParamResult);
-
-                                files.Add(fileName, fileBytes);
-                            }
-                        }
-                        break;
-                    case LoadingFileTypes.Directory:
-                        var directoryPath = solution.Configuration.DirectoryManagement.GetAbsolutePath(GetParameterValue(loadFileAction.Path, loadFileAction));
-
-                        if (Directory.Exists(directoryPath))
-                        {
-                            try
-                            {
-                                files = new Dictionary<string, byte[]>();
-
-                                var searchTerm = String.IsNullOrEmpty(loadFileAction.DirectoryFileFilter) ? "*.*" : loadFileAction.DirectoryFileFilter;
-                                string[] filesPath = Directory.GetFiles(directoryPath, searchTerm);
-                                foreach (var directoryFilePath in filesPath)
-                                {
-                                    // Read the file into a byte array
-                                    byte[] fileBytes = File.ReadAllBytes(directoryFilePath);
-                                    var fileName = Path.GetFileName(directoryFilePath);
-                                    Console.WriteLine($"File loaded successfully. Size: {fileBytes.Length} bytes");
-
-                                    files.Add(fileName, fileBytes);
-                                }
-                            }
-                            catch (OutgoingAuthorizationProblemException)
-                            {
-                                throw;
-                            }
-                            catch (Exception ex)
-                            {
-                                throw new IOException($"Error reading directory '{directoryPath}': {ex.Message}", ex);
-                            }
-
-                        }
-                        break;
-                }
-
-                if (files != null && files.Count > 0)
-                {
-                    var fileCollectionAVM = new ActionVariableMeta(loadFileAction, "FileCollection", "FileCollection", "FileCollection", ActionVariableTypes.FileCollection) { RequiresType = true, FileType = loadFileAction.FileType };
-                    loadFileAction.LocalVariables.Add(new ActionVariable(loadFileAction, fileCollectionAVM.Name, files, ActionVariableTypes.FileCollection) { FileType = fileCollectionAVM.FileType, LocalName = fileCollectionAVM.LocalName });
-                }
+                var actionResult = this.RunAction(userAction);
+                var cancelResult = CancellationTokenSource.Token.AsTask();
+                var completed = await Task.WhenAny(actionResult, cancelResult);
+                this.FinalizeCancellation(userAction, completed, cancelResult);
+                await childMethodExecutions.JoinAsync();
+                OnLoading?.Invoke(false, "", CancellationTokenSource);
+                TaskCompleted = true;
             }
-            catch (OutgoingAuthorizationProblemException)
+            finally
             {
-                throw;
-            }
-            catch (Exception ex)
-            {
-                SetActionFailure(loadFileAction, ex.Message);
-            }
-
-            loadFileAction.ResultFoundStatus = loadFileAction.SuccessStatus && loadFileAction.LocalVariables.Any(variable => (variable.LocalName == "Data" || variable.LocalName == "File" || variable.LocalName == "FileCollection") && HasResultValue(variable.Variable));
-            var localVariablesValues = loadFileAction.GetLocalVariables();
-            foreach (var localVariableValue in localVariablesValues)
-            {
-                var actionVariable = new ActionVariable(loadFileAction, localVariableValue, "Local");
-                switch (localVariableValue.LocalName)
-                {
-                    case "Error":
-                        actionVariable.Variable = loadFileAction.ErrorMessage;
-                        break;
-                    case "Success":
-                        actionVariable.Variable = loadFileAction.SuccessStatus;
-                        break;
-                    case "ResultFound":
-                        actionVariable.Variable = loadFileAction.ResultFoundStatus;
-                        break;
-                    default:
-                        continue;
-                }
-                loadFileAction.LocalVariables.Add(actionVariable);
+                UnSubFromCircuitHandler();
             }
         }
-
-        private async Task PreRunExportAction(ExportAction exportAction)
+        else
         {
-            await LogDebug(exportAction);
-
-            exportAction.SuccessStatus = false;
-            exportAction.ErrorMessage = null;
-            exportAction.LocalVariables.RemoveAll(v => v.LocalName is "ExportResult" or "Success" or "Error");
-
-            if (exportAction.IsXslt)
-            {
-                await PreRunXsltExportAction(exportAction);
-                return;
-            }
-
-            object result = null;
-            string templateExtension = "";
-            try
-            {
-                // Detect template extension to decide rendering method
-                templateExtension = Path.GetExtension(exportAction.TemplateName);
-                switch (templateExtension.ToLowerInvariant())
-                {
-                    case ".docx":
-                    case ".dotx":
-                    case ".xlsx":
-                    case ".cshtml":
-                    case ".json":
-                    case ".xml":
-                    case ".html":
-                        break;
-                    default:
-                        throw new System.NotSupportedException("Unsupported export template extension: " + templateExtension);
-                }
-
-                var templatePath = OfficeTemplateRenderer.ResolveTemplatePath(SilverApplication.Instance.Configuration.ApplicationPath, exportAction.FolderName, exportAction.TemplateName);
-                var ViewData = new Dictionary<String, object>();
-                foreach (var parameter in exportAction.TemplateParameters?.Parameters ?? new System.Collections.ObjectModel.ObservableCollection<SilverParameter>())
-                {
-                    var name = parameter.Name;
-                    object value;
-                    switch (parameter.ParameterType)
-                    {
-                        case SilverParameterType.IndexVariable:
-                            var actionVariableIndex = GetAvailableSourceByID(exportAction, parameter.Value) ?? GetAvailableSourceByName<object>(exportAction, parameter.Value);
-                            value = (actionVariableIndex ?? throw new InvalidOperationException("Template parameter '" + parameter.Name + "' refers to an unavailable variable.")).Variable;
-                            break;
-                        case SilverParameterType.BusinessEntityParameter:
-                            var actionVariableBusinessEntity = GetAvailableSourceByName<IBusinessEntity>(exportAction, parameter.Value);
-                            value = actionVariableBusinessEntity?.Variable ?? throw new InvalidOperationException("Template parameter '" + parameter.Name + "' requires a business entity.");
-                            break;
-                        case SilverParameterType.ListParameter:
-                            var actionVariableSBEList = GetAvailableSourceByName<SilverBusinessEntityList>(exportAction, parameter.Value);
-                            value = actionVariableSBEList?.Variable ?? throw new InvalidOperationException("Template parameter '" + parameter.Name + "' requires an entity list.");
-                            break;
-                        default:
-                            ActionVariable actionVariableRaw = null;
-                            if (Silver.Services.OfficeTemplateRenderer.Supports(templateExtension) && parameter.ParameterType == SilverParameterType.Variable
-                                && Regex.IsMatch(parameter.Value ?? "", @"^\$\$[^$]+\$\$$")
-                                && (actionVariableRaw = GetAvailableSourceByName<object>(exportAction, parameter.Value[2..^2])) != null)
-                                value = actionVariableRaw.Variable;
-                            else if (Silver.Services.OfficeTemplateRenderer.Supports(templateExtension) && parameter.ParameterType == SilverParameterType.IntValue && parameter.IntValue != null)
-                                value = parameter.IntValue.Value;
-                            else if (Silver.Services.OfficeTemplateRenderer.Supports(templateExtension) && parameter.ParameterType == SilverParameterType.IntValue && parameter.DoubleValue != null)
-                                value = parameter.DoubleValue.Value;
-                            else if (Silver.Services.OfficeTemplateRenderer.Supports(templateExtension) && parameter.ParameterType == SilverParameterType.IntValue && parameter.DateTimeValue != null)
-                                value = parameter.DateTimeValue.Value;
-                            else
-                                value = GetParameterValue(parameter, exportAction);
-                            break;
-                    }
-                    ViewData.Add(parameter.Name, value);
-                }
-
-                switch (templateExtension.ToLower())
-                {
-                    case ".docx":
-                    case ".dotx":
-                    case ".xlsx":
-                        result = OfficeTemplateRenderer.Render(templatePath, ViewData);
-                        await LogDebug(exportAction, ActionLogPoint.PostProcessing);
-                        break;
-                    case ".cshtml":
-                        var razorViewPath = "/" + Path.Combine("Xml", "Templates", exportAction.FolderName, exportAction.TemplateName).Replace('\\', '/');
-                        result = await RazorTemplateEngine.RenderAsync<List<string>>(
-                            razorViewPath,
-                            new List<string>(),
-                            ViewData);
-                        await LogDebug(exportAction, ActionLogPoint.PostProcessing);
-                        break;
-                    case ".json":
-                    case ".xml":
-                    case ".html":
-                        var content = File.ReadAllText(templatePath);
-
-                        var values = new Dictionary<string, string>();
-
-                        foreach (var viewDataItem in ViewData)
-                        {
-                            values.Add(viewDataItem.Key, viewDataItem.Value?.ToString() ?? "");
-                        }
-
-                        result = valueEvaluatorService.GetParameterValue(content, values);
-                        ValidateTextExportOutput((string)result, templateExtension);
-                        await LogDebug(exportAction, ActionLogPoint.PostProcessing);
-                        break;
-
-                    default:
-                        throw new System.NotSupportedException("Unsupported export template extension: " + templateExtension);
-                }
-                exportAction.SuccessStatus = true;
-            }
-            catch (OutgoingAuthorizationProblemException)
-            {
-                throw;
-            }
-            catch (Exception ex)
-            {
-                result = null;
-                exportAction.SuccessStatus = false;
-                exportAction.ErrorMessage = ex.Message;
-            }
-
-
-            var localVariablesValues = exportAction.GetLocalVariables();
-            foreach (var localVariableValue in localVariablesValues)
-            {
-                exportAction.LocalVariables.RemoveAll(v => v.LocalName == localVariableValue.LocalName);
-                var actionVariable = new ActionVariable(exportAction, localVariableValue, "Local")
-                {
-                    Variable = localVariableValue.LocalName switch
-                    {
-                        "ActionName" => exportAction.Name,
-                        "ActionDescription" => exportAction.Description,
-                        "TemplateName" => exportAction.TemplateName,
-                        "TemplateExtension" => templateExtension.ToLower(),
-                        "ExportResult" => result,
-                        "Success" => exportAction.SuccessStatus,
-                        "Error" => exportAction.ErrorMessage,
-                        _ => null
-                    }
-                };
-                exportAction.LocalVariables.Add(actionVariable);
-            }
-        }
-
-        private async Task PreRunXsltExportAction(ExportAction action)
-        {
-            action.SuccessStatus = false;
-            action.ErrorMessage = null;
-            action.LocalVariables.RemoveAll(v => v.LocalName is "ExportResult" or "Success" or "Error");
-            string result = null;
-            try
-            {
-                var values = new Dictionary<string, object>(StringComparer.Ordinal);
-                foreach (var parameter in action.TemplateParameters?.Parameters ?? new System.Collections.ObjectModel.ObservableCollection<SilverParameter>())
-                {
-                    if (parameter.ParameterType == SilverParameterType.Variable && string.IsNullOrEmpty(parameter.Value)) continue;
-                    if (string.IsNullOrWhiteSpace(parameter.Name) || !values.TryAdd(parameter.Name, ResolveXsltParameter(action, parameter)))
-                        throw new XsltExportException("XSLT parameter bindings must have unique nonempty names.");
-                }
-                result = XsltTemplateService.RenderFile(
-                    SilverApplication.Instance.Configuration.ApplicationPath,
-                    action.FolderName,
-                    action.TemplateName,
-                    values,
-                    action.XsltOutputFormat);
-                await LogDebug(action, ActionLogPoint.PostProcessing);
-                action.SuccessStatus = true;
-            }
-            catch (OutgoingAuthorizationProblemException) { throw; }
-            catch (Exception error)
-            {
-                result = null;
-                action.ErrorMessage = error is XsltExportException || error is OperationCanceledException
-                    ? (error is OperationCanceledException ? "XSLT export was cancelled." : error.Message)
-                    : "XSLT export failed while resolving inputs or reading the template.";
-            }
-
-            foreach (var metadata in action.GetLocalVariables())
-            {
-                action.LocalVariables.RemoveAll(v => v.LocalName == metadata.LocalName);
-                action.LocalVariables.Add(new ActionVariable(action, metadata, "Local")
-                {
-                    Variable = metadata.LocalName switch
-                    {
-                        "ActionName" => action.Name,
-                        "ActionDescription" => action.Description,
-                        "TemplateName" => action.TemplateName,
-                        "TemplateExtension" => Path.GetExtension(action.TemplateName).ToLowerInvariant(),
-                        "ExportResult" => result,
-                        "Success" => action.SuccessStatus,
-                        "Error" => action.ErrorMessage,
-                        _ => null
-                    }
-                });
-            }
-        }
-
-        private static void ValidateTextExportOutput(string result, string extension)
-        {
-            if (extension.Equals(".json", StringComparison.OrdinalIgnoreCase))
-            {
-                try { using var document = JsonDocument.Parse(result); }
-                catch { throw new FormatException("Export template generated invalid JSON."); }
-            }
-            else if (extension.Equals(".xml", StringComparison.OrdinalIgnoreCase))
-            {
-                try
-                {
-                    using var stringReader = new StringReader(result);
-                    var settings = new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null, ConformanceLevel = System.Xml.ConformanceLevel.Document };
-                    using var xml = System.Xml.XmlReader.Create(stringReader, settings);
-                    while (xml.Read()) { }
-                }
-                catch { throw new FormatException("Export template generated invalid XML."); }
-            }
-        }
-        private object ResolveXsltParameter(ExportAction action, SilverParameter parameter)
-        {
-            string sourceName = parameter.Value;
-            bool idReference = Regex.IsMatch(sourceName ?? "", @"^\$\$[^$]+\$\$$");
-            if (idReference) sourceName = sourceName[2..^2];
-            var available = action.LocalVariables.Concat(action.IncomingVariable).Concat(action.IncomingCascadedVariables).Concat(action.IncomingIndexVariables);
-            var actionVariable = available.FirstOrDefault(v => v.ID == sourceName || v.Name == sourceName || v.Name == "Local:" + sourceName || v.Name == "Parameter:" + sourceName || v.Name == "Cascaded:" + sourceName || v.Name == "Index:" + sourceName);
-            switch (parameter.ParameterType)
-            {
-                case SilverParameterType.IndexVariable:
-                case SilverParameterType.BusinessEntityParameter:
-                case SilverParameterType.ListParameter:
-                    if (actionVariable == null) throw new XsltExportException("An XSLT input variable is unavailable.");
-                    return actionVariable.Variable;
-                case SilverParameterType.Variable:
-                    if (idReference && actionVariable != null) return actionVariable.Variable;
-                    if (idReference && Regex.IsMatch(sourceName, @"^(Local|Parameter|Cascaded|Index):[^.]+$")) throw new XsltExportException("An XSLT input variable is unavailable.");
-                    return GetParameterValue(parameter, action);
-                case SilverParameterType.BusinessEntityProperty:
-                    if (actionVariable != null) return actionVariable.Variable;
-                    var property = BusinessEntity?.Properties?.FirstOrDefault(p => p.Name == parameter.Value);
-                    if (property == null) throw new XsltExportException("An XSLT business property is unavailable.");
-                    return property.Value;
-                case SilverParameterType.IntValue:
-                    if (parameter.IntValue.HasValue) return parameter.IntValue.Value;
-                    if (parameter.DoubleValue.HasValue) return parameter.DoubleValue.Value;
-                    if (parameter.DateTimeValue.HasValue) return parameter.DateTimeValue.Value;
-                    if (parameter.Value == null) throw new XsltExportException("An XSLT constant binding is missing a value.");
-                    return parameter.Value;
-                case SilverParameterType.Custom:
-                    return GetParameterValue(parameter, action);
-                default:
-                    throw new XsltExportException("Unsupported XSLT parameter binding mode.");
-            }
+            var actionResult = this.RunAction(userAction);
+            var cancelResult = CancellationTokenSource.Token.AsTask();
+            var completed = await Task.WhenAny(actionResult, cancelResult);
+            this.FinalizeCancellation(userAction, completed, cancelResult);
+            await childMethodExecutions.JoinAsync();
+            OnLoading?.Invoke(false, "", CancellationTokenSource);
+            TaskCompleted = true;
         }
     }
+
+
+    public async Task RunEventAction(SilverSolution solution,
+        EventAction eventAction,
+        SilverBusinessEntity? sbe = null)
+    {
+        this.StartingAction = eventAction;
+
+        await LogDebug(eventAction, ActionLogPoint.BeforeRun);
+
+        var hasConstraints = eventAction.OrConstraint.Any(x => x.Constraint.Count > 0);
+
+        bool orConstraintResult = false;
+        foreach (var orConstraint in eventAction.OrConstraint)
+        {
+
+            bool andConstraintResult = true;
+            foreach (var andConstraint in orConstraint.Constraint)
+            {
+                andConstraint.PropertyValue = valueEvaluatorService.GetParameterValue(andConstraint.PropertyParameter, sbe.Data);
+                andConstraint.ParamValue = GetParameterValue( andConstraint.PropertyValueParameter, eventAction, null);
+
+                bool isTrueResult = valueEvaluatorService.EvaluateCondition(andConstraint);
+
+                if (!isTrueResult)
+                {
+                    andConstraintResult = false;
+                    break;
+                }
+            }
+            if (andConstraintResult)
+            {
+                orConstraintResult = true;
+                break;
+            }
+        }
+
+
+        if ((!hasConstraints) || orConstraintResult)
+        {
+
+            this.solution = solution;
+            var sourceBseName = eventAction.Name + ":" + sbe?.Data.Configuration.Name;
+            if (sbe != null)
+            {
+                eventAction.LocalVariables.Add(
+                    new ActionVariable(
+                        eventAction,
+                        "EventActionBusinessEntity", sbe.Data, ActionVariableTypes.BusinessEntity));
+
+                await LogDebug(eventAction, ActionLogPoint.AfterRunParameters);
+            }
+
+            var actionResult = this.RunAction(eventAction);
+            var cancelResult = CancellationTokenSource.Token.AsTask();
+            var completed = await Task.WhenAny(actionResult, cancelResult);
+            this.FinalizeCancellation(eventAction, completed, cancelResult);
+            await childMethodExecutions.JoinAsync();
+            TaskCompleted = true;
+        }
+    }
+
+
+    public async Task RunBackgroundAction(SilverSolution solution, BackgroundAction bgAction)
+    {
+        this.StartingAction = bgAction;
+        await LogDebug(bgAction, ActionLogPoint.BeforeRun);
+
+        suppressNotification = true;
+
+        this.solution = solution;
+
+        await this.RunAction(bgAction);
+
+        await this.childMethodExecutions.JoinAsync();
+
+        if (AuthorizationProblem is not null)
+        {
+            throw AuthorizationProblem;
+        }
+    }
+
+    public async Task<ReturnAction?> RunMethodAction(SilverSolution solution, MethodAction method, List<ActionVariable> requiredActionVariables)
+    {
+        this.StartingAction = method;
+        await LogDebug(method, ActionLogPoint.BeforeRun);
+        if (BreakpointResult == BreakpointResult.Resume) return null;
+
+        suppressNotification = !method.IsUserInteractive;
+        this.solution = solution;
+        method.IncomingVariable = requiredActionVariables;
+
+        var actionResult = this.RunAction(method!);
+        var cancelResult = CancellationTokenSource.Token.AsTask();
+        var completed = await Task.WhenAny(actionResult, cancelResult);
+        this.FinalizeCancellation(method, completed, cancelResult);
+        await childMethodExecutions.JoinAsync();
+        TaskCompleted = true;
+        OnActionFinished?.Invoke();
+
+        if (AuthorizationProblem is not null && !method.IsUserInteractive)
+        {
+            throw AuthorizationProblem;
+        }
+
+        return returnAction;
+    }
+
+    private async Task LogDebug(IAction action, ActionLogPoint logType = default, string message = null)
+    {
+        CancellationTokenSource.Token.ThrowIfCancellationRequested();
+        if (CancellationTokenSource.Token.IsCancellationRequested)
+        {
+            this.TaskCompleted = true;
+        }
+    }
+
+    private async Task<BreakpointResult> HitBreakPoint(IAction action, BreakpointPosition breakpointPosition)
+    {
+        TaskCompletionSource<BreakpointResult> breakpointTask = new TaskCompletionSource<BreakpointResult>(action);
+        if (OnBreakpointHit != null)
+        {
+
+            action.BreakpointPosition = breakpointPosition;
+            OnBreakpointHit?.Invoke(action, breakpointPosition, breakpointTask, CancellationTokenSource);
+            var breakpointResult = await breakpointTask.Task;
+
+            action.BreakpointPosition = null;
+            if (breakpointResult == BreakpointResult.Resume)
+            {
+                await this.CancellationTokenSource?.CancelAsync();
+            }
+
+
+            return breakpointResult;
+        }
+
+        return BreakpointResult.DoNotAskToBreak;
+    }
+
+
+
 }

@@ -299,20 +299,20 @@ namespace Silver.Services
 
             foreach (var localVariablesMeta in setVarAction.GetLocalVariables())
             {
-                var action = new ActionVariable(setVarAction, localVariablesMeta, "Local");
+                var localVariable = new ActionVariable(setVarAction, localVariablesMeta, "Local");
 
                 switch (localVariablesMeta.LocalName)
                 {
                     case "Error":
-                        action.Variable = setVarAction.ErrorMessage;
+                        localVariable.Variable = setVarAction.ErrorMessage;
                         break;
 
                     case "Success":
-                        action.Variable = setVarAction.SuccessStatus;
+                        localVariable.Variable = setVarAction.SuccessStatus;
                         break;
                 }
 
-                setVarAction.LocalVariables.Add(action);
+                setVarAction.LocalVariables.Add(localVariable);
             }
         }
 
@@ -333,21 +333,21 @@ namespace Silver.Services
                     incomingData = GetAvailableSourceByID(convertorAction, convertorAction.VariableName);
                 }
 
-                var cps = convertorAction.PdfSettings ?? new Silver.Models.Template.ConvertorPdfSettings();
+                var pdfSettings = convertorAction.PdfSettings ?? new Silver.Models.Template.ConvertorPdfSettings();
 
-                var pdfgs = new PdfGeneratorSettings
+                var pdfGeneratorSettings = new PdfGeneratorSettings
                 {
-                    EnableHyperLink = cps.EnableHyperLink,
-                    EnableJavaScript = cps.EnableJavascript,
-                    HtmlFooter = GetParameterValue(cps.HtmlFooter, convertorAction),
-                    HtmlHeader = GetParameterValue(cps.HtmlHeader, convertorAction),
-                    IsLandscape = cps.Oriantation == ConvertorOrientation.Landscape,
-                    MarginBottom = (float)(cps.MarginBotton?.Value ?? -1),
-                    MarginLeft = (float)(cps.MarginLeft?.Value ?? -1),
-                    MarginTop = (float)(cps.MarginTop?.Value ?? -1),
-                    MarginRight = (float)(cps.MarginRight?.Value ?? -1),
-                    OfflineMode = cps.RenderOffline,
-                    Password = GetParameterValue(cps.Password, convertorAction)
+                    EnableHyperLink = pdfSettings.EnableHyperLink,
+                    EnableJavaScript = pdfSettings.EnableJavascript,
+                    HtmlFooter = GetParameterValue(pdfSettings.HtmlFooter, convertorAction),
+                    HtmlHeader = GetParameterValue(pdfSettings.HtmlHeader, convertorAction),
+                    IsLandscape = pdfSettings.Oriantation == ConvertorOrientation.Landscape,
+                    MarginBottom = (float)(pdfSettings.MarginBotton?.Value ?? -1),
+                    MarginLeft = (float)(pdfSettings.MarginLeft?.Value ?? -1),
+                    MarginTop = (float)(pdfSettings.MarginTop?.Value ?? -1),
+                    MarginRight = (float)(pdfSettings.MarginRight?.Value ?? -1),
+                    OfflineMode = pdfSettings.RenderOffline,
+                    Password = GetParameterValue(pdfSettings.Password, convertorAction)
                 };
 
                 switch (convertorAction.OutputType)
@@ -371,10 +371,10 @@ namespace Silver.Services
                                 resultBytes = pdfGenerator.ConvertPdfToJpg(incomingData.Variable as byte[]);
                                 break;
                             case "html":
-                                pdfgs.HtmlString = Encoding.UTF8.GetString(incomingData.Variable as byte[]);
+                                pdfGeneratorSettings.HtmlString = Encoding.UTF8.GetString(incomingData.Variable as byte[]);
 
-                                var resultms = await this.pdfGenerator.HtmlStringToPdfAsync(pdfgs);
-                                var pdfBytes = resultms.ToArray();
+                                var pdfStream = await this.pdfGenerator.HtmlStringToPdfAsync(pdfGeneratorSettings);
+                                var pdfBytes = pdfStream.ToArray();
                                 resultBytes = pdfGenerator.ConvertPdfToJpg(pdfBytes);
                                 break;
                         }
@@ -387,15 +387,15 @@ namespace Silver.Services
                             case "jpg":
                             case "png":
                             case "bmp":
-                                resultBytes = pdfGenerator.ConvertImageToPdf(incomingData.Variable as byte[], pdfgs);
+                                resultBytes = pdfGenerator.ConvertImageToPdf(incomingData.Variable as byte[], pdfGeneratorSettings);
                                 break;
                             case "pdf":
                                 resultBytes = incomingData.Variable as byte[];
                                 break;
                             case "html":
-                                pdfgs.HtmlString = incomingData.Variable is byte[] html ? Encoding.UTF8.GetString(html) : incomingData.Variable.ToString();
-                                var resultms = await this.pdfGenerator.HtmlStringToPdfAsync(pdfgs);
-                                resultBytes = resultms.ToArray();
+                                pdfGeneratorSettings.HtmlString = incomingData.Variable is byte[] html ? Encoding.UTF8.GetString(html) : incomingData.Variable.ToString();
+                                var pdfStream = await this.pdfGenerator.HtmlStringToPdfAsync(pdfGeneratorSettings);
+                                resultBytes = pdfStream.ToArray();
                                 break;
                         }
                         break;
@@ -459,34 +459,34 @@ namespace Silver.Services
 
             foreach (var localVariablesMeta in convertorAction.GetLocalVariables())
             {
-                var action = new ActionVariable(convertorAction, localVariablesMeta, "Local");
+                var localVariable = new ActionVariable(convertorAction, localVariablesMeta, "Local");
 
                 switch (localVariablesMeta.LocalName)
                 {
                     case "ActionName":
-                        action.Variable = convertorAction.Name;
+                        localVariable.Variable = convertorAction.Name;
                         break;
                     case "ActionDescription":
-                        action.Variable = convertorAction.Description;
+                        localVariable.Variable = convertorAction.Description;
                         break;
                     case "FileData":
-                        action.Variable = resultBytes;
+                        localVariable.Variable = resultBytes;
                         break;
                     case "DataType":
-                        action.Variable = incomingData?.FileType?.ToLower();
+                        localVariable.Variable = incomingData?.FileType?.ToLower();
                         break;
                     case "Success":
-                        action.Variable = convertorAction.SuccessStatus;
+                        localVariable.Variable = convertorAction.SuccessStatus;
                         break;
                     case "Error":
-                        action.Variable = convertorAction.ErrorMessage;
+                        localVariable.Variable = convertorAction.ErrorMessage;
                         break;
                     default:
-                        action.Variable = null;
+                        localVariable.Variable = null;
                         break;
                 }
 
-                convertorAction.LocalVariables.Add(action);
+                convertorAction.LocalVariables.Add(localVariable);
             }
         }
 
@@ -587,41 +587,41 @@ namespace Silver.Services
 
             foreach (var localVariablesMeta in saveFileAction.GetLocalVariables())
             {
-                var action = new ActionVariable(saveFileAction, localVariablesMeta, "Local");
+                var localVariable = new ActionVariable(saveFileAction, localVariablesMeta, "Local");
 
                 switch (localVariablesMeta.LocalName)
                 {
                     case "ActionName":
-                        action.Variable = saveFileAction.Name;
+                        localVariable.Variable = saveFileAction.Name;
                         break;
                     case "ActionDescription":
-                        action.Variable = saveFileAction.Description;
+                        localVariable.Variable = saveFileAction.Description;
                         break;
                     case "Success":
-                        action.Variable = saveFileAction.SuccessStatus;
+                        localVariable.Variable = saveFileAction.SuccessStatus;
                         break;
                     case "Error":
-                        action.Variable = saveFileAction.ErrorMessage;
+                        localVariable.Variable = saveFileAction.ErrorMessage;
                         break;
                     case "Path":
-                        action.Variable = path;
+                        localVariable.Variable = path;
                         break;
                     case "FileName":
-                        action.Variable = fileName;
+                        localVariable.Variable = fileName;
                         break;
                     case "FileData":
-                        action.Variable = fileData;
+                        localVariable.Variable = fileData;
                         break;
                     case "File":
-                        action.Variable = new KeyValuePair<string, byte[]>(fileName, fileData);
+                        localVariable.Variable = new KeyValuePair<string, byte[]>(fileName, fileData);
                         break;
                     default:
-                        action.Variable = null;
+                        localVariable.Variable = null;
                         break;
                 }
 
                 saveFileAction.LocalVariables.RemoveAll(v => v.LocalName == localVariablesMeta.LocalName);
-                saveFileAction.LocalVariables.Add(action);
+                saveFileAction.LocalVariables.Add(localVariable);
             }
 
             if (saveFileAction.PostActionBreakpoint || BreakpointResult == BreakpointResult.ContinueToNextBreakpoint)
