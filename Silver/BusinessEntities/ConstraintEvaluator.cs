@@ -71,7 +71,8 @@ public class ConstraintEvaluator
             "int" => int.Parse(value, culture),
             "float" => double.Parse(value, culture),
             "boolean" => value.Trim().ToLowerInvariant() is "true" or "1",
-            "datetime" or "date" => DateTime.Parse(value, culture).Date,
+            "datetime" => DateTime.Parse(value, culture),
+            "date" => DateTime.Parse(value, culture).Date,
             "time" => TimeSpan.Parse(value, culture),
             "guid" => Guid.Parse(value),
             _ => value

@@ -54,7 +54,7 @@ public partial class ActionHandler
             var sbeFormTcs = new TaskCompletionSource<SilverActionResult>();
             OnSbeFormSubmit?.Invoke(sbeFormRequest, sbeFormTcs, CancellationTokenSource);
             result = await sbeFormTcs.Task;
-            await LogDebug(createEntityFormAction, ActionLogPoint.PreAction);
+            await LogDebug(createEntityFormAction, ActionLogPoint.PostAction);
             localSbe = sbe.Data;
             if (result != null && result.Result == SilverActionResult.SilverActionsResults.Success)
             {
@@ -152,7 +152,7 @@ public partial class ActionHandler
         SilverActionResult result = null;
         try
         {
-            await LogDebug(deleteEntityAction, ActionLogPoint.PostAction);
+            await LogDebug(deleteEntityAction, ActionLogPoint.PreAction);
 
             //get the parameters
             deleteEntityAction.TargetIdentifier.Result = GetParameterValue(deleteEntityAction.TargetIdentifier, deleteEntityAction);

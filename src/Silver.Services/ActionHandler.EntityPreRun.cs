@@ -364,7 +364,7 @@ public partial class ActionHandler
             updateEntity.TargetIdentifier.Result = targetIdentifier;
 
             string sbeSourceName = $"{updateEntity.Name}:{updateEntity.TargetName}";
-            var sbeAv = new ActionVariable(updateEntity, sbeSourceName, sbe.Data, ActionVariableTypes.Entity);
+            var sbeAv = new ActionVariable(updateEntity, sbeSourceName, sbe?.Data, ActionVariableTypes.Entity);
             updateEntity.TargetId = sbeAv.SourceActionID;
         }
         catch (OutgoingAuthorizationProblemException)

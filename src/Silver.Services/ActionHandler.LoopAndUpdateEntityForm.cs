@@ -188,7 +188,7 @@ public partial class ActionHandler
                   var taskCompletionSource = new TaskCompletionSource<SilverActionResult>();
                   OnSbeFormSubmit?.Invoke( actionRequest, taskCompletionSource, CancellationTokenSource );
                   updateFormResult = await taskCompletionSource.Task;
-                  await LogDebug( updateEntityForm, ActionLogPoint.Start );
+                  await LogDebug( updateEntityForm, ActionLogPoint.End );
                   submittedData = silverBusinessEntity.Data;
                   if ( updateFormResult is { Result: SilverActionsResults.Succeeded } )
                   {

@@ -330,7 +330,7 @@ namespace Silver.Services
 
                 if (incomingData == null)
                 {
-                    incomingData = GetAvailableSourceByID(convertorAction, convertorAction.VariableName);
+                    incomingData = GetAvailableSourceByName<object>(convertorAction, convertorAction.VariableName);
                 }
 
                 var pdfSettings = convertorAction.PdfSettings ?? new Silver.Models.Template.ConvertorPdfSettings();

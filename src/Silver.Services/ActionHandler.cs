@@ -215,7 +215,7 @@ public partial class ActionHandler
             bool andConstraintResult = true;
             foreach (var andConstraint in orConstraint.Constraint)
             {
-                andConstraint.PropertyValue = valueEvaluatorService.GetParameterValue(andConstraint.PropertyParameter, sbe.Data);
+                andConstraint.PropertyValue = valueEvaluatorService.GetParameterValue(andConstraint.PropertyParameter, sbe?.Data);
                 andConstraint.ParamValue = GetParameterValue( andConstraint.PropertyValueParameter, eventAction, null);
 
                 bool isTrueResult = valueEvaluatorService.EvaluateCondition(andConstraint);

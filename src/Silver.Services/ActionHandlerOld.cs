@@ -43,6 +43,7 @@ namespace Silver.Services
         }
         public async Task RunUserAction(Application.SilverSolution solution, UserAction userAction, IBusinessEntity businessEntity)
         {
+            suppressNotificaton = false;
             this.solution = solution;
             SourceSbes = new Dictionary<string, IBusinessEntity>();
             SourceSbes.Add($"{userAction.Name}:{businessEntity.Configuration.Name}", businessEntity);
@@ -52,6 +53,7 @@ namespace Silver.Services
 
         public async Task RunEventAction(Application.SilverSolution solution, EventAction eventAction, SilverBusinessEntity? sbe = null)
         {
+            suppressNotificaton = false;
             bool hasConstraints = eventAction.OrConstraint.Any(x => x.Constraint.Count > 0);
             bool orConstraintResult = false;
             foreach (var orConstraint in eventAction.OrConstraint)
@@ -61,7 +63,7 @@ namespace Silver.Services
                 {
                     andConstraint.PropertyParameter.ParameterType = SilverParameterType.Property;
                     andConstraint.PropertyParameter.Value = andConstraint.PropertyName;
-                    andConstraint.PropertyValue = valueEvaluatorService.GetParameterValue(andConstraint.PropertyParameter, sbe.Data);
+                    andConstraint.PropertyValue = valueEvaluatorService.GetParameterValue(andConstraint.PropertyParameter, sbe?.Data);
                     andConstraint.ParamValue = GetParameterValue(andConstraint.PropertyValueParameter, eventAction);
                     var isTrueResult = valueEvaluatorService.EvaluateCondition(andConstraint);
                     if (!isTrueResult)

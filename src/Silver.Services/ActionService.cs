@@ -507,6 +507,8 @@ namespace Silver.Services
 						return (((EventAction)action).Clone(jsonSettings));
 					case MethodAction:
 						return (((MethodAction)action).Clone(jsonSettings));
+					case BackgroundAction:
+						return (((BackgroundAction)action).Clone(jsonSettings));
 
 				}
 			}

@@ -48,8 +48,14 @@ public class ActionHandlerRegistry
         var list = this._handlers.GetOrAdd(circuitId, _ => new List<ActionHandler>());
         lock (list)
         {
-            list.Add(handler);
+            // Unregister may have dropped this list meanwhile: then the handler goes on the circuit's new list
+            if (this._handlers.TryGetValue(circuitId, out var current) && current == list)
+            {
+                list.Add(handler);
+                return;
+            }
         }
+        Register(circuitId, handler);
     }
 
     public void Unregister(string circuitId, ActionHandler handler)
