@@ -13,8 +13,17 @@ namespace Silver.Application;
 public class SilverApplication
 {
     private static SilverApplication instance;
+    // Held while the instance is looked up or loaded.
+    private static readonly Lock instanceLock = new();
 
-    public static SilverApplication Instance => instance ??= Load();
+    public static SilverApplication Instance
+    {
+        get
+        {
+            using Lock.Scope loading = instanceLock.EnterScope();
+            return instance ??= Load();
+        }
+    }
 
     public SilverApplicationConfiguration Configuration { get; set; }
 

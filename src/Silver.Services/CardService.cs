@@ -13,6 +13,8 @@ namespace Silver.Services
         private readonly ISolutionService _solutionService;
         readonly JsonSerializerSettings jsonSettings;
         private bool isLoading;
+        // Held while the cards are looked up or loaded.
+        private readonly Lock loadLock = new();
         private SilverSolution? currentSolution;
         private  SilverCards SilverCards { get; set; }
         private string? cachedSolutionId;
@@ -26,6 +28,7 @@ namespace Silver.Services
 
         public SilverCards GetSilverCards(bool forceReload = false)
         {
+            using Lock.Scope loading = loadLock.EnterScope();
             while (isLoading)
             {
                 // Spin wait for the task to release the lock

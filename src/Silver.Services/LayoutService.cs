@@ -19,6 +19,8 @@ namespace Silver.Services
 		private readonly ISolutionService _solutionService;
 		private readonly JsonSerializerSettings jsonSettings;
 		private bool isLoading;
+        // Held while the layouts are looked up or loaded.
+        private readonly Lock loadLock = new();
 		private SilverSolution currentSolution;
         private string cachedSolutionId;
 
@@ -31,6 +33,7 @@ namespace Silver.Services
 
         public SilverLayouts GetSilverLayouts(bool forceReload = false)
         {
+            using Lock.Scope loading = loadLock.EnterScope();
             // If the layouts are loading, wait for them to finish
             while (isLoading)
             {

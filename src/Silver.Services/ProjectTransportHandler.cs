@@ -149,6 +149,9 @@ namespace Silver.Services
 
         public string ValidateProjectName(string projectName)
         {
+            foreach (char c in System.IO.Path.GetInvalidFileNameChars())
+                projectName = projectName.Replace(c.ToString(), "");
+
             var projectFolderName = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "projects", projectName);
 
             //Validate Project name, checks for project with the same name in projects folder

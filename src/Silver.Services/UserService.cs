@@ -739,10 +739,12 @@ namespace Silver.Services
             if (userName == null || userName.Length == 0)
             {
                 Errors.Add(new Error("Mandatory: Username"));
+                return Guid.Empty.ToString();
             }
             else if (email == null || email.Length == 0)
             {
                 Errors.Add(new Error("Mandatory: Email address"));
+                return Guid.Empty.ToString();
             }
             else
             {
