@@ -491,7 +491,7 @@ namespace Silver.Services
             }
             if (sortField != null)
             {
-                sbe.Data.Properties.ForEach(x => x.RuntimeOrderFieldActive = false);
+                sbe.Data.Properties.Where(x => x.MappingPropertyName != groupBy).ToList().ForEach(x => x.RuntimeOrderFieldActive = false);
                 var prop = sbe.Data.Properties.Where(x => x.MappingPropertyName == sortField.Name).FirstOrDefault();
 
                 if (prop != null)

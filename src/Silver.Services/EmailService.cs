@@ -49,6 +49,11 @@ namespace Silver.Services
         {
             var client = GetClient();
             client.SendCompleted += SendCompletedCallback;
+            client.SendCompleted += (sender, e) =>
+            {
+                mailMessage.Dispose();
+                client.Dispose();
+            };
             client.SendAsync(mailMessage, sentResult);
         }
 
@@ -91,8 +96,8 @@ namespace Silver.Services
             newMail.Subject = subject;
             newMail.Body = body;
             newMail.IsBodyHtml = isBodyHtml;
-            if (bcc != null) newMail.Bcc.Add(string.Join(',', bcc));
-            if (cc != null) newMail.CC.Add(string.Join(',', cc));
+            if (bcc != null && bcc.Length > 0) newMail.Bcc.Add(string.Join(',', bcc));
+            if (cc != null && cc.Length > 0) newMail.CC.Add(string.Join(',', cc));
             newMail.To.Add(recipient);
 
             SendMail(newMail, sentResult);
@@ -107,7 +112,7 @@ namespace Silver.Services
                 {
                     sentResult.userSession.SetNotification(new Notification { Message = "Email send canceled", TypeOfNotification = INotification.NotificationType.Information });
                 }
-                if (e.Error != null)
+                else if (e.Error != null)
                 {
                     if (sentResult.ShowException)
                     {

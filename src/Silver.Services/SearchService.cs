@@ -58,7 +58,7 @@ namespace Silver.Services
                         if (operatorString.ToLower() == "between" || operatorString.ToLower() == "notbetween")
                         {
                             var rangeEndValue = _evaluatorService.Evaluate(property.Mapping.Search.DefaultSearchRangeEndValue);
-                            searchField.ValueEnd = rangeEndValue.ToString();
+                            searchField.ValueEnd = rangeEndValue?.ToString();
                         }
                         list.Add(searchField);
                     }

@@ -156,7 +156,8 @@ namespace Silver.Services
         public byte[] ConvertPdfToJpg(byte[] pdfBytes)
         {
             using SKImage image = SKImage.FromEncodedData(PdfToImage(pdfBytes));
-            return image.Encode(SKEncodedImageFormat.Jpeg, 100).ToArray();
+            using SKData data = image.Encode(SKEncodedImageFormat.Jpeg, 100);
+            return data.ToArray();
         }
         public byte[] PdfToImage(byte[] bytes)
         {
@@ -175,8 +176,8 @@ namespace Silver.Services
             using (var bitmap = renderer.ExportAsImage(0))
             {
                 // Convert to image
-                SKImage image = SKImage.FromPixels(bitmap.PeekPixels());
-                SKData data = image.Encode();
+                using SKImage image = SKImage.FromPixels(bitmap.PeekPixels());
+                using SKData data = image.Encode();
 
                 // Save to stream
                 Stream stream = data.AsStream();

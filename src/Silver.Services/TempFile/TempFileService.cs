@@ -85,14 +85,18 @@ namespace Silver.Services.TempFile
                 return id;
             }
 
+            var created = false;
             try
             {
                 using var fs = new FileStream(dataPath, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+                created = true;
                 fs.Write(bytes, 0, bytes.Length);
                 fs.Flush();
             }
             catch (IOException)
             {
+                // a failed write leaves no partial file behind
+                if (created) { SafeDelete(dataPath); throw; }
                 // another thread may have created the file between checks
                 if (!File.Exists(dataPath)) throw;
             }
