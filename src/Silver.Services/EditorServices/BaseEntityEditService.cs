@@ -220,7 +220,7 @@ namespace Silver.Services.EditorServices
                 TABLE_SCHEMA = currentConnectionString.SchemaPrefix,
                 DATA_TYPE = SqlBuilder.GetDatabaseDataType(newIdProperty.DataType),
                 COLUMN_NAME = newIdProperty.BaseEntityPropertyName,
-                IS_NULLABLE = true,
+                IS_NULLABLE = false,
                 IsNewColumn = true
             };
 

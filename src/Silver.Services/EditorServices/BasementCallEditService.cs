@@ -22,6 +22,8 @@ namespace Silver.Services.EditorServices
         private string cachedSolutionId = null;
 
         private bool isLoading = false;
+        // Held while the list is looked up or loaded.
+        private readonly Lock loadLock = new();
         private readonly IConfigurationMaintenance configurationMaintenance;
 
         public BasementCallEditService(IConfigurationMaintenance configurationMaintenance) 
@@ -44,6 +46,7 @@ namespace Silver.Services.EditorServices
 
         public List<BasementCallEditModel>? GetList(SilverSolution silverSolution, bool forceReload = false)
         {
+            using Lock.Scope loading = loadLock.EnterScope();
             while (isLoading)
             { 
             }

@@ -78,8 +78,8 @@ public class BusinessEntityEditService : IBusinessEntityEditService
                         businessEntity.AttachTracker(new ChangeTracker(), true);
                         list.Add(businessEntity);
                     }
-                    loadCount++;
-                    OnLoadProgress?.Invoke(nodeList.Count, loadCount);
+                    var loaded = Interlocked.Increment(ref loadCount);
+                    OnLoadProgress?.Invoke(nodeList.Count, loaded);
                 }
                 catch (Exception e)
                 {

@@ -87,16 +87,19 @@ public class BusinessEntityListEditService : IBusinessEntityListEditService
                         BusinessEntityListEditModel businessEntityList = (BusinessEntityListEditModel)serializer.Deserialize(reader);
                         var businessEntity = businessEntities.FirstOrDefault(x => x.Name == businessEntityList.BusinessEntityName);
                         businessEntityList.BusinessEntity = businessEntity;
-                        if(businessEntity != null && businessEntity.ChangeTracker == null)
+                        lock (_cacheLock)
                         {
-                            businessEntity.AttachTracker(new ChangeTracker(), true);
+                            if(businessEntity != null && businessEntity.ChangeTracker == null)
+                            {
+                                businessEntity.AttachTracker(new ChangeTracker(), true);
+                            }
                         }
                         businessEntityList.AttachTracker(businessEntity?.ChangeTracker ?? new ChangeTracker(), true);
 
                         list.Add(businessEntityList);
                     }
-                    loadCount++;
-                    OnLoadProgress?.Invoke(nodeList.Count, loadCount);
+                    var loaded = Interlocked.Increment(ref loadCount);
+                    OnLoadProgress?.Invoke(nodeList.Count, loaded);
                 }
                 catch (Exception e)
                 {

@@ -583,6 +583,7 @@ namespace Silver.Services.EditorServices
 
         public SilverActionResult PromoteBusinessEntityToBusinessController(SilverSolution solution,BusinessEntityEditModel businessEntity,string businessControllerName)
         {
+            Errors = new Errors();
             var bControllers = silverControllerEditService.GetControllersList(solution);
             if (bControllers.Any(x => x.Name == businessControllerName))
             {
@@ -898,7 +899,8 @@ namespace Silver.Services.EditorServices
                     ApplyChange(solution, bController);
                 }
             }
-            var solutionService = serviceProvider.CreateScope().ServiceProvider.GetService<ISolutionService>();
+            using var scope = serviceProvider.CreateScope();
+            var solutionService = scope.ServiceProvider.GetService<ISolutionService>();
             var sConfigurations = solutionService.GetSolutionConfigurations(solution);
             var bcardsMap = new Dictionary<string, string>();
             List<BeCard> addedCards = new List<BeCard>();

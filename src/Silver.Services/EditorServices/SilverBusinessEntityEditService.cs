@@ -70,8 +70,8 @@ namespace Silver.Services.EditorServices
 
 					}
 
-					loadCount++;
-					OnLoadProgress?.Invoke(nodeList.Count, loadCount);
+					var loaded = Interlocked.Increment(ref loadCount);
+					OnLoadProgress?.Invoke(nodeList.Count, loaded);
 				}
 				catch (Exception ex)
 				{

@@ -74,8 +74,8 @@ namespace Silver.Services.EditorServices
 						list.Add(controller);
 
 
-						loadCount++;
-						OnLoadProgress?.Invoke(nodeList.Count, loadCount);
+						var loaded = Interlocked.Increment(ref loadCount);
+						OnLoadProgress?.Invoke(nodeList.Count, loaded);
 					}
 					catch (Exception ex)
 					{
